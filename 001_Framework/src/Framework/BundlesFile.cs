@@ -1,0 +1,228 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace Framework
+{
+    public static class BundlesFile
+    {
+        public const string BUNDLES_DIR = "Bundles/";
+
+        public static List<DownloadTask> downloadTaskes = new List<DownloadTask>();
+
+        private static Dictionary<string, DownloadTask> m_DownloadTaskMap = new Dictionary<string, DownloadTask>();
+
+        public static int maxDownloadTask = 2;
+
+        public static void Update()
+        {
+            UpdateTaskes();
+        }
+
+        internal static string LocalHotUpdateFile(string path)
+        {
+            if (string.IsNullOrEmpty(LotBSeams.localHotUpdateDir) || ResourceAsset.instance == null || ResourceAsset.instance.mode >= ResourceMode.RawData)
+            {
+                return null;
+            }
+            string text = LotBSeams.localHotUpdateDir + "Bundles/" + path;
+            if (!File.Exists(text))
+            {
+                return null;
+            }
+            if (LotBSeams.onLocalHotUpdateHit != null)
+            {
+                LotBSeams.onLocalHotUpdateHit(path);
+            }
+            return text;
+        }
+
+        public static bool Exists(string path)
+        {
+            ResourceMode mode = ResourceAsset.instance.mode;
+            if (mode < ResourceMode.RawData)
+            {
+                if (LocalHotUpdateFile(path) == null)
+                {
+                    return StreamingAssetsFile.Exists("Bundles/" + path);
+                }
+                return true;
+            }
+            if (mode != ResourceMode.HotUpdate)
+            {
+                return false;
+            }
+            Bundles.Info info = HotUpdatePorcessMgr.localBundles.GetInfo(path);
+            if (HotUpdatePorcessMgr.installBundles.Contains(path, info.version))
+            {
+                return true;
+            }
+            return PersistantDataFile.Exists(info.GetLocalPath());
+        }
+
+        public static int GetSize(string path)
+        {
+            ResourceMode mode = ResourceAsset.instance.mode;
+            if (mode < ResourceMode.RawData)
+            {
+                string text = LocalHotUpdateFile(path);
+                if (text == null)
+                {
+                    return StreamingAssetsFile.GetSize("Bundles/" + path);
+                }
+                return (int)new FileInfo(text).Length;
+            }
+            if (mode != ResourceMode.HotUpdate)
+            {
+                return 0;
+            }
+            return HotUpdatePorcessMgr.localBundles.GetInfo(path).size;
+        }
+
+        public static byte[] Load(string path)
+        {
+            ResourceMode mode = ResourceAsset.instance.mode;
+            if (mode < ResourceMode.RawData)
+            {
+                string text = LocalHotUpdateFile(path);
+                if (text == null)
+                {
+                    return StreamingAssetsFile.Load("Bundles/" + path);
+                }
+                return File.ReadAllBytes(text);
+            }
+            if (mode != ResourceMode.HotUpdate)
+            {
+                return null;
+            }
+            Bundles.Info info = HotUpdatePorcessMgr.localBundles.GetInfo(path);
+            if (HotUpdatePorcessMgr.installBundles.Contains(path, info.version))
+            {
+                return StreamingAssetsFile.Load("Bundles/" + path);
+            }
+            return PersistantDataFile.Load("Bundles/" + path);
+        }
+
+        public static string LoadText(string path, Encoding encoding)
+        {
+            ResourceMode mode = ResourceAsset.instance.mode;
+            if (mode < ResourceMode.RawData)
+            {
+                string text = LocalHotUpdateFile(path);
+                if (text == null)
+                {
+                    return StreamingAssetsFile.LoadText("Bundles/" + path, encoding);
+                }
+                return File.ReadAllText(text, encoding);
+            }
+            if (mode != ResourceMode.HotUpdate)
+            {
+                return null;
+            }
+            Bundles.Info info = HotUpdatePorcessMgr.localBundles.GetInfo(path);
+            if (HotUpdatePorcessMgr.installBundles.Contains(path, info.version))
+            {
+                return StreamingAssetsFile.LoadText("Bundles/" + path, encoding);
+            }
+            return PersistantDataFile.LoadText("Bundles/" + path, encoding);
+        }
+
+        public static DownloadRequest Download(Bundles.Info info, int priority = 0, int retryCount = 0)
+        {
+            DownloadTask downloadTask = FindDownloadTask(info.path);
+            if (downloadTask != null)
+            {
+                if (downloadTask.priority != priority)
+                {
+                    downloadTask.priority = priority;
+                }
+            }
+            else
+            {
+                downloadTask = DownloadTask.Create(info, priority, retryCount);
+                InsertTask(downloadTask);
+            }
+            return new DownloadRequest(downloadTask);
+        }
+
+        public static DownloadTask FindDownloadTask(string path)
+        {
+            if (!m_DownloadTaskMap.TryGetValue(path, out var value))
+            {
+                return null;
+            }
+            return value;
+        }
+
+        private static void InsertTask(DownloadTask task)
+        {
+            m_DownloadTaskMap.Add(task.path, task);
+            for (int i = 0; i < downloadTaskes.Count; i++)
+            {
+                if (task.priority <= downloadTaskes[i].priority)
+                {
+                    downloadTaskes.Insert(i, task);
+                    return;
+                }
+            }
+            downloadTaskes.Add(task);
+        }
+
+        public static void UpdateTaskes()
+        {
+            int num = 0;
+            for (int num2 = downloadTaskes.Count - 1; num2 >= 0; num2--)
+            {
+                DownloadTask downloadTask = downloadTaskes[num2];
+                if (downloadTask.isDone)
+                {
+                    downloadTaskes.RemoveAt(num2);
+                    m_DownloadTaskMap.Remove(downloadTask.path);
+                    continue;
+                }
+                if (!downloadTask.isLoading)
+                {
+                    if (downloadTask.priority < 0)
+                    {
+                        if (num == 0)
+                        {
+                            downloadTask.Load(true);
+                        }
+                        break;
+                    }
+                    downloadTask.Load(true);
+                }
+                num++;
+                if (num >= maxDownloadTask)
+                {
+                    break;
+                }
+            }
+        }
+
+        public static void Clear()
+        {
+            for (int i = 0; i < downloadTaskes.Count; i++)
+            {
+                DownloadTask downloadTask = downloadTaskes[i];
+                if (downloadTask.refCount - 1 != 0)
+                {
+                    Debug.LogWarning(string.Format("bundle {0}'s ref is {1} on destroy!", downloadTask.path, downloadTask.refCount - 1));
+                }
+                downloadTaskes[i].Destroy();
+            }
+            downloadTaskes.Clear();
+            m_DownloadTaskMap.Clear();
+        }
+
+        internal static void ResetForTests()
+        {
+            downloadTaskes.Clear();
+            m_DownloadTaskMap.Clear();
+            maxDownloadTask = 2;
+        }
+    }
+}
