@@ -388,7 +388,7 @@ namespace MinoNo.Render
                     if ( !HdPack.LoadedParts.ContainsKey ( p.part ) )
                     {
                         // The first pack raises the graphics tier if it was off.
-                        if ( !HdPack.Installed && GraphicsTier.Current == GfxTier.Off ) GraphicsTier.Set ( GfxTier.High, true );
+                        if ( !HdPack.Installed && GraphicsTier.Current == GfxTier.Classic ) GraphicsTier.Set ( GfxTier.High, true );
                         if ( !HdPack.Installed ) HdVisual.Set ( true );
                         HdPack.Load ( d, level, p.version, p.part, true );
                     }

@@ -82,7 +82,7 @@ public static class HdPack
   public static string RemoteBase { get; private set; }
   public static string Target => s_Target;
   public static bool Installed { get; private set; }
-  public static bool Active => Installed && !s_Disabled && GraphicsTier.Current != GfxTier.Minimum;
+  public static bool Active => Installed && !s_Disabled && GraphicsTier.Current != GfxTier.Classic;
 
   // ============================================================ contrato de exibicao
 
@@ -150,7 +150,7 @@ public static class HdPack
       s_Hooked = true;
       ShaderSwap.AfterSwap += OnMaterial;
     }
-    State = GraphicsTier.Current != GfxTier.Minimum ? "ativo" : "instalado, inativo no Classico";
+    State = GraphicsTier.Current != GfxTier.Classic ? "ativo" : "instalado, inativo no Classico";
     // The first mount forces a full pass through PushGlobals(true). Later parts swap only when HD
     // is already showing.
     if (first) s_AppliedOn = false;
@@ -870,7 +870,7 @@ public static class HdPack
   static void OnTierChanged(GfxTier t)
   {
     // Without an installed pack, the Minimum tier leaves the current state text unchanged.
-    if (t == GfxTier.Minimum) State = Installed ? "instalado, inativo no Classico" : State;
+    if (t == GfxTier.Classic) State = Installed ? "instalado, inativo no Classico" : State;
     else if (Installed && !s_Disabled) State = "ativo";
     PushGlobals(false);
   }

@@ -55,8 +55,9 @@ namespace Framework
         public static bool Search(Vector2Int start, out Vector2Int[] path, AStarMethod method, int maxStep = 0)
         {
             bool bFind = Search(start, tempPath, method, maxStep);
-            // ToArray copies, so the returned array is unaffected by later searches.
-            path= tempPath.ToArray();
+            // ToArray copies, so the returned array is unaffected by later searches. An empty path
+            // is null, as TileDataSearchPaht tests for.
+            path= tempPath.Count > 0 ? tempPath.ToArray() : null;
             return bFind;
         }
 

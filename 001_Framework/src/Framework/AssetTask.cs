@@ -66,7 +66,7 @@ namespace Framework
 
         protected override void LoadSync()
         {
-            if (ResourceAsset.instance.mode == ResourceAssetType.None)
+            if (ResourceAsset.instance.mode == ResourceMode.Editor)
                 return;
             string bundleName = BundleManager.FindBunle(path);
             if (bundleName == null)
@@ -96,7 +96,7 @@ namespace Framework
         }
         protected override IEnumerator LoadAsync()
         {
-            if (ResourceAsset.instance.mode == ResourceAssetType.None)
+            if (ResourceAsset.instance.mode == ResourceMode.Editor)
                 yield break;
             string bundleName = BundleManager.FindBunle(path);
             if (bundleName == null)

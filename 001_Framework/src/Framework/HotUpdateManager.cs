@@ -6,6 +6,40 @@ using UnityEngine.Networking;
 
 namespace Framework
 {
+    /// <summary>
+    /// The hot update as Lua sees it: the messages its steps send, and the driver (the
+    /// HotUpdateComponent the comments name) that builds HotUpdatePorcessMgr's chain when
+    /// ResourceManager.HotUpdate starts it and advances it each frame from ResourceAsset.Update.
+    /// </summary>
+    public class HotUpdateManager
+    {
+        public enum Message
+        {
+            CheckVersion,
+            NoUpdateRequired,
+            CheckVersionFailed,
+            DownloadStart,
+            DownloadData,
+            DownloadFinish,
+            DownloadUseWifi,
+            DownloadUseMobileData,
+            Finish,
+        }
+
+        public static void Init()
+        {
+            HotUpdatePorcessMgr.GetInstance().Init();
+        }
+
+        /// <summary>
+        /// Does nothing until Init, after the chain ends and while a step has broken it.
+        /// </summary>
+        public static void Update()
+        {
+            HotUpdatePorcessMgr.GetInstance().Update();
+        }
+    }
+
     public class GameVersion : System.IComparable<GameVersion>
     {
         public bool isValid

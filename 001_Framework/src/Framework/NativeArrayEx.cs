@@ -8,7 +8,7 @@ namespace Framework
         /// Copies the overlapping prefix, then disposes the old array. Example: shrinking 4 to 2
         /// keeps elements 0 and 1.
         /// </summary>
-        public static void Resize<T>(ref NativeArray<T> array, int newSize, Allocator allocator = Allocator.Persistent) where T : struct
+        public static void Resize<T>(this ref NativeArray<T> array, int newSize, Allocator allocator = Allocator.Persistent) where T : struct
         {
             NativeArray<T> newArray = new NativeArray<T>(newSize, allocator);
             NativeArray<T>.Copy(array, newArray, Math.Min(array.Length, newSize));
@@ -21,7 +21,7 @@ namespace Framework
         /// length. It returns false, moving nothing, when index is the last element or out of
         /// range.
         /// </summary>
-        public static bool RemoveAtSwapBack<T>(NativeArray<T> array, int index, int length) where T : struct
+        public static bool RemoveAtSwapBack<T>(this NativeArray<T> array, int index, int length) where T : struct
         {
             if (index >= length)
             {

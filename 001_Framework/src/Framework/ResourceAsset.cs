@@ -58,9 +58,32 @@ namespace Framework
             } 
         }
         
+        /// <summary>
+        /// The packaged content: localResUrl is the build output folder (or URL) editorBuildDir names.
+        /// </summary>
+        public class Package
+        {
+            public string localResUrl;
+        }
+
+        /// <summary>
+        /// Hot-update settings. A non-empty serverUrl selects HotUpdate mode. The versions are
+        /// "future.client.resource.count" strings, kept as configured, and platformPre the
+        /// platform's prefix.
+        /// </summary>
+        public class Download
+        {
+            public string serverUrl;
+            public bool useZip;
+            public string installVersion;
+            public string localVersion;
+            public string serverVersion;
+            public string platformPre;
+        }
+
         public Package packageConfig = new Package();
         public Download downloadConfig = new Download();
-        public Config resConfig = new Config();
+        public ResourceConfig resConfig = new ResourceConfig();
 
         public Transform poolParent;
 
@@ -105,6 +128,7 @@ namespace Framework
             BundlesFile.Update();
             BundleManager.Update();
             AssetMananger.Update();
+            HotUpdateManager.Update();
         }
         
         public override bool IsEditorMode()
@@ -294,7 +318,7 @@ namespace Framework
         }
 
 
-        public static void ClearMemory()
+        public override void ClearMemory()
         {
             LotBSeams.instatiateManager.DestoryPool();
             AssetMananger.ClearMemory();
@@ -318,6 +342,7 @@ namespace Framework
             if (mode != ResourceMode.HotUpdate)
                 return false;
             HotUpdatePorcessMgr.onMessage = onMessage;
+            HotUpdateManager.Init();
             HotUpdatePorcessMgr.GetInstance().Excute();
             return true;
         }

@@ -53,7 +53,7 @@ namespace Framework
 
         protected override void LoadSync()
         {
-            if (ResourceAsset.instance.mode == ResourceAssetType.None)
+            if (ResourceAsset.instance.mode == ResourceMode.Editor)
             {
                 // A scene yields no asset, so the task completes with null.
                 SetDone(null);

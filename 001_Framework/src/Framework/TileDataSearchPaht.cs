@@ -681,7 +681,7 @@ namespace Framework
                 TileDataSearchPaht.tempPath.Add(end);
             }
             path = TileDataSearchPaht.tempPath.ToArray();
-            bool result2 = this.TrimPath(ref path, end, stopRange);
+            bool result2 = TrimPath(ref path, end, stopRange);
             if (!SceneTileData.direction8Move)
             {
                 this.OptimizeTurnPoint(TileDataSearchPaht.tempPath);

@@ -2,7 +2,6 @@ namespace MinoNo.Boot
 {
     using System;
     using System.Collections.Generic;
-    using MinoNo.Engine.LuaEmbed;
 
     /// <summary>
     /// Avaliacao da atualizacao obrigatoria do app em codigo nativo.

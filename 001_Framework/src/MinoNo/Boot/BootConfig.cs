@@ -4,7 +4,7 @@ namespace MinoNo.Boot
     using System.Collections.Generic;
     using System.Globalization;
     using System.IO;
-    using MinoNo.Framework;
+    using Framework;
     using UnityEngine;
 
     /// <summary>

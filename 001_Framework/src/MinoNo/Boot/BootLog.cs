@@ -7,7 +7,6 @@ namespace MinoNo.Boot
     using System.IO;
     using System.Reflection;
     using System.Text;
-    using MinoNo.Engine.UnityCs;
     using UnityEngine;
 
     /// <summary>

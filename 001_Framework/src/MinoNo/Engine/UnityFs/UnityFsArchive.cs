@@ -75,7 +75,7 @@ namespace MinoNo.Engine.UnityFs
             int first = (int)Math.Min(m_Source.Length, 256);
             byte[] head = new byte[first];
             m_Source.ReadExactly(0, head, 0, first);
-            var r = new BinReader(head, big: true);
+            var r = new BinReader(head, bigEndian: true);
             signature = r.CString();
             if (signature != "UnityFS")
             {
@@ -129,7 +129,7 @@ namespace MinoNo.Engine.UnityFs
 
             // Diretorio: hash, lista de blocos (a compressao de cada um vem
             // na flag do proprio bloco) e lista de nos.
-            var r2 = new BinReader(dir, big: true);
+            var r2 = new BinReader(dir, bigEndian: true);
             r2.Skip(16);  // uncompressedDataHash
             int blockCount = r2.I32();
             m_Blocks = new Block[blockCount];

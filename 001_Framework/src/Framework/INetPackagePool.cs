@@ -1,0 +1,9 @@
+namespace Framework
+{
+    public interface INetPackagePool
+    {
+        INetPackage Get();
+
+        void Recycle(INetPackage package);
+    }
+}

@@ -1,0 +1,22 @@
+// Stand-in for Unity's WWWForm (not the engine): fields sent as application/x-www-form-urlencoded.
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+namespace UnityEngine
+{
+    public class WWWForm
+    {
+        readonly StringBuilder m_Body = new StringBuilder();
+
+        public void AddField(string fieldName, string value)
+        {
+            if (m_Body.Length > 0) m_Body.Append('&');
+            m_Body.Append(Uri.EscapeDataString(fieldName)).Append('=').Append(Uri.EscapeDataString(value ?? ""));
+        }
+        public void AddField(string fieldName, int i) => AddField(fieldName, i.ToString());
+
+        public Dictionary<string, string> headers => new Dictionary<string, string> { ["Content-Type"] = "application/x-www-form-urlencoded" };
+        public byte[] data => Encoding.UTF8.GetBytes(m_Body.ToString());
+    }
+}
