@@ -115,11 +115,27 @@ public class MuInterfacePC : MuInterface
     public override long getMemoryLimitResidue() { return systemAvaialbeMemorySize(); }
     public override void clearAppMemory() { }
     public override bool isExitFunction(string function) { return false; }
-    // O pool de sons nativo nao existe no PC; o audio do jogo vai pelo AudioManager.
-    public override void initAudioCneter(int maxStreams) { }
-    public override int loadAudio(string name) { return 0; }
-    public override void unloadAudio(int soundId) { }
-    public override void playAudio(int soundId, int volume) { }
+    // O pool de sons nativo nao existe no PC: os sons carregados tocam num grupo proprio do
+    // AudioManager (id -1), pelo caminho do recurso; os soundId comecam em 1, como no pool nativo.
+    const int AudioCenterGroup = -1;
+    readonly System.Collections.Generic.Dictionary<int, string> m_Sounds = new System.Collections.Generic.Dictionary<int, string>();
+    int m_LastSoundId;
+    public override void initAudioCneter(int maxStreams)
+    {
+        if (AudioManager.instance.GetGroup(AudioCenterGroup) == null) AudioManager.instance.CreateGroup(AudioCenterGroup, "AudioCenter");
+    }
+    public override int loadAudio(string name)
+    {
+        m_Sounds[++m_LastSoundId] = name;
+        return m_LastSoundId;
+    }
+    public override void unloadAudio(int soundId) { m_Sounds.Remove(soundId); }
+    // volume de 0 a 100.
+    public override void playAudio(int soundId, int volume)
+    {
+        string name;
+        if (m_Sounds.TryGetValue(soundId, out name)) AudioManager.instance.Play(AudioCenterGroup, name, false, volume / 100f);
+    }
     public override void Transferred(string uid) { }
 
     public override void CopyTextToDevice(string text)

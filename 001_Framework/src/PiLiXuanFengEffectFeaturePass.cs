@@ -20,6 +20,17 @@ public class PiLiXuanFengEffectFeaturePass : ScriptableRenderPass
 
     }
 
+    /// <summary>
+    /// Nothing else registers the pass: before the first scene one pass is made and enqueued on
+    /// each camera's renderer as that camera begins rendering (the pass itself skips overlays).
+    /// </summary>
+    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+    static void LigarGancho()
+    {
+        var pass = new PiLiXuanFengEffectFeaturePass();
+        RenderPipelineManager.beginCameraRendering += (context, camera) => camera.GetUniversalAdditionalCameraData().scriptableRenderer.EnqueuePass(pass);
+    }
+
     [System.Obsolete]
     public override void Execute(ScriptableRenderContext context, ref RenderingData renderingData)
     {

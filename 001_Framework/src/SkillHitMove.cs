@@ -46,6 +46,8 @@ public class SkillHitMove : MonoBehaviour
         if (endKey.value != 1)
         {
             endKey.value = 1;
+            keys[keys.Length - 1] = endKey;
+            curve.keys = keys;
             Debug.LogWarning("SkillHitMove,最后一个关键帧值不为1，已强制为1,代理gameObject" + this.gameObject.name);
         }
         // The move ends at the time of the curve's last key.

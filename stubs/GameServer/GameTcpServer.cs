@@ -88,8 +88,8 @@ namespace GameServer
                 TcpClient client;
                 try { client = await m_Listener.AcceptTcpClientAsync(); }
                 catch { return; }
-                System.Threading.Interlocked.Increment(ref m_Accepted);
                 lock (m_Clients) m_Clients.Add(client);
+                System.Threading.Interlocked.Increment(ref m_Accepted);
                 _ = Task.Run(() => Serve(client));
             }
         }

@@ -5,7 +5,16 @@ namespace Framework
     /// <summary>
     /// AStar subsidiary. (A star附属类)
     /// </summary>
-    internal class AStarOpen
+    internal class AStarOpen : PriorityQueue<AStarNode>
+    {
+        public AStarOpen(int capacity, IComparer<AStarNode> comparer) : base(capacity, comparer) { }
+    }
+
+    /// <summary>
+    /// Binary heap that pops the element its comparer ranks greatest first (AStar's open list,
+    /// the scene loader's destroy queue).
+    /// </summary>
+    public class PriorityQueue<T> where T : class
     {
         /// <summary>
         /// Initial size only; Push grows the array by doubling when it is full.
@@ -15,12 +24,12 @@ namespace Framework
         /// <summary> 
         /// Method to compare priority. (比较优先级的方法)
         /// </summary> 
-        private IComparer<AStarNode> m_Comparer;
+        private IComparer<T> m_Comparer;
 
         /// <summary> 
         /// 堆化后的数组
         /// </summary> 
-        private AStarNode[] m_Heap;
+        private T[] m_Heap;
 
         /// <summary> 
         /// 堆中的元素个数
@@ -30,12 +39,13 @@ namespace Framework
         /// <summary> 
         /// 利用默认的比较器 
         /// </summary>
-        public AStarOpen(int capacity = DEFAULT_CAPACITY, IComparer<AStarNode> comparer = null)
+        public PriorityQueue(int capacity = DEFAULT_CAPACITY, IComparer<T> comparer = null)
         {
-            m_Comparer = comparer ?? Comparer<AStarNode>.Default;
-            m_Heap = new AStarNode[capacity];
+            m_Comparer = comparer ?? Comparer<T>.Default;
+            m_Heap = new T[capacity];
             Count = 0;
         }
+        public PriorityQueue(IComparer<T> comparer) : this(DEFAULT_CAPACITY, comparer) { }
 
         /// <summary> 
         /// 清空
@@ -50,7 +60,7 @@ namespace Framework
         /// <summary> 
         /// 添加元素v 
         /// </summary>
-        public void Push(AStarNode v)
+        public void Push(T v)
         {
             if (Count >= m_Heap.Length) System.Array.Resize(ref m_Heap, Count * 2);
             m_Heap[Count] = v;
@@ -60,7 +70,7 @@ namespace Framework
         /// <summary> 
         /// 取出最优先的元素 
         /// </summary> 
-        public AStarNode Top()
+        public T Top()
         {
             // Pop calls this, so popping an empty queue throws too.
             if (Count < 1) throw new System.InvalidOperationException("PriorityQueue is empty!");
@@ -70,9 +80,9 @@ namespace Framework
         /// <summary> 
         /// 删除并返回最优先的元素 
         /// </summary>
-        public AStarNode Pop()
+        public T Pop()
         {
-            AStarNode v = Top(); 
+            T v = Top(); 
             Count--;
             // The last element fills the vacated root and is then sifted down; with fewer than two
             // left there is nothing to order.
@@ -85,7 +95,7 @@ namespace Framework
         /// 当节点变更时,重建堆
         /// </summary>
         /// <param name="node"></param>
-        public void SiftUpNode(AStarNode node)
+        public void SiftUpNode(T node)
         {
             // Linear search, so each decrease-key costs O(n). Only sifts up, because callers only
             // ever lower a node's G, which raises its priority.

@@ -13,13 +13,13 @@ namespace Framework
     /// </summary>
     public class HUDRender
     {
-        private BetterList<HUDMesh> m_MeshList;
-        private BetterList<HUDMesh> m_ValidList;
+        private CSBetterList<HUDMesh> m_MeshList;
+        private CSBetterList<HUDMesh> m_ValidList;
 
         public HUDRender()
         {
-            m_MeshList = new BetterList<HUDMesh>();
-            m_ValidList = new BetterList<HUDMesh>();
+            m_MeshList = new CSBetterList<HUDMesh>();
+            m_ValidList = new CSBetterList<HUDMesh>();
         }
 
         public void Release()

@@ -17,7 +17,7 @@ namespace Framework
         private bool m_bAddCommandBuffer = false;
         private float m_fDurationTime = 2;
         private Camera m_renderCamera;
-        private BetterList<int> m_tempNumb;
+        private CSBetterList<int> m_tempNumb;
         private HUDRender m_MeshRender;
         public CommandBuffer s_cmdBuffer;
 
@@ -37,7 +37,7 @@ namespace Framework
 
         private HUDNumberRender()
         {
-            m_tempNumb = new BetterList<int>();
+            m_tempNumb = new CSBetterList<int>();
             m_MeshRender = new HUDRender();
 
             m_fScreenScaleX = 1;

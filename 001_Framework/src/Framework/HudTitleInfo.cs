@@ -16,7 +16,7 @@ namespace Framework
     {
         public class HUDTitleBatcher
         {
-            public BetterList<HUDTitleInfo> m_ValidTitles;
+            public CSBetterList<HUDTitleInfo> m_ValidTitles;
             public HUDRender m_MeshRender;
             public bool m_bNeedSort;
             public bool m_bTitleMove;
@@ -24,7 +24,7 @@ namespace Framework
 
             public HUDTitleBatcher()
             {
-                m_ValidTitles = new BetterList<HUDTitleInfo>();
+                m_ValidTitles = new CSBetterList<HUDTitleInfo>();
                 m_MeshRender = new HUDRender();
             }
         }
@@ -36,7 +36,7 @@ namespace Framework
         public class HUDTitleRender
         {
             private Dictionary<int, HUDTitleInfo> m_HudTitles;
-            private BetterList<int> m_DelayReleaseTitles;
+            private CSBetterList<int> m_DelayReleaseTitles;
             private int m_nHudID;
             private HUDTitleBatcher m_StaticBatcher;
             private HUDTitleBatcher m_DynamicBatcher;
@@ -67,7 +67,7 @@ namespace Framework
             private HUDTitleRender()
             {
                 m_HudTitles = new Dictionary<int, HUDTitleInfo>();
-                m_DelayReleaseTitles = new BetterList<int>();
+                m_DelayReleaseTitles = new CSBetterList<int>();
 
                 m_StaticBatcher = new HUDTitleBatcher();
                 m_DynamicBatcher = new HUDTitleBatcher();

@@ -8,8 +8,8 @@ namespace Framework
     /// 实例化管理器 with a pool. Each instance carries its InstantiateRequest (DisposeOnDestroy),
     /// which holds its asset; Recycle keeps the instance, inactive under the pool parent, by the
     /// request's path, and the next instantiation of that path hands it out again, placed as a
-    /// new instance would be. Async instantiations wait for their asset and then run, in order, at
-    /// most maxInstantiatePerFrame per frame.
+    /// new instance would be. Async instantiations wait for their asset and then run, at most
+    /// maxInstantiatePerFrame per frame, the rest in the following frames.
     /// </summary>
     public static class InstatiateManager
     {

@@ -143,7 +143,7 @@ namespace Framework
         {
             o.Stop();
             if (o.request != null) { o.request.Dispose(); o.request = null; }
-            if (!o.fromSource && o.gameObject is UnityEngine.GameObject go) UnityEngine.Object.Destroy(go);
+            if (o.gameObject is UnityEngine.GameObject go) UnityEngine.Object.Destroy(go);
         }
     }
 }

@@ -493,7 +493,7 @@ namespace GpuGrass
                                 int width = grassData.RandomWidth(layer, cur, rect);
 
                                 // 添加矩阵和UVX的起始值缩放值
-                                Vector3 position = new Vector3(cur.x, 0, cur.y);
+                                Vector3 position = new Vector3(cur.x, grassData.GetHeight(cur.x, cur.y), cur.y);
                                 // The same width goes into the matrix x scale and uvxScales,
                                 // keeping geometry and texture span in step.
                                 Vector3 scale = new Vector3(width, grassData.YScale, 1);

@@ -559,11 +559,11 @@ namespace XftWeapon
 
                 var startFrameIndex = maxFrame * index;
                 var endFrameIndex = startFrameIndex + data.maxFrame;
-                frames[startFrameIndex] = new FrameData(startPosition, endPosition);
                 for (var i = endFrameIndex - 1; i > startFrameIndex; --i)
                 {
                     frames[i] = frames[i - 1];
                 }
+                frames[startFrameIndex] = new FrameData(startPosition, endPosition);
                 // Cumulative path length of frame midpoints from the newest frame; midpoints 0.1
                 // apart give 0, 0.1, 0.2.
                 for (var i = startFrameIndex + 1; i < endFrameIndex; ++i)
@@ -600,6 +600,8 @@ namespace XftWeapon
                     if (index0 != startFrameIndex)
                     {
                         scale = (temp - frames[index0 - 1].distance) / (frames[index0].distance - frames[index0 - 1].distance);
+                        // scale is measured from frame index0 - 1, so that frame starts the span.
+                        --index0;
                     }
 
                     var t0 = frames[index0].position;

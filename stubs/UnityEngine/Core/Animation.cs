@@ -32,7 +32,6 @@ namespace UnityEngine
         public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
         public Keyframe[] keys { get => (Keyframe[])m_Keys.Clone(); set => m_Keys = Sorted(value ?? new Keyframe[0]); }
         public int length => m_Keys.Length;
-        public Keyframe this[int index] => m_Keys[index];
 
         static Keyframe[] Sorted(Keyframe[] k)
         {
@@ -41,15 +40,12 @@ namespace UnityEngine
             return c;
         }
 
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
+
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
-            foreach (var k in m_Keys) if (k.time == key.time) return -1;
-            var l = new List<Keyframe>(m_Keys) { key };
-            m_Keys = Sorted(l.ToArray());
-            return Array.FindIndex(m_Keys, k => k.time == key.time);
+            float s = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);
+            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, s), new Keyframe(timeEnd, valueEnd, s, 0f));
         }
-        public void RemoveKey(int index) { var l = new List<Keyframe>(m_Keys); l.RemoveAt(index); m_Keys = l.ToArray(); }
 
         public float Evaluate(float time)
         {
@@ -83,24 +79,12 @@ namespace UnityEngine
             }
         }
 
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            float s = timeEnd == timeStart ? 0f : (valueEnd - valueStart) / (timeEnd - timeStart);
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, s), new Keyframe(timeEnd, valueEnd, s, 0f));
-        }
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-            => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-            => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
     }
 
     public sealed class AnimationEvent
     {
         public float time { get; set; }
         public string functionName { get; set; } = "";
-        public string stringParameter { get; set; } = "";
-        public float floatParameter { get; set; }
-        public int intParameter { get; set; }
         public Object objectReferenceParameter { get; set; }
     }
 
@@ -108,17 +92,13 @@ namespace UnityEngine
     {
         AnimationEvent[] m_Events = new AnimationEvent[0];
         public float length { get; set; } = 1f;
-        public float frameRate { get; set; } = 30f;
-        public WrapMode wrapMode { get; set; }
-        public bool legacy { get; set; }
         public AnimationEvent[] events { get => (AnimationEvent[])m_Events.Clone(); set => m_Events = value == null ? new AnimationEvent[0] : Copy(value); }
         // Events are stored by value, as the engine does: a later change to the passed object does not reach the clip.
         public void AddEvent(AnimationEvent evt) { var l = new List<AnimationEvent>(m_Events) { Copy(evt) }; m_Events = l.ToArray(); }
         static AnimationEvent[] Copy(AnimationEvent[] a) => Array.ConvertAll(a, Copy);
         static AnimationEvent Copy(AnimationEvent e) => new AnimationEvent
         {
-            time = e.time, functionName = e.functionName, stringParameter = e.stringParameter, floatParameter = e.floatParameter,
-            intParameter = e.intParameter, objectReferenceParameter = e.objectReferenceParameter
+            time = e.time, functionName = e.functionName, objectReferenceParameter = e.objectReferenceParameter
         };
     }
 
@@ -128,32 +108,24 @@ namespace UnityEngine
         public AnimationClip clip { get; }
         public string name { get; set; }
         public bool enabled { get; set; }
-        public float weight { get; set; }
         public float speed { get; set; } = 1f;
         public float time { get; set; }
-        public float normalizedTime { get => length > 0f ? time / length : 0f; set => time = value * length; }
         public float length => clip != null ? clip.length : 0f;
-        public WrapMode wrapMode { get; set; }
     }
 
     public sealed class Animation : Behaviour, IEnumerable
     {
         readonly List<AnimationState> m_States = new List<AnimationState>();
         public AnimationClip clip { get; set; }
-        public bool playAutomatically { get; set; } = true;
-        public WrapMode wrapMode { get; set; }
         public bool isPlaying => m_States.Exists(s => s.enabled);
 
         public AnimationState this[string name] => m_States.Find(s => s.name == name);
         public IEnumerator GetEnumerator() => ((IEnumerable)m_States).GetEnumerator();
-        public int GetClipCount() => m_States.Count;
-        public AnimationClip GetClip(string name) => this[name]?.clip;
         public void AddClip(AnimationClip clip, string newName)
         {
             m_States.RemoveAll(s => s.name == newName);
             m_States.Add(new AnimationState(clip, newName));
         }
-        public void RemoveClip(string clipName) => m_States.RemoveAll(s => s.name == clipName);
 
         public bool Play() => clip != null && Play(clip.name);
         public bool Play(string animation)
@@ -161,15 +133,11 @@ namespace UnityEngine
             var st = this[animation];
             if (st == null) return false;
             foreach (var s in m_States) s.enabled = false;
-            st.enabled = true; st.time = 0f; st.weight = 1f;
+            st.enabled = true; st.time = 0f;
             return true;
         }
-        public void CrossFade(string animation) => Play(animation);
         public void CrossFade(string animation, float fadeLength) => Play(animation);
-        public bool IsPlaying(string name) => this[name]?.enabled ?? false;
         public void Stop() { foreach (var s in m_States) { s.enabled = false; s.time = 0f; } }
-        public void Stop(string name) { var s = this[name]; if (s != null) { s.enabled = false; s.time = 0f; } }
-        public void Sample() { }
     }
 
     public class RuntimeAnimatorController : Object
@@ -181,7 +149,6 @@ namespace UnityEngine
     {
         internal int m_Hash;
         public bool IsName(string name) => Animator.StringToHash(name) == m_Hash;
-        public int shortNameHash => m_Hash;
         public float normalizedTime => 0f;
     }
 
@@ -191,7 +158,6 @@ namespace UnityEngine
         int m_State;
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public float speed { get; set; } = 1f;
 
         public static int StringToHash(string name)
         {

@@ -21,9 +21,7 @@ namespace UnityEngine
         public delegate void LowMemoryCallback();
 
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
         public static event LowMemoryCallback lowMemory;
-        public static event Action quitting;
 
         static int s_MainThread = Thread.CurrentThread.ManagedThreadId;
         static string s_Persistent;
@@ -31,7 +29,6 @@ namespace UnityEngine
         public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static bool isEditor => false;
         public static bool isPlaying => true;
-        public static bool isMobilePlatform => false;
         public static string dataPath => AppContext.BaseDirectory.TrimEnd('/', '\\');
         public static string streamingAssetsPath => dataPath + "/StreamingAssets";
         public static string persistentDataPath
@@ -42,11 +39,9 @@ namespace UnityEngine
                 return s_Persistent;
             }
         }
-        public static string temporaryCachePath => Path.Combine(Path.GetTempPath(), "UnityPlayerCache");
         public static string version => "1.0";
         public static string unityVersion => "2022.3.0f1";
         public static string productName => "MinoNo";
-        public static string companyName => "MinoNo";
         public static string identifier => "com.minono.client";
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
@@ -65,18 +60,17 @@ namespace UnityEngine
         {
             try
             {
-                logMessageReceivedThreaded?.Invoke(message, stackTrace, type);
                 if (Thread.CurrentThread.ManagedThreadId == s_MainThread) logMessageReceived?.Invoke(message, stackTrace, type);
             }
             catch (Exception e) { Console.Out.WriteLine("[Exception] in log callback: " + e); }
         }
 
-        internal static void RaiseQuitting() { PlayerPrefs.Save(); quitting?.Invoke(); }
+        internal static void RaiseQuitting() => PlayerPrefs.Save();
         internal static void SetMainThread() => s_MainThread = Thread.CurrentThread.ManagedThreadId;
 
         internal static void Reset()
         {
-            logMessageReceived = null; logMessageReceivedThreaded = null; lowMemory = null; quitting = null;
+            logMessageReceived = null; lowMemory = null;
             targetFrameRate = -1; runInBackground = false;
             s_MainThread = Thread.CurrentThread.ManagedThreadId;
         }

@@ -35,7 +35,6 @@ namespace UnityEngine
         public Transform transform => m_Transform;
         public GameObject gameObject => this;
         public int layer { get; set; }
-        public bool isStatic { get; set; }
         public string tag { get => m_Tag; set => m_Tag = value ?? "Untagged"; }
         public bool CompareTag(string tag) => m_Tag == tag;
         public Scene scene => SceneManager.SceneOf(m_SceneHandle);
@@ -135,13 +134,7 @@ namespace UnityEngine
             foreach (var c in m_Components) if (Is(c, type)) return c;
             return null;
         }
-        public Component GetComponent(string type)
-        {
-            foreach (var c in m_Components) if (!c.m_Destroyed && (c.GetType().Name == type || c.GetType().FullName == type)) return c;
-            return null;
-        }
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
 
         public T[] GetComponents<T>() { var l = new List<T>(); GetComponents(l); return l.ToArray(); }
         public void GetComponents<T>(List<T> results)
@@ -269,13 +262,6 @@ namespace UnityEngine
             foreach (var go in PlayerLoop.s_GameObjects.ToArray())
                 if (!go.m_Destroyed && go.activeInHierarchy && go.m_Tag == tag) return go;
             return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var l = new List<GameObject>();
-            foreach (var go in PlayerLoop.s_GameObjects.ToArray())
-                if (!go.m_Destroyed && go.activeInHierarchy && go.m_Tag == tag) l.Add(go);
-            return l.ToArray();
         }
     }
 }

@@ -30,14 +30,12 @@ namespace UnityEngine
         public static int touchCount => 0;
         public static Touch[] touches => new Touch[0];
         public static Touch GetTouch(int index) => throw new System.ArgumentException("Index out of bounds.");
-        public static bool anyKey => false;
         public static bool anyKeyDown => false;
         public static bool GetKey(KeyCode key) => false;
         public static bool GetKeyDown(KeyCode key) => false;
         public static bool GetKeyUp(KeyCode key) => false;
         public static bool GetMouseButton(int button) => false;
         public static bool GetMouseButtonDown(int button) => false;
-        public static bool GetMouseButtonUp(int button) => false;
         public static float GetAxis(string axisName) => 0f;
     }
 }

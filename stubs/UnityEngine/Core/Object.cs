@@ -96,7 +96,6 @@ namespace UnityEngine
         public static Object[] FindObjectsOfType(Type type) => ObjectOps.FindAll(type, false);
         public static Object[] FindObjectsOfType(Type type, bool includeInactive) => ObjectOps.FindAll(type, includeInactive);
         public static T FindFirstObjectByType<T>() where T : Object => (T)ObjectOps.FindFirst(typeof(T), false);
-        public static T FindAnyObjectByType<T>() where T : Object => (T)ObjectOps.FindFirst(typeof(T), false);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => ObjectOps.FindAll<T>(false);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => ObjectOps.FindAll<T>(findObjectsInactive == FindObjectsInactive.Include);
     }

@@ -134,7 +134,7 @@ namespace UnityEngine
         // Builds the copy's GameObjects and components (kept out of the scene until placed).
         static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(src.name, true) { layer = src.layer, tag = src.tag, isStatic = src.isStatic, hideFlags = src.hideFlags };
+            var go = new GameObject(src.name, true) { layer = src.layer, tag = src.tag, hideFlags = src.hideFlags };
             go.m_ActiveSelf = src.m_ActiveSelf;
             map[src] = go;
             foreach (var c in src.m_Components)

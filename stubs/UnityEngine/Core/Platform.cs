@@ -17,27 +17,21 @@ namespace UnityEngine
     {
         public static int width { get; internal set; } = 1280;
         public static int height { get; internal set; } = 720;
-        public static float dpi => 96f;
         public static Rect safeArea => new Rect(0f, 0f, width, height);
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
-        public static bool fullScreen { get; set; }
-        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
     }
 
     public static class SystemInfo
     {
         public static string deviceModel => "Linux Desktop";
-        public static string deviceName => Environment.MachineName;
         public static DeviceType deviceType => DeviceType.Desktop;
         public static string deviceUniqueIdentifier => "linux-" + Environment.MachineName.GetHashCode().ToString("x8");
         public static string operatingSystem => "Linux " + Environment.OSVersion.Version;
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
-        public static int processorCount => Environment.ProcessorCount;
         public static float batteryLevel => -1f;
         public static string graphicsDeviceName => "Null Device";
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
         public static int graphicsShaderLevel => 50;
-        public static int graphicsMemorySize => 1024;
         public static bool SupportsTextureFormat(TextureFormat format) => true;
     }
 

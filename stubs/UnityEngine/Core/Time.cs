@@ -12,16 +12,14 @@ namespace UnityEngine
 
         public static float timeScale { get; set; } = 1f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; private set; }
         public static float time => (float)s_Time;
-        public static double timeAsDouble => s_Time;
+        internal static double timeAsDouble => s_Time;
         public static float deltaTime => s_Delta;
         public static float unscaledTime => (float)s_Unscaled;
-        public static double unscaledTimeAsDouble => s_Unscaled;
         public static float unscaledDeltaTime => s_UnscaledDelta;
         public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
-        public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds - s_Start;
+        internal static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds - s_Start;
 
         internal static void BeginFrame()
         {
@@ -39,7 +37,7 @@ namespace UnityEngine
         {
             s_Start = s_Clock.Elapsed.TotalSeconds;
             s_LastFrame = -1; s_Time = 0; s_Unscaled = 0; s_Delta = 0; s_UnscaledDelta = 0;
-            frameCount = 0; timeScale = 1f; maximumDeltaTime = 1f / 3f; fixedDeltaTime = 0.02f;
+            frameCount = 0; timeScale = 1f; maximumDeltaTime = 1f / 3f;
         }
     }
 }

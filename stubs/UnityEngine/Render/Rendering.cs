@@ -34,7 +34,12 @@ namespace UnityEngine
     public static class Graphics
     {
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-        public static void RenderMeshInstanced(RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4[] instanceData, int instanceCount = -1, int startInstance = 0) { }
+        // Stand-in only: told of every instanced draw with its arguments, as a frame debugger would show it.
+        public static Action<RenderParams, Mesh, Matrix4x4[], int, int> onRenderMeshInstanced;
+        public static void RenderMeshInstanced(RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4[] instanceData, int instanceCount = -1, int startInstance = 0)
+        {
+            onRenderMeshInstanced?.Invoke(rparams, mesh, instanceData, instanceCount, startInstance);
+        }
     }
 }
 
@@ -97,12 +102,21 @@ namespace UnityEngine.Rendering
     public static class RenderPipelineManager
     {
         public static event Action<ScriptableRenderContext, List<Camera>> beginContextRendering;
+        public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
 
-        // For the player stand-in: one frame of the active pipeline raises its begin event with the enabled cameras.
+        // For the player stand-in: one frame of the active pipeline raises its begin event with the enabled cameras,
+        // then per camera its begin event and the render passes enqueued on the camera's renderer.
         internal static void RenderFrame()
         {
             if (GraphicsSettings.currentRenderPipeline == null) return;
-            beginContextRendering?.Invoke(default, new List<Camera>(Camera.allCameras));
+            var cameras = new List<Camera>(Camera.allCameras);
+            beginContextRendering?.Invoke(default, cameras);
+            foreach (Camera camera in cameras)
+            {
+                beginCameraRendering?.Invoke(default, camera);
+                Universal.UniversalAdditionalCameraData data = camera.GetComponent<Universal.UniversalAdditionalCameraData>();
+                if (data != null) data.scriptableRenderer.Render(data.renderType);
+            }
         }
     }
 

@@ -34,6 +34,26 @@ namespace UnityEngine.Rendering.Universal
         public List<Camera> cameraStack { get; } = new List<Camera>();
         public bool renderPostProcessing { get; set; }
         public LayerMask volumeLayerMask { get; set; } = 1;
+        public ScriptableRenderer scriptableRenderer { get; } = new ScriptableRenderer();
+    }
+
+    // Passes enqueued for the camera's next frame; rendering records each one into a render graph (whose raster
+    // passes run their render functions, drawing nothing), then empties the queue as URP does every frame.
+    public class ScriptableRenderer
+    {
+        readonly List<ScriptableRenderPass> m_Passes = new List<ScriptableRenderPass>();
+
+        public void EnqueuePass(ScriptableRenderPass pass) => m_Passes.Add(pass);
+
+        internal void Render(CameraRenderType renderType)
+        {
+            var frameData = new ContextContainer();
+            frameData.Create<UniversalCameraData>().renderType = renderType;
+            frameData.Create<UniversalResourceData>();
+            var graph = new RenderGraph();
+            foreach (ScriptableRenderPass pass in m_Passes) pass.RecordRenderGraph(graph, frameData);
+            m_Passes.Clear();
+        }
     }
 
     public static class CameraExtensions

@@ -10,7 +10,6 @@ namespace UnityEngine.Networking
         ulong m_ContentLength, m_Received;
 
         public bool isDone { get; private set; }
-        public string error { get; protected set; }
         public byte[] data => GetData();
         public string text => GetText();
 
@@ -32,19 +31,15 @@ namespace UnityEngine.Networking
         readonly MemoryStream m_Data = new MemoryStream();
         protected override bool ReceiveData(byte[] data, int dataLength) { m_Data.Write(data, 0, dataLength); return true; }
         protected override byte[] GetData() => m_Data.ToArray();
-        public static string GetContent(UnityWebRequest www) => www.downloadHandler?.text;
     }
 
     public sealed class DownloadHandlerFile : DownloadHandler
     {
-        readonly string m_Path;
         FileStream m_File;
-        public bool removeFileOnAbort { get; set; }
 
         public DownloadHandlerFile(string path) : this(path, false) { }
         public DownloadHandlerFile(string path, bool append)
         {
-            m_Path = path;
             var dir = Path.GetDirectoryName(Path.GetFullPath(path));
             if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
             m_File = new FileStream(path, append ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.Read);
@@ -52,12 +47,7 @@ namespace UnityEngine.Networking
         protected override bool ReceiveData(byte[] data, int dataLength) { m_File?.Write(data, 0, dataLength); return m_File != null; }
         protected override void CompleteContent() { m_File?.Dispose(); m_File = null; }
         protected override byte[] GetData() => throw new NotSupportedException("Raw data access is not supported");
-        public override void Dispose()
-        {
-            bool aborted = m_File != null;
-            m_File?.Dispose(); m_File = null;
-            if (aborted && removeFileOnAbort) try { File.Delete(m_Path); } catch (IOException) { }
-        }
+        public override void Dispose() { m_File?.Dispose(); m_File = null; }
     }
 
     public abstract class DownloadHandlerScript : DownloadHandler
@@ -71,7 +61,6 @@ namespace UnityEngine.Networking
     {
         public byte[] data { get; protected set; }
         public string contentType { get; set; }
-        public float progress => 1f;
         public virtual void Dispose() { }
     }
 

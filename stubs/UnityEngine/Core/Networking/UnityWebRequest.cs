@@ -25,7 +25,6 @@ namespace UnityEngine.Networking
         public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
         public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbCREATE = "CREATE";
         public const string kHttpVerbDELETE = "DELETE";
 
         static readonly HttpClient s_Http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true }) { Timeout = Timeout.InfiniteTimeSpan };
@@ -43,7 +42,6 @@ namespace UnityEngine.Networking
 
         public UnityWebRequest() { method = kHttpVerbGET; }
         public UnityWebRequest(string url) : this() { this.url = url; }
-        public UnityWebRequest(Uri uri) : this(uri.AbsoluteUri) { }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
         {
@@ -51,24 +49,17 @@ namespace UnityEngine.Networking
         }
 
         public string url { get; set; }
-        public Uri uri { get => new Uri(url); set => url = value.AbsoluteUri; }
         public string method { get; set; }
         public int timeout { get; set; }
-        public int redirectLimit { get; set; } = 32;
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
         public bool isDone { get; private set; }
         public Result result { get; private set; }
         public string error { get; private set; }
         public long responseCode { get; private set; }
         public ulong downloadedBytes { get; private set; }
-        public ulong uploadedBytes { get; private set; }
         public bool isNetworkError => result == Result.ConnectionError;
         public bool isHttpError => result == Result.ProtocolError;
-        public bool isModifiable => !m_Sent;
-        public float uploadProgress => isDone ? 1f : m_Sent ? 0.5f : 0f;
         public float downloadProgress
         {
             get
@@ -84,9 +75,7 @@ namespace UnityEngine.Networking
             if (m_Sent) throw new InvalidOperationException("UnityWebRequest has already been sent; cannot modify headers");
             m_RequestHeaders[name] = value;
         }
-        public string GetRequestHeader(string name) => m_RequestHeaders.TryGetValue(name, out var v) ? v : "";
         public string GetResponseHeader(string name) => m_ResponseHeaders != null && m_ResponseHeaders.TryGetValue(name, out var v) ? v : null;
-        public Dictionary<string, string> GetResponseHeaders() => m_ResponseHeaders;
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
         public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
@@ -238,7 +227,6 @@ namespace UnityEngine.Networking
         {
             if (isDone) return;
             result = r; error = err;
-            uploadedBytes = (ulong)(uploadHandler?.data?.Length ?? 0);
             isDone = true;
             s_Active.Remove(this);
             m_Op?.SetDone();
@@ -257,12 +245,10 @@ namespace UnityEngine.Networking
             if (m_Disposed) return;
             m_Disposed = true;
             if (m_Sent && !isDone) Abort();
-            if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
-            if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
+            downloadHandler?.Dispose();
+            uploadHandler?.Dispose();
         }
 
-        public static string EscapeURL(string s) => Uri.EscapeDataString(s);
-        public static string UnEscapeURL(string s) => Uri.UnescapeDataString(s);
 
         internal static void Reset() { foreach (var r in s_Active.ToArray()) r.Abort(); s_Active.Clear(); }
     }

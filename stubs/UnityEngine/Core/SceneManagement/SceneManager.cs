@@ -7,7 +7,6 @@ using UnityEngine.Events;
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
-    public enum UnloadSceneOptions { None, UnloadAllEmbeddedSceneObjects }
 
     public struct Scene : IEquatable<Scene>
     {
@@ -15,13 +14,8 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle) { m_Handle = handle; }
         internal SceneManager.SceneData Data => SceneManager.Find(m_Handle);
 
-        public int handle => m_Handle;
         public string name { get => Data?.name; set { var d = Data; if (d != null) d.name = value; } }
-        public string path => Data == null ? "" : "Assets/Scenes/" + Data.name + ".unity";
-        public int buildIndex => Data?.buildIndex ?? -1;
         public bool isLoaded => Data?.loaded ?? false;
-        public bool isDirty => false;
-        public int rootCount => SceneManager.RootsOf(m_Handle).Count;
         public bool IsValid() => Data != null;
         public GameObject[] GetRootGameObjects() => SceneManager.RootsOf(m_Handle).ToArray();
         public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(SceneManager.RootsOf(m_Handle)); }
@@ -44,7 +38,6 @@ namespace UnityEngine.SceneManagement
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene> sceneUnloaded;
-        public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         static SceneManager() => Reset();
 
@@ -54,7 +47,7 @@ namespace UnityEngine.SceneManagement
             s_NextHandle = 0;
             s_DontDestroy = new SceneData { handle = -1, name = "DontDestroyOnLoad", buildIndex = -1 };
             s_Active = NewScene("Main", 0);
-            sceneLoaded = null; sceneUnloaded = null; activeSceneChanged = null;
+            sceneLoaded = null; sceneUnloaded = null;
         }
 
         static SceneData NewScene(string name, int buildIndex)
@@ -90,33 +83,7 @@ namespace UnityEngine.SceneManagement
             all.Insert(all.IndexOf(roots[Math.Max(0, index)]), go);
         }
 
-        public static int sceneCount => s_Scenes.Count;
-        public static int sceneCountInBuildSettings => 1;
         public static Scene GetActiveScene() => new Scene(s_Active.handle);
-        public static bool SetActiveScene(Scene scene)
-        {
-            var d = scene.Data;
-            if (d == null || d == s_DontDestroy) return false;
-            var old = s_Active; s_Active = d;
-            if (old != d) activeSceneChanged?.Invoke(new Scene(old.handle), scene);
-            return true;
-        }
-        public static Scene GetSceneAt(int index) => new Scene(s_Scenes[index].handle);
-        public static Scene GetSceneByName(string name)
-        {
-            foreach (var d in s_Scenes) if (d.name == name) return new Scene(d.handle);
-            return default;
-        }
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            foreach (var d in s_Scenes) if (d.buildIndex == buildIndex) return new Scene(d.handle);
-            return default;
-        }
-        public static Scene CreateScene(string sceneName) => new Scene(NewScene(sceneName, -1).handle);
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            if (go.m_Transform.m_Parent == null && scene.IsValid()) go.MoveToScene(scene.handle);
-        }
 
         // Loading happens at the end of the frame, as the engine does it on the next frame.
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
@@ -149,11 +116,7 @@ namespace UnityEngine.SceneManagement
             }
             var scene = NewScene(name, index);
             var s = new Scene(scene.handle);
-            if (mode == LoadSceneMode.Single || s_Active == null || !s_Scenes.Contains(s_Active))
-            {
-                var old = s_Active; s_Active = scene;
-                activeSceneChanged?.Invoke(old == null ? default : new Scene(old.handle), s);
-            }
+            if (mode == LoadSceneMode.Single || s_Active == null || !s_Scenes.Contains(s_Active)) s_Active = scene;
             sceneLoaded?.Invoke(s, mode);
         }
 
@@ -165,20 +128,5 @@ namespace UnityEngine.SceneManagement
             sceneUnloaded?.Invoke(new Scene(d.handle));
         }
 
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
-        public static AsyncOperation UnloadSceneAsync(Scene scene)
-        {
-            var d = scene.Data;
-            if (d == null || d == s_DontDestroy || s_Scenes.Count <= 1) return null;
-            var op = new AsyncOperation();
-            PlayerLoop.s_EndOfFrameActions.Add(() =>
-            {
-                Unload(d);
-                if (s_Active == d && s_Scenes.Count > 0) SetActiveScene(new Scene(s_Scenes[0].handle));
-                op.SetDone();
-            });
-            return op;
-        }
     }
 }
