@@ -107,6 +107,31 @@ return M
         }
 
         [Fact]
+        public void LuaHooksMapUrlsStubMissingTypesTraceAssetsAndCapture()
+        {
+            using (var edge = EdgeServer.Start(PlayerProcess.NewDir("edge")))
+            {
+                string lab = Lab(edge, "secret");
+                string shots = PlayerProcess.NewDir("shots");
+                string bundles = MainLua(@"
+log('test', 'mapped ' .. minono_lab_map('https://' .. 'game.example/res/a.txt'))
+local stub = CS.Nope.Missing()
+log('test', 'stub ' .. tostring(minono_is_stub(stub)))
+CS.Framework.ResourceManager.LoadAsset('nothing/here', typeof(CS.UnityEngine.TextAsset))
+");
+                var r = PlayerProcess.Run("-mhLab \"" + lab + "\" -mhDriver 0 -mhTraceAssets 1 -mhShot \"" + shots + "\" -mhShotAfter 1 -mhSeconds 3 -mhBundles \"" + bundles + "\"");
+                Assert.Equal(3, r.exitCode);
+                Assert.Contains("[test] mapped http://127.0.0.1:" + edge.port + "/__host/game.example/res/a.txt", r.log);
+                Assert.Contains("[cs-missing] Nope.Missing", r.log);
+                Assert.Contains("[test] stub true", r.log);
+                Assert.Contains("[asset] LoadAsset nothing/here", r.log);
+                Assert.True(File.Exists(Path.Combine(shots, "auto.png")));
+                Assert.StartsWith("[", File.ReadAllText(Path.Combine(shots, "auto.ui.json")));
+                Assert.True(File.Exists(Path.Combine(shots, "auto.render.json")));
+            }
+        }
+
+        [Fact]
         public void EdgeDownEndsWithCode2()
         {
             string lab;

@@ -226,8 +226,8 @@ public class CSOutlineLabel : MonoBehaviour
     Vector2[] GetExcursion(Vector2 vec, Vector2 offset)
     {
         if (excursion == null)
-        {
             excursion = new Vector2[5];
+        {
             excursion[0] = new Vector2(vec.x+offset.x, vec.y+offset.y); ;
             excursion[1] = new Vector2(vec.x+offset.x, vec.y-offset.y); ;
             excursion[2] = new Vector2(vec.x-offset.x, vec.y+offset.y); ;
@@ -587,7 +587,7 @@ public class CSOutlineLabel : MonoBehaviour
 			{
 				CharacterInfo ch = infoList[i];
 
-				float y = vec[colorIndex].y;
+				float y = len <= 15 ? vec[colorIndex].y : (mIsoutLineGO ? mOutlineDelta.y : 0);
 
 				// These bounds checks stop the pass early rather than write past the shared
 				// buffers.

@@ -28,7 +28,7 @@ namespace Edge
         public readonly string root;
         public int port { get; private set; }
         public int httpsPort { get; private set; }
-        /// <summary>Request lines seen ("METHOD path Range"), for tests.</summary>
+        /// <summary>Request lines seen ("METHOD path Range User-Agent"), for tests.</summary>
         public readonly List<string> seen = new List<string>();
 
         EdgeServer(string root, X509Certificate2 cert)
@@ -44,7 +44,7 @@ namespace Edge
             m_App = builder.Build();
             m_App.Use(async (ctx, next) =>
             {
-                lock (seen) seen.Add(ctx.Request.Method + " " + ctx.Request.Path + " " + ctx.Request.Headers.Range);
+                lock (seen) seen.Add(ctx.Request.Method + " " + ctx.Request.Path + " " + ctx.Request.Headers.Range + " " + ctx.Request.Headers.UserAgent);
                 await next();
             });
             m_App.MapGet("/__host/{host}/{**path}", (string host, string path) => Serve(host, path));

@@ -4,8 +4,9 @@
 //   "assets/lua/main.lua", "Main.lua.bytes" and "Main.lua").
 //   Any entry loads as a TextAsset (text and bytes). Entries ending in ".prefab" load as a prefab: a GameObject
 //   of the entry's name kept out of the scene and the player loop (Instantiate copies it into the scene).
-//   ".shader" entries load as a Shader of the entry's name; ".mat" entries as a Material of the entry's name
-//   whose shader is named by the entry's text (empty text: "Standard").
+//   ".shader" entries load as a Shader of the entry's name, read from the entry's text (see Shader.FromText:
+//   Shader "<name>", Pass and property lines); ".mat" entries as a Material of the entry's name whose shader
+//   is named by the entry's text (empty text: "Standard").
 //   The manifest bundle holds an entry "assetbundlemanifest" with one line per bundle, "bundle: dep dep",
 //   loaded as AssetBundleManifest.
 //   LoadFromFile(path, crc, offset) reads the zip stored at that offset of the file (e.g. inside an APK).
@@ -112,7 +113,7 @@ namespace UnityEngine
                 Debug.LogError("Unable to open archive file: " + path);
                 return null;
             }
-            var bundle = Open(data, Path.GetFileName(path));
+            var bundle = Open(ZipPart(data), Path.GetFileName(path));
             if (bundle != null) bundle.m_SourcePath = key;
             return bundle;
         }
@@ -125,6 +126,24 @@ namespace UnityEngine
         public static AssetBundle LoadFromMemory(byte[] binary, uint crc) => binary == null ? null : Open(binary, "");
         public static AssetBundleCreateRequest LoadFromMemoryAsync(byte[] binary) => Done(LoadFromMemory(binary));
         public static AssetBundleCreateRequest LoadFromMemoryAsync(byte[] binary, uint crc) => Done(LoadFromMemory(binary, crc));
+
+        // The bytes of the zip that starts at data[0]: up to the first end-of-central-directory record that
+        // belongs to it (a zip stored inside another file, e.g. an APK, is followed by the outer file's data).
+        static byte[] ZipPart(byte[] data)
+        {
+            for (int i = 0; i + 22 <= data.Length; i++)
+            {
+                if (data[i] != 0x50 || data[i + 1] != 0x4b || data[i + 2] != 5 || data[i + 3] != 6) continue;
+                long cdSize = BitConverter.ToUInt32(data, i + 12), cdOffset = BitConverter.ToUInt32(data, i + 16);
+                int comment = BitConverter.ToUInt16(data, i + 20);
+                if (cdOffset + cdSize != i || i + 22 + comment > data.Length) continue;
+                if (i + 22 + comment == data.Length) return data;
+                var part = new byte[i + 22 + comment];
+                Array.Copy(data, part, part.Length);
+                return part;
+            }
+            return data;
+        }
 
         static AssetBundleCreateRequest Done(AssetBundle b)
         {
@@ -189,7 +208,7 @@ namespace UnityEngine
             if (e.natural) return e.natural;
             string ext = Path.GetExtension(e.path).ToLowerInvariant();
             if (ext == ".prefab") e.natural = new GameObject(e.nameNoExt, true);
-            else if (ext == ".shader") e.natural = Shader.Find(e.nameNoExt) ?? new Shader(e.nameNoExt);
+            else if (ext == ".shader") e.natural = Shader.FromText(e.nameNoExt, Encoding.UTF8.GetString(e.data));
             else if (ext == ".mat")
             {
                 string shader = Encoding.UTF8.GetString(e.data).Trim();
