@@ -61,8 +61,8 @@ public class AutoScrollText : MonoBehaviour
         _texts[0].rectTransform.pivot = new Vector2(0.0F, 0.5F);
         _texts[1].rectTransform.pivot = new Vector2(0.0F, 0.5F);
 
-        GetOrAddComponent<ContentSizeFitter>(_texts[0].gameObject).horizontalFit = ContentSizeFitter.FitMode.MinSize;
-        GetOrAddComponent<ContentSizeFitter>(_texts[1].gameObject).horizontalFit = ContentSizeFitter.FitMode.MinSize;
+        GetOrAddComponent<ContentSizeFitter>(_texts[0].gameObject).horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
+        GetOrAddComponent<ContentSizeFitter>(_texts[1].gameObject).horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
         _inited = true;
 
         SetText();

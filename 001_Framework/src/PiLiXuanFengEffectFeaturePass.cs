@@ -74,7 +74,7 @@ public class PiLiXuanFengEffectFeaturePass : ScriptableRenderPass
             builder.AllowPassCulling(false);
             builder.SetRenderFunc((PassData data, RasterGraphContext context) =>
             {
-                data.buffer.ExecuteRenderGraph(context.cmd); System.Console.WriteLine("PASS RAN");
+                data.buffer.ExecuteRenderGraph(context.cmd);
             });
         }
 

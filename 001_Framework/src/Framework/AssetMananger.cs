@@ -61,7 +61,8 @@ namespace Framework
                 // List and map are filled together, and every removal below does both.
                 taskes.Add(task);
                 m_TaskMap.Add(new TaskKey(path, type), task);
-                task.Load(async);
+                if (async) MainShim.StartCoroutine(DoLoadAsync(task));
+                else task.Load(false);
             }
             // cacheTime only raises the task's value; the default -1 never changes it.
             if (task.cacheTime < cacheTime)

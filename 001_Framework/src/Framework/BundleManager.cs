@@ -178,6 +178,9 @@ namespace Framework
         /// </summary>
         static string GetFilePath(string name)
         {
+            // O pacote HD, quando valendo, entrega o arquivo no lugar do original.
+            string hd = MinoNo.Render.HdPack.Resolve(name);
+            if (hd != null) return hd;
             string rel = BundlesFile.BUNDLES_DIR + name;
             if (ResourceAsset.instance.mode == ResourceMode.HotUpdate)
             {

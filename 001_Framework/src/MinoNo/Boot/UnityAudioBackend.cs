@@ -47,8 +47,10 @@ namespace MinoNo.Boot
         public object CreateGroupObject(string name, object parentTransform)
         {
             var go = new GameObject(name);
-            // A null or non-Transform parent leaves the object at the scene root.
-            go.transform.SetParent(parentTransform as Transform, false);
+            // A GameObject parent (a SoundGroup's own object) stands for its transform; null or
+            // anything else leaves the object at the scene root.
+            var parentGo = parentTransform as GameObject;
+            go.transform.SetParent(parentGo != null ? parentGo.transform : parentTransform as Transform, false);
             return go;
         }
 
