@@ -67,13 +67,26 @@ end
         }
 
         [Fact]
-        public void FlagBeatsVariableAndABareFlagReadsAsOne()
+        public void FlagBeatsVariableBeatsBootTxtAndABareFlagReadsAsOne()
         {
-            var r = PlayerProcess.Run("-mhSeconds 1 -mhQuitAfterLogin",
-                new Dictionary<string, string> { ["MINONO_SECONDS"] = "100" }, timeoutMs: 30000);
-            Assert.Equal(3, r.exitCode);
-            Assert.Contains("seconds=1 ", r.log);
-            Assert.Contains("quitAfterLogin=True", r.log);
+            string player = Path.GetDirectoryName(typeof(UnityPlayer.Player).Assembly.Location);
+            string bootTxt = Path.Combine(player, "StreamingAssets", "minono", "boot.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(bootTxt));
+            File.WriteAllText(bootTxt, "# boot options\nSeconds=100\nResVersion=9.9.9\nStopAt=fromfile\n");
+            try
+            {
+                var r = PlayerProcess.Run("-mhSeconds 1 -mhQuitAfterLogin",
+                    new Dictionary<string, string> { ["MINONO_SECONDS"] = "50", ["MINONO_RESVERSION"] = "8.8.8" }, timeoutMs: 30000);
+                Assert.Equal(3, r.exitCode);
+                Assert.Contains("seconds=1 ", r.log);
+                Assert.Contains("quitAfterLogin=True", r.log);
+                Assert.Contains("resVersion=8.8.8", r.log);
+                Assert.Contains("stopAt=fromfile", r.log);
+            }
+            finally
+            {
+                File.Delete(bootTxt);
+            }
         }
 
         static int CountOf(string text, string part)

@@ -25,14 +25,21 @@ namespace Tests
                 File.WriteAllText(pem, cert.ExportCertificatePem());
                 string bundles = PlayerProcess.Bundles(new Dictionary<string, string>
                 {
-                    ["Main.lua"] = "CS.MinoNo.Boot.BootLog.Write('test', 'config url ' .. CS.MuInterface.Instance:GetHotUpdateConfigUrl())",
+                    ["Main.lua"] = @"Main = {}
+local log = CS.MinoNo.Boot.BootLog.Write
+log('test', 'config url ' .. CS.MuInterface.Instance:GetHotUpdateConfigUrl())
+log('test', 'lua url ' .. CS.UnityEngine.Networking.UnityWebRequest.Get('https://game.portal.example/a.txt').url)",
                 });
+                string driver = Path.Combine(portal.root, "driver.lua");
+                File.WriteAllText(driver, "return { start = function() CS.MinoNo.Boot.BootLog.Write('test', 'prod driver started') end }");
                 string host = "127.0.0.1:" + portal.httpsPort;
-                var r = PlayerProcess.Run("-mhMode prod -mhProdHost " + host + " -mhSeconds 2 -mhBundles \"" + bundles + "\"",
+                var r = PlayerProcess.Run("-mhMode prod -mhProdHost " + host + " -mhDriver -mhDriverFile \"" + driver + "\" -mhSeconds 2 -mhBundles \"" + bundles + "\"",
                     new Dictionary<string, string> { ["SSL_CERT_FILE"] = pem });
                 Assert.Equal(3, r.exitCode);
                 Assert.Contains("Version.json baixado de https://" + host + ConfigPath, r.log);
                 Assert.Contains("[test] config url https://" + host + ConfigPath, r.log);
+                Assert.Contains("[test] lua url https://" + host + "/a.txt", r.log);
+                Assert.Contains("[test] prod driver started", r.log);
                 Assert.Contains("GET " + ConfigPath + "  " + ProdHost.UserAgent, string.Join("\n", portal.seen));
             }
         }

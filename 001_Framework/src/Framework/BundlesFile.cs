@@ -56,6 +56,7 @@ namespace Framework
                 return false;
             }
             Bundles.Info info = HotUpdatePorcessMgr.localBundles.GetInfo(path);
+            if (info == null) return StreamingAssetsFile.Exists("Bundles/" + path);
             if (HotUpdatePorcessMgr.installBundles.Contains(path, info.version))
             {
                 return true;
@@ -79,7 +80,7 @@ namespace Framework
             {
                 return 0;
             }
-            return HotUpdatePorcessMgr.localBundles.GetInfo(path).size;
+            return HotUpdatePorcessMgr.localBundles.GetInfo(path)?.size ?? StreamingAssetsFile.GetSize("Bundles/" + path);
         }
 
         public static byte[] Load(string path)
@@ -99,7 +100,7 @@ namespace Framework
                 return null;
             }
             Bundles.Info info = HotUpdatePorcessMgr.localBundles.GetInfo(path);
-            if (HotUpdatePorcessMgr.installBundles.Contains(path, info.version))
+            if (info == null || HotUpdatePorcessMgr.installBundles.Contains(path, info.version))
             {
                 return StreamingAssetsFile.Load("Bundles/" + path);
             }
@@ -123,7 +124,7 @@ namespace Framework
                 return null;
             }
             Bundles.Info info = HotUpdatePorcessMgr.localBundles.GetInfo(path);
-            if (HotUpdatePorcessMgr.installBundles.Contains(path, info.version))
+            if (info == null || HotUpdatePorcessMgr.installBundles.Contains(path, info.version))
             {
                 return StreamingAssetsFile.LoadText("Bundles/" + path, encoding);
             }

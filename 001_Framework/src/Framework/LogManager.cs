@@ -42,10 +42,10 @@ namespace Framework
             }
         }
 
-        /// <summary>Transporte do POST; o padrao so registra a URL.</summary>
+        /// <summary>Transporte do POST; o padrao so registra a URL e o formulario.</summary>
         public static Action<string, IList<KeyValuePair<string, string>>> poster
             = delegate(string url, IList<KeyValuePair<string, string>> form) {
-                UnityEngine.Debug.Log("LogManager.HttpPostActionSteps (sem poster): " + url);
+                UnityEngine.Debug.Log("LogManager.HttpPostActionSteps (sem poster): " + url + " " + LabLogBuffer.EncodeForm(form));
             };
 
         public static Func<long> processMemoryBytes

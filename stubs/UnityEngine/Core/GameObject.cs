@@ -12,6 +12,7 @@ namespace UnityEngine
         internal Transform m_Transform;
         internal bool m_ActiveSelf = true;
         internal bool m_IsPrefab;
+        internal bool m_Destroying;
         internal int m_SceneHandle;
         string m_Tag = "Untagged";
 

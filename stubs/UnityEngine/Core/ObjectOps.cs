@@ -38,7 +38,8 @@ namespace UnityEngine
 
         static void DestroyGameObject(GameObject go)
         {
-            if (go.m_Destroyed) return;
+            if (go.m_Destroyed || go.m_Destroying) return;
+            go.m_Destroying = true;
             foreach (var c in go.m_Components.ToArray()) if (!c.m_Destroyed) c.Internal_Destroy();
             foreach (var child in go.m_Transform.m_Children.ToArray()) DestroyGameObject(child.m_GameObject);
             foreach (var c in go.m_Components) c.m_Destroyed = true;
