@@ -459,6 +459,11 @@ namespace Framework
                     // already has the same path and version.
                     if (!HotUpdatePorcessMgr.installBundles.Contains(info.path, info.version) && !HotUpdatePorcessMgr.localBundles.Contains(info.path, info.version))
                     {
+                        // A whole file of the older local version would be taken as done or resumed
+                        // into the new one, so it goes first.
+                        Bundles.Info old = HotUpdatePorcessMgr.localBundles.GetInfo(info.path);
+                        if (old != null && FileEx.GetSize(PersistantDataFile.dir + old.GetLocalPath()) == old.size)
+                            FileEx.Delete(PersistantDataFile.dir + old.GetLocalPath());
                         list.Add(info);
                     }
                 }

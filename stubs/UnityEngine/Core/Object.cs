@@ -40,7 +40,7 @@ namespace UnityEngine
         public int GetInstanceID() => m_InstanceID;
         public override int GetHashCode() => m_InstanceID;
         public override bool Equals(object other) => Compare(this, other as Object) && (other == null || other is Object);
-        public override string ToString() => (m_Name ?? "") + " (" + GetType().FullName + ")";
+        public override string ToString() => (name ?? "") + " (" + GetType().FullName + ")";
 
 
         static bool Compare(Object a, Object b)

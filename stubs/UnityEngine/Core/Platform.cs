@@ -25,7 +25,7 @@ namespace UnityEngine
     {
         public static string deviceModel => "Linux Desktop";
         public static DeviceType deviceType => DeviceType.Desktop;
-        public static string deviceUniqueIdentifier => "linux-" + Environment.MachineName.GetHashCode().ToString("x8");
+        public static string deviceUniqueIdentifier => "linux-" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Environment.MachineName)), 0, 4).ToLowerInvariant();
         public static string operatingSystem => "Linux " + Environment.OSVersion.Version;
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
         public static float batteryLevel => -1f;

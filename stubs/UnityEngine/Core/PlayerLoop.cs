@@ -51,6 +51,8 @@ namespace UnityEngine
             RunInvokes();
             RunCoroutines();
             foreach (var b in list) if (Live(b) && b.m_Started) MessageCache.Send(b, MessageCache.Msg.LateUpdate);
+            Rendering.RenderPipelineManager.RenderFrame();
+            foreach (var b in list) if (Live(b) && b.m_Started) MessageCache.Send(b, MessageCache.Msg.OnGUI);
             EndOfFrame();
         }
 
@@ -241,13 +243,14 @@ namespace UnityEngine
             SceneManager.Reset();
             PlayerPrefs.Reset();
             Application.Reset();
+            Rendering.RenderState.Reset();
         }
     }
 
     // Finds and calls MonoBehaviour messages by reflection (private too), cached per type.
     internal static class MessageCache
     {
-        internal enum Msg { Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnDisable, OnDestroy, OnApplicationQuit, OnApplicationPause, OnApplicationFocus, Count }
+        internal enum Msg { Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnDisable, OnDestroy, OnApplicationQuit, OnGUI, OnApplicationPause, OnApplicationFocus, Count }
         static readonly Dictionary<Type, MethodInfo[]> s_Cache = new Dictionary<Type, MethodInfo[]>();
         static readonly Dictionary<Type, int> s_Order = new Dictionary<Type, int>();
         const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;

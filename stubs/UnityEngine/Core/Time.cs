@@ -26,9 +26,10 @@ namespace UnityEngine
             double now = realtimeSinceStartupAsDouble;
             double dt = s_LastFrame < 0 ? 0.0 : now - s_LastFrame;
             s_LastFrame = now;
-            s_UnscaledDelta = (float)Math.Min(dt, maximumDeltaTime);
-            s_Delta = s_UnscaledDelta * timeScale;
-            s_Unscaled += s_UnscaledDelta;
+            // Only the scaled clock is capped, as in Unity; the unscaled one follows real time.
+            s_UnscaledDelta = (float)dt;
+            s_Delta = (float)Math.Min(dt, maximumDeltaTime) * timeScale;
+            s_Unscaled += dt;
             s_Time += s_Delta;
             frameCount++;
         }
