@@ -7,6 +7,7 @@ using Framework;
 using UnityEngine;
 using XftWeapon;
 using XLua;
+using Tests;
 using Xunit;
 
 // Issue 15: effect and animation components on the engine stand-in (weapon trails, flight paths,
@@ -26,17 +27,6 @@ public class EffectTests : IDisposable
         PlayerLoop.Reset();
     }
 
-    static float RunFor(float seconds)
-    {
-        float given = 0f;
-        while (given < seconds)
-        {
-            Thread.Sleep(1);
-            PlayerLoop.RunFrame();
-            given += Time.deltaTime;
-        }
-        return given;
-    }
 
     static void RunUntil(Func<bool> done, float seconds = 5f)
     {
@@ -243,13 +233,13 @@ public class EffectTests : IDisposable
         int calls = 0;
         hit.BeginMove(mover.transform, 3, 0, 4, 0.4f, () => calls++); // the curve's 1 s stretched to 0.4 s
 
-        float given = RunFor(0.1f);
+        float given = Frames.RunFor(0.1f);
         Near(new Vector3(1, 0, 0) + new Vector3(2, 0, 4) * (given / 0.4f), mover.transform.position, 1e-3f);
         Assert.Equal(0, calls);
 
         RunUntil(() => calls > 0);
         Assert.True(mover.transform.position == new Vector3(3, 0, 4));
-        RunFor(0.1f);
+        Frames.RunFor(0.1f);
         Assert.Equal(1, calls);
     }
 
@@ -381,14 +371,14 @@ public class EffectTests : IDisposable
             Assert.All(flock, an => Assert.False(an.gameObject.activeSelf));
             RunUntil(() => flock[0].gameObject.activeSelf); // back after duration, transparent
             Assert.All(flock, an => Assert.Equal(0f, alpha(an)));
-            RunFor(0.04f);
+            Frames.RunFor(0.04f);
             Assert.InRange(alpha(flock[0]), 0.05f, 0.95f);
-            RunFor(0.1f);
+            Frames.RunFor(0.1f);
             Assert.All(flock, an => Assert.Equal(1f, alpha(an)));
 
             lua.DoString("CS.Framework.AnimalManager.HideAnimGroup()");
             Assert.All(flock, an => Assert.False(an.gameObject.activeSelf));
-            RunFor(0.5f); // past another cycle: hidden groups do not respawn
+            Frames.RunFor(0.5f); // past another cycle: hidden groups do not respawn
             Assert.All(flock, an => Assert.False(an.gameObject.activeSelf));
             lua.DoString("CS.Framework.AnimalManager.SetAnimalGroupState(false)");
             Assert.False(groupGo.activeSelf);
@@ -398,8 +388,8 @@ public class EffectTests : IDisposable
     [Fact]
     public void EffectsRunFromTheStartThroughLua()
     {
-        string bundles = Tests.PlayerProcess.Bundles(new Dictionary<string, string> { ["Main.lua"] = StartLua });
-        var r = Tests.PlayerProcess.Run("-mhBundles \"" + bundles + "\" -mhSeconds 3");
+        string bundles = PlayerProcess.Bundles(new Dictionary<string, string> { ["Main.lua"] = StartLua });
+        var r = PlayerProcess.Run("-mhBundles \"" + bundles + "\" -mhSeconds 3");
         Assert.Equal(3, r.exitCode);
         Assert.Contains("hit move done at (4.00, 0.00, 0.00)", r.log);
         Assert.Contains("line mid (2.00, 2.00, 0.00)", r.log);

@@ -33,14 +33,6 @@ namespace Tests
         readonly EdgeServer m_Edge;
         readonly MonoBehaviour m_Host;
 
-        // Runs coroutines for Main and calls the resource backend's Update each frame, as Main.Update does.
-        sealed class CoroutineHost : MonoBehaviour, ICoroutineRunner
-        {
-            Coroutine ICoroutineRunner.StartCoroutine(IEnumerator routine) { return StartCoroutine(routine); }
-            void ICoroutineRunner.StopCoroutine(Coroutine routine) { StopCoroutine(routine); }
-            void Update() { MainShim.resource?.Update(); }
-        }
-
         public HotUpdateTests()
         {
             PlayerLoop.Reset();
@@ -62,7 +54,7 @@ namespace Tests
             LotBSeams.streamingAssetsUrl = "file://" + m_Streaming;
             m_Edge = EdgeServer.Start(Directory.CreateDirectory(Path.Combine(m_Dir, "edge")).FullName);
 
-            m_Host = new GameObject("host").AddComponent<CoroutineHost>();
+            m_Host = new GameObject("host").AddComponent<ResourceTests.Host>();
             UnityEngine.Object.DontDestroyOnLoad(m_Host.gameObject);
             EngineHost.coroutines = (ICoroutineRunner)m_Host;
             Main.host = new HeadlessMainBehaviourHost();
@@ -154,17 +146,6 @@ namespace Tests
             return resource;
         }
 
-        // Runs frames until done() or 10 s (file and network reads finish on other threads).
-        static void Frames(Func<bool> done)
-        {
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            while (!done() && watch.Elapsed.TotalSeconds < 10)
-            {
-                PlayerLoop.RunFrame();
-                Thread.Sleep(1);
-            }
-            Assert.True(done(), "not done after 10 s");
-        }
 
         [Fact]
         public void LabStart_LuaRunsTheHotUpdateAndItsFilesLand()
@@ -206,10 +187,10 @@ namespace Tests
             var resource = StartLab(lab);
             bool started = false;
             resource.Init(() => started = true);
-            Frames(() => started);
+            Frames.Until(() => started);
             var messages = new List<HotUpdateManager.Message>();
             Assert.True(ResourceManager.HotUpdate(messages.Add));
-            Frames(() => messages.Contains(HotUpdateManager.Message.Finish));
+            Frames.Until(() => messages.Contains(HotUpdateManager.Message.Finish));
 
             Assert.Equal(new[] { HotUpdateManager.Message.CheckVersion, HotUpdateManager.Message.CheckVersion, HotUpdateManager.Message.DownloadStart },
                 messages.Take(3));
@@ -232,7 +213,7 @@ namespace Tests
             started = false;
             resource.Init(() => started = true);
             Assert.False(started);
-            Frames(() => started);
+            Frames.Until(() => started);
             Assert.Equal(130, HotUpdatePorcessMgr.localVersion.resourceVer);
             Assert.Equal(129, HotUpdatePorcessMgr.installVersion.resourceVer);
             Assert.NotNull(BundleManager.manifest);
@@ -256,7 +237,7 @@ namespace Tests
             MainShim.resource = resource;
             bool started = false;
             resource.Init(() => started = true);
-            Frames(() => started);
+            Frames.Until(() => started);
             return platform;
         }
 
@@ -266,7 +247,7 @@ namespace Tests
             var platform = StartInstalled("");
             var messages = new List<HotUpdateManager.Message>();
             Assert.True(ResourceManager.HotUpdate(messages.Add));
-            Frames(() => messages.Contains(HotUpdateManager.Message.CheckVersionFailed));
+            Frames.Until(() => messages.Contains(HotUpdateManager.Message.CheckVersionFailed));
             for (int i = 0; i < 5; i++)
                 PlayerLoop.RunFrame();
 
@@ -304,11 +285,11 @@ namespace Tests
             MainShim.resource = resource;
             bool started = false;
             resource.Init(() => started = true);
-            Frames(() => started);
+            Frames.Until(() => started);
 
             var messages = new List<HotUpdateManager.Message>();
             ResourceManager.HotUpdate(messages.Add);
-            Frames(() => messages.Contains(HotUpdateManager.Message.Finish));
+            Frames.Until(() => messages.Contains(HotUpdateManager.Message.Finish));
 
             Assert.Equal(new[] { "1.1.131" }, platform.resUpdateSuccess);
             Assert.Equal(lua131, File.ReadAllBytes(Path.Combine(m_Persistent, "Bundles", "lua.u3d")));
@@ -369,7 +350,7 @@ namespace Tests
             Assert.Empty(Seen());
 
             DownLoadProcess.isDownloadPaused = false;
-            Frames(() => request.isDone);
+            Frames.Until(() => request.isDone);
 
             Assert.False(request.isError, request.error);
             Assert.Contains(m_Edge.seen, l => l.StartsWith("GET /__host/" + Host + "/" + ResDir + "130/Bundles/big.u3d bytes=1000- "));
@@ -389,7 +370,7 @@ namespace Tests
             Assert.True(high.task.isLoading);
             Assert.True(middle.task.isLoading);
             Assert.False(low.task.isLoading);
-            Frames(() => low.isDone && high.isDone && middle.isDone);
+            Frames.Until(() => low.isDone && high.isDone && middle.isDone);
             Assert.Equal(Served("low.u3d"), Downloaded("low.u3d"));
         }
 
@@ -405,7 +386,7 @@ namespace Tests
             var progress = new List<string>();
             var messages = new List<HotUpdateManager.Message>();
             DownLoadProcess.DoDownloadPackage(2, (current, total) => progress.Add(current + "/" + total), messages.Add);
-            Frames(() => messages.Contains(HotUpdateManager.Message.DownloadFinish));
+            Frames.Until(() => messages.Contains(HotUpdateManager.Message.DownloadFinish));
 
             Assert.Equal(new[] { "0/8000" }, progress);
             Assert.True(DownLoadProcess.IsPackageDownloaded(2));

@@ -72,4 +72,42 @@ namespace Tests
                         w.Write(kv.Value);
         }
     }
+
+    /// <summary>Runs the engine stand-in's frames in-process, with a little real time between them.</summary>
+    public static class Frames
+    {
+        public static void Run(int n)
+        {
+            for (int i = 0; i < n; i++)
+            {
+                System.Threading.Thread.Sleep(2);
+                UnityEngine.PlayerLoop.RunFrame();
+            }
+        }
+
+        /// <summary>Frames until done() (file and network work finishes on other threads), at most `seconds`.</summary>
+        public static void Until(Func<bool> done, double seconds = 10)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!done() && watch.Elapsed.TotalSeconds < seconds)
+            {
+                UnityEngine.PlayerLoop.RunFrame();
+                System.Threading.Thread.Sleep(1);
+            }
+            Xunit.Assert.True(done(), "not done after " + seconds + " s");
+        }
+
+        /// <summary>Frames until at least `seconds` of scaled time were given; returns the time given (the sum of Time.deltaTime).</summary>
+        public static float RunFor(float seconds)
+        {
+            float given = 0f;
+            while (given < seconds)
+            {
+                System.Threading.Thread.Sleep(1);
+                UnityEngine.PlayerLoop.RunFrame();
+                given += UnityEngine.Time.deltaTime;
+            }
+            return given;
+        }
+    }
 }

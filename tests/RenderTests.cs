@@ -21,6 +21,7 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
+using Tests;
 using Xunit;
 
 public sealed class RenderTestHost : MonoBehaviour { }
@@ -294,7 +295,7 @@ public sealed class RenderTests : IDisposable
         Assert.True(HdPack.Remote);
         Assert.False(Directory.Exists(root + "leve-3"));
         Assert.True(Directory.Exists(root + "hd-1/.dl"));
-        Frames(() => HdDownload.State == HdDownload.Phase.Done || HdDownload.State == HdDownload.Phase.Error);
+        Frames.Until(() => HdDownload.State == HdDownload.Phase.Done || HdDownload.State == HdDownload.Phase.Error, 20);
 
         Assert.Equal(HdDownload.Phase.Done, HdDownload.State);
         Assert.Equal(bundle, File.ReadAllBytes(root + "hd-1/Bundles/chars/rock.u3d"));
@@ -338,9 +339,9 @@ public sealed class RenderTests : IDisposable
         server.Files[part + "c0"] = bad;
 
         HdPack.Configure(new GameObject("host").AddComponent<RenderTestHost>(), server.Base + "hd/", target);
-        Frames(() => HdDownload.IndexOk);
+        Frames.Until(() => HdDownload.IndexOk, 20);
         HdDownload.Start("hd");
-        Frames(() => !HdDownload.Busy);
+        Frames.Until(() => !HdDownload.Busy, 20);
 
         Assert.Equal(HdDownload.Phase.Error, HdDownload.State);
         Assert.Equal("falha no pedaco c0", HdDownload.Error);
@@ -607,16 +608,6 @@ public sealed class RenderTests : IDisposable
         Environment.SetEnvironmentVariable(key, value);
     }
 
-    static void Frames(Func<bool> until, double seconds = 20)
-    {
-        DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!until())
-        {
-            if (DateTime.UtcNow > end) throw new TimeoutException("frames: condition not reached");
-            PlayerLoop.RunFrame();
-            Thread.Sleep(2);
-        }
-    }
 
     static void RenderPipelineFrame()
     {

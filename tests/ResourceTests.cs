@@ -28,7 +28,7 @@ namespace Tests
         readonly ResourceAsset m_Resource;
 
         // Runs coroutines for Main and calls the resource backend's Update each frame, as Main.Update does.
-        sealed class Host : MonoBehaviour, ICoroutineRunner
+        internal sealed class Host : MonoBehaviour, ICoroutineRunner
         {
             Coroutine ICoroutineRunner.StartCoroutine(IEnumerator routine) { return StartCoroutine(routine); }
             void ICoroutineRunner.StopCoroutine(Coroutine routine) { StopCoroutine(routine); }
@@ -98,24 +98,13 @@ namespace Tests
             Assert.True(started);
         }
 
-        // Runs frames until done() or 10 s (file and network reads finish on other threads).
-        static void Frames(Func<bool> done)
-        {
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            while (!done() && watch.Elapsed.TotalSeconds < 10)
-            {
-                PlayerLoop.RunFrame();
-                Thread.Sleep(1);
-            }
-            Assert.True(done(), "not done after 10 s");
-        }
 
         [Fact]
         public void LoadAssetAsync_LoadsTheBundleAfterItsDependency()
         {
             Start();
             var request = ResourceManager.LoadAssetAsync(HERO, typeof(GameObject));
-            Frames(() => request.isDone);
+            Frames.Until(() => request.isDone);
 
             Assert.False(request.isError, request.error);
             Assert.Equal("hero", request.asset.name);
@@ -145,7 +134,7 @@ namespace Tests
             // Kept for its cache time after the last release, then dropped with its bundle.
             PlayerLoop.RunFrame();
             Assert.Equal(1, AssetMananger.taskCount);
-            Frames(() => AssetMananger.taskCount == 0 && bundle.refCount == 0);
+            Frames.Until(() => AssetMananger.taskCount == 0 && bundle.refCount == 0);
 
             var third = ResourceManager.LoadAsset(HERO, typeof(GameObject));
             Assert.NotSame(second.task, third.task);
@@ -240,7 +229,7 @@ namespace Tests
             var request = ResourceManager.InstantiateAsync(HERO, parent);
             request.Dispose();
             var kept = ResourceManager.InstantiateAsync(HERO, parent);
-            Frames(() => kept.isDone);
+            Frames.Until(() => kept.isDone);
             PlayerLoop.RunFrame();
             Assert.Equal(1, parent.childCount);
             Assert.Null(request.gameObject);
@@ -267,7 +256,7 @@ namespace Tests
             var loaded = new List<string>();
             SceneManager.sceneLoaded += (scene, mode) => loaded.Add(scene.name);
             var request = ResourceManager.LoadSceneAsync("scenes/town.unity");
-            Frames(() => request.isDone);
+            Frames.Until(() => request.isDone);
 
             Assert.False(request.isError, request.error);
             Assert.Equal(new[] { "town" }, loaded);
@@ -376,7 +365,7 @@ namespace Tests
             m_Resource.downloadConfig.serverUrl = "file://" + server + "/";
             bool started = false;
             m_Resource.Init(() => started = true);
-            Frames(() => started);
+            Frames.Until(() => started);
             return platform;
         }
 
@@ -386,7 +375,7 @@ namespace Tests
             var platform = HotUpdateSetup("1.1.2.0");
             var messages = new List<HotUpdateManager.Message>();
             Assert.True(ResourceManager.HotUpdate(messages.Add));
-            Frames(() => messages.Contains(HotUpdateManager.Message.Finish));
+            Frames.Until(() => messages.Contains(HotUpdateManager.Message.Finish));
 
             Assert.Equal(HotUpdateManager.Message.CheckVersion, messages[0]);
             Assert.True(messages.IndexOf(HotUpdateManager.Message.DownloadStart) < messages.IndexOf(HotUpdateManager.Message.DownloadFinish));
@@ -412,7 +401,7 @@ namespace Tests
             HotUpdateSetup("1.1.1.0");
             var messages = new List<HotUpdateManager.Message>();
             Assert.True(ResourceManager.HotUpdate(messages.Add));
-            Frames(() => messages.Contains(HotUpdateManager.Message.NoUpdateRequired));
+            Frames.Until(() => messages.Contains(HotUpdateManager.Message.NoUpdateRequired));
             for (int i = 0; i < 5; i++)
                 PlayerLoop.RunFrame();
 

@@ -34,15 +34,6 @@ namespace Tests
             PlayerLoop.Reset();
         }
 
-        // Frames with a little real time between them, so Time.deltaTime is above zero.
-        static void Frames(int n)
-        {
-            for (int i = 0; i < n; i++)
-            {
-                Thread.Sleep(2);
-                PlayerLoop.RunFrame();
-            }
-        }
 
         // A ScriptableObject with serialized fields set, as its asset would give them.
         static T Asset<T>(params (string field, object value)[] values) where T : ScriptableObject
@@ -128,7 +119,7 @@ namespace Tests
             group.RegistOnObjectLoaded((g, o) => events.Add("loaded " + o.TargetInfo.Id));
             group.RegistOnReleaseObject((g, o) => events.Add("released " + o.TargetInfo.Id));
 
-            Frames(3);
+            Frames.Run(3);
             AssertShown(tree1, new Vector3(8, 0.5f, 8), new Vector3(0, 90, 0), new Vector3(2, 2, 2));
             AssertShown(tree2, new Vector3(24, 0, 24), Vector3.zero, Vector3.one);
             Assert.False(rock1.activeSelf);
@@ -139,7 +130,7 @@ namespace Tests
             // Cells 4..6: the rock comes from its pool; the group-1 pool is empty, so the far object
             // takes the tree of an object that has left, and the other one goes back to the pool.
             player.position = new Vector3(80, 0, 8);
-            Frames(2);
+            Frames.Run(2);
             AssertShown(rock1, new Vector3(72, 0, 8), Vector3.zero, Vector3.one);
             AssertShown(tree2, new Vector3(88, 0, 8), new Vector3(0, 45, 0), new Vector3(1, 3, 1));
             Assert.False(tree1.activeSelf);
@@ -150,7 +141,7 @@ namespace Tests
             Assert.Null(example.FindSceneObjectByInfo(3, new Vector3(8, 0, 8)));
 
             player.position = new Vector3(8, 0, 8);
-            Frames(2);
+            Frames.Run(2);
             AssertShown(tree1, new Vector3(8, 0.5f, 8), new Vector3(0, 90, 0), new Vector3(2, 2, 2));
             AssertShown(tree2, new Vector3(24, 0, 24), Vector3.zero, Vector3.one);
             Assert.False(rock1.activeSelf);
@@ -171,11 +162,11 @@ namespace Tests
             var pool = Pool(1, "p1", "p2", "p3");
             var loader = Asset<SceneLoadHungry>(("m_MinCreateCount", 1), ("m_MaxCreateCount", 2));
             var example = Streaming(loader, player, infos, pool);
-            Frames(3);
+            Frames.Run(3);
             player.position = new Vector3(20, 0, 8);   // both in view
-            Frames(2);
+            Frames.Run(2);
             player.position = new Vector3(22, 0, 8);   // another pass: 1 weighs 2, 2 weighs 1
-            Frames(2);
+            Frames.Run(2);
             var first = example.FindSceneObjectById(1);
             var second = example.FindSceneObjectById(2);
             Assert.Equal(2f, first.Weight);
@@ -184,7 +175,7 @@ namespace Tests
             // Both leave and wait in the destroy queue; it holds the maximum, so all but the
             // minimum are released, heaviest first.
             player.position = new Vector3(200, 0, 8);
-            Frames(2);
+            Frames.Run(2);
             Assert.Null(first.LoadPrefab);
             Assert.False(pool.list[0].activeSelf);
             Assert.Same(pool.list[1], second.LoadPrefab);
@@ -192,7 +183,7 @@ namespace Tests
 
             // The one still queued comes back without being loaded again.
             player.position = new Vector3(40, 0, 8);
-            Frames(2);
+            Frames.Run(2);
             Assert.Same(second, example.FindSceneObjectById(2));
             Assert.Same(pool.list[1], second.LoadPrefab);
         }
@@ -209,12 +200,12 @@ namespace Tests
                 var player = new GameObject("player").transform;
                 player.position = new Vector3(8, 0, 8);
                 var example = Streaming(ScriptableObject.CreateInstance<SceneObjectLoadLazy>(), player, new SceneObjectsMap.DynamicObjectInfo[0]);
-                Frames(2);
+                Frames.Run(2);
                 var size = new Vector3(1, 2, 1);
                 example.m_Controller.AddSceneBlockObject(new SceneInfo(new Bounds(new Vector3(10, 0, 10), Vector3.one), new Vector3(10, 0, 10), Vector3.zero, size, dir + "/lamp", 7));
                 example.m_Controller.AddSceneBlockObject(new SceneInfo(new Bounds(new Vector3(20, 0, 4), Vector3.one), new Vector3(20, 0, 4), new Vector3(0, 30, 0), size, dir + "/lamp", 8));
                 player.position = new Vector3(9, 0, 8);
-                Frames(2);
+                Frames.Run(2);
                 var lamp7 = example.FindSceneObjectById(7);
                 var lamp8 = example.FindSceneObjectById(8);
                 GameObject go7 = lamp7.LoadPrefab, go8 = lamp8.LoadPrefab;
@@ -227,14 +218,14 @@ namespace Tests
                 lamp8.RegisitOnReleased(o => released.Add(o.TargetInfo.Id));
 
                 player.position = new Vector3(120, 0, 120);
-                Frames(2);
+                Frames.Run(2);
                 Assert.True(go7 == null && go8 == null, "out-of-range instances were not destroyed");
                 Assert.Null(lamp7.LoadPrefab);
                 released.Sort();
                 Assert.Equal(new[] { 7, 8 }, released.ToArray());
 
                 player.position = new Vector3(8, 0, 8);
-                Frames(2);
+                Frames.Run(2);
                 Assert.True(lamp7.LoadPrefab != null && lamp7.LoadPrefab.activeSelf);
             }
             finally
@@ -294,12 +285,12 @@ function area.leave(t, a) area.log = area.log .. 'leave ' .. a .. ';' end");
                 pondGo.SetActive(true);
 
                 player.position = new Vector3(1, 0, 1);
-                Frames(3);
+                Frames.Run(3);
                 var house = pool.list[0];
                 Assert.True(house.activeSelf);
                 SceneArea.AddObject(player);
                 player.position = new Vector3(11, 0, 1);
-                Frames(3);
+                Frames.Run(3);
                 var houseMat = house.GetComponent<MeshRenderer>().sharedMaterial;
                 Assert.NotSame(material, houseMat);
                 Assert.Equal(0.25f, houseMat.color.a, 3);
@@ -309,21 +300,21 @@ function area.leave(t, a) area.log = area.log .. 'leave ' .. a .. ';' end");
                 Assert.True(house.activeSelf);
 
                 player.position = new Vector3(15, 0, 2);   // out of the rect: the fade rewinds
-                Frames(3);
+                Frames.Run(3);
                 Assert.Equal(1f, houseMat.color.a, 3);
 
                 player.position = new Vector3(2, 0, 18);   // inside the L's box, in its notch
-                Frames(1);
+                Frames.Run(1);
                 Assert.Equal("", Log());
                 player.position = new Vector3(0.5f, 0, 17);
-                Frames(1);
+                Frames.Run(1);
                 player.position = new Vector3(-1, 0, 17);
-                Frames(1);
+                Frames.Run(1);
                 Assert.Equal("enter pond player;leave pond;", Log());
 
                 SceneArea.RemoveObject(player);
                 player.position = new Vector3(0.5f, 0, 17);
-                Frames(1);
+                Frames.Run(1);
                 Assert.Equal("enter pond player;leave pond;", Log());
             }
             finally
@@ -378,12 +369,12 @@ function area.leave(t, a) area.log = area.log .. 'leave ' .. a .. ';' end");
             var playerGo = new GameObject("player");
             playerGo.transform.position = new Vector3(24, 0, 24);   // block (1,1): the ring covers the map
             playerGo.AddComponent<GpuGrassPlayer>();
-            Frames(2);
+            Frames.Run(2);
             Assert.Same(playerGo.transform, CSMainPlayerAction.Instance.mainPlayerTrans);
             Assert.Same(playerGo.transform, example.detector.detectorTrans);
 
             draws.Clear();
-            Frames(1);
+            Frames.Run(1);
             var meadowDraws = draws.FindAll(d => d.material == meadow);
             Assert.Equal(new[] { (1023, 0), (1023, 1023), (258, 2046) }, meadowDraws.ConvertAll(d => (d.count, d.start)).ToArray());
             Assert.All(draws, d => Assert.Same(near, d.mesh));
@@ -397,12 +388,12 @@ function area.leave(t, a) area.log = area.log .. 'leave ' .. a .. ';' end");
             playerGo.transform.position = new Vector3(40, 0, 24);
             GrassSceneData.SetGrassMeshLevel(1);
             draws.Clear();
-            Frames(1);
+            Frames.Run(1);
             Assert.Equal(new[] { 1023, 513 }, draws.FindAll(d => d.material == meadow).ConvertAll(d => d.count).ToArray());
             Assert.All(draws, d => Assert.Same(far, d.mesh));
 
             UnityEngine.Object.Destroy(playerGo);
-            Frames(1);
+            Frames.Run(1);
             Assert.Null(CSMainPlayerAction.Instance.mainPlayerTrans);
         }
     }

@@ -5,6 +5,7 @@ using Framework;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using XLua;
+using Tests;
 using Xunit;
 
 // Issue 13: the project's DOTween replacement (DG.Tweening), driven from the player loop, and
@@ -24,19 +25,6 @@ public class TweenTests : IDisposable
         PlayerLoop.Reset();
     }
 
-    // Runs frames until the tween driver has been given at least `seconds` of scaled time; returns
-    // the time it was given (the sum of the frames' Time.deltaTime, as the driver adds them).
-    static float RunFor(float seconds)
-    {
-        float given = 0f;
-        while (given < seconds)
-        {
-            Thread.Sleep(1);
-            PlayerLoop.RunFrame();
-            given += Time.deltaTime;
-        }
-        return given;
-    }
 
     static float OutQuad(float p) => p * (2f - p);
 
@@ -48,16 +36,16 @@ public class TweenTests : IDisposable
         PlayerLoop.RunFrame(); // Start: no target set, so the button scales itself
 
         button.OnPointerDown(new PointerEventData(null));
-        float at = RunFor(button.duration / 2f);
+        float at = Frames.RunFor(button.duration / 2f);
         // DOScale uses the default ease, OutQuad, from (1,1,1) towards pressed.
         float expected = 1f + (0.95f - 1f) * OutQuad(at / button.duration);
         Assert.Equal(expected, go.transform.localScale.x, 4);
         Assert.Equal(expected, go.transform.localScale.z, 4);
-        RunFor(button.duration);
+        Frames.RunFor(button.duration);
         Assert.True(go.transform.localScale == button.pressed);
 
         button.OnPointerUp(new PointerEventData(null));
-        RunFor(button.duration + 0.02f);
+        Frames.RunFor(button.duration + 0.02f);
         Assert.True(go.transform.localScale == Vector3.one);
     }
 
@@ -72,29 +60,29 @@ public class TweenTests : IDisposable
         var breath = go.AddComponent<WarningBreath>(); // Awake builds both pulses, paused
         Material mat = go.GetComponent<MeshRenderer>().material;
 
-        RunFor(0.1f);
+        Frames.RunFor(0.1f);
         Assert.Equal(1f, mat.GetFloat("_LightIntensity")); // paused until BreathWarning
         Assert.True(mat.GetColor("_Color") == Color.red);
 
         breath.BreathWarning();
-        float at = RunFor(0.25f);
+        float at = Frames.RunFor(0.25f);
         Assert.Equal(1f + 5f * OutQuad(at / 0.5f), mat.GetFloat("_LightIntensity"), 4);
         Assert.Equal(1f - OutQuad(at / 0.5f), mat.GetColor("_Color").r, 4); // towards targetColor (clear)
 
         // Restart from the middle of a pulse begins again at the start.
         breath.BreathWarning();
-        at = RunFor(0.01f);
+        at = Frames.RunFor(0.01f);
         Assert.Equal(1f + 5f * OutQuad(at / 0.5f), mat.GetFloat("_LightIntensity"), 4);
 
         // Five one-second pulses, then the sequences stop at the original values and stay alive.
         Time.timeScale = 10f;
-        RunFor(5.5f);
+        Frames.RunFor(5.5f);
         Assert.Equal(1f, mat.GetFloat("_LightIntensity"), 4);
         Assert.True(mat.GetColor("_Color") == Color.red);
 
         Time.timeScale = 1f;
         breath.BreathWarning();
-        at = RunFor(0.2f);
+        at = Frames.RunFor(0.2f);
         Assert.Equal(1f + 5f * OutQuad(at / 0.5f), mat.GetFloat("_LightIntensity"), 4);
     }
 
@@ -107,11 +95,11 @@ public class TweenTests : IDisposable
         ani.outTween = DOTween.To(() => back, v => back = v, 1f, ani.tok_time).SetEase(ani.tok_ease);
 
         Time.timeScale = 4f;
-        float at = RunFor(ani.tok_time / 2f);
+        float at = Frames.RunFor(ani.tok_time / 2f);
         Assert.Equal(1f - MathF.Pow(2f, -10f * at / ani.tok_time), back, 4);             // OutExpo
         Assert.Equal(1f + (ani.overMultiple - 1f) * OutQuad(at / ani.tik_time), lean, 4); // OutQuad
 
-        RunFor(ani.tik_time);
+        Frames.RunFor(ani.tik_time);
         Assert.Equal(ani.overMultiple, lean, 5);
         Assert.Equal(1f, back, 5);
     }
@@ -136,7 +124,7 @@ public class TweenTests : IDisposable
         ");
         float Get(string key) => Convert.ToSingle(env.DoString("return state." + key)[0]);
 
-        float at = RunFor(0.07f);
+        float at = Frames.RunFor(0.07f);
         Assert.Equal(10f * at / 0.1f, Get("a"), 3);
         Assert.Equal(4f, Get("b"), 4);
         Assert.Equal(5f * OutQuad((at - 0.05f) / 1f), Get("c"), 3); // its delay is over
@@ -145,7 +133,7 @@ public class TweenTests : IDisposable
         float c = Get("c");
         Assert.Equal(3f, Get("d"));
 
-        RunFor(0.4f); // both loops of the 0.2 s sequence, the second one back (yoyo)
+        Frames.RunFor(0.4f); // both loops of the 0.2 s sequence, the second one back (yoyo)
         Assert.Equal(0f, Get("a"), 4);
         Assert.Equal(0f, Get("b"), 4);
         Assert.Equal(1f, Get("calls"));
@@ -167,12 +155,12 @@ public class TweenTests : IDisposable
         s.SetLoops(3).OnComplete(() => completed++).OnKill(() => killed++);
 
         // Restart loops rewind the child: early in the second loop the value is back near 0.
-        float at = RunFor(0.16f);
+        float at = Frames.RunFor(0.16f);
         Assert.Equal(2, atStart);
         Assert.Equal(1, atEnd);
         Assert.Equal((at - 0.15f) / 0.1f, v, 3);
 
-        RunFor(0.4f);
+        Frames.RunFor(0.4f);
         Assert.Equal(3, atStart);
         Assert.Equal(3, atEnd);
         Assert.Equal(1f, valueAtEnd);
@@ -186,9 +174,9 @@ public class TweenTests : IDisposable
         float v = 0f;
         DOTween.To(() => v, x => v = x, 10f, 0.1f).SetEase(Ease.Linear).SetLoops(2, LoopType.Yoyo);
 
-        float at = RunFor(0.15f);
+        float at = Frames.RunFor(0.15f);
         Assert.Equal(10f * (1f - (at - 0.1f) / 0.1f), v, 3);
-        RunFor(0.1f);
+        Frames.RunFor(0.1f);
         Assert.Equal(0f, v);
     }
 
@@ -199,9 +187,9 @@ public class TweenTests : IDisposable
         DOTween.To(() => v, x => v = x, 10f, 0.1f).SetEase(Ease.Linear).SetDelay(0.1f);
         v = 2f;
 
-        float at = RunFor(0.05f);
+        float at = Frames.RunFor(0.05f);
         Assert.Equal(2f, v); // still in the delay
-        at += RunFor(0.1f - at + 0.05f);
+        at += Frames.RunFor(0.1f - at + 0.05f);
         Assert.Equal(2f + 8f * (at - 0.1f) / 0.1f, v, 3);
     }
 
@@ -214,11 +202,11 @@ public class TweenTests : IDisposable
         a.DOScale(new Vector3(2f, 2f, 2f), 0.2f).OnKill(() => killedA++);
         Tween tb = b.DOScale(new Vector3(3f, 3f, 3f), 0.2f).OnComplete(() => completedB++);
 
-        RunFor(0.05f);
+        Frames.RunFor(0.05f);
         Assert.Equal(1, DOTween.Kill(a)); // by target
         Vector3 frozen = a.localScale;
         tb.Kill(true);
-        RunFor(0.2f);
+        Frames.RunFor(0.2f);
 
         Assert.Equal(1, killedA);
         Assert.True(frozen.x > 1f && frozen.x < 2f);
@@ -238,7 +226,7 @@ public class TweenTests : IDisposable
             .Join(DOTween.To(() => v, x => v = x, 7f, 1f).SetDelay(0.5f));
         s.OnComplete(() => completed++);
 
-        RunFor(0.05f);
+        Frames.RunFor(0.05f);
         s.Complete();
         Assert.Equal(7f, v);
         Assert.Equal(1, calls);
@@ -250,13 +238,13 @@ public class TweenTests : IDisposable
     {
         float v = 0f;
         DOTween.To(() => v, x => v = x, 1f, 0.05f);
-        RunFor(0.1f);
+        Frames.RunFor(0.1f);
         Assert.Equal(1f, v);
 
         PlayerLoop.Reset(); // destroys the driver's GameObject with everything else
         float w = 0f;
         DOTween.To(() => w, x => w = x, 1f, 0.05f);
-        RunFor(0.1f);
+        Frames.RunFor(0.1f);
         Assert.Equal(1f, w);
     }
 }

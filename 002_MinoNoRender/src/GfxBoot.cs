@@ -55,16 +55,8 @@ namespace MinoNo.Render
         /// </summary>
         static bool BaseFile(string bundle, out string file, out long offset)
         {
-            file = null;
+            file = BundleManager.OriginalFilePath(bundle);
             offset = 0L;
-            string rel = BundlesFile.BUNDLES_DIR + bundle;
-            if (ResourceAsset.instance != null && ResourceAsset.instance.mode == ResourceMode.HotUpdate)
-            {
-                Bundles.Info info = HotUpdatePorcessMgr.localBundles != null ? HotUpdatePorcessMgr.localBundles.GetInfo(bundle) : null;
-                if (info != null && !HotUpdatePorcessMgr.installBundles.Contains(bundle, info.version))
-                    file = PersistantDataFile.dir + rel;
-            }
-            if (file == null) file = BundlesFile.LocalHotUpdateFile(bundle) ?? StreamingAssetsFile.dir + rel;
             string apk;
             ulong at;
             if (ApkBundleIndex.TryResolve(file, out apk, out at))

@@ -172,17 +172,20 @@ namespace Framework
             SetBundles(new HashSet<string>(manifest.GetAllAssetBundles()));
         }
 
-        /// <summary>
-        /// The file of a bundle, by the rules of BundlesFile.Load: a hot update's own copy under
-        /// the persistent folder, the local hot-update folder, else StreamingAssets.
-        /// </summary>
+        /// <summary>O pacote HD, quando valendo, entrega o arquivo no lugar do original.</summary>
         static string GetFilePath(string name)
         {
-            // O pacote HD, quando valendo, entrega o arquivo no lugar do original.
-            string hd = MinoNo.Render.HdPack.Resolve(name);
-            if (hd != null) return hd;
+            return MinoNo.Render.HdPack.Resolve(name) ?? OriginalFilePath(name);
+        }
+
+        /// <summary>
+        /// The game's own file of a bundle, by the rules of BundlesFile.Load: a hot update's own
+        /// copy under the persistent folder, the local hot-update folder, else StreamingAssets.
+        /// </summary>
+        internal static string OriginalFilePath(string name)
+        {
             string rel = BundlesFile.BUNDLES_DIR + name;
-            if (ResourceAsset.instance.mode == ResourceMode.HotUpdate)
+            if (ResourceAsset.instance != null && ResourceAsset.instance.mode == ResourceMode.HotUpdate)
             {
                 Bundles.Info info = HotUpdatePorcessMgr.localBundles != null ? HotUpdatePorcessMgr.localBundles.GetInfo(name) : null;
                 if (info != null && !HotUpdatePorcessMgr.installBundles.Contains(name, info.version))
