@@ -6,7 +6,8 @@
 //   of the entry's name kept out of the scene and the player loop (Instantiate copies it into the scene).
 //   ".shader" entries load as a Shader of the entry's name, read from the entry's text (see Shader.FromText:
 //   Shader "<name>", Pass and property lines); ".mat" entries as a Material of the entry's name whose shader
-//   is named by the entry's text (empty text: "Standard").
+//   is named by the entry's text (empty text: "Standard"). ".wav", ".ogg" and ".mp3" entries load as an AudioClip
+//   of the entry's name (nothing is decoded).
 //   The manifest bundle holds an entry "assetbundlemanifest" with one line per bundle, "bundle: dep dep",
 //   loaded as AssetBundleManifest.
 //   LoadFromFile(path, crc, offset) reads the zip stored at that offset of the file (e.g. inside an APK).
@@ -209,6 +210,7 @@ namespace UnityEngine
             string ext = Path.GetExtension(e.path).ToLowerInvariant();
             if (ext == ".prefab") e.natural = new GameObject(e.nameNoExt, true);
             else if (ext == ".shader") e.natural = Shader.FromText(e.nameNoExt, Encoding.UTF8.GetString(e.data));
+            else if (ext == ".wav" || ext == ".ogg" || ext == ".mp3") e.natural = new AudioClip { name = e.nameNoExt };
             else if (ext == ".mat")
             {
                 string shader = Encoding.UTF8.GetString(e.data).Trim();
