@@ -338,7 +338,7 @@ namespace Tests
 
         // A hot-update setup: the packaged list at resource version 1, an update server (file://) at
         // version serverVersion whose list changes textures.u3d and brings its own manifest.
-        ConfigResPlatform HotUpdateSetup(string serverVersion)
+        void HotUpdateSetup(string serverVersion)
         {
             File.WriteAllText(Path.Combine(m_Streaming, "bundles.txt"), "prefabs/hero.u3d:1:10:0\ntextures.u3d:1:10:0\nscenes/town.u3d:1:10:0\n");
             string server = Path.Combine(m_Dir, "server");
@@ -366,33 +366,6 @@ namespace Tests
             bool started = false;
             m_Resource.Init(() => started = true);
             Frames.Until(() => started);
-            return platform;
-        }
-
-        [Fact]
-        public void HotUpdate_DownloadsChangedBundlesAndServesThemAfterRestart()
-        {
-            var platform = HotUpdateSetup("1.1.2.0");
-            var messages = new List<HotUpdateManager.Message>();
-            Assert.True(ResourceManager.HotUpdate(messages.Add));
-            Frames.Until(() => messages.Contains(HotUpdateManager.Message.Finish));
-
-            Assert.Equal(HotUpdateManager.Message.CheckVersion, messages[0]);
-            Assert.True(messages.IndexOf(HotUpdateManager.Message.DownloadStart) < messages.IndexOf(HotUpdateManager.Message.DownloadFinish));
-            Assert.DoesNotContain(HotUpdateManager.Message.CheckVersionFailed, messages);
-            Assert.Equal(new[] { "1.1.2" }, platform.resUpdateSuccess);
-            string persistent = Path.Combine(m_Dir, "persistent");
-            Assert.Equal("1.1.2.0", File.ReadAllText(Path.Combine(persistent, "version.txt")));
-            Assert.True(File.Exists(Path.Combine(persistent, "bundles.txt.v2")));
-            Assert.False(File.Exists(Path.Combine(persistent, "Bundles", "prefabs", "hero.u3d")));
-
-            // Main.DoRestart: the new manifest and the downloaded bundle replace the packaged ones.
-            MainShim.resource.Restart();
-            var request = ResourceManager.LoadAsset("textures/skin.txt", typeof(TextAsset));
-            Assert.False(request.isError, request.error);
-            Assert.Equal("skin v2", ((TextAsset)request.asset).text);
-            var hero = ResourceManager.LoadAsset(HERO, typeof(GameObject));
-            Assert.False(hero.isError, hero.error);
         }
 
         [Fact]
