@@ -89,6 +89,48 @@ end
             }
         }
 
+        [Fact]
+        public void StartHasUrpActiveStacksUiCameraOnceAndGfxTierSetsAndRestoresTheAsset()
+        {
+            // The tier saved (and the crash guard set) by an earlier start would beat -mhGfx.
+            string prefs = Path.Combine(Path.GetDirectoryName(typeof(UnityPlayer.Player).Assembly.Location), "PersistentData", "PlayerPrefs.json");
+            File.Delete(prefs);
+            string bundles = PlayerProcess.Bundles(new Dictionary<string, string>
+            {
+                ["Main.lua"] = @"
+local log = CS.MinoNo.Boot.BootLog.Write
+local urp = CS.UnityEngine.Rendering.Universal
+local function report(tag)
+  local a = CS.UnityEngine.Rendering.GraphicsSettings.defaultRenderPipeline
+  local stack = urp.CameraExtensions.GetUniversalAdditionalCameraData(CS.UnityEngine.Camera.main).cameraStack
+  local ui = CS.UnityEngine.GameObject.Find('UICamera'):GetComponent(typeof(urp.UniversalAdditionalCameraData))
+  log('lua', tag .. ' stack=' .. stack.Count .. ':' .. stack[0].name .. ' ui=' .. tostring(ui.renderType)
+    .. ' hdr=' .. tostring(a.supportsHDR) .. ' msaa=' .. a.msaaSampleCount .. ' depth=' .. tostring(a.supportsCameraDepthTexture))
+end
+report('start')
+CS.Main.TestNewFunc(true)
+CS.MinoNo.Render.GraphicsTier.SetLevel(0)
+report('classic')
+local asked = CS.Main.instance.restart
+CS.Main.instance.updateWithTime = function() if not asked then asked = true CS.Main.instance:Restart(nil) end end
+",
+            });
+            try
+            {
+                var r = PlayerProcess.Run("-mhBundles \"" + bundles + "\" -mhSeconds 2 -mhGfx ultra");
+                Assert.Equal(3, r.exitCode);
+                Assert.DoesNotContain("sem URP Asset", r.log);
+                Assert.Contains("start stack=1:UICamera ui=Overlay: 1 hdr=true msaa=4 depth=false", r.log);
+                // Classic puts back what the asset held before the first apply; the depth flag is Lua's.
+                Assert.Contains("classic stack=1:UICamera ui=Overlay: 1 hdr=true msaa=1 depth=true", r.log);
+                Assert.Equal(2, CountOf(r.log, "classic stack=1:UICamera"));
+            }
+            finally
+            {
+                File.Delete(prefs);
+            }
+        }
+
         static int CountOf(string text, string part)
         {
             int n = 0;

@@ -1,6 +1,6 @@
-// Stand-in for the Unity player (not the engine): the program's start. It runs the
-// [RuntimeInitializeOnLoadMethod] methods, makes the first scene (a root GameObject carrying
-// MinoNoBoot), runs frames at Application.targetFrameRate until Application.Quit(code) and exits
+// Stand-in for the Unity player (not the engine): the program's start. With a URP asset as the
+// render pipeline it runs the [RuntimeInitializeOnLoadMethod] methods, makes the first scene (a
+// root GameObject carrying MinoNoBoot), runs frames at Application.targetFrameRate until Application.Quit(code) and exits
 // with that code.
 using System;
 using System.Diagnostics;
@@ -15,6 +15,12 @@ namespace UnityPlayer
         public static int Main(string[] args)
         {
             Assembly game = typeof(MinoNo.Boot.MinoNoBoot).Assembly;
+            // As the game's project settings have it, URP is the render pipeline; its stand-in types live in the
+            // UnityEngine stand-in, so the package's assembly name resolves to that.
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
+                new AssemblyName(e.Name).Name == "Unity.RenderPipelines.Universal.Runtime" ? typeof(Camera).Assembly : null;
+            UnityEngine.Rendering.GraphicsSettings.defaultRenderPipeline =
+                ScriptableObject.CreateInstance<UnityEngine.Rendering.Universal.UniversalRenderPipelineAsset>();
             RunInitializers(game, RuntimeInitializeLoadType.BeforeSceneLoad);
             new GameObject("Main").AddComponent<MinoNo.Boot.MinoNoBoot>();
             RunInitializers(game, RuntimeInitializeLoadType.AfterSceneLoad);
