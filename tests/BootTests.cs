@@ -131,6 +131,24 @@ CS.Main.instance.updateWithTime = function() if not asked then asked = true CS.M
             }
         }
 
+        [Fact]
+        public void QuitRunsMainOnDestroyAndTheRoleHeadReleaseHookOnce()
+        {
+            string bundles = PlayerProcess.Bundles(new Dictionary<string, string>
+            {
+                ["Main.lua"] = @"
+local log = CS.MinoNo.Boot.BootLog.Write
+CS.Main.instance.onDestroy = function() log('lua', 'onDestroy ran') end
+CS.Framework.CSLifeTimeController.roleHeadRelease = function() log('lua', 'roleHeadRelease ran') end
+CS.Main.instance.updateWithTime = function() CS.UnityEngine.Application.Quit(0) end
+",
+            });
+            var r = PlayerProcess.Run("-mhBundles \"" + bundles + "\" -mhSeconds 5");
+            Assert.Equal(0, r.exitCode);
+            Assert.Equal(1, CountOf(r.log, "onDestroy ran"));
+            Assert.Equal(1, CountOf(r.log, "roleHeadRelease ran"));
+        }
+
         static int CountOf(string text, string part)
         {
             int n = 0;

@@ -54,7 +54,7 @@ namespace Tests
             m_Streaming = Path.Combine(m_Dir, "StreamingAssets");
             Zip(Path.Combine(m_Streaming, "Bundles", "Bundles"), new Dictionary<string, string>
             {
-                ["assetbundlemanifest"] = "prefabs/hero.u3d: textures.u3d\ntextures.u3d:\nscenes/town.u3d:\n",
+                ["assetbundlemanifest"] = "prefabs/hero.u3d: textures.u3d\ntextures.u3d:\nscenes/town.u3d:\nfx/body.u3d:\n",
             });
             Zip(Path.Combine(m_Streaming, "Bundles", "prefabs", "hero.u3d"), new Dictionary<string, string> { ["hero.prefab"] = "" });
             Zip(Path.Combine(m_Streaming, "Bundles", "textures.u3d"), new Dictionary<string, string> { ["skin.txt"] = "skin" });
@@ -155,6 +155,21 @@ namespace Tests
             var missing = ResourceManager.LoadAsset("prefabs/hero/nobody.prefab", typeof(GameObject));
             Assert.True(missing.isError);
             Assert.Equal(ResourceErrors.ASSET_NOT_EXIST, missing.error);
+        }
+
+        [Fact]
+        public void LoadAsset_SameNameInOneBundleGivesTheAssetOfTheAskedType()
+        {
+            Zip(Path.Combine(m_Streaming, "Bundles", "fx", "body.u3d"), new Dictionary<string, string>
+            {
+                ["body.mat"] = "MinoNo/Body",
+                ["body.shader"] = "Shader \"MinoNo/Body\"\n",
+            });
+            Start();
+            var material = ResourceManager.LoadAsset("fx/body.mat", typeof(Material));
+            var shader = ResourceManager.LoadAsset("fx/body.shader", typeof(Shader));
+            Assert.Equal("body", Assert.IsType<Material>(material.asset).name);
+            Assert.Equal("MinoNo/Body", Assert.IsType<Shader>(shader.asset).name);
         }
 
         [Fact]

@@ -122,6 +122,11 @@ public class Main : MonoCallback
     {
         audio.LateUpdate();
     }
+    protected override void OnDestroy()
+    {
+        CSLifeTimeController.Instance.OnDestory();
+        base.OnDestroy();
+    }
 
     public static void TestNewFunc(bool flag)
     {

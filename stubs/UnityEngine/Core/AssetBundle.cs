@@ -190,7 +190,8 @@ namespace UnityEngine
 
         // Assets
 
-        Entry Find(string name)
+        // With a type, the first entry of that name whose asset fits the type wins, as in Unity; else the first of that name.
+        Entry Find(string name, Type type = null)
         {
             if (string.IsNullOrEmpty(name)) return null;
             name = name.Replace('\\', '/');
@@ -198,10 +199,12 @@ namespace UnityEngine
             string dir = Path.GetDirectoryName(name)?.Replace('\\', '/');
             string pathNoExt = string.IsNullOrEmpty(dir) ? noExt : dir + "/" + noExt;
             bool Eq(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
-            foreach (var e in m_Entries) if (Eq(e.path, name) || Eq(e.file, name)) return e;
-            foreach (var e in m_Entries) if (Eq(e.pathNoExt, name) || Eq(e.nameNoExt, name)) return e;
-            foreach (var e in m_Entries) if (Eq(e.pathNoExt, pathNoExt) || Eq(e.nameNoExt, pathNoExt)) return e;
-            return null;
+            Entry first = null;
+            bool Fits(Entry e) { first = first ?? e; return type == null || Load(e, type) != null; }
+            foreach (var e in m_Entries) if ((Eq(e.path, name) || Eq(e.file, name)) && Fits(e)) return e;
+            foreach (var e in m_Entries) if ((Eq(e.pathNoExt, name) || Eq(e.nameNoExt, name)) && Fits(e)) return e;
+            foreach (var e in m_Entries) if ((Eq(e.pathNoExt, pathNoExt) || Eq(e.nameNoExt, pathNoExt)) && Fits(e)) return e;
+            return first;
         }
 
         Object Natural(Entry e)
@@ -238,14 +241,14 @@ namespace UnityEngine
         }
 
         public Object LoadAsset(string name) => Load(Find(name), typeof(Object));
-        public Object LoadAsset(string name, Type type) => Load(Find(name), type);
-        public T LoadAsset<T>(string name) where T : Object => Load(Find(name), typeof(T)) as T;
+        public Object LoadAsset(string name, Type type) => Load(Find(name, type), type);
+        public T LoadAsset<T>(string name) where T : Object => Load(Find(name, typeof(T)), typeof(T)) as T;
 
         public AssetBundleRequest LoadAssetAsync(string name) => LoadAssetAsync(name, typeof(Object));
         public AssetBundleRequest LoadAssetAsync<T>(string name) => LoadAssetAsync(name, typeof(T));
         public AssetBundleRequest LoadAssetAsync(string name, Type type)
         {
-            var o = Load(Find(name), type);
+            var o = Load(Find(name, type), type);
             var r = new AssetBundleRequest { allAssets = o ? new[] { o } : new Object[0] };
             r.SetDone();
             return r;

@@ -319,6 +319,7 @@ namespace MinoNo.Boot
         void OnApplicationFocus(bool focus) { if (m_Main != null) m_Main.HostOnApplicationFocus(focus); }
         void OnApplicationPause(bool pause) { if (m_Main != null) m_Main.HostOnApplicationPause(pause); }
         void OnApplicationQuit() { if (m_Main != null) m_Main.HostOnApplicationQuit(); }
+        void OnDestroy() { if (m_Main != null) m_Main.HostOnDestroy(); }
 
         // Shader.Find do Lua passa primeiro pelo ShaderSwap
         private static void InstallShaderFindHook(LuaEnv env)
