@@ -227,10 +227,15 @@ namespace Tests
         // A ResourceAsset in HotUpdate mode started over the installed files only (local = install version).
         ConfigResPlatform StartInstalled(string bundlesTxt)
         {
-            var platform = new ConfigResPlatform { resUpdateUrl = "http://127.0.0.1:1/res/", sdkDevelopApk = false };
-            LotBSeams.platform = platform;
             Write(Path.Combine(m_Streaming, "Bundles", "Bundles"), Zip(new Dictionary<string, string> { ["assetbundlemanifest"] = "" }));
             Write(Path.Combine(m_Streaming, "bundles.txt"), bundlesTxt);
+            return Start(new ConfigResPlatform { resUpdateUrl = "http://127.0.0.1:1/res/", sdkDevelopApk = false });
+        }
+
+        // Main.Start's resource Init with this platform's update server.
+        ConfigResPlatform Start(ConfigResPlatform platform)
+        {
+            LotBSeams.platform = platform;
             var resource = new ResourceAsset();
             resource.Awake();
             resource.downloadConfig.serverUrl = platform.resUpdateUrl;
@@ -272,20 +277,12 @@ namespace Tests
             Write(ServerFile("131/Bundles/lua.u3d"), lua131);
             Write(ServerFile("131/Bundles/Bundles.v131"), manifest);
             Write(ServerFile("131/bundles.txt"), "lua.u3d:131:" + lua131.Length + ":0\nBundles.v131:131:" + manifest.Length + ":0\n");
-            var platform = new ConfigResPlatform
+            var platform = Start(new ConfigResPlatform
             {
                 resUpdateUrl = "http://127.0.0.1:" + m_Edge.port + "/__host/" + Host + "/" + ResDir,
                 localResVersion = "1.1.130.0",
                 sdkDevelopApk = false,
-            };
-            LotBSeams.platform = platform;
-            var resource = new ResourceAsset();
-            resource.Awake();
-            resource.downloadConfig.serverUrl = platform.resUpdateUrl;
-            MainShim.resource = resource;
-            bool started = false;
-            resource.Init(() => started = true);
-            Frames.Until(() => started);
+            });
 
             var messages = new List<HotUpdateManager.Message>();
             ResourceManager.HotUpdate(messages.Add);
