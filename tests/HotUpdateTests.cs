@@ -442,5 +442,66 @@ namespace Tests
             Assert.Equal(new object[] { 4, 11, 2 }, new object[] { again.GetInfo("lua.u3d").version, again.GetInfo("lua.u3d").size, again.GetInfo("lua.u3d").package });
             Assert.Equal("Bundles/ui/icons.u3d", icons.GetLocalPath());
         }
+
+        [Fact]
+        public void Download_MissingOnTheServerEndsInErrorAfterItsTries()
+        {
+            DownloadSetup();
+            DownloadRequest request = BundlesFile.Download(new Bundles.Info { path = "gone.u3d", version = 130, size = 500 }, 0, 2);
+            Frames.Until(() => request.isDone);
+
+            Assert.True(request.isError);
+            Assert.Equal(2, Seen().Count);
+        }
+
+        [Fact]
+        public void DoDownloadPackage_AFileThatFailsLeavesThePackageUnmarked()
+        {
+            DownloadSetup();
+            var gone = new Bundles.Info { path = "gone.u3d", version = 130, size = 500, package = 2 };
+            HotUpdatePorcessMgr.localBundles.infos.Add(gone.path, gone);
+            // Already queued with one try, so the package's request for it ends in error.
+            BundlesFile.Download(gone, 0, 1);
+
+            var messages = new List<HotUpdateManager.Message>();
+            DownLoadProcess.DoDownloadPackage(2, null, messages.Add);
+            Frames.Until(() => messages.Count > 0);
+
+            Assert.Equal(new[] { HotUpdateManager.Message.CheckVersionFailed }, messages);
+            Assert.False(DownLoadProcess.IsPackageDownloaded(2));
+        }
+
+        [Fact]
+        public void HotUpdate_RetryAfterAFailedStepGoesOnToFinish()
+        {
+            Write(Path.Combine(m_Streaming, "Bundles", "Bundles"), Zip(new Dictionary<string, string> { ["assetbundlemanifest"] = "" }));
+            Write(Path.Combine(m_Streaming, "bundles.txt"), "");
+            var platform = Start(new ConfigResPlatform { resUpdateUrl = "http://127.0.0.1:" + m_Edge.port + "/__host/" + Host + "/" + ResDir, sdkDevelopApk = false });
+            var messages = new List<HotUpdateManager.Message>();
+            ResourceManager.HotUpdate(messages.Add);
+            MethodInfo retry = typeof(HotUpdatePorcessMgr).GetMethod("Retry", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            // The version check, then the bundle list, fail while their files are missing, and each Retry goes on.
+            Frames.Until(() => messages.Contains(HotUpdateManager.Message.CheckVersionFailed));
+            Write(ServerFile("ServerVersions.txt"), "-1:1.1.130.0\n");
+            messages.Clear();
+            retry.Invoke(HotUpdatePorcessMgr.GetInstance(), null);
+            Frames.Until(() => messages.Contains(HotUpdateManager.Message.CheckVersionFailed));
+            Write(ServerFile("130/bundles.txt"), "");
+            retry.Invoke(HotUpdatePorcessMgr.GetInstance(), null);
+            Frames.Until(() => messages.Contains(HotUpdateManager.Message.Finish));
+
+            Assert.Equal(new[] { "1.1.130" }, platform.resUpdateSuccess);
+        }
+
+        [Fact]
+        public void SaveText_AShorterTextReplacesTheWholeFile()
+        {
+            string path = Path.Combine(m_Persistent, "version.txt");
+            FileEx.SaveText(path, "1.1.130.12");
+            FileEx.SaveText(path, "1.1.131.0");
+
+            Assert.Equal("1.1.131.0", File.ReadAllText(path));
+        }
     }
 }

@@ -457,5 +457,32 @@ namespace Tests
             Assert.Equal("saved", File.ReadAllText(Path.Combine(m_Dir, "persistent", "saves", "slot1.txt")));
             Assert.Equal("saved", PersistantDataFile.LoadText("saves/slot1.txt", Encoding.UTF8));
         }
+
+        [Fact]
+        public void LoadFromFileAsync_BundleOfAFailedDependencyIsUnloadedAndLoadsLater()
+        {
+            string textures = Path.Combine(m_Streaming, "Bundles", "textures.u3d");
+            File.Delete(textures);
+            Start();
+            BundleTask.loadFromFileAsync = true;
+            try
+            {
+                var failed = BundleManager.Load("prefabs/hero.u3d", true);
+                Frames.Until(() => failed.isDone);
+                Assert.True(failed.isError);
+                failed.Dispose();
+                Frames.Run(2);
+
+                Zip(textures, new Dictionary<string, string> { ["skin.txt"] = "skin" });
+                var request = BundleManager.Load("prefabs/hero.u3d", true);
+                Frames.Until(() => request.isDone);
+                Assert.False(request.isError, request.error);
+                request.Dispose();
+            }
+            finally
+            {
+                BundleTask.loadFromFileAsync = false;
+            }
+        }
     }
 }

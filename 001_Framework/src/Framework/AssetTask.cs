@@ -81,6 +81,11 @@ namespace Framework
                 return;
             }
             var bundle = (bundleRequest.task.res as AssetBundle);
+            if (bundle == null)
+            {
+                SetError("bundle is null");
+                return;
+            }
             // The override is asked only after the bundle has loaded, so the bundle request is
             // held even when the override supplies the asset.
             var lotbOverride = LotBSeams.assetLoadOverride != null ? LotBSeams.assetLoadOverride(path, type) : null;

@@ -217,6 +217,9 @@ namespace Framework
 
             if (bundleRequest != null)
             {
+                // A read left by a failed dependency or by a stopped load still holds its bundle.
+                if (bundleRequest.assetBundle != null)
+                    bundleRequest.assetBundle.Unload(unloadAll);
                 bundleRequest = null;
             }
 

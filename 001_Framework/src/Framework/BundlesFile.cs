@@ -139,6 +139,10 @@ namespace Framework
                 if (downloadTask.priority != priority)
                 {
                     downloadTask.priority = priority;
+                    // Queued again at its new place, so the list stays in priority order.
+                    downloadTaskes.Remove(downloadTask);
+                    m_DownloadTaskMap.Remove(downloadTask.path);
+                    InsertTask(downloadTask);
                 }
             }
             else

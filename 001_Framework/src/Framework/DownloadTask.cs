@@ -144,7 +144,7 @@ namespace Framework
                         webRequest.downloadHandler = new DownloadHandlerStream(webRequest, fs, m_Info.size, currentSize, OnReceiveData);
                         webRequest.SetRequestHeader("Range", $"bytes={currentSize}-");
                         yield return WaitForDownload();
-                        if (webRequest == null || currentSize < (m_Info?.size ?? 0) || m_IsPaused)
+                        if (webRequest == null || (currentSize < (m_Info?.size ?? 0) && !webRequest.isNetworkError && !webRequest.isHttpError) || m_IsPaused)
                         {
                             continue;
                         }

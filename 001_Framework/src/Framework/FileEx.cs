@@ -144,7 +144,7 @@ namespace Framework
                     SaveWithText(fs, text);
                     return;
                 }
-                using (FileStream fs2 = File.OpenWrite(path))
+                using (FileStream fs2 = File.Open(path, FileMode.Truncate))
                 {
                     SaveWithText(fs2, text);
                 }

@@ -231,8 +231,10 @@ namespace Framework
         {
             Debug.Log("CompareProcess-----------------------");
             // Cleared before the coroutine starts, so the manager cannot advance past this node
-            // while Check is still waiting on the network.
+            // while Check is still waiting on the network, nor stay stopped by a failed check
+            // that Retry runs again.
             m_isDone = false;
+            m_shouldbreak = false;
             //先去web服务器上拉个文件ServerVersions.txt看看版本号是多少
             HotUpdatePorcessMgr.SendMessage(HotUpdateManager.Message.CheckVersion);
 
@@ -409,6 +411,7 @@ namespace Framework
         {
             Debug.Log("DownLoadProcess-------------------");
             m_isDone = false;
+            m_shouldbreak = false;
 
             MainShim.StartCoroutine(Download());
         }
@@ -534,7 +537,12 @@ namespace Framework
                 yield return DonwloadBundlesPackage(infosPart, -1);
             }
             // Set after every batch has ended. DonwloadBundlesPackage waits only on isDone, so a
-            // request that ended in error still counts as finished.
+            // request that ended in error is found here by its file's size and fails the package.
+            if (infos.Exists(info => FileEx.GetSize(PersistantDataFile.dir + info.GetLocalPath()) != info.size))
+            {
+                sendMessage?.Invoke(HotUpdateManager.Message.CheckVersionFailed);
+                yield break;
+            }
             SetPackageDownloaded(package);
             sendMessage?.Invoke(HotUpdateManager.Message.DownloadFinish);
         }
