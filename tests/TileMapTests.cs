@@ -1007,4 +1007,93 @@ public class TileMapTests : IDisposable
         Frame();
         Assert.Null(NavMeshPathFinding.Instance);
     }
+
+    // ---- guide points at the map's edge and after a move; four-direction movement ----
+
+    static string[] OpenMap(int w, int h)
+    {
+        var rows = new string[h];
+        Array.Fill(rows, new string('.', w));
+        return rows;
+    }
+
+    [Fact]
+    public void GuidePoints_StayOnAMapWhoseWidthIsNoMultipleOf11()
+    {
+        // 25 tiles wide: the third guide cell holds only the last 3 columns.
+        var bytes = MapBytes(OpenMap(25, 11));
+        var data = NewTiles(bytes);
+        data.GenerateGuidePoints();
+        ServeMap("edge", bytes);
+        var standalone = new TileDataSearchPaht("edge");
+
+        foreach (var gp in new[] { data.GetGuidePoint(2, 0), standalone.GetGuidePoint(2, 0) })
+            Assert.InRange(gp.x, 22, 24);
+        Assert.InRange(data.GetGuidePoint(1, 0).distances[(int)Direction8.Right], 1f, 9999f);
+        Assert.InRange(standalone.GetGuidePoint(1, 0).distances[(int)Direction8.Right], 1f, 9999f);
+    }
+
+    [Fact]
+    public void SceneTileData_SearchFromTheOldTileOfAMovedGuidePointStartsThere()
+    {
+        var data = NewTiles(MapBytes(OpenMap(132, 11)));
+        data.GenerateGuidePoints();
+        var gp = data.GetGuidePoint(0, 0);
+        Assert.Equal(new Vector2Int(5, 5), new Vector2Int(gp.x, gp.y));
+        // A wall across the first cell above row 5 moves its guide point into the larger part.
+        for (int x = 0; x < 11; x++)
+            data.AddTileType(x, 6, Wall);
+        data.AdjustGuidePointPos(5, 5);
+        Assert.InRange(gp.y, 0, 4);
+
+        var path = new List<int>();
+        var guide = new List<int>();
+        Assert.True(data.SearchTilePath(5, 5, 120, 5, 0, path, guide));
+        var tiles = Pairs(path);
+        Assert.Equal(new Vector2Int(5, 5), tiles[0]);
+        Assert.Equal(new Vector2Int(120, 5), tiles[tiles.Count - 1]);
+        AssertWalkable(data.IsBlock, tiles);
+    }
+
+    [Fact]
+    public void TileDataSearchPaht_FourDirectionGuideRouteKeepsOnlyItsTurns()
+    {
+        var bytes = MapBytes(BigMap());
+        var data = NewTiles(bytes);
+        data.GenerateGuidePoints();
+        ServeMap("big", bytes);
+        var standalone = new TileDataSearchPaht("big");
+        var expected = new List<int>();
+        var guide = new List<int>();
+        SceneTileData.direction8Move = false;
+        try
+        {
+            Assert.True(data.SearchTilePath(2, 3, 128, 29, 0, expected, guide));
+            Assert.True(standalone.SearchPath(new Vector2Int(2, 3), new Vector2Int(128, 29), 0, out Vector2Int[] path, out _));
+            Assert.Equal(Pairs(expected), path);
+            Assert.True(path.Length < 20);
+        }
+        finally
+        {
+            SceneTileData.direction8Move = true;
+        }
+    }
+
+    [Fact]
+    public void TileDataSearchPaht_FourDirectionBesideABlockedTargetHasNothingToWalk()
+    {
+        ServeMap("wall", MapBytes(WallMap));
+        var standalone = new TileDataSearchPaht("wall");
+        SceneTileData.direction8Move = false;
+        try
+        {
+            // (3,1) is wall and (2,2) touches it diagonally: already there.
+            Assert.True(standalone.SearchPath(new Vector2Int(2, 2), new Vector2Int(3, 1), 0, out Vector2Int[] path, out _));
+            Assert.Null(path);
+        }
+        finally
+        {
+            SceneTileData.direction8Move = true;
+        }
+    }
 }

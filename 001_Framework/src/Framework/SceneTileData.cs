@@ -240,7 +240,7 @@ namespace Framework
 
         public void TileDataLocalLoadCallBack(string mapPath)
         {
-            System.IO.Stream stream = new System.IO.FileStream(mapPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
+            using System.IO.Stream stream = new System.IO.FileStream(mapPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None);
             byte[] bytes = new byte[stream.Length];
             stream.Read(bytes, 0, bytes.Length);
             stream.Close();
@@ -823,7 +823,7 @@ namespace Framework
             {
                 return false;
             }
-            if (IsBlock(tile.x, tile.y))
+            if (IsBlock(tile.x, tile.y) || !CheckRange(tile.x, tile.y))
             {
                 return false;
             }
@@ -835,8 +835,8 @@ namespace Framework
             for (int i = 0; i < (int)Direction8.Max; ++i)
             {
                 // This is a recursive 8-way flood fill. A neighbour that is blocked, outside the
-                // cell or already collected adds nothing. Depth can reach the 121 tiles of one
-                // cell.
+                // cell or the map, or already collected adds nothing. Depth can reach the 121
+                // tiles of one cell.
                 GetArrivableTiles(gx, gy, tile + Direction8Utility.GetDirectionOffset((Direction8)i), tiles);
             }
             return true;
@@ -874,6 +874,8 @@ namespace Framework
             }
             gp.x = gpx;
             gp.y = gpy;
+            m_GuidePointTiles = null;
+            InitGuidePointTiles();
             LinkGuideNeighbors(gp, gx, gy);
         }
 

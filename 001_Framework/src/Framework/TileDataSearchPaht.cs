@@ -28,7 +28,7 @@ namespace Framework
         public static int maxSearchTileStep = 1000; // 最大搜索步
         /// <summary>
         /// The map starts as an empty 1x1 map. If the data is empty or too short it stays that way,
-        /// and GenerateGuidePoints then gives guideWidth 0, which turns guide routing off.
+        /// and GenerateGuidePoints then gives it a single guide cell.
         /// </summary>
         public TileDataSearchPaht(string mapPath)
         {
@@ -196,7 +196,7 @@ namespace Framework
         // 是否启用导航数据
         public  bool IsGuideDataEnabled()
         {
-            // Stays 0 until GenerateGuidePoints runs, and also for maps narrower than 11 tiles.
+            // Stays 0 until GenerateGuidePoints runs.
             return guideWidth > 0;
         }
         // 初始化导航点
@@ -222,13 +222,13 @@ namespace Framework
         {
             int num = this.width / 11;
             int num2 = this.height / 11;
-            // The rounding test is on the column count itself. Width 100 gives 9 and then 10
-            // columns. Width 121 gives 11, which gets no extra column.
-            if (num % 11 != 0)
+            // The grid rounds up. Width 100 gives 9 and then 10 columns. Width 121 gives 11, which
+            // gets no extra column.
+            if (this.width % 11 != 0)
             {
                 num++;
             }
-            if (num2 % 11 != 0)
+            if (this.height % 11 != 0)
             {
                 num2++;
             }
@@ -391,8 +391,8 @@ namespace Framework
 
          /// <summary>
          /// This is a recursive 8-way flood fill kept inside one 11x11 cell, so it collects at most
-         /// 121 tiles. It returns false when the tile is blocked, outside the cell or already
-         /// collected.
+         /// 121 tiles. It returns false when the tile is blocked, outside the cell or the map, or
+         /// already collected.
          /// </summary>
          private bool GetArrivableTiles(int gx, int gy, Vector2Int tile, List<Vector2Int> tiles)
         {
@@ -406,7 +406,7 @@ namespace Framework
             {
                 return false;
             }
-            if (this.IsBlock(tile.x, tile.y))
+            if (this.IsBlock(tile.x, tile.y) || !this.CheckRange(tile.x, tile.y))
             {
                 return false;
             }
@@ -684,7 +684,7 @@ namespace Framework
             bool result2 = TrimPath(ref path, end, stopRange);
             if (!SceneTileData.direction8Move)
             {
-                this.OptimizeTurnPoint(TileDataSearchPaht.tempPath);
+                this.OptimizeTurnPoint(ref path);
             }
             return result2;
         }
@@ -958,7 +958,12 @@ namespace Framework
         }
         private void OptimizeTurnPoint(ref Vector2Int[] path)
         {
-            // This fills the shared tempPath buffer and overwrites whatever it held.
+            // This fills the shared tempPath buffer and overwrites whatever it held. A null path
+            // (nothing to walk) stays null.
+            if (path == null)
+            {
+                return;
+            }
             TileDataSearchPaht.tempPath.Clear();
             TileDataSearchPaht.tempPath.AddRange(path);
             this.OptimizeTurnPoint(TileDataSearchPaht.tempPath);
