@@ -380,9 +380,9 @@ function area.leave(t, a) area.log = area.log .. 'leave ' .. a .. ';' end");
             Assert.All(draws, d => Assert.Same(near, d.mesh));
             var flower = Assert.Single(draws, d => d.material == flowers);
             Assert.Equal(1, flower.count);
-            Assert.True((flower.matrices[0].GetPosition() - new Vector3(20, 0.6f * 2f + 0.5f, 21)).magnitude < 1e-4f);
+            Assert.True((flower.matrices[0].GetPosition() - new Vector3(20, 0.2f * 2f + 0.5f, 21)).magnitude < 1e-4f);
             var cell = Array.Find(meadowDraws[0].matrices, m => m.GetPosition().x == 5 && m.GetPosition().z == 7);
-            Assert.Equal(((7 + 7) % 5) / 5f * 2f + 0.5f, cell.GetPosition().y, 4);
+            Assert.Equal(((5 + 7) % 5) / 5f * 2f + 0.5f, cell.GetPosition().y, 4);
 
             // One block east: the ring's east column lies past the map and holds nothing.
             playerGo.transform.position = new Vector3(40, 0, 24);
@@ -395,6 +395,120 @@ function area.leave(t, a) area.log = area.log .. 'leave ' .. a .. ';' end");
             UnityEngine.Object.Destroy(playerGo);
             Frames.Run(1);
             Assert.Null(CSMainPlayerAction.Instance.mainPlayerTrans);
+        }
+
+        [Fact]
+        public void Streaming_RefreshesAtOnceWhenTheDetectorJumpsFarAlongOneAxis()
+        {
+            var player = new GameObject("player").transform;
+            player.position = new Vector3(8, 0, 8);
+            var pool = Pool(1, "near", "far");
+            Streaming(Asset<SceneLoadHungry>(("m_MaxRefreshTime", 100f)), player, new[] { Info(1, 1, new Vector3(8, 0, 8), Vector3.zero, Vector3.one), Info(1, 2, new Vector3(88, 0, 8), Vector3.zero, Vector3.one) }, pool);
+            Frames.Run(2);
+            AssertShown(pool.list[0], new Vector3(8, 0, 8), Vector3.zero, Vector3.one);
+            player.position = new Vector3(88, 0, 8);   // five cells east in one frame
+            Frames.Run(1);
+            AssertShown(pool.list[1], new Vector3(88, 0, 8), Vector3.zero, Vector3.one);
+        }
+
+        // A map 32 cells long on x and 3 on z: the cells around the detector follow the map's own
+        // counts, near the far end on x and at the last cell on z.
+        [Fact]
+        public void Streaming_ShowsTheCellsAroundTheDetectorOnAMapOfOtherCellCounts()
+        {
+            var player = new GameObject("player").transform;
+            player.position = new Vector3(328, 0, 8);
+            var pool = Pool(1, "a", "b");
+            var example = Streaming(ScriptableObject.CreateInstance<SceneLoadHungry>(), player, new[] { Info(1, 1, new Vector3(328, 0, 8), Vector3.zero, Vector3.one), Info(1, 2, new Vector3(24, 0, 8), Vector3.zero, Vector3.one) }, pool);
+            example.data.mapSize = new Vector2Int(512, 48);
+            Frames.Run(2);
+            Assert.NotNull(example.FindSceneObjectById(1));   // cell (20,0)
+            Assert.Null(example.FindSceneObjectById(2));
+            player.position = new Vector3(8, 0, 40);           // cell (0,2): cell (1,0) lies two rows away
+            Frames.Run(2);
+            Assert.Null(example.FindSceneObjectById(2));
+        }
+
+        [Fact]
+        public void AsyncLoader_ShowsAgainAfterItsSceneWentAwayMidTask()
+        {
+            var loader = Asset<SceneLoadHungry>(("m_Asyn", true));
+            var infos = new[] { Info(1, 1, new Vector3(8, 0, 8), Vector3.zero, Vector3.one), Info(1, 2, new Vector3(9, 0, 8), Vector3.zero, Vector3.one), Info(1, 3, new Vector3(10, 0, 8), Vector3.zero, Vector3.one) };
+            var player = new GameObject("player").transform;
+            player.position = new Vector3(8, 0, 8);
+            var first = Streaming(loader, player, infos, Pool(1, "a", "b", "c"));
+            Frames.Run(1);   // one show a frame: the task waits with objects still queued
+            UnityEngine.Object.Destroy(first.gameObject);
+            Frames.Run(1);
+
+            var pool = Pool(1, "d", "e", "f");
+            Streaming(loader, player, infos, pool);
+            Frames.Run(5);
+            Assert.All(pool.list, go => Assert.True(go.activeSelf, go.name + " is hidden"));
+        }
+
+        [Fact]
+        public void SceneArea_RectStartingAtAnotherCornerHoldsItsInside()
+        {
+            var go = new GameObject("rect");
+            go.SetActive(false);
+            go.transform.position = new Vector3(10, 0, 0);
+            var area = go.AddComponent<SceneArea>();
+            area.points = new[] { new Vector2(2, 2), new Vector2(2, -2), new Vector2(-2, -2), new Vector2(-2, 2) };
+            go.SetActive(true);
+            Assert.True(area.Contains(new Vector3(11, 0, 1)));
+            Assert.True(area.Contains(new Vector3(8, 0, -2)));
+            Assert.False(area.Contains(new Vector3(13, 0, 0)));
+        }
+
+        [Fact]
+        public void Lightning_WithNoFlashObjectsRunsWithoutErrors()
+        {
+            var errors = new List<string>();
+            Application.logMessageReceived += (m, s, t) => { if (t == LogType.Exception) errors.Add(m); };
+            var player = new GameObject("player");
+            CSMainPlayerAction.Instance.Update(player.transform);
+            try
+            {
+                var effect = new GameObject("lightning").AddComponent<SceneLighteningEffect>();
+                effect.randomObject = new GameObject[0];
+                effect.randomTime = new Vector2(0.001f, 0.001f);
+                Frames.Run(5);
+                Assert.Empty(errors);
+            }
+            finally
+            {
+                CSMainPlayerAction.Instance.OnDestroy();
+            }
+        }
+
+        [Fact]
+        public void Grass_DrawsAgainWhenReEnabledInTheSameBlock()
+        {
+            var data = Asset<GrassData>(
+                ("mapSize", new Vector2Int(16, 16)),
+                ("blockSize", new Vector2Int(16, 16)),
+                ("heightMapConfig", Asset<HeightMapData>(("heightMap", Fill(16, (x, y) => 0f)))),
+                ("meshConfigs", new[] { new GrassData.GrassMeshConfig { mesh = new Mesh() } }),
+                ("UVoffset", new[] { 0f }),
+                ("widthPool", new[] { new GrassData.WidthRandomConfig { width = 1, weight = 1 } }),
+                ("passConfigs", new[] { new GrassData.GrassPassConfig { mat = new Material(Shader.Find("Sprites/Default")), passMap = Fill(16, (x, y) => 1f) } }));
+            var go = new GameObject("grass");
+            go.SetActive(false);
+            var grass = go.AddComponent<GrassSceneData>();
+            grass.GrassDataInfo = data;
+            go.SetActive(true);
+            int drawn = 0;
+            Graphics.onRenderMeshInstanced = (p, mesh, m, count, start) => drawn += count;
+            Frames.Run(1);
+            Assert.Equal(256, drawn);
+
+            grass.enabled = false;
+            Frames.Run(1);
+            grass.enabled = true;
+            drawn = 0;
+            Frames.Run(1);
+            Assert.Equal(256, drawn);
         }
     }
 }

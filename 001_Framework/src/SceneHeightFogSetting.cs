@@ -27,8 +27,9 @@ public class SceneHeightFogSetting : MonoBehaviour
 
     private void OnValidate()
     {
-        // Runs on inspector edits in the editor, so fog changes show at once.
-        InitGloabalVariables();
+        // Runs on inspector edits in the editor, so fog changes show at once; it can run before
+        // OnEnable, which resolves the property ids first.
+        OnEnable();
     }
 
     public void InitGloabalVariables()

@@ -64,7 +64,7 @@ namespace DynamicScene
             {
                 var delta = oldPos - dector.Position;
                 oldPos = dector.Position;
-                return System.Math.Abs(System.Math.Max(delta.x, delta.z)) > data.viewCellSize.x;
+                return System.Math.Max(System.Math.Abs(delta.x), System.Math.Abs(delta.z)) > data.viewCellSize.x;
             }
             return false;
         }

@@ -136,7 +136,7 @@ namespace DynamicScene
             }
             Blcok2FromWorldPos(detector.Position.x, detector.Position.z, out BlockX, out BlockY);
             uint blockIndex = BlockNumber(BlockX, BlockY);
-            // Indices are clamped to 0..15. At a grid edge two offsets clamp to the same cell,
+            // Indices are clamped to the grid. At a grid edge two offsets clamp to the same cell,
             // e.g. BlockX 0 with -1 and 0, so that cell's objects reach handle twice.
             for (int x = 0; x < 3; x++)
             {
@@ -144,10 +144,10 @@ namespace DynamicScene
                 {
                     int blockX = (_ShowBlockIndexCalcInts[x] + BlockX);
                     if (blockX < 0) blockX = 0;
-                    if (blockX > 15) blockX = 15;
+                    if (blockX > m_Rows - 1) blockX = m_Rows - 1;
                     int blockY = (_ShowBlockIndexCalcInts[y] + BlockY);
                     if (blockY < 0) blockY = 0;
-                    if (blockY > 15) blockY = 15;
+                    if (blockY > m_Cols - 1) blockY = m_Cols - 1;
                     uint morton = BlockNumber(blockX, blockY);
                     if (m_Nodes.ContainsKey(morton) && m_Nodes[morton] != null)
                         m_Nodes[morton].Trigger(handle, morton);

@@ -111,6 +111,7 @@ namespace DynamicScene
             m_Tree = null;
             m_TriggerHandle = null;
             m_IsInitialized = false;
+            m_IsTaskRunning = false;
             m_ProcessTaskQueue = null;
             m_LoadedObjectLinkedList = null;
             m_OldRefreshPosition = Vector3.zero;
@@ -334,7 +335,7 @@ namespace DynamicScene
         {
             if (m_ProcessTaskQueue == null) yield return 0;
             m_IsTaskRunning = true;
-            while (m_ProcessTaskQueue.Count > 0)
+            while (m_ProcessTaskQueue != null && m_ProcessTaskQueue.Count > 0)
             {
                 SceneObject data = m_ProcessTaskQueue.Dequeue();
                 if (data != null)

@@ -21,9 +21,8 @@ namespace DynamicTerrain
         /// <summary>获取高度</summary>
         public float GetHeight(int coordX, int coordY)
         {
-            // The x lookup is offset by two texels while y is not; GetPixel needs a readable
-            // texture.
-            return heightMap.GetPixel(coordX + 2, coordY).r * heightScale + heightOffset;
+            // GetPixel needs a readable texture.
+            return heightMap.GetPixel(coordX, coordY).r * heightScale + heightOffset;
         }
     }
 }

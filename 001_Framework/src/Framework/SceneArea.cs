@@ -77,7 +77,7 @@ namespace Framework
         {
             var ps = points;
             // A rect is 4 points with edges along the axes, in order: p0 and p1 share x, p0 and p3
-            // share y. PointInRect then treats p0 as the min corner and p2 as the max corner.
+            // share y. PointInRect then tests between the opposite corners p0 and p2.
             m_IsRect = ps != null && ps.Length == 4
                 && ps[0].x == ps[1].x && ps[0].y == ps[3].y
                 && ps[2].x == ps[3].x && ps[2].y == ps[1].y;
@@ -215,19 +215,19 @@ namespace Framework
         {
             // All four bounds are inclusive, so points on the edge count as inside.
             var ps = points;
-            if( point.x < ps[0].x )
+            if( point.x < Mathf.Min( ps[0].x, ps[2].x ) )
             {
                 return false;
             }
-            if( point.x > ps[2].x )
+            if( point.x > Mathf.Max( ps[0].x, ps[2].x ) )
             {
                 return false;
             }
-            if( point.y < ps[0].y )
+            if( point.y < Mathf.Min( ps[0].y, ps[2].y ) )
             {
                 return false;
             }
-            if( point.y > ps[2].y )
+            if( point.y > Mathf.Max( ps[0].y, ps[2].y ) )
             {
                 return false;
             }

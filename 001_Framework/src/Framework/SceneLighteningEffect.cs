@@ -60,7 +60,7 @@ namespace Framework
                 return;
             }
 
-            if( randomObject == null )
+            if( randomObject == null || randomObject.Length == 0 )
             {
                 return;
             }
@@ -110,7 +110,8 @@ namespace Framework
             {
                 randomObject[randomIndex].SetActive( false );
             }
-            Instance = null;
+            if( Instance == this )
+                Instance = null;
             randomIndex = 0;
             showEffect = false;
             timer = 0;

@@ -123,7 +123,7 @@ namespace GpuGrass
             for (int i = 0; i < widthPool.Length; i++)
             {
                 dice -= widthPool[i].weight;
-                if (dice <= 0)
+                if (dice < 0)
                 {
                     width = widthPool[i].width;
                     break;

@@ -126,6 +126,8 @@ namespace GpuGrass
             {
                 m_RendererGroup.Dispose();
                 m_RendererGroup = null;
+                m_Batches.Clear();
+                m_RenderGroupDirty = true;
             }
 
             if (instance == this)
