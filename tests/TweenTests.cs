@@ -247,4 +247,19 @@ public class TweenTests : IDisposable
         Frames.RunFor(0.1f);
         Assert.Equal(1f, w);
     }
+
+    [Fact]
+    public void JoinAfterInsertStartsWithTheInsertedTween()
+    {
+        float a = 0f, b = 0f, c = 0f;
+        DOTween.Sequence()
+            .Append(DOTween.To(() => a, x => a = x, 1f, 0.1f))
+            .Insert(0.2f, DOTween.To(() => b, x => b = x, 1f, 0.1f))
+            .Join(DOTween.To(() => c, x => c = x, 1f, 0.1f).SetEase(Ease.Linear));
+
+        float at = Frames.RunFor(0.1f);
+        Assert.Equal(0f, c); // waits for 0.2 with the inserted tween
+        at += Frames.RunFor(0.25f - at);
+        Assert.Equal((at - 0.2f) / 0.1f, c, 3);
+    }
 }

@@ -137,6 +137,7 @@ namespace DG.Tweening
         {
             if (!s.CanAdd(t, "Insert")) return s;
             s.Adopt(t);
+            s.lastTweenInsertTime = atPosition;
             t.sequencedPosition = atPosition;
             t.sequencedEndPosition = atPosition + ChildSpan(t);
             s.InsertSorted(t);
