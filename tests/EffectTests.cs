@@ -480,4 +480,53 @@ CS.Main.instance.updateWithTime = function(t, u)
   if frames == 40 then log('fx', 'blade trail active ' .. tostring(trail.gameObject.activeSelf) .. ' index ' .. trail.index) end
 end
 ";
+
+    // ShowCtr's weighted pick, EffectLineRendererCommon's reshaping.
+
+    [Fact]
+    public void ShowCtrPicksEachClipOfEqualWeight()
+    {
+        var go = new GameObject("show");
+        var animator = go.AddComponent<Animator>();
+        go.AddComponent<ShowCtr>().ClipArgs = new List<AnimationArgs>
+        {
+            new AnimationArgs { Triger = "idle", Wight = 1, animationTime = 0.01f },
+            new AnimationArgs { Triger = "wave", Wight = 1, animationTime = 0.01f },
+        };
+        Frames.RunFor(0.3f); // a new pick every 0.0095 s
+        Assert.True(animator.GetBool("idle"));
+        Assert.True(animator.GetBool("wave"));
+    }
+
+    // A line authored as (x0,0,0) (x0+1,1,0) (x0+2,0,0) and the effect on it, not yet played.
+    static EffectLineRendererCommon NewLineCommon(float x0)
+    {
+        var go = new GameObject("line");
+        var line = go.AddComponent<LineRenderer>();
+        line.positionCount = 3;
+        for (int i = 0; i < 3; i++)
+            line.SetPosition(i, new Vector3(x0 + i, i == 1 ? 1 : 0, 0));
+        var effect = go.AddComponent<EffectLineRendererCommon>();
+        effect.randomOffsetMin = effect.randomOffsetMax = new Vector3[0];
+        return effect;
+    }
+
+    static Transform At(float x) { var t = new GameObject("at").transform; t.position = new Vector3(x, 0, 0); return t; }
+
+    [Fact]
+    public void LineCommonPlacesTheShapeFromItsFirstPoint()
+    {
+        var effect = NewLineCommon(1f);
+        effect.PlayEffect(At(0), At(2));
+        Near(new Vector3(1, 1, 0), effect.GetComponent<LineRenderer>().GetPosition(1));
+    }
+
+    [Fact]
+    public void LineCommonRetargetsFromTheAuthoredShape()
+    {
+        var effect = NewLineCommon(0f);
+        effect.PlayEffect(At(0), At(-2));
+        effect.PlayEffect(At(0), At(2));
+        Near(new Vector3(1, 1, 0), effect.GetComponent<LineRenderer>().GetPosition(1));
+    }
 }

@@ -59,8 +59,8 @@ public class ShowCtr : MonoBehaviour
         {
             totalWight += Arg.Wight;
         }
-        // p runs from 1 to totalWight - 1. With weights 2 and 3, p is 1 to 4: values 1–2 pick the
-        // first clip and 3–4 the second.
+        // p runs from 1 to totalWight. With weights 2 and 3, p is 1 to 5: values 1–2 pick the
+        // first clip and 3–5 the second.
         int p = Rand(totalWight);
         var animationArgs = ClipArgs[0];
         
@@ -81,7 +81,7 @@ public class ShowCtr : MonoBehaviour
     
     int Rand(int num)
     {  
-        return UnityEngine.Random.Range(1, num);
+        return UnityEngine.Random.Range(1, num + 1);
     }
     
     int Rand(int min,int max)

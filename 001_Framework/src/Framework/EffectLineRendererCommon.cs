@@ -45,12 +45,15 @@ namespace Framework
             this.startTrans = startTrans;
             this.endTrans = endTrans;
             
-            // Snapshots the current points as the authored shape. Reshaping and OnDisable both
-            // read from this snapshot.
-            recordArr = new Vector3[lineRenderer.positionCount];
-            for (int i = 0; i < lineRenderer.positionCount; i++)
+            // Snapshots the current points as the authored shape on the first play. Reshaping and
+            // OnDisable both read from this snapshot.
+            if (recordArr == null)
             {
-                recordArr[i] = lineRenderer.GetPosition(i);
+                recordArr = new Vector3[lineRenderer.positionCount];
+                for (int i = 0; i < lineRenderer.positionCount; i++)
+                {
+                    recordArr[i] = lineRenderer.GetPosition(i);
+                }
             }
             // Authored end-to-end length, used for the x scale. An authored length of 4 with
             // targets 8 apart gives an x scale of 2.
@@ -82,7 +85,7 @@ namespace Framework
                 var tempVal = disPos.x >0?1:-1;
                 lineRenderer.SetPosition(i,
                     startTrans.position +
-                    tempVal * tempMatrix.MultiplyPoint(recordArr[i]+
+                    tempVal * tempMatrix.MultiplyPoint(recordCur+
                                    new Vector3(
                                        UnityEngine.Random.Range(randValueMin.x, randValueMax.x),
                                        UnityEngine.Random.Range(randValueMin.y, randValueMax.y),
@@ -130,7 +133,7 @@ namespace Framework
         }
 
         /// <summary>
-        /// Restores the authored shape so the next PlayEffect snapshots it, not the stretched copy.
+        /// Restores the authored shape from the snapshot.
         /// </summary>
         public void OnDisable()
         {

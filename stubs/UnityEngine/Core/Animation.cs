@@ -170,6 +170,7 @@ namespace UnityEngine
         }
 
         public void SetTrigger(string name) => m_Triggers.Add(StringToHash(name));
+        public bool GetBool(string name) => m_Triggers.Contains(StringToHash(name));
         public void Play(string stateName) => m_State = StringToHash(stateName);
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo { m_Hash = m_State };
         public void Rebind() { }
