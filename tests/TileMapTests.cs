@@ -933,7 +933,7 @@ public class TileMapTests : IDisposable
         var line = ball.AddComponent<WenDiNiLine>();
         line.trailObj = trail;
         line.followedObj = ball.transform;
-        line.horizonInitialVelocity = 3f;
+        line.horizonInitialVelocity = 6f; // drag 1.5 stops it 12 on, past its cell
         bool hit = false;
         Time.maximumDeltaTime = 0.02f;   // small steps even on a slow machine
         line.InitEffect(90f, new Vector3(8.5f, 0f, 1.5f), false, () => hit = true);
@@ -1006,5 +1006,22 @@ public class TileMapTests : IDisposable
         UnityEngine.Object.Destroy(finder.gameObject);
         Frame();
         Assert.Null(NavMeshPathFinding.Instance);
+    }
+
+    [Fact]
+    public void WenDiNiLine_DragSlowsItToAStop()
+    {
+        HeightMap();
+        var ball = new GameObject("ball");
+        ball.transform.position = new Vector3(0.5f, 1.5f, 1.5f);
+        var line = ball.AddComponent<WenDiNiLine>();
+        line.trailObj = new GameObject("trail").transform;
+        line.followedObj = ball.transform;
+        line.horizonInitialVelocity = 1.5f; // drag 1.5 stops it after 1 s, 0.75 on
+        Time.maximumDeltaTime = 0.02f;
+        line.InitEffect(90f, new Vector3(8.5f, 0f, 1.5f), false, null);
+
+        Frames.RunFor(1.5f);
+        Assert.InRange(ball.transform.position.x, 1.2f, 1.3f);
     }
 }

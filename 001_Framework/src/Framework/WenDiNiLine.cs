@@ -99,6 +99,7 @@ namespace Framework
             if (hVelocity > 0)
             {
                 hVelocity = hVelocity - AerodynamicDragFactor * Time.deltaTime > 0 ? hVelocity - AerodynamicDragFactor * Time.deltaTime : 0f;
+                speedHVector = speedHVector.normalized * hVelocity;
             }
 
             //计算垂直方向速度
