@@ -340,6 +340,9 @@ namespace Framework
 	    private void OnDestroy()
 	    {
 	        AnimalManager.RemoveAnimalGroup(this);
+	        if (fadeIn && animalGroup != null)
+	            foreach (Animal animal in animalGroup)
+	                Destroy(animal.GetComponentInChildren<SkinnedMeshRenderer>().material);
 	    }
 	}
 }

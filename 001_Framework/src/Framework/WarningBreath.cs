@@ -53,6 +53,13 @@ namespace Framework
             intensitySq.Restart();
         }
 
+        private void OnDestroy()
+        {
+            colorSq.Kill();
+            intensitySq.Kill();
+            Destroy(_material);
+        }
+
 
     }
 }
