@@ -218,5 +218,29 @@ end
             q.pop_list(ref again);
             Assert.Equal(0, again.size());
         }
+
+        [Fact]
+        public void LabLogAckAfterPendingCapDropKeepsTheUnsentLine()
+        {
+            // Line 3 arrives while lines 1 and 2 are in flight and pushes line 1 out of the queue.
+            var buf = new LabLogBuffer { pendingCapBytes = 50 };
+            buf.AddLine(1, "info", "line 1");
+            buf.AddLine(2, "info", "line 2");
+            var c = buf.Peek();
+            buf.AddLine(3, "info", "line 3");
+            buf.Ack(c);
+            Assert.Equal("    3.00 [info] line 3\n", buf.Peek().text);
+            Assert.Equal(0, buf.dropped);
+        }
+
+        [Fact]
+        public void LabLogTakesTheLevelOfMinonoLogs()
+        {
+            var buf = new LabLogBuffer();
+            buf.AddUnityLog("[minono ", "", (int)UnityEngine.LogType.Log, 1);
+            buf.AddUnityLog("[minono error] disk full", "", (int)UnityEngine.LogType.Log, 1);
+            Assert.Equal("    1.00 [error] disk full\n", buf.Peek().text);
+            Assert.True(buf.Due(2, false));
+        }
     }
 }

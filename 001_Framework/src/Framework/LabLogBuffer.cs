@@ -186,17 +186,17 @@ namespace Framework
         /// <summary>Leva para a fila as linhas "[minono nivel] ..." e, uma vez cada, os erros do Unity.</summary>
         public void AddUnityLog(string condition, string stackTrace, int type, double seconds)
         {
-            // Plain logs count only in the form "[minono LEVEL] text", and index 9 is just past
-            // that 9-character prefix. So "[minono warn] disk" yields level "warn" and text
+            // Plain logs count only in the form "[minono LEVEL] text", and index 8 is just past
+            // that 8-character prefix. So "[minono warn] disk" yields level "warn" and text
             // "disk". Warnings and all other plain logs are ignored.
             condition = condition ?? "";
             if (type == (int)LogType.Log) {
                 if (!condition.StartsWith ("[minono ", StringComparison.Ordinal))
                     return;
-                int e = condition.IndexOf ("] ", 9, StringComparison.Ordinal);
+                int e = condition.IndexOf ("] ", 8, StringComparison.Ordinal);
                 if (e < 0)
                     return;
-                string lvl = condition.Substring (9, e - 9);
+                string lvl = condition.Substring (8, e - 8);
                 AddLine (seconds, lvl, condition.Substring (e + 2));
                 return;
             }
@@ -333,7 +333,8 @@ namespace Framework
         public void Ack(Chunk c)
         {
             // A null or stale chunk changes nothing. Lines are removed from the front by count,
-            // since Peek took them from the front.
+            // since Peek took them from the front, less those AddLine has dropped from the front
+            // since Peek: they went out in this chunk, so they no longer count as dropped.
             lock (m_Lock) {
                 if (c == null || c.seq != m_Seq)
                     return; // resposta de um lote ja decidido
@@ -346,7 +347,9 @@ namespace Framework
                     m_CapSent = true;
                     return;
                 }
-                for (int i = 0; i < c.lines && m_Pending.Count > 0; ++i) {
+                int gone = Math.Min (c.lines, m_Dropped - c.dropped);
+                m_Dropped -= gone;
+                for (int i = gone; i < c.lines && m_Pending.Count > 0; ++i) {
                     m_PendingBytes -= Encoding.UTF8.GetByteCount (m_Pending [0]);
                     m_Pending.RemoveAt (0);
                     m_PendingTime.RemoveAt (0);
