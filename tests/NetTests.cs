@@ -353,4 +353,27 @@ public class NetTests : IDisposable
             listener.Stop();
         }
     }
+
+    [Fact]
+    public void NetSemaphore_ProducingSeveralUnitsWakesAsManyWaiters()
+    {
+        // Three threads wait for one unit each; one produce of three units releases them all.
+        var type = typeof(NetManager).Assembly.GetType("Framework.NetSemaphore");
+        object sem = Activator.CreateInstance(type);
+        var produce = type.GetMethod("ProduceResrouce", new[] { typeof(int) });
+        var waiters = new List<Thread>();
+        for (int i = 0; i < 3; i++)
+        {
+            var t = new Thread(() => type.GetMethod("WaitResource", Type.EmptyTypes).Invoke(sem, null)) { IsBackground = true };
+            t.Start();
+            waiters.Add(t);
+        }
+        while (waiters.Any(t => (t.ThreadState & System.Threading.ThreadState.WaitSleepJoin) == 0))
+            Thread.Sleep(5);
+        Thread.Sleep(50);
+        produce.Invoke(sem, new object[] { 3 });
+        int woken = waiters.Count(t => t.Join(5000));
+        produce.Invoke(sem, new object[] { 3 });
+        Assert.Equal(3, woken);
+    }
 }

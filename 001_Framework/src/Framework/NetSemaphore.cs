@@ -19,7 +19,7 @@ namespace Framework
         {
             lock (mResourceObj)
             {
-                // Re-checked in a loop: Pulse wakes one waiter, which may find the resources
+                // Re-checked in a loop: PulseAll wakes every waiter, which may find the resources
                 // already taken or too few for its count.
                 while (mResource < count)
                 {
@@ -40,8 +40,8 @@ namespace Framework
             lock (mResourceObj)
             {
                 mResource += count;
-                // Wakes only one waiting thread per produce, however many units are added.
-                Monitor.Pulse(mResourceObj);//提示其它线程已经有资源了，可以唤醒那些线程了
+                // Wakes every waiting thread, since one produce may add units for several.
+                Monitor.PulseAll(mResourceObj);//提示其它线程已经有资源了，可以唤醒那些线程了
             }
         }
     }
