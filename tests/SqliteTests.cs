@@ -62,5 +62,11 @@ return table.concat(out, '|') .. ' ' .. n
             Assert.Throws<NotSupportedException>(() => db.ExecuteQuery("UPDATE chat SET msg = 'x'"));
             db.CloseSqlConnection();
         }
+
+        [Fact]
+        public void ConnectionThatCannotOpenFailsAtConstruction()
+        {
+            Assert.Throws<ArgumentException>(() => new SQLite("mode=memory"));
+        }
     }
 }

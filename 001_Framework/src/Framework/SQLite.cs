@@ -18,8 +18,7 @@ namespace Framework
 
         public void OpenDB(string connectionString)
         {
-            // Failures are only logged, so the caller gets no error and dbConnection may be null
-            // or unopened.
+            // Failures are logged and thrown on, so the caller never gets an unopened connection.
             try
             {
                 dbConnection = SqliteBackend.open(connectionString);
@@ -28,6 +27,7 @@ namespace Framework
             catch (Exception ex)
             {
                 Debug.Log(ex.ToString());
+                throw;
             }
         }
 
