@@ -829,6 +829,42 @@ public class TileMapTests : IDisposable
     }
 
     [Fact]
+    public void UnityFsArchive_ConcurrentReadsOfDifferentBlocksGetTheirOwnBytes()
+    {
+        // Eight LZ4 blocks of one size, more than the cache holds, each with its own bytes.
+        const int size = 1 << 16;
+        var payload = new byte[8 * size];
+        for (int i = 0; i < payload.Length; i++)
+            payload[i] = (byte)(i % 251 + i / size);
+        byte[] file = UnityFs(new List<(string, byte[])> { ("a", payload) }, true, false, size, 7);
+
+        using (var archive = UnityFsArchive.Open(new MemorySource(file)))
+        {
+            int wrong = 0;
+            var threads = new List<Thread>();
+            for (int t = 0; t < 8; t++)
+            {
+                int seed = t;
+                var thread = new Thread(() =>
+                {
+                    var rnd = new System.Random(seed);
+                    for (int n = 0; n < 2000; n++)
+                    {
+                        int k = rnd.Next(8);
+                        if (!archive.ReadNode(archive.nodes[0], (long)k * size, size).AsSpan().SequenceEqual(payload.AsSpan(k * size, size)))
+                            Interlocked.Increment(ref wrong);
+                    }
+                });
+                thread.Start();
+                threads.Add(thread);
+            }
+            foreach (var thread in threads)
+                thread.Join();
+            Assert.Equal(0, wrong);
+        }
+    }
+
+    [Fact]
     public void TileDataCallBack_MissingMapThrows()
     {
         ServeMap("big", MapBytes(WallMap));

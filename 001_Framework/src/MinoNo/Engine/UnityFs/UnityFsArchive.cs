@@ -58,12 +58,20 @@ namespace MinoNo.Engine.UnityFs
 
         /// <summary>
         /// Open reads only the header and the block directory; blocks are decompressed later, on
-        /// demand. The archive takes the source over, and Dispose disposes it.
+        /// demand. The archive takes the source over, and Dispose disposes it, as does a failed Open.
         /// </summary>
         public static UnityFsArchive Open(IRandomAccessSource source)
         {
             var archive = new UnityFsArchive { m_Source = source };
-            archive.ReadHeader();
+            try
+            {
+                archive.ReadHeader();
+            }
+            catch
+            {
+                archive.Dispose();
+                throw;
+            }
             return archive;
         }
 
@@ -224,8 +232,9 @@ namespace MinoNo.Engine.UnityFs
                 m_Source.ReadExactly(block.compressedOffset, m_Scratch, 0, (int)block.compressedSize);
                 // When the sizes match, the evicted block's array is overwritten in place. An
                 // array returned here is only valid until its slot is reused, so callers copy out
-                // of it at once, as Read does.
+                // of it under m_Lock, as Read does. The slot maps no block until decoding succeeds.
                 byte[] data = m_CacheData[slot];
+                m_CacheIndex[slot] = -1;
                 if (data == null || data.Length != (int)block.uncompressedSize)
                 {
                     data = new byte[(int)block.uncompressedSize];
@@ -303,13 +312,15 @@ namespace MinoNo.Engine.UnityFs
             while (count > 0)
             {
                 Block b = m_Blocks[i];
-                byte[] data = GetBlock(i);
                 // inb can only be nonzero in the first block; after that, uoffset equals the next
                 // block's start. For example, with a block at 1000 of size 500, reading 300 bytes
                 // at 1400 takes 100 bytes there and 200 from offset 0 of the next block.
                 int inb = (int)(uoffset - b.uncompressedOffset);
                 int take = Math.Min(count, (int)b.uncompressedSize - inb);
-                Buffer.BlockCopy(data, inb, dst, dstOff, take);
+                lock (m_Lock)
+                {
+                    Buffer.BlockCopy(GetBlock(i), inb, dst, dstOff, take);
+                }
                 uoffset += take;
                 dstOff += take;
                 count -= take;
