@@ -50,7 +50,8 @@ namespace Framework
 
         public static Func<long> processMemoryBytes
             = delegate {
-                return Process.GetCurrentProcess().WorkingSet64;
+                using (Process p = Process.GetCurrentProcess())
+                    return p.WorkingSet64;
             };
 
         protected virtual void Awake()

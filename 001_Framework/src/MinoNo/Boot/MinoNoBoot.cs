@@ -1116,11 +1116,17 @@ end", "minono_resize");
                 Directory.CreateDirectory(dir);
                 string pngPath = Path.Combine(dir, name + ".png");
                 Texture2D tex = ScreenCapture.CaptureScreenshotAsTexture();
-                File.WriteAllBytes(pngPath, tex.EncodeToPNG());
-                BootLog.Write("shot", pngPath + " (" + tex.width + "x" + tex.height + ")");
-                // The captured texture is destroyed after encoding so repeated captures do not
-                // keep textures in memory.
-                Destroy(tex);
+                try
+                {
+                    File.WriteAllBytes(pngPath, tex.EncodeToPNG());
+                    BootLog.Write("shot", pngPath + " (" + tex.width + "x" + tex.height + ")");
+                }
+                finally
+                {
+                    // The captured texture is destroyed after encoding so repeated captures do not
+                    // keep textures in memory.
+                    Destroy(tex);
+                }
                 // instrumentacao de UI: descricao de cada elemento ativo do Canvas
                 var sb = new StringBuilder("[");
                 var canvasRoot = transform.Find("Canvas");
