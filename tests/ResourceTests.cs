@@ -76,6 +76,7 @@ namespace Tests
         {
             MainShim.resource = null;
             LotBSeams.Reset();
+            LotBSeams.assetLoadOverride = null;
             LotBSeams.localHotUpdateDir = null;
             LotBSeams.traceInstantiate = null;
             PlayerLoop.Reset();
@@ -456,6 +457,119 @@ namespace Tests
             ResourceManager.SaveFile("saves/slot1.txt", "saved");
             Assert.Equal("saved", File.ReadAllText(Path.Combine(m_Dir, "persistent", "saves", "slot1.txt")));
             Assert.Equal("saved", PersistantDataFile.LoadText("saves/slot1.txt", Encoding.UTF8));
+        }
+
+        // ---- model loading: failed, cancelled and kept models
+
+        const string VILLAIN = "prefabs/hero/villain.prefab";
+
+        [Fact]
+        public void InstantiateAsync_MissingSubModelEndsTheRequestInError()
+        {
+            Start();
+            var request = ResourceManager.InstantiateAsync(HERO, null);
+            request.subModel = "nobody";
+            Frames.Until(() => request.isDone, 2);
+
+            Assert.True(request.isError);
+            Assert.Null(request.gameObject);
+            // The asset itself stays good for other requests.
+            Assert.Equal("hero", ResourceManager.Instantiate(HERO, null).name);
+        }
+
+        [Fact]
+        public void ModelLoader_FailedAsyncLoadKeepsTheModelAndCanBeRetried()
+        {
+            Start();
+            AssetMananger.updateCacheInterval = 0;
+            var loaded = new List<string>();
+            var model = new ModelLoader(new GameObject("parent").transform, go => loaded.Add(go ? go.name : null));
+            model.Load(HERO);
+            model.LoadAsync(VILLAIN, 0);
+            Frames.Run(20);
+            Assert.Equal("hero", model.modelObject.name);
+
+            // The asset is there now; loading the same path again gets it.
+            LotBSeams.assetLoadOverride = (path, type) => path == VILLAIN ? new GameObject("villain") : null;
+            model.LoadAsync(VILLAIN, 0);
+            Frames.Until(() => model.modelObject.name == "villain", 2);
+            Assert.Equal(new[] { "hero", "villain" }, loaded);
+        }
+
+        [Fact]
+        public void ModelLoader_FailedLoadCanBeRetried()
+        {
+            Start();
+            AssetMananger.updateCacheInterval = 0;
+            var model = new ModelLoader(new GameObject("parent").transform, null);
+            model.Load(VILLAIN, 0);
+            Assert.Null(model.modelObject);
+            Frames.Run(5);
+
+            LotBSeams.assetLoadOverride = (path, type) => path == VILLAIN ? new GameObject("villain") : null;
+            model.Load(VILLAIN, 0);
+            Assert.Equal("villain", model.modelObject.name);
+        }
+
+        [Fact]
+        public void ModelLoader_AsyncLoadCancelledByAnEmptyPathCanBeLoadedAgain()
+        {
+            Start();
+            var loaded = new List<string>();
+            var model = new ModelLoader(new GameObject("parent").transform, go => loaded.Add(go ? go.name : null));
+            model.LoadAsync(HERO);
+            model.LoadAsync("");
+            model.LoadAsync(HERO);
+            Frames.Until(() => model.modelObject, 2);
+            Assert.Equal(new[] { null, "hero" }, loaded);
+        }
+
+        [Fact]
+        public void ModelLoader_CancelledLoadTakesItsInstanceAlong()
+        {
+            Start();
+            var parent = new GameObject("parent").transform;
+            var model = new ModelLoader(parent, null);
+            model.LoadAsync(HERO);
+            // The instance is made, and the loader has not taken it yet.
+            Frames.Until(() => parent.childCount == 1, 2);
+            model.Destroy();
+            PlayerLoop.RunFrame();
+            Assert.Equal(0, parent.childCount);
+        }
+
+        [Fact]
+        public void SkinnedMeshModel_PartWithNoDataAndNoRootBoneTakesTheFixedRoot()
+        {
+            var role = new GameObject("role");
+            role.SetActive(false);
+            var hips = new GameObject("hips").transform;
+            hips.SetParent(role.transform, false);
+            role.AddComponent<RoleBondData>().bonds = new[] { new RoleBondData.bondInfo { bondName = "1003", bondTrans = hips } };
+            role.SetActive(true);
+            var part = new GameObject("part");
+            var smr = part.AddComponent<SkinnedMeshRenderer>();
+
+            GameObject called = null;
+            new SkinnedMeshModel("body", role.transform, (go, p) => called = go).SetModelObj("parts/body.prefab", part);
+
+            Assert.Same(hips, smr.rootBone);
+            Assert.Same(part, called);
+        }
+
+        [Fact]
+        public void GameModel_DestroyKeepModelObjectKeepsTheModel()
+        {
+            Start();
+            var root = new GameObject("root").transform;
+            var model = new GameModel("container", root, null);
+            model.Load(HERO);
+            GameObject hero = model.modelObject;
+            model.DestroyKeepModelObject();
+            PlayerLoop.RunFrame();
+
+            Assert.True(hero != null);
+            Assert.Same(root, hero.transform.parent);
         }
     }
 }

@@ -66,6 +66,10 @@ namespace Framework
         {
             StopLoad();
 
+            // The model is a child of the container, so it first moves to the container's parent.
+            if (modelObject && modelObject.transform.parent == transform)
+                modelObject.transform.SetParent(transform.parent, true);
+
             if (gameObject)
             {
                 gameObject.Destroy();

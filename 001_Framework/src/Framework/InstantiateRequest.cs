@@ -47,6 +47,7 @@ namespace Framework
             GameObject prefab = GetPrefab((GameObject)assetTask.asset);
             if (!prefab)
             {
+                Fail();
                 return;
             }
             gameObject = Object.Instantiate<GameObject>(prefab, parent, worldPositionStays);
@@ -64,6 +65,7 @@ namespace Framework
             GameObject prefab = GetPrefab((GameObject)assetTask.asset);
             if (!prefab)
             {
+                Fail();
                 return;
             }
             gameObject = Object.Instantiate<GameObject>(prefab, position, rotation, parent);
@@ -87,6 +89,16 @@ namespace Framework
                 return null;
             }
             return transform.gameObject;
+        }
+
+        // A missing prefab or sub-model ends this request in error. The asset task is shared
+        // with other requests, so the error goes on a task of this request's own.
+        private void Fail()
+        {
+            var failed = new BaseTask { path = task.path };
+            failed.SetError(ResourceErrors.ASSET_NOT_EXIST);
+            task.Release();
+            task = failed;
         }
 
         private void DisposeOnDestroyAdd(GameObject go)

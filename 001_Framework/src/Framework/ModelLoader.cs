@@ -14,6 +14,8 @@ namespace Framework
         protected Transform m_Parent;
         Action<GameObject> m_LoadCallback;
         string m_Path;
+        // The path of modelObject while an async load of another path is pending.
+        string m_ModelPath;
         InstantiateRequest m_LoadingRequest;
 
         public string Path => m_Path;
@@ -47,6 +49,10 @@ namespace Framework
             if (!string.IsNullOrEmpty(path))
                 modelObject = path.Instantiate(m_Parent, false, cacheTime);
 
+            // A failed load records no path, so the same path can be loaded again.
+            if (!string.IsNullOrEmpty(path) && !modelObject)
+                m_Path = null;
+
             OnLoad();
         }
 
@@ -71,7 +77,8 @@ namespace Framework
             else
             {
                 // Set at once, so repeated calls with this path return early while it is still
-                // loading.
+                // loading. StopLoad puts the model's path back.
+                m_ModelPath = m_Path;
                 m_Path = path;
                 MainShim.StartCoroutine(DoLoad(path, cacheTime));
             }
@@ -79,18 +86,19 @@ namespace Framework
 
         IEnumerator DoLoad(string path, float cacheTime)
         {
-            m_LoadingRequest = path.InstantiateAsync(m_Parent, false, cacheTime);
-            yield return m_LoadingRequest;
+            var request = m_LoadingRequest = path.InstantiateAsync(m_Parent, false, cacheTime);
+            yield return request;
 
-            // StopLoad disposes and nulls the request, so either state means this load was
-            // cancelled.
-            if (m_LoadingRequest == null || m_LoadingRequest.disposed)
+            // StopLoad disposes and nulls the request, and a newer load replaces it, so either
+            // state means this load was cancelled.
+            if (m_LoadingRequest != request || request.disposed)
                 yield break;
 
-            // On error the previous model is kept and OnLoad is not called.
+            // On error the previous model is kept with its path and OnLoad is not called.
             if (m_LoadingRequest.isError)
             {
                 Debug.LogErrorFormat("load {0} error:{1}", m_LoadingRequest.path, m_LoadingRequest.error);
+                StopLoad();
                 yield break;
             }
 
@@ -137,8 +145,12 @@ namespace Framework
         {
             if (m_LoadingRequest != null)
             {
+                // An instance already made for the cancelled load goes with it.
+                if (m_LoadingRequest.gameObject)
+                    m_LoadingRequest.gameObject.Destroy();
                 m_LoadingRequest.Dispose();
                 m_LoadingRequest = null;
+                m_Path = modelObject ? m_ModelPath : null;
             }
         }
 

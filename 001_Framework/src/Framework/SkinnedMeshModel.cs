@@ -53,7 +53,7 @@ namespace Framework
 
             // 区分有没有 SkinnedMeshRendererData 脚本的情况，没有的时候通过 SkinnedMeshRenderer 来查找
 
-            var rootBone = GetBoneByRoleData(data ? data.rootBoneName : smr.rootBone.name, roleBondData);
+            var rootBone = GetBoneByRoleData(data ? data.rootBoneName : smr.rootBone ? smr.rootBone.name : null, roleBondData);
 
             // Falls back to the fixed bone name when the named root bone is not found.
             if (rootBone == null)
