@@ -593,6 +593,39 @@ public sealed class RenderTests : IDisposable
         }
     }
 
+    // ------------------------------------------------------------------ job 4: HD pack, another level's record
+
+    [Fact]
+    public void HdDownload_LevelWhoseFoldersCleanupDeletedIsDownloadedAgain()
+    {
+        string target = "t" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        string root = m_HdRoot = Path.Combine(Application.persistentDataPath, "HdPack", target) + "/";
+        byte[] bundle = Encoding.ASCII.GetBytes(new string('h', 400));
+        using var server = new HdServer();
+        string part = "/hd/" + target + "/hd/1/";
+        server.Files["/hd/" + target + "/index.txt"] = Encoding.ASCII.GetBytes("l|hd|1|400|1|1\nl|max|1|400|1|1\n");
+        server.Files[part + "hdpack.txt"] = Encoding.ASCII.GetBytes("c|h0|c0|400|" + Md5(bundle) + "\nf|Bundles/x.u3d|h0|0|400|" + Md5(bundle) + "\n");
+        server.Files[part + "c0"] = bundle;
+        // "max" is installed; "hd" was downloaded before and is still recorded.
+        foreach (string level in new[] { "hd", "max" })
+        {
+            Directory.CreateDirectory(root + level + "-1");
+            File.WriteAllText(root + level + "-1/hdpack.txt", "");
+            PlayerPrefs.SetString(HdDownload.PartsKeyPrefix + level, "base:1");
+        }
+        PlayerPrefs.SetString(HdDownload.LevelKey, "max");
+
+        HdPack.Configure(new GameObject("host").AddComponent<RenderTestHost>(), server.Base + "hd/", target);
+        Assert.False(Directory.Exists(root + "hd-1"));
+        Frames.Until(() => HdDownload.IndexOk, 20);
+        HdDownload.Start("hd");
+        Frames.Until(() => !HdDownload.Busy, 20);
+
+        Assert.Equal(HdDownload.Phase.Done, HdDownload.State);
+        Assert.Equal("hd", HdDownload.InstalledLevel);
+        Assert.Equal(bundle, File.ReadAllBytes(root + "hd-1/Bundles/x.u3d"));
+    }
+
     // ------------------------------------------------------------------ helpers
 
     // A fresh player loop (as after a restart of the program); the log is listened to again.

@@ -303,9 +303,10 @@ namespace MinoNo.Render
             // Other levels are read from their saved record, because s_Installed only tracks the
             // installed level.
             var have = level == InstalledLevel ? s_Installed : ReadParts ( level );
-            // A part is missing when it is not recorded or its recorded version is lower than the
-            // index's.
-            return info.parts.Where ( p => !have.TryGetValue ( p.part, out var v ) || v < p.version ).ToList ();
+            // A part is missing when it is not recorded, its recorded version is lower than the
+            // index's, or its folder has no hdpack.txt (startup cleanup deletes the folders of
+            // levels other than the installed one).
+            return info.parts.Where ( p => !have.TryGetValue ( p.part, out var v ) || v < p.version || !File.Exists ( DirOf ( level, p.part, v ) + "hdpack.txt" ) ).ToList ();
         }
 
         /// O que o nivel pede e o pacote instalado ainda nao tem

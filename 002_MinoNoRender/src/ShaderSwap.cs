@@ -146,8 +146,8 @@ public static class ShaderSwap
             if (r.discriminator == null || original.FindPropertyIndex(r.discriminator) >= 0)
                 return r.replacement;
         // This is reached only when every rule is discriminated and none matched. Because of
-        // Insert(0), the last entry is the discriminated rule that was inserted earliest.
-        return list[list.Count - 1].replacement;
+        // Insert(0), the first entry is the discriminated rule that was registered last.
+        return list[0].replacement;
     }
 
     private static void Count(Dictionary<string, int> d, string k)

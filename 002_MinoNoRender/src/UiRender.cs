@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
@@ -84,13 +85,14 @@ namespace MinoNo.Render
         public static int fontsFixed;
 
         /// <summary>
-        /// Makes a JSON string literal: null becomes the bare token null, and carriage returns are
-        /// dropped. Example: a"b gives "a\"b".
+        /// Makes a JSON string literal: null becomes the bare token null, carriage returns are
+        /// dropped and other control characters become \u escapes. Example: a"b gives "a\"b".
         /// </summary>
         private static string J(string s)
         {
             if (s == null) return "null";
             string e = s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "");
+            e = Regex.Replace(e, @"[\x00-\x1f]", m => "\\u" + ((int)m.Value[0]).ToString("x4"));
             return "\"" + e + "\"";
         }
 
@@ -113,7 +115,8 @@ namespace MinoNo.Render
         /// </summary>
         public static Canvas ApplyLayer(GameObject uiRoot, int layer, int orderInLayer)
         {
-            Canvas c = uiRoot.GetComponent<Canvas>() ?? uiRoot.AddComponent<Canvas>();
+            Canvas c = uiRoot.GetComponent<Canvas>();
+            if (c == null) c = uiRoot.AddComponent<Canvas>();
             c.overrideSorting = true;
             // Each layer gets a band of 200 orders. Example: layer 3 with order 5 gives 605. An
             // orderInLayer of 200 or more reaches into the next layer's band.
