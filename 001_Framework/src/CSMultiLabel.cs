@@ -126,7 +126,7 @@ public class CSMultiLabel : MonoBehaviour {
             CSLabel lb = labelList[i];
             if (lb != null)
             {
-                lb.mColor = mColor;
+                lb.color = mColor;
             }
         }
     }

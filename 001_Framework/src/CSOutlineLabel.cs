@@ -64,6 +64,11 @@ public class CSOutlineLabel : MonoBehaviour
                 return;
             }
             mfontSize = value;
+            // Glyphs of the new size must be in the font texture before Fill measures them.
+            if (font != null)
+            {
+                font.RequestCharactersInTexture(mText, mfontSize);
+            }
             mTextChange = true;
             mIsApplyFill = true;
         }
@@ -422,28 +427,23 @@ public class CSOutlineLabel : MonoBehaviour
                 fontOriginMat.Add(font, info);
             }
             info.originMat = font.material;
-            // A custom material only gets its texture pointed at the font texture. The shared copy
-            // is left alone.
-            if (mCustomMaterial!=null)
+            // The shared copy is built whether or not this label has a custom material, so the
+            // labels without one always find it.
+            if (info.useMat)
             {
-                mCustomMaterial.mainTexture = font.material.mainTexture;
+                GameObject.DestroyImmediate(info.useMat);
             }
-            else
-            {
-                if (info.useMat)
-                {
-                    GameObject.DestroyImmediate(info.useMat);
-                }
-                info.useMat = new Material(font.material);
-                // DontSave keeps the runtime copy out of saved scenes.
-                info.useMat.hideFlags = HideFlags.DontSave;
-                info.useMat.shader = ShaderEx.Find("Unlit/Text");
-            } 
+            info.useMat = new Material(font.material);
+            // DontSave keeps the runtime copy out of saved scenes.
+            info.useMat.hideFlags = HideFlags.DontSave;
+            info.useMat.shader = ShaderEx.Find("Unlit/Text");
 
 
         }
+        // A custom material only gets its texture pointed at the font texture.
         if (mCustomMaterial!=null)
         {
+            mCustomMaterial.mainTexture = font.material.mainTexture;
             mMeshRenderer.sharedMaterial = mCustomMaterial;
         }
         else
@@ -563,7 +563,7 @@ public class CSOutlineLabel : MonoBehaviour
         {
             #region 设置描边的距离 mOutlineDelta
             float x;
-			if (len <= 15)
+			if (iOutlineLen > 1)
 			{
 				x = vec[colorIndex].x;
 			}
@@ -587,7 +587,7 @@ public class CSOutlineLabel : MonoBehaviour
 			{
 				CharacterInfo ch = infoList[i];
 
-				float y = len <= 15 ? vec[colorIndex].y : (mIsoutLineGO ? mOutlineDelta.y : 0);
+				float y = iOutlineLen > 1 ? vec[colorIndex].y : (mIsoutLineGO ? mOutlineDelta.y : 0);
 
 				// These bounds checks stop the pass early rather than write past the shared
 				// buffers.
@@ -842,8 +842,16 @@ public class CSOutlineLabel : MonoBehaviour
             outlineLabel.mOutlineDelta = Vector2.zero;
             outlineLabel.anchor = anchor;
             outlineLabel.mCustomMaterial = mCustomMaterial;
-            // Assigned last because the setter fills immediately using the fields above.
-            outlineLabel.text = mText;
+            // Assigned last because the setter fills immediately using the fields above. With the
+            // text unchanged the setter returns early, so the child is filled here.
+            if (outlineLabel.mText != mText)
+            {
+                outlineLabel.text = mText;
+            }
+            else
+            {
+                outlineLabel.Fill();
+            }
         }
     }
     #endregion

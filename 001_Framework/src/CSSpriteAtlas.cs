@@ -11,10 +11,10 @@ public class CSSpriteAtlas : ScriptableObject
 
     public Texture MainTexture
     {
-        // Comes from the first sprite. It is null when the list is empty.
+        // Comes from the first sprite. It is null when the list is empty or its first entry is.
         get
         {
-            if (spriteList.Count<=0)
+            if (spriteList.Count<=0 || spriteList[0] == null)
             {
                 return null;
             }
