@@ -497,5 +497,147 @@ end
             audio.LateUpdate();
             Assert.Single(UnityEngine.Object.FindObjectsOfType<AudioSource>());
         }
+
+        [Fact]
+        public void OutlineOffsetsFollowTheLabelsCurrentDelta()
+        {
+            var label = Label(new Font("t"), "AB", true);
+            Frames(2);
+            Assert.Equal(new Vector3(2f - 10f, 2f + Top, 0), MeshOf(label).vertices[0]);
+
+            label.OutlineDelta = new Vector2(3, 1);
+            Frames(1);
+            Assert.Equal(new Vector3(3f - 10f, 1f + Top, 0), MeshOf(label).vertices[0]);
+        }
+
+        [Fact]
+        public void ShortTextWithTheOutlineOffIsDrawnUnshifted()
+        {
+            var label = Label(new Font("t"), "AB", false);
+            Frames(2);
+            Mesh mesh = MeshOf(label);
+            Assert.Equal(2 * 4, mesh.vertexCount);
+            Assert.Equal(new Vector3(-10f, Top, 0), mesh.vertices[0]);
+        }
+
+        [Fact]
+        public void PlainLabelGetsTheFontsCopyAfterACustomMaterialLabelFilledFirst()
+        {
+            var font = new Font("t");
+            var custom = Label(font, "AB", false);
+            custom.CustomMaterial = new Material(Shader.Find("UI/Default"));
+            Frames(2);
+            var plain = Label(font, "CD", false);
+            Frames(2);
+
+            Material mat = plain.GetComponent<MeshRenderer>().sharedMaterial;
+            Assert.True(mat != null);
+            Assert.Same(font.material.mainTexture, mat.mainTexture);
+        }
+
+        [Fact]
+        public void CustomMaterialTakesTheFontTextureWhenTheFontIsAlreadyInUse()
+        {
+            var font = new Font("t");
+            Label(font, "AB", false);
+            Frames(2);
+            var custom = new Material(Shader.Find("UI/Default"));
+            var label = Label(font, "CD", false);
+            label.CustomMaterial = custom;
+            Frames(2);
+
+            Assert.Same(custom, label.GetComponent<MeshRenderer>().sharedMaterial);
+            Assert.Same(font.material.mainTexture, custom.mainTexture);
+        }
+
+        [Fact]
+        public void NewFontSizeMeasuresTheSameText()
+        {
+            var label = Label(new Font("t"), "AB", false);
+            Frames(2);
+            label.fontSize = 20;
+            Frames(1);
+            // Two glyphs of advance 12 at size 20.
+            Assert.Equal(12f, label.HalfWidth);
+            Assert.Equal(new Vector3(-12f, 16f, 0), MeshOf(label).vertices[0]);
+        }
+
+        [Fact]
+        public void OutlineColourChangeRefillsTheChildrenOfLongText()
+        {
+            var label = Label(new Font("t"), "sixteen letters!", true);
+            Frames(2);
+            label.OutColor = Color.red;
+            Frames(1);
+
+            for (int i = 0; i < 4; i++)
+                Assert.All(MeshOf(label.transform.GetChild(i)).colors, col => Assert.Equal(Color.red, col));
+        }
+
+        [Fact]
+        public void BagStartYFollowsThePinnedWindowFromRow72()
+        {
+            var (bag, mat) = Bag();
+            // Row 69 is the first row of int 23, the first int of the pinned window.
+            bag.AddFilled(8 * 69, 1, 1);
+            bag.SetStartY(80);
+            Assert.Equal(69, mat.GetInt("_StartY"));
+            Assert.Equal(1, mat.GetInt("_LinesFilled_0"));
+        }
+
+        [Fact]
+        public void TapAfterALongPressDragIsAClick()
+        {
+            var ev = new GameObject("button").AddComponent<UILongPressEvent>();
+            ev.SetDelay(0.1f);
+            int presses = 0, clicks = 0;
+            ev.onLongPress = d => presses++;
+            ev.onClick.AddListener(() => clicks++);
+            PlayerLoop.RunFrame();
+            var data = new PointerEventData(null);
+
+            ev.OnPointerDown(data);
+            RunUntil(() => presses > 0, 1f);
+            ev.OnDrag(data); ev.OnPointerUp(data); ev.OnEndDrag(data);
+            ev.OnPointerDown(data); ev.OnPointerUp(data);
+            RunFor(0.5f);
+            Assert.Equal(1, clicks);
+        }
+
+        [Fact]
+        public void TapAfterAShortDragIsAClick()
+        {
+            var ev = new GameObject("button").AddComponent<UILongPressEvent>();
+            int clicks = 0, doubles = 0;
+            ev.onClick.AddListener(() => clicks++);
+            ev.onDoubleClick.AddListener(() => doubles++);
+            PlayerLoop.RunFrame();
+            var data = new PointerEventData(null);
+
+            ev.OnPointerDown(data); ev.OnDrag(data); ev.OnPointerUp(data); ev.OnEndDrag(data);
+            ev.OnPointerDown(data); ev.OnPointerUp(data);
+            RunFor(0.5f);
+            Assert.Equal(1, clicks);
+            Assert.Equal(0, doubles);
+        }
+
+        [Fact]
+        public void MultiLabelColourReachesItsDrawnLines()
+        {
+            var template = new GameObject("template").AddComponent<CSLabel>();
+            template.font = new Font("t");
+            var go = new GameObject("multi");
+            go.SetActive(false);
+            var multi = go.AddComponent<CSMultiLabel>();
+            multi.template = template;
+            multi.text = "a\nbb";
+            go.SetActive(true);
+            Frames(2);
+
+            multi.Color = Color.red;
+            Frames(1);
+            for (int i = 0; i < 2; i++)
+                Assert.All(MeshOf(go.transform.GetChild(i)).colors, col => Assert.Equal(Color.red, col));
+        }
     }
 }

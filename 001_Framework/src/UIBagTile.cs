@@ -104,7 +104,7 @@ public class UIBagTile : MonoBehaviour
         // firstRow + 6 stays within the 30 ints.
         var last = rowIndex / RowsCountPerInt;
         var firstRow = rowIndex < (MaxInts - 6) * RowsCountPerInt ? last : MaxInts - 7;
-        m_mat.SetInt("_StartY", last * RowsCountPerInt);
+        m_mat.SetInt("_StartY", firstRow * RowsCountPerInt);
         m_mat.SetInt("_LinesFilled_0", FilledTiles[firstRow]);
         m_mat.SetInt("_LinesFilled_1", FilledTiles[firstRow + 1]);
         m_mat.SetInt("_LinesFilled_2", FilledTiles[firstRow + 2]);

@@ -208,11 +208,12 @@ namespace Framework
                 }
                 clickCount = 0;
                 lastClickTime = 0f;
+                draged = false;
                 return;
             }
 
             // Only a short, unmoved press counts as a click. Pressing longer than delay without
-            // reaching Update's check still fails this test.
+            // reaching Update's check still fails this test. A press that fails it drops the count.
             if (Time.time - lastDownTime < delay && !draged)
             {
                 // The first click does not fire at once. DoClick waits clickInterval + 0.1 = 0.3
@@ -241,6 +242,10 @@ namespace Framework
                     clickCount = 0;
                     lastClickTime = 0f;
                 }
+            }
+            else
+            {
+                clickCount = 0;
             }
             draged = false;
         }
