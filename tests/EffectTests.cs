@@ -480,4 +480,145 @@ CS.Main.instance.updateWithTime = function(t, u)
   if frames == 40 then log('fx', 'blade trail active ' .. tostring(trail.gameObject.activeSelf) .. ' index ' .. trail.index) end
 end
 ";
+
+    static Material SlotMaterial(int index) => (Material)Slot(index).GetType().GetField("material").GetValue(Slot(index));
+
+    [Fact]
+    public void TrailColourSetBeforeAnyStopTintsTheTrail()
+    {
+        XWeaponTrail trail = NewTrail(new GameObject("blade"), 6, 5);
+        trail.Activate();
+        PlayerLoop.RunFrame();
+        XWeaponTrailManager.instance.SetColor(trail.index, Color.green);
+        Assert.True(SlotMaterial(0).GetColor("_TintColor") == Color.green);
+    }
+
+    [Fact]
+    public void TrailsComeBackWhenTheManagerIsEnabledAgain()
+    {
+        var blade = new GameObject("blade");
+        XWeaponTrail trail = NewTrail(blade, 6, 5);
+        trail.Activate();
+        PlayerLoop.RunFrame();
+        Material old = SlotMaterial(0);
+        XWeaponTrailManager.instance.enabled = false;
+        XWeaponTrailManager.instance.enabled = true;
+        PlayerLoop.RunFrame(); // slotted again at the blade's pose
+        for (int k = 1; k <= 5; k++)
+        {
+            blade.transform.position = new Vector3(k, 0, 0);
+            PlayerLoop.RunFrame();
+        }
+        Assert.True(old == null); // the old slot's material copy is destroyed
+        Assert.Equal(0, trail.index);
+        Near(new Vector3(5, 0.5f, 0), Ribbon(0).vertices[1]); // the ribbon starts at the blade again
+        Near(new Vector3(1, 0.5f, 0), Ribbon(0).vertices[13]);
+    }
+
+    // A weapon orbiting owner with one afterimage; its mesh has two submeshes.
+    static EffectPiLiXuanFengWeapon NewPiLiXuanFeng(GameObject owner, GameObject weapon, int materials)
+    {
+        weapon.transform.SetParent(owner.transform);
+        weapon.AddComponent<MeshFilter>().sharedMesh = new Mesh { subMeshCount = 2 };
+        var mats = new Material[materials];
+        for (int i = 0; i < materials; i++) mats[i] = new Material(Shader.Find("Sprites/Default"));
+        weapon.AddComponent<MeshRenderer>().sharedMaterials = mats;
+        var effect = owner.AddComponent<EffectPiLiXuanFengWeapon>();
+        effect.rotateObject = weapon;
+        effect.duration = 2f;
+        effect.revolutionSpeed = 0.25f;
+        effect.propertyInfo = new[] { new PiLiXuanFengInspectorInfo { delayTime = 0.1f, passAlpha = 0.5f } };
+        return effect;
+    }
+
+    [Fact]
+    public void PiLiXuanFengAfterimageKeepsTheWeaponsPoseOnItsPath()
+    {
+        Hook(typeof(PiLiXuanFengEffectBuffer));
+        var owner = new GameObject("owner");
+        var weapon = new GameObject("weapon");
+        EffectPiLiXuanFengWeapon effect = NewPiLiXuanFeng(owner, weapon, 2);
+        effect.Play(43, 1f, null);
+        var poses = new List<Matrix4x4>();
+        float given = 0f;
+        while (given < 0.3f) { MainFrame(); given += Time.deltaTime; poses.Add(weapon.transform.localToWorldMatrix); }
+
+        var renderer = ((Array)typeof(EffectPiLiXuanFengWeapon).GetField("PLXFRenderers", Any).GetValue(effect)).GetValue(0);
+        var image = ((Matrix4x4[])renderer.GetType().GetField("matrix4X4s", Any).GetValue(renderer))[0];
+        // The weapon's pose where it passed the afterimage's point: both face the same way.
+        Matrix4x4 passed = poses[0];
+        foreach (Matrix4x4 m in poses)
+            if ((m.GetColumn(3) - image.GetColumn(3)).magnitude < (passed.GetColumn(3) - image.GetColumn(3)).magnitude) passed = m;
+        Assert.InRange(Vector3.Angle(passed.MultiplyVector(Vector3.forward), image.MultiplyVector(Vector3.forward)), 0f, 10f);
+    }
+
+    [Fact]
+    public void PiLiXuanFengPlaysWithFewerMaterialsThanSubmeshes()
+    {
+        Hook(typeof(PiLiXuanFengEffectBuffer));
+        var owner = new GameObject("owner");
+        var weapon = new GameObject("weapon");
+        EffectPiLiXuanFengWeapon effect = NewPiLiXuanFeng(owner, weapon, 1);
+        effect.Play(44, 1f, null);
+        MainFrame();
+        MainFrame();
+        Near(new Vector3(0, 0, 1.5f), weapon.transform.position, 0.1f); // orbiting from +z
+        Assert.Equal(1, PiLiXuanFengEffectBuffer.Instance.commandBuffer.sizeInBytes); // the drawn submesh only
+    }
+
+    // The effect's shader, as the game's shader bundle holds it.
+    static void XiFengCiShader()
+    {
+        string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "xifengci-" + Guid.NewGuid().ToString("N") + ".u3d");
+        using (var zip = System.IO.Compression.ZipFile.Open(file, System.IO.Compression.ZipArchiveMode.Create))
+        using (var w = new System.IO.StreamWriter(zip.CreateEntry("xifengci.shader").Open()))
+            w.Write("Shader \"PELVERIX/Effect/XiFengCiRender\"\n");
+        AssetBundle.LoadFromFile(file).LoadAsset<Shader>("xifengci");
+    }
+
+    static EffectXiFengCi NewXiFengCi()
+    {
+        var go = new GameObject("xifengci");
+        go.SetActive(false);
+        var fx = go.AddComponent<EffectXiFengCi>();
+        fx.mesh = new Mesh();
+        fx.totalCount = 4;
+        fx.initPerFrame = 2;
+        go.SetActive(true);
+        return fx;
+    }
+
+    [Fact]
+    public void XiFengCiEffectsAwakeInOneFrameDrawApart()
+    {
+        Hook(typeof(EffectXiFengCiBuffer));
+        XiFengCiShader();
+        EffectXiFengCi a = NewXiFengCi();
+        NewXiFengCi();
+        MainFrame();
+        Assert.Equal(2, EffectXiFengCiBuffer.Instance.commandBuffer.sizeInBytes);
+        a.gameObject.SetActive(false); // the other one stays
+        MainFrame();
+        Assert.Equal(1, EffectXiFengCiBuffer.Instance.commandBuffer.sizeInBytes);
+    }
+
+    [Fact]
+    public void GrassStopsDrawingWhenNoPositionIsFed()
+    {
+        Hook(typeof(EffectCommonBuffer));
+        var grassGo = new GameObject("grass");
+        var grass = grassGo.AddComponent<EffectGrassParticle>();
+        grass.meshFilter = grassGo.AddComponent<MeshFilter>();
+        grass.meshFilter.sharedMesh = new Mesh();
+        grass.material = new Material(Shader.Find("Sprites/Default"));
+        var syn = new GameObject("syn").AddComponent<EffectGrassPosSyn>();
+        syn.transList = new[] { new GameObject("t1").transform };
+        MainFrame();
+        MainFrame();
+        Assert.Equal(1, EffectCommonBuffer.Instance.commandBuffer.sizeInBytes);
+
+        syn.transList = new Transform[0];
+        MainFrame();
+        Assert.Null(EffectCommonBuffer.Instance.commandBuffer);
+    }
 }

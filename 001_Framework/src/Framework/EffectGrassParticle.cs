@@ -63,7 +63,11 @@ namespace Framework
         private void LateUpdate()
         {
             if(curIndex==0)
+            {
+                // Nothing was fed since the last submit, so the old positions are no longer drawn.
+                EffectCommonBuffer.Instance.RemoveCommandBuffer(10008,"GrassEffectBuffer");
                 return;
+            }
             
             EffectCommonBuffer.Instance.AddCommandBuffer(10008, "GrassEffectBuffer", meshFilter.sharedMesh, material, matrix4s, curIndex, null);
             curIndex = 0;

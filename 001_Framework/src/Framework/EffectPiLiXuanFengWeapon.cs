@@ -45,13 +45,14 @@ namespace Framework
 
 
         /// <summary>
-        /// Loops over subMeshCount but indexes mats, so mats needs at least subMeshCount entries.
+        /// A submesh past the last material gets no renderer, as the weapon's own renderer draws none
+        /// for it.
         /// </summary>
         void InitEffect(Mesh mesh, Material[] mats)
         {
             InitData();
             PLXFRenderers = new PiLiXuanFengEffectRender[mats.Length];
-            for (int i = 0; i < mesh.subMeshCount; i++)
+            for (int i = 0; i < mesh.subMeshCount && i < mats.Length; i++)
             {
                 PLXFRenderers[i] = new PiLiXuanFengEffectRender();
                 PLXFRenderers[i].Init(mesh, i, mats[i]);
@@ -273,7 +274,7 @@ namespace Framework
                 radius * Mathf.Cos(angle) + center.z
             );
 
-            Vector3 rotation = new Vector3(0f, startSelfRotation + (value / RotateOnceInAngle) * 360f, 90f);
+            Vector3 rotation = new Vector3(0f, startSelfRotation + (value / RotateOnceInAngle) * 360f + 90f, 90f);
 
             Quaternion quaternion = Quaternion.Euler(rotation);
 

@@ -83,7 +83,7 @@ namespace Framework
         private void Awake()
         {
             // This string is the key for this effect's entry in the shared EffectXiFengCiBuffer.
-            effectId = Time.time.ToString();
+            effectId = GetInstanceID().ToString();
             InitData();
         }
 

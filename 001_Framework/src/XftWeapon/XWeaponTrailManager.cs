@@ -63,6 +63,20 @@ namespace XftWeapon
             // Jobs must finish before the buffers they use are disposed.
             m_Job.Complete();
 
+            // The slots go with the buffers: each trail still in the manager is queued again, so
+            // OnEnable's empty buffers take it back (its history starting anew).
+            for (var i = 0; i < m_Renderers.Count; ++i)
+            {
+                m_Renderers[i].Destroy();
+                if (m_Renderers[i].weaponTrail.index != -1)
+                {
+                    m_Renderers[i].weaponTrail.index = -1;
+                    m_XWeaponTrailToAdd.Add(m_Renderers[i].weaponTrail);
+                }
+            }
+            m_Renderers.Clear();
+            m_XWeaponTrailToRemove.Clear();
+
             m_Datas.Dispose();
             m_PointPositions.Dispose();
             m_Points.Dispose();
@@ -313,7 +327,7 @@ namespace XftWeapon
                 this.fadeElapsedime = 0;
                 this.isFading = false;
                 this.fadeTime = 1;
-                this.colorPropertyID = 0;
+                this.colorPropertyID = Shader.PropertyToID("_TintColor");
                 this.startFadingAlpha = 0;
                 this.fadeT = 1;
             }
