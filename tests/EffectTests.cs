@@ -615,6 +615,27 @@ end
         Assert.Equal(1, PiLiXuanFengEffectBuffer.Instance.commandBuffer.sizeInBytes); // the drawn submesh only
     }
 
+    [Fact]
+    public void PiLiXuanFengResetRemovesOnlyItsOwnSubmeshOfTheRid()
+    {
+        var mesh = new Mesh { subMeshCount = 2 };
+        var first = new PiLiXuanFengEffectRender();
+        var second = new PiLiXuanFengEffectRender();
+        first.Init(mesh, 0, new Material(Shader.Find("Sprites/Default")));
+        second.Init(mesh, 1, new Material(Shader.Find("Sprites/Default")));
+        var property = new PiLiXuanFengProperty();
+        first.UpdateCommandBuffer(45, property);
+        second.UpdateCommandBuffer(45, property);
+
+        second.ResetCommandBuffer(45);
+        PiLiXuanFengEffectBuffer.Instance.CommandBufferForDrawMeshInstanced();
+        var draws = (System.Collections.IList)typeof(PiLiXuanFengEffectBuffer).GetField("renderGraphDraws", Any).GetValue(PiLiXuanFengEffectBuffer.Instance);
+        Assert.Single(draws);
+        Assert.Equal(0, (int)draws[0].GetType().GetField("subMeshIndex").GetValue(draws[0])); // the first renderer's draw stays
+        first.ResetCommandBuffer(45);
+        PiLiXuanFengEffectBuffer.Instance.CommandBufferForDrawMeshInstanced();
+    }
+
     // The effect's shader, as the game's shader bundle holds it.
     static void XiFengCiShader()
     {

@@ -126,14 +126,14 @@ namespace Framework
         }
 
         /// <summary>
-        /// Removes only the first entry with this rid. Other submesh entries for the same rid stay
-        /// in the list.
+        /// Removes the entry of this rid and submesh, the key AddCommandBuffer uses. Other submesh
+        /// entries for the same rid stay in the list.
         /// </summary>
-        public void RemoveCommandBuffer(long rid)
+        public void RemoveCommandBuffer(long rid, int subMeshIndex)
         {
             for (int i = 0; i < buffList.Count; i++)
             {
-                if (buffList[i].rid == rid)
+                if (buffList[i].rid == rid && buffList[i].subMeshIndex == subMeshIndex)
                 {
                     buffList.Remove(buffList[i]);
                     return;

@@ -56,7 +56,7 @@ namespace Framework
         /// <param name="rid"></param>
         public void ResetCommandBuffer( long rid )
         {
-            PiLiXuanFengEffectBuffer.Instance.RemoveCommandBuffer( rid );
+            PiLiXuanFengEffectBuffer.Instance.RemoveCommandBuffer( rid, subMeshIndex );
         }
 
         /// <summary>
