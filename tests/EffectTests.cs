@@ -306,7 +306,7 @@ public class EffectTests : IDisposable
     }
 
     [Fact]
-    public void GrassPositionsKeepOneCommonDrawUntilTheGrassIsDestroyed()
+    public void GrassPositionsKeepOneCommonDrawWhileFedUntilTheGrassIsDestroyed()
     {
         Hook(typeof(EffectCommonBuffer));
         var grassGo = new GameObject("grass");
@@ -318,6 +318,14 @@ public class EffectTests : IDisposable
         syn.transList = new[] { new GameObject("t1").transform, new GameObject("t2").transform };
 
         for (int i = 0; i < 4; i++) MainFrame();
+        Assert.Equal(1, EffectCommonBuffer.Instance.commandBuffer.sizeInBytes);
+
+        Transform[] fed = syn.transList;
+        syn.transList = new Transform[0]; // no position fed: the old ones are not drawn
+        MainFrame();
+        Assert.Null(EffectCommonBuffer.Instance.commandBuffer);
+        syn.transList = fed;
+        MainFrame();
         Assert.Equal(1, EffectCommonBuffer.Instance.commandBuffer.sizeInBytes);
 
         UnityEngine.Object.Destroy(grassGo);
@@ -670,25 +678,5 @@ end
         a.gameObject.SetActive(false); // the other one stays
         MainFrame();
         Assert.Equal(1, EffectXiFengCiBuffer.Instance.commandBuffer.sizeInBytes);
-    }
-
-    [Fact]
-    public void GrassStopsDrawingWhenNoPositionIsFed()
-    {
-        Hook(typeof(EffectCommonBuffer));
-        var grassGo = new GameObject("grass");
-        var grass = grassGo.AddComponent<EffectGrassParticle>();
-        grass.meshFilter = grassGo.AddComponent<MeshFilter>();
-        grass.meshFilter.sharedMesh = new Mesh();
-        grass.material = new Material(Shader.Find("Sprites/Default"));
-        var syn = new GameObject("syn").AddComponent<EffectGrassPosSyn>();
-        syn.transList = new[] { new GameObject("t1").transform };
-        MainFrame();
-        MainFrame();
-        Assert.Equal(1, EffectCommonBuffer.Instance.commandBuffer.sizeInBytes);
-
-        syn.transList = new Transform[0];
-        MainFrame();
-        Assert.Null(EffectCommonBuffer.Instance.commandBuffer);
     }
 }
