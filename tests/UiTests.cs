@@ -239,7 +239,7 @@ end
         }
 
         [Fact]
-        public void MultiLabelPutsOneLabelPerLineAndEmptiesTheRest()
+        public void MultiLabelPutsOneLabelPerLineEmptiesTheRestAndColoursItsLines()
         {
             var template = new GameObject("template").AddComponent<CSLabel>();
             template.font = new Font("t");
@@ -268,6 +268,12 @@ end
             multi.text = "x\ny";
             Assert.Equal(-20f, go.transform.GetChild(1).localPosition.y);
             Assert.Equal("", go.transform.GetChild(2).GetComponent<CSLabel>().text);
+
+            Frames(1);
+            multi.Color = Color.red; // the drawn lines take the colour
+            Frames(1);
+            for (int i = 0; i < 2; i++)
+                Assert.All(MeshOf(go.transform.GetChild(i)).colors, col => Assert.Equal(Color.red, col));
         }
 
         [Fact]
@@ -619,25 +625,6 @@ end
             RunFor(0.5f);
             Assert.Equal(1, clicks);
             Assert.Equal(0, doubles);
-        }
-
-        [Fact]
-        public void MultiLabelColourReachesItsDrawnLines()
-        {
-            var template = new GameObject("template").AddComponent<CSLabel>();
-            template.font = new Font("t");
-            var go = new GameObject("multi");
-            go.SetActive(false);
-            var multi = go.AddComponent<CSMultiLabel>();
-            multi.template = template;
-            multi.text = "a\nbb";
-            go.SetActive(true);
-            Frames(2);
-
-            multi.Color = Color.red;
-            Frames(1);
-            for (int i = 0; i < 2; i++)
-                Assert.All(MeshOf(go.transform.GetChild(i)).colors, col => Assert.Equal(Color.red, col));
         }
     }
 }
