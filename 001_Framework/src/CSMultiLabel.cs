@@ -100,7 +100,8 @@ public class CSMultiLabel : MonoBehaviour {
         for (int j = i; j < labelList.Count; ++j)
         {
             // Surplus labels are emptied, not destroyed, and reused by later text.
-            labelList[j].text = string.Empty;
+            if (labelList[j] != null)
+                labelList[j].text = string.Empty;
         }
     }
 

@@ -346,6 +346,10 @@ public class CSOutlineLabel : MonoBehaviour
 
     protected void OnDestroy()
     {
+        if (mOwnMesh != null)
+        {
+            if (Application.isPlaying) Destroy(mOwnMesh); else DestroyImmediate(mOwnMesh);
+        }
         if (mIsoutLineGO)
         {
             return;
@@ -664,7 +668,7 @@ public class CSOutlineLabel : MonoBehaviour
         }
 
         if (mMeshFilter.sharedMesh == null)
-            mMeshFilter.sharedMesh = new Mesh();
+            mMeshFilter.sharedMesh = mOwnMesh = new Mesh();
         // Clearing first keeps the old triangles from pointing past a shorter new vertex array.
         mMeshFilter.sharedMesh.Clear();
 
@@ -897,6 +901,8 @@ public class CSOutlineLabel : MonoBehaviour
 	[HideInInspector]
     private MeshRenderer	mMeshRenderer;
     bool mIsRegForRebuild;
+    // The mesh this label made. Clones share their original's mesh, so only its maker destroys it.
+    Mesh mOwnMesh;
     public void ClearShareMesh()
     {
         if (mMeshFilter != null)
