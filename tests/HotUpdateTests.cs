@@ -40,10 +40,10 @@ namespace Tests
                 typeof(ResourceAsset), typeof(BundlesFile), typeof(HotUpdatePorcessMgr), typeof(DownLoadProcess), typeof(ApkBundleIndex) })
                 t.GetMethod("ResetForTests", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             BundleManager.Clear();
-            LotBSeams.Reset();
-            LotBSeams.instatiateManager = new UnityInstatiateManager();
-            LotBSeams.localHotUpdateDir = null;
-            LotBSeams.urlMap = null;
+            FrameworkSeams.Reset();
+            FrameworkSeams.instatiateManager = new UnityInstatiateManager();
+            FrameworkSeams.localHotUpdateDir = null;
+            FrameworkSeams.urlMap = null;
             PlayerPrefs.DeleteKey("HotUpdate_PackageDownloaded_2");
 
             m_Dir = PlayerProcess.NewDir("hotupdate");
@@ -51,7 +51,7 @@ namespace Tests
             m_Persistent = Path.Combine(m_Dir, "persistent");
             Directory.CreateDirectory(m_Persistent);
             EngineHost.paths = PlatformPaths.Desktop(m_Streaming, m_Persistent);
-            LotBSeams.streamingAssetsUrl = "file://" + m_Streaming;
+            FrameworkSeams.streamingAssetsUrl = "file://" + m_Streaming;
             m_Edge = EdgeServer.Start(Directory.CreateDirectory(Path.Combine(m_Dir, "edge")).FullName);
 
             m_Host = new GameObject("host").AddComponent<ResourceTests.Host>();
@@ -66,9 +66,9 @@ namespace Tests
             MainShim.resource = null;
             MainShim.lua = null;
             MuInterfacePC.host = null;
-            LotBSeams.Reset();
-            LotBSeams.urlMap = null;
-            LotBSeams.streamingAssetsUrl = null;
+            FrameworkSeams.Reset();
+            FrameworkSeams.urlMap = null;
+            FrameworkSeams.streamingAssetsUrl = null;
             PlayerPrefs.DeleteKey("HotUpdate_PackageDownloaded_2");
             PlayerLoop.Reset();
             m_Edge.Dispose();
@@ -137,8 +137,8 @@ namespace Tests
         {
             var host = new LabHost(lab, m_Host) { hotUpdate = true };
             MuInterfacePC.host = host;
-            LotBSeams.platform = new MuInterfaceResPlatform();
-            LotBSeams.urlMap = host.Map;
+            FrameworkSeams.platform = new MuInterfaceResPlatform();
+            FrameworkSeams.urlMap = host.Map;
             var resource = new ResourceAsset();
             resource.Awake();
             resource.downloadConfig.serverUrl = host.GetResUpdateUrl();
@@ -235,7 +235,7 @@ namespace Tests
         // Main.Start's resource Init with this platform's update server.
         ConfigResPlatform Start(ConfigResPlatform platform)
         {
-            LotBSeams.platform = platform;
+            FrameworkSeams.platform = platform;
             var resource = new ResourceAsset();
             resource.Awake();
             resource.downloadConfig.serverUrl = platform.resUpdateUrl;
@@ -308,7 +308,7 @@ namespace Tests
         // Downloads straight from the edge, for the tests of BundlesFile's download queue.
         void DownloadSetup()
         {
-            LotBSeams.platform = new ConfigResPlatform { resUpdateUrl = "http://127.0.0.1:" + m_Edge.port + "/__host/" + Host + "/" + ResDir };
+            FrameworkSeams.platform = new ConfigResPlatform { resUpdateUrl = "http://127.0.0.1:" + m_Edge.port + "/__host/" + Host + "/" + ResDir };
             HotUpdatePorcessMgr.serverVersion = new GameVersion(1, 1, 130, 0);
             HotUpdatePorcessMgr.localBundles = new Bundles();
             var resource = new ResourceAsset();

@@ -22,14 +22,14 @@ public class NetTests : IDisposable
     {
         NetManager.net = new NetAsset();
         TcpTransport.route = null;
-        LotBSeams.tcpGuard = null;
+        FrameworkSeams.tcpGuard = null;
     }
 
     public void Dispose()
     {
         NetManager.net.Close();
         TcpTransport.route = null;
-        LotBSeams.tcpGuard = null;
+        FrameworkSeams.tcpGuard = null;
     }
 
     // Runs the game's per-frame net update until done() or 10 s.
@@ -213,7 +213,7 @@ public class NetTests : IDisposable
         using (var server = new GameTcpServer())
         {
             var asked = new List<string>();
-            LotBSeams.tcpGuard = (h, p) => { asked.Add(h + ":" + p); return h == "127.0.0.1"; };
+            FrameworkSeams.tcpGuard = (h, p) => { asked.Add(h + ":" + p); return h == "127.0.0.1"; };
             Assert.False(Connect("localhost", server.Port));
             Assert.Equal(0, server.Accepted);
             Assert.True(Connect("127.0.0.1", server.Port));
@@ -247,7 +247,7 @@ public class NetTests : IDisposable
         Assert.Equal(TcpTlsConfig.State.Absent, TcpTlsConfig.Read("{\"tcpTls\":null}", true).state);
         Assert.Equal(TcpTlsConfig.State.Absent, TcpTlsConfig.Apply("not json", true, null).state);
         Assert.Null(TcpTransport.route);
-        Assert.Null(LotBSeams.tcpGuard);
+        Assert.Null(FrameworkSeams.tcpGuard);
     }
 
     [Fact]

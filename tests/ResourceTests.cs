@@ -44,11 +44,11 @@ namespace Tests
             BundleManager.Clear();
             InstatiateManager.DestoryPool();
             InstatiateManager.maxInstantiatePerFrame = 10;
-            LotBSeams.Reset();
-            LotBSeams.instatiateManager = new UnityInstatiateManager();
-            LotBSeams.localHotUpdateDir = null;
-            LotBSeams.traceInstantiate = null;
-            LotBSeams.streamingAssetsUrl = null;
+            FrameworkSeams.Reset();
+            FrameworkSeams.instatiateManager = new UnityInstatiateManager();
+            FrameworkSeams.localHotUpdateDir = null;
+            FrameworkSeams.traceInstantiate = null;
+            FrameworkSeams.streamingAssetsUrl = null;
 
             m_Dir = Path.Combine(Path.GetTempPath(), "minono-tests", "res-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             m_Streaming = Path.Combine(m_Dir, "StreamingAssets");
@@ -75,10 +75,10 @@ namespace Tests
         public void Dispose()
         {
             MainShim.resource = null;
-            LotBSeams.Reset();
-            LotBSeams.assetLoadOverride = null;
-            LotBSeams.localHotUpdateDir = null;
-            LotBSeams.traceInstantiate = null;
+            FrameworkSeams.Reset();
+            FrameworkSeams.assetLoadOverride = null;
+            FrameworkSeams.localHotUpdateDir = null;
+            FrameworkSeams.traceInstantiate = null;
             PlayerLoop.Reset();
             try { Directory.Delete(m_Dir, true); } catch (IOException) { }
         }
@@ -257,9 +257,9 @@ namespace Tests
             Start();
             var lines = new List<string>();
             Application.logMessageReceived += (m, s, t) => lines.Add(m);
-            LotBSeams.traceInstantiate = "hero";
+            FrameworkSeams.traceInstantiate = "hero";
             ResourceManager.Instantiate(HERO, null);
-            LotBSeams.traceInstantiate = "villain";
+            FrameworkSeams.traceInstantiate = "villain";
             ResourceManager.Instantiate(HERO, null);
 
             Assert.Single(lines.FindAll(l => l.StartsWith("[instantiate] " + HERO + ": Instantiate")));
@@ -376,8 +376,8 @@ namespace Tests
                 installResVersion = "1.1.1.0",
                 sdkDevelopApk = false,
             };
-            LotBSeams.platform = platform;
-            LotBSeams.streamingAssetsUrl = "file://" + m_Streaming;
+            FrameworkSeams.platform = platform;
+            FrameworkSeams.streamingAssetsUrl = "file://" + m_Streaming;
             m_Resource.downloadConfig.serverUrl = "file://" + server + "/";
             bool started = false;
             m_Resource.Init(() => started = true);
@@ -416,7 +416,7 @@ namespace Tests
                 using (var s = zip.CreateEntry("assets/Bundles/inapk.u3d", CompressionLevel.NoCompression).Open())
                     s.Write(bundle.ToArray());
             }
-            LotBSeams.localHotUpdateDir = hot;
+            FrameworkSeams.localHotUpdateDir = hot;
             EngineHost.paths = new PlatformPaths { streamingAssetsDir = apk + "!assets/", persistentDataPath = Path.Combine(m_Dir, "persistent") };
             Start();
 
@@ -517,7 +517,7 @@ namespace Tests
             Assert.Equal("hero", model.modelObject.name);
 
             // The asset is there now; loading the same path again gets it.
-            LotBSeams.assetLoadOverride = (path, type) => path == VILLAIN ? new GameObject("villain") : null;
+            FrameworkSeams.assetLoadOverride = (path, type) => path == VILLAIN ? new GameObject("villain") : null;
             model.LoadAsync(VILLAIN, 0);
             Frames.Until(() => model.modelObject.name == "villain", 2);
             Assert.Equal(new[] { "hero", "villain" }, loaded);
@@ -533,7 +533,7 @@ namespace Tests
             Assert.Null(model.modelObject);
             Frames.Run(5);
 
-            LotBSeams.assetLoadOverride = (path, type) => path == VILLAIN ? new GameObject("villain") : null;
+            FrameworkSeams.assetLoadOverride = (path, type) => path == VILLAIN ? new GameObject("villain") : null;
             model.Load(VILLAIN, 0);
             Assert.Equal("villain", model.modelObject.name);
         }

@@ -24,7 +24,7 @@ namespace Tests
         {
             PlayerLoop.Reset();
             AudioManager.mainAudio = null;
-            LotDHost.audio = null;
+            EngineServices.audio = null;
             MainShim.resource = null;
         }
 
@@ -443,7 +443,7 @@ end
         static BootAudioAsset Audio()
         {
             MainShim.resource = new ClipResource();
-            LotDHost.audio = new UnityAudioBackend();
+            EngineServices.audio = new UnityAudioBackend();
             var audio = new BootAudioAsset();
             AudioManager.mainAudio = audio;
             return audio;

@@ -88,7 +88,7 @@ namespace Framework
             }
             // The override is asked only after the bundle has loaded, so the bundle request is
             // held even when the override supplies the asset.
-            var lotbOverride = LotBSeams.assetLoadOverride != null ? LotBSeams.assetLoadOverride(path, type) : null;
+            var lotbOverride = FrameworkSeams.assetLoadOverride != null ? FrameworkSeams.assetLoadOverride(path, type) : null;
             // Unity's implicit bool is false for null and for destroyed objects.
             if (lotbOverride)
             {
@@ -129,7 +129,7 @@ namespace Framework
                 SetError("bundle is null");
                 yield break;
             }
-            var lotbOverride = LotBSeams.assetLoadOverride != null ? LotBSeams.assetLoadOverride(path, type) : null;
+            var lotbOverride = FrameworkSeams.assetLoadOverride != null ? FrameworkSeams.assetLoadOverride(path, type) : null;
             if (lotbOverride)
             {
                 SetAsset(lotbOverride);
@@ -160,8 +160,8 @@ namespace Framework
             else
             {
                 // The hook sees the asset before the task is marked done.
-                if (LotBSeams.onAssetLoaded != null)
-                    LotBSeams.onAssetLoaded(asset);
+                if (FrameworkSeams.onAssetLoaded != null)
+                    FrameworkSeams.onAssetLoaded(asset);
                 SetDone(asset);
             }
         }

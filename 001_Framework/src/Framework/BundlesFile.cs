@@ -24,18 +24,18 @@ namespace Framework
 
         internal static string LocalHotUpdateFile(string path)
         {
-            if (string.IsNullOrEmpty(LotBSeams.localHotUpdateDir) || ResourceAsset.instance == null || ResourceAsset.instance.mode >= ResourceMode.RawData)
+            if (string.IsNullOrEmpty(FrameworkSeams.localHotUpdateDir) || ResourceAsset.instance == null || ResourceAsset.instance.mode >= ResourceMode.RawData)
             {
                 return null;
             }
-            string text = LotBSeams.localHotUpdateDir + "Bundles/" + path;
+            string text = FrameworkSeams.localHotUpdateDir + "Bundles/" + path;
             if (!File.Exists(text))
             {
                 return null;
             }
-            if (LotBSeams.onLocalHotUpdateHit != null)
+            if (FrameworkSeams.onLocalHotUpdateHit != null)
             {
-                LotBSeams.onLocalHotUpdateHit(path);
+                FrameworkSeams.onLocalHotUpdateHit(path);
             }
             return text;
         }

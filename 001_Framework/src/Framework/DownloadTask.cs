@@ -138,7 +138,7 @@ namespace Framework
                         yield return new WaitForSeconds(0.1f);
                         continue;
                     }
-                    using (webRequest = new UnityWebRequest(LotBSeams.MapUrl(GetDownloadUrl())))
+                    using (webRequest = new UnityWebRequest(FrameworkSeams.MapUrl(GetDownloadUrl())))
                     {
                         webRequest.timeout = 120000;
                         webRequest.downloadHandler = new DownloadHandlerStream(webRequest, fs, m_Info.size, currentSize, OnReceiveData);
@@ -182,7 +182,7 @@ namespace Framework
 
         private string GetDownloadUrl()
         {
-            return new StringBuilder().Append(LotBSeams.platform.GetResUpdateUrl()).Append(HotUpdatePorcessMgr.serverVersion.resourceVer)
+            return new StringBuilder().Append(FrameworkSeams.platform.GetResUpdateUrl()).Append(HotUpdatePorcessMgr.serverVersion.resourceVer)
                 .Append("/")
                 .Append("Bundles/")
                 .Append(path)

@@ -295,7 +295,7 @@ namespace Framework
             HotUpdatePorcessMgr.SendMessage(HotUpdateManager.Message.CheckVersion);
             ServerResourceVersions versions = new ServerResourceVersions();
 
-            string resUpdateUrl = LotBSeams.platform.GetResUpdateUrl();
+            string resUpdateUrl = FrameworkSeams.platform.GetResUpdateUrl();
             if (string.IsNullOrEmpty(resUpdateUrl))
             {
                 HotUpdatePorcessMgr.SendMessage(HotUpdateManager.Message.NoUpdateRequired);
@@ -306,9 +306,9 @@ namespace Framework
 
             string path = resUpdateUrl + "ServerVersions.txt";
             //若是非沙盒环境，但是APK渠道包，则使用SDK提供的热更下载地址文件夹（避免更新时，发生非沙盒重启被拦截）
-            if (LotBSeams.platform.IsSDKDevelopApk() == true)
+            if (FrameworkSeams.platform.IsSDKDevelopApk() == true)
             {
-                var hotupdateConfigUrl = LotBSeams.platform.GetHotUpdateConfigUrl();
+                var hotupdateConfigUrl = FrameworkSeams.platform.GetHotUpdateConfigUrl();
                 // Keeps everything before the last '/', so "a/b/cfg.txt" gives
                 // "a/b/ServerVersions.txt". The config URL must contain a '/', otherwise Substring
                 // gets a length of -1 and throws.
@@ -316,7 +316,7 @@ namespace Framework
                 path = apkRootUrl + "/ServerVersions.txt";
             }
 
-            using (UnityWebRequest request = UnityWebRequest.Get(LotBSeams.MapUrl(path)))
+            using (UnityWebRequest request = UnityWebRequest.Get(FrameworkSeams.MapUrl(path)))
             {
                 yield return request.SendWebRequest();
                 if (!string.IsNullOrEmpty(request.error))
@@ -426,18 +426,18 @@ namespace Framework
             {
                 packages.Add(0);
             }
-            if (!LotBSeams.platform.IsNeedRuntimeUpdate() || IsPackageDownloaded(1))
+            if (!FrameworkSeams.platform.IsNeedRuntimeUpdate() || IsPackageDownloaded(1))
             {
                 packages.Add(1);
             }
             packages.Add(2);
 
-            string resUpdateUrl = LotBSeams.platform.GetResUpdateUrl();
+            string resUpdateUrl = FrameworkSeams.platform.GetResUpdateUrl();
             HotUpdatePorcessMgr.serverBundles = new Bundles();
             // The list lives in a folder named after the server resource version, e.g.
             // resUpdateUrl + "17/bundles.txt".
             string path = resUpdateUrl + HotUpdatePorcessMgr.serverVersion.resourceVer + '/' + "bundles.txt";
-            using (UnityWebRequest request = UnityWebRequest.Get(LotBSeams.MapUrl(path)))
+            using (UnityWebRequest request = UnityWebRequest.Get(FrameworkSeams.MapUrl(path)))
             {
                 yield return request.SendWebRequest();
                 if (!string.IsNullOrEmpty(request.error))
@@ -772,7 +772,7 @@ namespace Framework
             PersistantDataFile.SaveText("version.txt", HotUpdatePorcessMgr.serverVersion.Save());
             GameVersion ver = HotUpdatePorcessMgr.serverVersion;
             // Reported in three parts, without packageCount.
-            LotBSeams.platform.ResUpdateSuccess($"{ver.futureVer}.{ver.clientVer}.{ver.resourceVer}");
+            FrameworkSeams.platform.ResUpdateSuccess($"{ver.futureVer}.{ver.clientVer}.{ver.resourceVer}");
             //版本和资源文件都更新成功了
             HotUpdatePorcessMgr.localBundles = HotUpdatePorcessMgr.serverBundles;
             HotUpdatePorcessMgr.localVersion = HotUpdatePorcessMgr.serverVersion;
@@ -897,7 +897,7 @@ namespace Framework
         internal void Init()
         {
             //第一步复制bundles.txt资源到本地的文件
-            IHotUpdateProcess loadFileProcess = LotBSeams.CreateLoadFileProcess();
+            IHotUpdateProcess loadFileProcess = FrameworkSeams.CreateLoadFileProcess();
             //第二步比较和服务器的版本
             var compareProcess = new CompareProcess();
             var finalProcess = new FinalProcess();
@@ -909,7 +909,7 @@ namespace Framework
                 //第三步自己下载所需包体
                 var zipProcess = new DownLoadZipProcess();
                 //第四步解压包体到instance.dataPath中
-                var decompressProcess = LotBSeams.CreateDeCompressProcess();
+                var decompressProcess = FrameworkSeams.CreateDeCompressProcess();
                 compareProcess.SetNext(zipProcess);
 
                 zipProcess.SetNext(decompressProcess);

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace Framework
 {
     /// <summary>
-    /// Instantiates prefabs by asset path and takes them back. LotBSeams.instatiateManager holds
+    /// Instantiates prefabs by asset path and takes them back. FrameworkSeams.instatiateManager holds
     /// the one in use.
     /// </summary>
     public interface IInstatiateManager

@@ -24,7 +24,7 @@ namespace Framework
                 {
                     return false;
                 }
-                if (!m_TracedDone && LotBSeams.traceInstantiate != null)
+                if (!m_TracedDone && FrameworkSeams.traceInstantiate != null)
                 {
                     m_TracedDone = true;
                     InstatiateManager.Trace(this, "isDone: erro=" + isError + " gameObject=" + (gameObject ? gameObject.name : "null"));

@@ -127,7 +127,7 @@ namespace Framework
         /// </summary>
         public static void Trace(InstantiateRequest request, string message)
         {
-            string filter = LotBSeams.traceInstantiate;
+            string filter = FrameworkSeams.traceInstantiate;
             if (filter == null)
                 return;
             string path = request.path;

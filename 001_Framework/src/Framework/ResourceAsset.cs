@@ -110,11 +110,11 @@ namespace Framework
         {
             get
             {
-                return LotBSeams.instatiateManager.maxInstantiatePerFrame;
+                return FrameworkSeams.instatiateManager.maxInstantiatePerFrame;
             }
             set
             {
-                LotBSeams.instatiateManager.maxInstantiatePerFrame = value;
+                FrameworkSeams.instatiateManager.maxInstantiatePerFrame = value;
             }
         }
 
@@ -173,7 +173,7 @@ namespace Framework
             }
             
 
-            LotBSeams.LogManagerSetVersion(HotUpdatePorcessMgr.localVersion);
+            FrameworkSeams.LogManagerSetVersion(HotUpdatePorcessMgr.localVersion);
         }
 
         /// <summary>
@@ -208,10 +208,10 @@ namespace Framework
                 }
             }
 
-            LotBSeams.LogManagerHttpPostActionSteps(2);
+            FrameworkSeams.LogManagerHttpPostActionSteps(2);
 
-            HotUpdatePorcessMgr.installVersion.Load(LotBSeams.platform.GetInstallResVersion());
-            HotUpdatePorcessMgr.localVersion.Load(LotBSeams.platform.GetLocalResVersion());
+            HotUpdatePorcessMgr.installVersion.Load(FrameworkSeams.platform.GetInstallResVersion());
+            HotUpdatePorcessMgr.localVersion.Load(FrameworkSeams.platform.GetLocalResVersion());
 
             // Equal versions mean no update has been applied, so everything is read from
             // StreamingAssets. Otherwise the files under the persistent data directory are used.
@@ -295,7 +295,7 @@ namespace Framework
                 }
             }
 
-            LotBSeams.LogManagerSetVersion(HotUpdatePorcessMgr.localVersion);
+            FrameworkSeams.LogManagerSetVersion(HotUpdatePorcessMgr.localVersion);
             Debug.Log("end load file");
             m_resouceCallback?.Invoke();
         }
@@ -306,11 +306,11 @@ namespace Framework
         {
             get
             {
-                // A non-empty LotBSeams.streamingAssetsUrl overrides
+                // A non-empty FrameworkSeams.streamingAssetsUrl overrides
                 // Application.streamingAssetsPath.
-                if (!System.String.IsNullOrEmpty(LotBSeams.streamingAssetsUrl))
+                if (!System.String.IsNullOrEmpty(FrameworkSeams.streamingAssetsUrl))
                 {
-                    return LotBSeams.streamingAssetsUrl;
+                    return FrameworkSeams.streamingAssetsUrl;
                 }
 
                 return Application.streamingAssetsPath;
@@ -320,7 +320,7 @@ namespace Framework
 
         public override void ClearMemory()
         {
-            LotBSeams.instatiateManager.DestoryPool();
+            FrameworkSeams.instatiateManager.DestoryPool();
             AssetMananger.ClearMemory();
             BundleManager.ClearMemory();
         }
@@ -330,7 +330,7 @@ namespace Framework
         /// </summary>
         public static void Clear()
         {
-            LotBSeams.instatiateManager.DestoryPool();
+            FrameworkSeams.instatiateManager.DestoryPool();
             AssetMananger.Clear();
             BundleManager.Clear();
             BundlesFile.Clear();
@@ -408,27 +408,27 @@ namespace Framework
 
         public override GameObject Instantiate(string path, Transform parent, bool worldPositionStays = true, float cacheTime = ASSET_CACHE_TIME_USE_DEFAULT)
         {
-            return LotBSeams.instatiateManager.Instantiate(path, parent, worldPositionStays, cacheTime);
+            return FrameworkSeams.instatiateManager.Instantiate(path, parent, worldPositionStays, cacheTime);
         }
 
         public override GameObject Instantiate(string path, Vector3 position, Quaternion rotation, Transform parent, float cacheTime = ASSET_CACHE_TIME_USE_DEFAULT)
         {
-            return LotBSeams.instatiateManager.Instantiate(path, position, rotation, parent, cacheTime);
+            return FrameworkSeams.instatiateManager.Instantiate(path, position, rotation, parent, cacheTime);
         }
 
         public override InstantiateRequest InstantiateAsync(string path, Transform parent, bool worldPositionStays = true, float cacheTime = ASSET_CACHE_TIME_USE_DEFAULT)
         {
-            return LotBSeams.instatiateManager.InstantiateAsync(path, parent, worldPositionStays, cacheTime);
+            return FrameworkSeams.instatiateManager.InstantiateAsync(path, parent, worldPositionStays, cacheTime);
         }
 
         public override InstantiateRequest InstantiateAsync(string path, Vector3 position, Quaternion rotation, Transform parent, float cacheTime = ASSET_CACHE_TIME_USE_DEFAULT)
         {
-            return LotBSeams.instatiateManager.InstantiateAsync(path, position, rotation, parent, cacheTime);
+            return FrameworkSeams.instatiateManager.InstantiateAsync(path, position, rotation, parent, cacheTime);
         }
 
         public override void Recycle(GameObject gameObjcect)
         {
-            LotBSeams.instatiateManager.Recycle(gameObjcect, poolParent);
+            FrameworkSeams.instatiateManager.Recycle(gameObjcect, poolParent);
         }
 
         public override BaseRequest LoadScene(string path, LoadSceneMode mode = LoadSceneMode.Single)

@@ -53,7 +53,7 @@ namespace Framework
             // and async asset loads.
             set
             {
-                LotBSeams.instatiateManager.maxInstantiatePerFrame = value;
+                FrameworkSeams.instatiateManager.maxInstantiatePerFrame = value;
                 BundleManager.maxLoadAsyncPerFrame = value;
                 AssetMananger.maxLoadAsyncPerFrame = value;
             }

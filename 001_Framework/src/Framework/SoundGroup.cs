@@ -58,7 +58,7 @@ namespace Framework
             }
         }
 
-        static IAudioBackend Backend { get { return LotDHost.audio; } }
+        static IAudioBackend Backend { get { return EngineServices.audio; } }
 
         object Parent(object target)
         {
@@ -108,7 +108,7 @@ namespace Framework
             for (int i = m_Playing.Count - 1; i >= 0; i--)
             {
                 var o = m_Playing[i];
-                o.elapsed += LotDHost.deltaTime;
+                o.elapsed += EngineServices.deltaTime;
                 if (!o.stopped && !o.started && o.request.isDone && o.elapsed >= o.delay)
                 {
                     if (o.request.isError) o.stopped = true;

@@ -64,7 +64,7 @@ namespace Framework
             var link = new Link { callback = callback };
             m_Link = link;
             // The guard refuses before any socket opens; the refusal is reported on the next Update.
-            if (LotBSeams.tcpGuard != null && !LotBSeams.tcpGuard(host, port))
+            if (FrameworkSeams.tcpGuard != null && !FrameworkSeams.tcpGuard(host, port))
             {
                 link.error = "refused by tcpGuard";
                 link.result = -1;

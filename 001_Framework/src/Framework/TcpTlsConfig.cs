@@ -139,11 +139,11 @@ namespace Framework
             }
             else if (result.state == State.Invalid)
             {
-                var previous = LotBSeams.tcpGuard;
+                var previous = FrameworkSeams.tcpGuard;
                 var error = result.error;
                 // The previous guard is replaced, not chained. The new one returns false for every
                 // host and port.
-                LotBSeams.tcpGuard = (host, port) =>
+                FrameworkSeams.tcpGuard = (host, port) =>
                 {
                     log?.Invoke("TCP do jogo " + host + ":" + port + " RECUSADO: " + error + " (o servidor pediu TLS; sem volta para o claro)");
                     return false;

@@ -95,7 +95,7 @@ namespace MinoNo.Boot
                 }
                 MuInterfacePC.host = m_Lab;
                 m_Lab.hotUpdate = m_Config.hotUpdate;
-                LotBSeams.urlMap = m_Lab.Map;
+                FrameworkSeams.urlMap = m_Lab.Map;
             }
             else if (m_Config.Prod)
             {
@@ -109,9 +109,9 @@ namespace MinoNo.Boot
                     return;
                 }
                 MuInterfacePC.host = m_Prod;
-                LotBSeams.urlMap = m_Prod.Map;
+                FrameworkSeams.urlMap = m_Prod.Map;
                 if (m_Config.driver) ProdTestLogin.TryEnable();
-                if (m_Config.dryRun) LotBSeams.tcpGuard = m_Prod.AllowTcp;
+                if (m_Config.dryRun) FrameworkSeams.tcpGuard = m_Prod.AllowTcp;
             }
 
             // On a required update, Awake stops here and m_Main stays null. From then on, Update
@@ -200,7 +200,7 @@ namespace MinoNo.Boot
             var res = MainShim.resource as ResourceAsset;
             if (res != null && res.mode == ResourceMode.HotUpdate)
                 BootLog.Write("boot", "Main.Start: modo HotUpdate; manifesto e listas (LoadManifestAsyncAndroid) antes do Lua; persistente="
-                    + EngineHost.paths.persistentDataPath + " versao local=" + LotBSeams.platform.GetLocalResVersion());
+                    + EngineHost.paths.persistentDataPath + " versao local=" + FrameworkSeams.platform.GetLocalResVersion());
             else BootLog.Write("boot", "Main.Start ok: Lua original carregado do lua.u3d (require \"Main\" concluido)");
         }
 
@@ -250,7 +250,7 @@ namespace MinoNo.Boot
                 return;
             }
             // Set before HostUpdate so Lua code in this frame reads the current frame's delta.
-            LotDHost.deltaTime = Time.deltaTime;
+            EngineServices.deltaTime = Time.deltaTime;
             m_Main.HostUpdate();
             CheckDriver();
             LogHotUpdate();
@@ -652,7 +652,7 @@ end", "minono_resize");
                 Directory.CreateDirectory(persistent);
             // fora do Android os bundles vem do disco por file://
             if (Application.platform != RuntimePlatform.Android)
-                LotBSeams.streamingAssetsUrl = "file://" + m_Config.bundlesDir.TrimEnd('/');
+                FrameworkSeams.streamingAssetsUrl = "file://" + m_Config.bundlesDir.TrimEnd('/');
             EngineHost.paths = new PlatformPaths
             {
                 platform = Application.platform,
@@ -665,18 +665,18 @@ end", "minono_resize");
             EngineHost.time = new UnityEngineTime();
             EngineHost.coroutines = this;
             EngineHost.logSink = (t, m) => Debug.unityLogger.Log(t, m);
-            LotDHost.input = new UnityInputSource();
-            LotDHost.prefs = new UnityPlayerPrefs();
-            LotDHost.audio = new UnityAudioBackend();
-            LotBSeams.platform = new MuInterfaceResPlatform();
-            LotBSeams.instatiateManager = new UnityInstatiateManager();
-            LotBSeams.traceInstantiate = m_Config.traceInstantiate;
+            EngineServices.input = new UnityInputSource();
+            EngineServices.prefs = new UnityPlayerPrefs();
+            EngineServices.audio = new UnityAudioBackend();
+            FrameworkSeams.platform = new MuInterfaceResPlatform();
+            FrameworkSeams.instatiateManager = new UnityInstatiateManager();
+            FrameworkSeams.traceInstantiate = m_Config.traceInstantiate;
             if (!string.IsNullOrEmpty(m_Config.hotDir))
             {
-                LotBSeams.localHotUpdateDir = m_Config.hotDir;
+                FrameworkSeams.localHotUpdateDir = m_Config.hotDir;
                 // Each release file hit is logged once per path.
                 var hotSeen = new System.Collections.Generic.HashSet<string>();
-                LotBSeams.onLocalHotUpdateHit = p =>
+                FrameworkSeams.onLocalHotUpdateHit = p =>
                 {
                     if (hotSeen.Add(p))
                         BootLog.Write("hot", "da release: " + p);
@@ -684,13 +684,13 @@ end", "minono_resize");
                 BootLog.Write("boot", "hot-update local: " + m_Config.hotDir + "Bundles/ antes de " + m_Config.bundlesDir + "Bundles/"
                     + (File.Exists(m_Config.hotDir + "Bundles/lua.u3d") ? " (lua.u3d da release)" : " (sem lua.u3d na release)"));
             }
-            LotBSeams.logSetVersion = v =>
+            FrameworkSeams.logSetVersion = v =>
             {
                 var lm = LogManager.instance;
                 if (lm != null)
                     lm.SetVersion(v);
             };
-            LotBSeams.logHttpPostActionSteps = t =>
+            FrameworkSeams.logHttpPostActionSteps = t =>
             {
                 LogManager.instance?.HttpPostActionSteps(t);
             };
@@ -733,7 +733,7 @@ end", "minono_resize");
             // shader.u3d.
             ShaderEx.findOverride = name =>
                 ShaderSwap.Find(name) ?? Shader.Find(name) ?? FindInShaderBundle(name);
-            LotBSeams.onAssetLoaded = asset =>
+            FrameworkSeams.onAssetLoaded = asset =>
             {
                 try
                 {
@@ -750,7 +750,7 @@ end", "minono_resize");
                 }
                 catch (System.Exception ex) { BootLog.Write("warn", "ShaderSwap em " + asset.name + ": " + ex.Message); }
             };
-            LotBSeams.assetLoadOverride = (path, type) =>
+            FrameworkSeams.assetLoadOverride = (path, type) =>
             {
                 // Returning null for every other type leaves the normal load in place. Only
                 // ShaderVariantCollection is replaced, by an empty one named after the file.

@@ -34,7 +34,7 @@ namespace MinoNo.Boot
             {
                 // The option is checked once with the placeholder host "lista" and port 1. If it
                 // fails, every game TCP connection is refused rather than sent in the clear.
-                LotBSeams.tcpGuard = delegate (string host, int port)
+                FrameworkSeams.tcpGuard = delegate (string host, int port)
                 {
                     BootLog.Write("tls", "TCP do jogo " + host + ":" + port + " RECUSADO: TcpTls invalido ('" + option + "'); sem volta para o claro");
                     return false;

@@ -101,7 +101,7 @@ namespace MinoNo.Engine
         public static IEngineTime time = new StopwatchTime();
     }
 
-    public static class LotASystemInfo
+    public static class EngineSystemInfo
     {
         public static string deviceModel = "PC";
         public static string deviceUniqueIdentifier = "";
@@ -304,7 +304,7 @@ namespace MinoNo.Engine
         public void Save() { saveCount++; }
     }
 
-    public static class LotDHost
+    public static class EngineServices
     {
         public static IAudioBackend audio;
         public static float deltaTime;

@@ -15,11 +15,11 @@ namespace Framework
     }
 
     /// <summary>
-    /// Pontos de acoplamento FW→game do lote B, recolhidos num arquivo so (null-check + call).
+    /// Pontos de acoplamento FW→game recolhidos num arquivo so (null-check + call).
     /// Quando nao setados: urlMap retorna a url como veio; CreateLoadFileProcess devolve um
     /// processo ja concluido; os demais ficam no-op (exceto DeCompressProcess, que lanca erro).
     /// </summary>
-    public static class LotBSeams
+    public static class FrameworkSeams
     {
         /// <summary>
         /// Each hook is one process-wide static field, so assigning it affects every caller.
@@ -70,7 +70,7 @@ namespace Framework
         internal static IHotUpdateProcess CreateDeCompressProcess()
         {
             if (deCompressProcessFactory == null)
-                throw new NotSupportedException("DeCompressProcess (lote D) nao ligado: useZip = true nao e usado pelo APK");
+                throw new NotSupportedException("DeCompressProcess nao ligado: useZip = true nao e usado pelo APK");
             return deCompressProcessFactory();
         }
 
