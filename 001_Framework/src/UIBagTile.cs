@@ -101,17 +101,17 @@ public class UIBagTile : MonoBehaviour
         }
         // Seven ints (21 rows) are sent, starting at the int that holds rowIndex. rowIndex 10
         // gives ints 3–9 and _StartY 9. From row 72 on, the window is pinned to ints 23–29 so
-        // firstRow + 6 stays within the 30 ints.
-        var last = rowIndex / RowsCountPerInt;
-        var firstRow = rowIndex < (MaxInts - 6) * RowsCountPerInt ? last : MaxInts - 7;
-        m_mat.SetInt("_StartY", firstRow * RowsCountPerInt);
-        m_mat.SetInt("_LinesFilled_0", FilledTiles[firstRow]);
-        m_mat.SetInt("_LinesFilled_1", FilledTiles[firstRow + 1]);
-        m_mat.SetInt("_LinesFilled_2", FilledTiles[firstRow + 2]);
-        m_mat.SetInt("_LinesFilled_3", FilledTiles[firstRow + 3]);
-        m_mat.SetInt("_LinesFilled_4", FilledTiles[firstRow + 4]);
-        m_mat.SetInt("_LinesFilled_5", FilledTiles[firstRow + 5]);
-        m_mat.SetInt("_LinesFilled_6", FilledTiles[firstRow + 6]);
+        // firstInt + 6 stays within the 30 ints.
+        var rowInt = rowIndex / RowsCountPerInt;
+        var firstInt = rowIndex < (MaxInts - 6) * RowsCountPerInt ? rowInt : MaxInts - 7;
+        m_mat.SetInt("_StartY", firstInt * RowsCountPerInt);
+        m_mat.SetInt("_LinesFilled_0", FilledTiles[firstInt]);
+        m_mat.SetInt("_LinesFilled_1", FilledTiles[firstInt + 1]);
+        m_mat.SetInt("_LinesFilled_2", FilledTiles[firstInt + 2]);
+        m_mat.SetInt("_LinesFilled_3", FilledTiles[firstInt + 3]);
+        m_mat.SetInt("_LinesFilled_4", FilledTiles[firstInt + 4]);
+        m_mat.SetInt("_LinesFilled_5", FilledTiles[firstInt + 5]);
+        m_mat.SetInt("_LinesFilled_6", FilledTiles[firstInt + 6]);
     }
 
     /// <summary>
@@ -178,12 +178,12 @@ public class UIBagTile : MonoBehaviour
             return;
         }
         //计算 startCellIndex 所在行数 和 行中位置
-        var x = startCellIndex / CellsCountPerRow;
-        var y = startCellIndex % CellsCountPerRow;
+        var row = startCellIndex / CellsCountPerRow;
+        var column = startCellIndex % CellsCountPerRow;
         //计算十字x轴大小 最大为7
-        var xCross = Mathf.Min(xCount, CellsCountPerRow - y);
+        var xCross = Mathf.Min(xCount, CellsCountPerRow - column);
         //计算十字y轴大小 最大为89
-        var yCross = Mathf.Min(yCount, MaxRows - x);
+        var yCross = Mathf.Min(yCount, MaxRows - row);
         //如果偏移大于对应轴，则十字格不显示
         if (Mathf.Abs(xOffset) >= xCross || Mathf.Abs(yOffset) >= yCross)
         {
@@ -199,7 +199,7 @@ public class UIBagTile : MonoBehaviour
         var isBottom = 0x10000;
         // 0x10000 lies above every cell index (at most 719), so the shader can test it apart from
         // the index. Cell 19 with the flag is sent as 65555.
-        if ((yOffset | xOffset) == 0 && xCross + y <= CellsCountPerRow && x + yCross <= LockedIndex)
+        if ((yOffset | xOffset) == 0 && xCross + column <= CellsCountPerRow && row + yCross <= LockedIndex)
         {
             isBottom = 0x0;
         }
@@ -208,13 +208,13 @@ public class UIBagTile : MonoBehaviour
 
         //计算填充前景 X轴格数量： 0000 yCross yCross yCross 4bit下标便宜量 填充 10
         int crossedTiles = 0x0;
-        for (var xx = 0; xx < yCross; xx++)
+        for (var crossRow = 0; crossRow < yCross; crossRow++)
         {
-            for (var yy = 0; yy < xCross; yy++)
+            for (var crossColumn = 0; crossColumn < xCross; crossColumn++)
             {
-                // Mask rows are 4 bits wide and xx counts rows. Two columns by three rows sets
+                // Mask rows are 4 bits wide and crossRow counts rows. Two columns by three rows sets
                 // bits 0,1,4,5,8,9 = 0x333.
-                crossedTiles |= 0x1 << xx * CellsMaxXCount + yy;
+                crossedTiles |= 0x1 << crossRow * CellsMaxXCount + crossColumn;
             }
         }
 
@@ -276,27 +276,27 @@ public class UIBagTile : MonoBehaviour
             return;
         }
         //计算需要填充bit的位置 行数 和 行中位置
-        var x = startCellIndex / CellsCountPerRow;
-        var y = startCellIndex % CellsCountPerRow;
+        var row = startCellIndex / CellsCountPerRow;
+        var column = startCellIndex % CellsCountPerRow;
         //计算十字x轴大小 最大为7
-        var xCross = Mathf.Min(xCount, CellsCountPerRow - y);
+        var xCross = Mathf.Min(xCount, CellsCountPerRow - column);
         //计算十字y轴大小 最大为89
-        var yCross = Mathf.Min(yCount, MaxRows - x);
+        var yCross = Mathf.Min(yCount, MaxRows - row);
         
         //计算需设置int中的填充下标 4bit为1行 3行为一个bit
-        var offset = x % RowsCountPerInt;
+        var offset = row % RowsCountPerInt;
         //计算对应int剩余未填充行数
-        var left1 = RowsCountPerInt - offset;
+        var rowsLeftInInt = RowsCountPerInt - offset;
         //计算需填充的int数量
-        var intOffset = yCross > left1 ? 2 : 1;
+        var intCount = yCross > rowsLeftInInt ? 2 : 1;
         //填充行数
-        var rows = new[] { Mathf.Min(left1, yCross), Mathf.Max(yCross - left1, 0) };
+        var rows = new[] { Mathf.Min(rowsLeftInInt, yCross), Mathf.Max(yCross - rowsLeftInInt, 0) };
         //二进制下标
         var intIndex = startCellIndex / (RowsCountPerInt * CellsCountPerRow);
         
-        for (var i = 0; i < intOffset; i++)
+        for (var i = 0; i < intCount; i++)
         {
-            var bitIndex = y + offset * CellsCountPerRow;
+            var bitIndex = column + offset * CellsCountPerRow;
             for (var j = 0; j < rows[i]; j++)
             {
                 for (var k = 0; k < xCross; k++)
@@ -341,35 +341,35 @@ public class UIBagTile : MonoBehaviour
             return false;
         }
         //计算需要填充bit的位置 行数 和 行中位置
-        var x = startCellIndex >> 3;
-        var y = startCellIndex & 7;
+        var row = startCellIndex >> 3;
+        var column = startCellIndex & 7;
         //计算十字x轴大小 最大为7
-        var xCross = Mathf.Min(xCount, CellsCountPerRow - y);
+        var xCross = Mathf.Min(xCount, CellsCountPerRow - column);
         //计算十字y轴大小 最大为89
-        var yCross = Mathf.Min(yCount, MaxRows - x);
+        var yCross = Mathf.Min(yCount, MaxRows - row);
         
         //计算需设置int中的填充下标 4bit为1行 3行为一个bit
-        var offset = x % RowsCountPerInt;
+        var offset = row % RowsCountPerInt;
         //计算对应int剩余未填充行数
-        var left1 = RowsCountPerInt - offset;
+        var rowsLeftInInt = RowsCountPerInt - offset;
         //计算需填充的int数量
-        var intOffset = yCross > left1 ? 2 : 1;
+        var intCount = yCross > rowsLeftInInt ? 2 : 1;
         //填充行数
-        var rows = new[] { Mathf.Min(left1, yCross), Mathf.Max(yCross - left1, 0) };
+        var rows = new[] { Mathf.Min(rowsLeftInInt, yCross), Mathf.Max(yCross - rowsLeftInInt, 0) };
         //二进制下标
         var intIndex = startCellIndex / (RowsCountPerInt * CellsCountPerRow);
 
-        for (var i = 0; i < intOffset; i++)
+        for (var i = 0; i < intCount; i++)
         {
-            var bitIndex = y + offset * CellsCountPerRow;
+            var bitIndex = column + offset * CellsCountPerRow;
             for (var j = 0; j < rows[i]; j++)
             {
                 for (var k = 0; k < xCross; k++)
                 {
-                    var wood = (bitIndex + k);
+                    var bit = bitIndex + k;
                     // Returns false at the first occupied cell. Bits never reach the sign bit, so
                     // > 0 is a valid test.
-                    if ((FilledTiles[intIndex] & 0x1 << wood) > 0)
+                    if ((FilledTiles[intIndex] & 0x1 << bit) > 0)
                     {
                         return false;
                     }
