@@ -90,7 +90,7 @@ public class MUCallback
             return;
         Dictionary<string, object> obj = deserialized as Dictionary<string, object>;
 
-        string s;
+        string verifyStatus;
         if (obj == null)
             throw new NullReferenceException();
         if (!obj.ContainsKey("verifyStatus"))
@@ -99,7 +99,7 @@ public class MUCallback
         if (value == null)
             throw new NullReferenceException();
 
-        s = value.ToString();
+        verifyStatus = value.ToString();
     }
 
     public void OnAndroidLogoutAccount()
@@ -198,16 +198,16 @@ public class MUCallback
             Dictionary<string, object> dic = Json.Deserialize(data) as Dictionary<string, object>;
             if (dic == null)
                 return;
-            int i = 0;
+            int level = 0;
             if (dic.ContainsKey("intLevel"))
             {
                 object raw = dic["intLevel"];
                 if (raw == null)
                     throw new NullReferenceException();
-                i = int.Parse(ToStringIl2Cpp(raw), CultureInfo.InvariantCulture);
+                level = int.Parse(ToStringIl2Cpp(raw), CultureInfo.InvariantCulture);
             }
             MinoNo.Engine.ILuaEnv lua = luaEnvProvider != null ? luaEnvProvider() : null;
-            string script = "EventManager.Dispatch(Event.Main_UpdateBattery," + i.ToString(CultureInfo.InvariantCulture) + ")";
+            string script = "EventManager.Dispatch(Event.Main_UpdateBattery," + level.ToString(CultureInfo.InvariantCulture) + ")";
             if (lua == null)
                 throw new NullReferenceException();
             lua.DoString(script, "chunk");
@@ -277,15 +277,15 @@ public class MUCallback
     public void OnRoleMeOnLineTime()
     {
         object[] results = Lua().DoString(RoleMeOnLineTimeChunk, "chunk");
-        float num = 0f;
+        float onlineTime = 0f;
         if (results != null && results.Length != 0)
         {
             object value = results[0];
             if (value == null)
                 throw new NullReferenceException();
-            num = float.Parse(ToStringIl2Cpp(value), CultureInfo.InvariantCulture);
+            onlineTime = float.Parse(ToStringIl2Cpp(value), CultureInfo.InvariantCulture);
         }
-        MuInterface.Instance.RoleMeOnLineTime(num);
+        MuInterface.Instance.RoleMeOnLineTime(onlineTime);
     }
 
     public void OnTranslateResult(string allContent)
@@ -311,20 +311,20 @@ public class MUCallback
         if (dict == null)
             throw new NullReferenceException("GetTranslateInfo: JSON nao e objeto");
 
-        foreach (string s in s_TranslateKeys)
+        foreach (string key in s_TranslateKeys)
         {
-            if (dict.ContainsKey(s))
+            if (dict.ContainsKey(key))
             {
-                object raw = dict[s];
+                object raw = dict[key];
                 if (raw == null)
-                    throw new NullReferenceException("GetTranslateInfo: valor null em '" + s + "'");
-                string str = ToStringIl2Cpp(raw);
-                if (s == "index")
-                    translateInfo.index = str;
-                else if (s == "translateLanguage")
-                    translateInfo.translateLanguage = str;
+                    throw new NullReferenceException("GetTranslateInfo: valor null em '" + key + "'");
+                string val = ToStringIl2Cpp(raw);
+                if (key == "index")
+                    translateInfo.index = val;
+                else if (key == "translateLanguage")
+                    translateInfo.translateLanguage = val;
                 else
-                    translateInfo.sourceLanguage = str;
+                    translateInfo.sourceLanguage = val;
             }
         }
         return translateInfo;
