@@ -71,11 +71,7 @@ public class Main : MonoCallback
     }
     protected override void Start()
     {
-        {
-            Action callback = OnStart;
-            resource.Init(callback);
-        }
-        return;
+        resource.Init(OnStart);
     }
 
     private void OnStart()
