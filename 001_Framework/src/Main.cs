@@ -124,9 +124,9 @@ public class Main : MonoCallback
         base.OnDestroy();
     }
 
-    public static void TestNewFunc(bool flag)
+    public static void TestNewFunc(bool requireDepthTexture)
     {
-        host.SetRequireDepthTexture(flag);
+        host.SetRequireDepthTexture(requireDepthTexture);
     }
 
     void OnSceneLoaded(string sceneName, int mode)
