@@ -104,10 +104,10 @@ public abstract class MuInterface
         SocialLogin.Unavailable(provider, onResult, "plataforma sem login social");
     }                                                                                                                // default: indisponivel (seguro)
 
-	public void BindTranslateSucListener(TranslateHandler a)
+	public void BindTranslateSucListener(TranslateHandler handler)
 	{
 		
-		OnTranslateHandler = OnTranslateHandler == null ? a : (TranslateHandler)Delegate.Combine (OnTranslateHandler, a);
+		OnTranslateHandler = OnTranslateHandler == null ? handler : (TranslateHandler)Delegate.Combine (OnTranslateHandler, handler);
 
   
 	}
@@ -120,9 +120,9 @@ public abstract class MuInterface
 		}
 	}
 
-	public void BindLoginSucListener (LoginALSATROSucHandler a)
+	public void BindLoginSucListener (LoginALSATROSucHandler handler)
 	{
-		OnAndroidLoginSuc = OnAndroidLoginSuc == null ? a : (LoginALSATROSucHandler)Delegate.Combine (OnAndroidLoginSuc, a);
+		OnAndroidLoginSuc = OnAndroidLoginSuc == null ? handler : (LoginALSATROSucHandler)Delegate.Combine (OnAndroidLoginSuc, handler);
 	}
 
 	public void RemoveLoginSucListener ()
