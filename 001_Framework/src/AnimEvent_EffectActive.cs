@@ -42,26 +42,26 @@ public class AnimEvent_EffectActive : MonoBehaviour {
         }
     }
 
-    void AddEvent(animEvent AnimEvent) {
+    void AddEvent(animEvent entry) {
         clips = anim.runtimeAnimatorController.animationClips;
 
         // Only the first clip whose name matches gets the event. If no name matches, nothing is
         // added but Rebind still runs.
         for (int i = 0; i < clips.Length; ++i) {
-            if (clips[i].name != AnimEvent.clipName)
+            if (clips[i].name != entry.clipName)
                 continue;
 
             // A type other than Open or Close keeps the function name left by the previous call.
-            if (AnimEvent.type == EAnimEventEffectActive.Open) {
+            if (entry.type == EAnimEventEffectActive.Open) {
                 // These strings must match the public method names below, which the event calls by
                 // name.
                 _event.functionName = "OpenEffectActive";
-            } else if (AnimEvent.type == EAnimEventEffectActive.Close) {
+            } else if (entry.type == EAnimEventEffectActive.Close) {
                 _event.functionName = "CloseEffectActive";
             }
             
-            _event.time = AnimEvent.time;
-            _event.objectReferenceParameter = AnimEvent.obj;
+            _event.time = entry.time;
+            _event.objectReferenceParameter = entry.obj;
 
             clips[i].AddEvent(_event);
             break;
