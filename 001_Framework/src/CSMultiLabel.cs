@@ -107,7 +107,7 @@ public class CSMultiLabel : MonoBehaviour {
 
     CSLabel AddLable()
     {
-        var go = (GameObject)GameObject.Instantiate(template.gameObject);
+        var go = GameObject.Instantiate(template.gameObject);
         // DontSave keeps clones made in edit mode out of the saved scene.
         go.hideFlags = HideFlags.DontSave;
         go.SetActive(true);
