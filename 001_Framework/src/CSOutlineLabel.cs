@@ -377,12 +377,12 @@ public class CSOutlineLabel : MonoBehaviour
             CSLabel.UnRegFontRebuild(OnFontTextureChanged);
             return;
         }
-        string text1 = mText;
+        string currentText = mText;
         text = "...";
         mIsApplyFill = false;
         Fill();
 
-        text = text1;
+        text = currentText;
         mIsApplyFill = false;
         Fill();
 
@@ -817,22 +817,22 @@ public class CSOutlineLabel : MonoBehaviour
             // rebuild registration.
             outlineLabel.mIsoutLineGO = true;
 
-            Vector2 vec1 = (mOutlineDelta * 0.5f);
+            Vector2 halfDelta = mOutlineDelta * 0.5f;
             if (i == 0)
             {
-                vec = new Vector2(-vec1.x, -vec1.y);
+                vec = new Vector2(-halfDelta.x, -halfDelta.y);
             }
             else if (i == 1)
             {
-                vec = new Vector2(vec1.x, -vec1.y);
+                vec = new Vector2(halfDelta.x, -halfDelta.y);
             }
             else if (i == 2)
             {
-                vec = new Vector2(-vec1.x, vec1.y);
+                vec = new Vector2(-halfDelta.x, halfDelta.y);
             }
             else if (i == 3)
             {
-                vec = vec1;
+                vec = halfDelta;
             }
 
 
