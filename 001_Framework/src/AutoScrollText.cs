@@ -151,8 +151,8 @@ public class AutoScrollText : MonoBehaviour
         // Example: container x -1400 gives innerIndex 1 and remainder 100, which is not over 650.
         // So text 0 goes to 1300 and text 1 to 1950.
         var innerIndex = Mathf.FloorToInt(-_container.localPosition.x / _overall2);
-        var flag = -_container.localPosition.x % _overall2 > _overall;
-        var offset = _overall * index + _overall2 * (innerIndex + (flag ? 1 : 0));
+        var inSecondHalf = -_container.localPosition.x % _overall2 > _overall;
+        var offset = _overall * index + _overall2 * (innerIndex + (inSecondHalf ? 1 : 0));
 
         _texts[index].rectTransform.localPosition = new Vector2(offset, _texts[index].rectTransform.localPosition.y);
     }
