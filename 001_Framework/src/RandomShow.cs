@@ -53,8 +53,8 @@ public class RandomShow : MonoBehaviour
             {
                 // Indices are drawn with replacement, so a repeated pick can leave fewer than
                 // showNum objects active.
-                int obj = UnityEngine.Random.Range(0, count);
-                showList[i].objs[obj].gameObject.SetActive(true);
+                int pick = UnityEngine.Random.Range(0, count);
+                showList[i].objs[pick].gameObject.SetActive(true);
             }
         }
     }
