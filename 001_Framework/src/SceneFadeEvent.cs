@@ -21,22 +21,22 @@ public class SceneFadeEvent: SceneAreaActionBase
         {
             this.fadeGo = fadeTarget;
             this.mats = new HashSet<Material>();
-            var renderers = fadeGo.GetComponent<Renderer>();
-            if (null != renderers)
+            var ownRenderer = fadeGo.GetComponent<Renderer>();
+            if (null != ownRenderer)
             {
-                SetAsFadeGo(renderers, srcBlendMode, dstBlendMode, renderqueue);
+                SetAsFadeGo(ownRenderer, srcBlendMode, dstBlendMode, renderqueue);
             }
 
             // GetComponentsInChildren also returns the object's own renderer, so that renderer
             // gets the same settings a second time.
-            var renderers1 = fadeGo.GetComponentsInChildren<Renderer>();
-            if (renderers1 == null)
+            var childRenderers = fadeGo.GetComponentsInChildren<Renderer>();
+            if (childRenderers == null)
             {
                 return;
             }
-            for (int i = 0; i < renderers1.Length; ++i)
+            for (int i = 0; i < childRenderers.Length; ++i)
             {
-                SetAsFadeGo(renderers1[i], srcBlendMode, dstBlendMode, renderqueue);
+                SetAsFadeGo(childRenderers[i], srcBlendMode, dstBlendMode, renderqueue);
             }         
         }
 
@@ -141,14 +141,14 @@ public class SceneFadeEvent: SceneAreaActionBase
         
         for (int i = 0; i < objectGroup.sceneObjectList.Count; ++i)
         {
-            var tmpObj = objectGroup.sceneObjectList[i];
-            if (tmpObj != null && tmpObj.LoadPrefab != null)
+            var sceneObject = objectGroup.sceneObjectList[i];
+            if (sceneObject != null && sceneObject.LoadPrefab != null)
             {
-                fadeObjects.Add(new FadeObject(tmpObj.LoadPrefab, srcBlendMode, dstBlendMode, RenderQueue));
+                fadeObjects.Add(new FadeObject(sceneObject.LoadPrefab, srcBlendMode, dstBlendMode, RenderQueue));
             }
-            else if (tmpObj != null)
+            else if (sceneObject != null)
             {
-                tmpObj.RegisitOnLoaded(OnFadeObjectLoaded);
+                sceneObject.RegisitOnLoaded(OnFadeObjectLoaded);
             }
         }
     }
