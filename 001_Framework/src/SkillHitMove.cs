@@ -28,12 +28,12 @@ public class SkillHitMove : MonoBehaviour
         }
         // A positive speed overrides timeScale, and 1 is used when neither is positive. The value
         // stretches time: with 2, a curve ending at time 1 takes two seconds.
-        float s = speed > 0 ? speed : timeScale;
-        if (!(s > 0))
+        float scale = speed > 0 ? speed : timeScale;
+        if (!(scale > 0))
         {
-            s = 1;
+            scale = 1;
         }
-        usingTimeScale = 1 / s;
+        usingTimeScale = 1 / scale;
         targetTrans = trans;
         startPos = trans.position;
         targetPos = new Vector3(targetX, targetY, targetZ);
