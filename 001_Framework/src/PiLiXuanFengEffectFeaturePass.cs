@@ -62,7 +62,7 @@ public class PiLiXuanFengEffectFeaturePass : ScriptableRenderPass
         }
 
         UniversalResourceData resourceData = frameData.Get<UniversalResourceData>();
-        using (var builder = renderGraph.AddRasterRenderPass<PassData>("PiLiXuanFengEffect", out PiLiXuanFengEffectFeaturePass.PassData passData))
+        using (var builder = renderGraph.AddRasterRenderPass<PassData>("PiLiXuanFengEffect", out PassData passData))
         {
             //Get Commandbuffer from Singleton Class.
             passData.buffer = buffer;
