@@ -1,4 +1,4 @@
-// DOTween_.cs importa estes namespaces do DOTween original; nada deles e usado aqui, so precisam existir.
+// TweenerAndSequence.cs importa estes namespaces do DOTween; nada deles e usado aqui, so precisam existir.
 namespace DG.Tweening.Core.Enums { }
 
 namespace DG.Tweening.Plugins.Options { }
