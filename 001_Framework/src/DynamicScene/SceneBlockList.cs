@@ -14,8 +14,8 @@ namespace DynamicScene
         private float m_DeltaHeight;
         protected int m_Cols;
         protected int m_Rows;
-        private float orangePosX;
-        private float orangePosZ;
+        private float originPosX;
+        private float originPosZ;
         private System.Action triggerComplete;
         private SceneObjectsMap data;
         public Bounds Bounds { get { return m_Bounds; } }
@@ -36,8 +36,8 @@ namespace DynamicScene
             m_DeltaHeight = data.cellSize.y;
             // Center of cell (0,0); cell i lies at this plus i cell widths, e.g. offset 0 and
             // width 32 give 16, and cell 2 is centered at 80.
-            this.orangePosX = data.mapOffset.x + (m_DeltaWidth * 0.5f);
-            this.orangePosZ = m_DeltaHeight * 0.5f + data.mapOffset.y;
+            this.originPosX = data.mapOffset.x + (m_DeltaWidth * 0.5f);
+            this.originPosZ = m_DeltaHeight * 0.5f + data.mapOffset.y;
             m_Nodes = new Dictionary<uint, SceneBlock<T>>();
         }
         /// <summary>
@@ -64,11 +64,11 @@ namespace DynamicScene
             }
             // Only the X/Z of the bounds center is used, so an object wider than a cell still
             // lives in just one cell.
-            Blcok2FromWorldPos(item.Bounds.center.x, item.Bounds.center.z, out BlockX, out BlockY);
+            BlockFromWorldPos(item.Bounds.center.x, item.Bounds.center.z, out BlockX, out BlockY);
             uint index = BlockNumber(BlockX, BlockY);
             if (!m_Nodes.ContainsKey(index))
             {
-                var center = new Vector3(orangePosX + m_DeltaWidth * BlockX, m_Bounds.center.y, orangePosZ + m_DeltaHeight * BlockY);
+                var center = new Vector3(originPosX + m_DeltaWidth * BlockX, m_Bounds.center.y, originPosZ + m_DeltaHeight * BlockY);
                 var size = new Vector3(m_DeltaWidth, 1, m_DeltaHeight);
                 m_Nodes[index] = new SceneBlock<T>(center, size);
             }
@@ -95,7 +95,7 @@ namespace DynamicScene
         private uint GetBlockKey(ISceneInfo info)
         {
             int BlockX = 0, BlockY = 0;
-            Blcok2FromWorldPos(info.Bounds.center.x, info.Bounds.center.z, out BlockX, out BlockY);
+            BlockFromWorldPos(info.Bounds.center.x, info.Bounds.center.z, out BlockX, out BlockY);
             uint index = BlockNumber(BlockX, BlockY);
             return index;
         }
@@ -121,7 +121,7 @@ namespace DynamicScene
         public T FindSceneObj(int id, Vector3 pos)
         {
             int BlockX = 0, BlockY = 0;
-            Blcok2FromWorldPos(pos.x, pos.z, out BlockX, out BlockY);
+            BlockFromWorldPos(pos.x, pos.z, out BlockX, out BlockY);
             uint index = BlockNumber(BlockX, BlockY);
             if (m_Nodes.ContainsKey(index))
                 return m_Nodes[index].FindSceneObj(id);
@@ -134,7 +134,7 @@ namespace DynamicScene
             {
                 return;
             }
-            Blcok2FromWorldPos(detector.Position.x, detector.Position.z, out BlockX, out BlockY);
+            BlockFromWorldPos(detector.Position.x, detector.Position.z, out BlockX, out BlockY);
             uint blockIndex = BlockNumber(BlockX, BlockY);
             // Indices are clamped to the grid. At a grid edge two offsets clamp to the same cell,
             // e.g. BlockX 0 with -1 and 0, so that cell's objects reach handle twice.
@@ -163,10 +163,10 @@ namespace DynamicScene
         /// FloorToInt gives negative indices for positions before mapOffset instead of rounding
         /// toward zero.
         /// </summary>
-        private void Blcok2FromWorldPos(float x, float z, out int blockX4, out int blockY4)
+        private void BlockFromWorldPos(float x, float z, out int blockX, out int blockY)
         {
-            blockX4 = Mathf.FloorToInt((float)((x - data.mapOffset.x) / m_DeltaWidth));
-            blockY4 = Mathf.FloorToInt((float)((z - data.mapOffset.y) / m_DeltaHeight));
+            blockX = Mathf.FloorToInt((float)((x - data.mapOffset.x) / m_DeltaWidth));
+            blockY = Mathf.FloorToInt((float)((z - data.mapOffset.y) / m_DeltaHeight));
         }
         /// <summary>
         /// Key is x * m_Cols + y; with m_Cols 16, cell (2,3) gives 35. A negative result wraps to a
