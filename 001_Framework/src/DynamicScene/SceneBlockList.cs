@@ -96,8 +96,7 @@ namespace DynamicScene
         {
             int BlockX = 0, BlockY = 0;
             BlockFromWorldPos(info.Bounds.center.x, info.Bounds.center.z, out BlockX, out BlockY);
-            uint index = BlockNumber(BlockX, BlockY);
-            return index;
+            return BlockNumber(BlockX, BlockY);
         }
         public void Remove(T item)
         {
@@ -135,7 +134,6 @@ namespace DynamicScene
                 return;
             }
             BlockFromWorldPos(detector.Position.x, detector.Position.z, out BlockX, out BlockY);
-            uint blockIndex = BlockNumber(BlockX, BlockY);
             // Indices are clamped to the grid. At a grid edge two offsets clamp to the same cell,
             // e.g. BlockX 0 with -1 and 0, so that cell's objects reach handle twice.
             for (int x = 0; x < 3; x++)
@@ -165,8 +163,8 @@ namespace DynamicScene
         /// </summary>
         private void BlockFromWorldPos(float x, float z, out int blockX, out int blockY)
         {
-            blockX = Mathf.FloorToInt((float)((x - data.mapOffset.x) / m_DeltaWidth));
-            blockY = Mathf.FloorToInt((float)((z - data.mapOffset.y) / m_DeltaHeight));
+            blockX = Mathf.FloorToInt((x - data.mapOffset.x) / m_DeltaWidth);
+            blockY = Mathf.FloorToInt((z - data.mapOffset.y) / m_DeltaHeight);
         }
         /// <summary>
         /// Key is x * m_Cols + y; with m_Cols 16, cell (2,3) gives 35. A negative result wraps to a
