@@ -24,9 +24,9 @@ namespace DynamicScene
         /// index is recorded before the null check, so it holds the key from the last call either
         /// way.
         /// </summary>
-        public void Trigger(TriggerHandle<T> handle, uint morton)
+        public void Trigger(TriggerHandle<T> handle, uint key)
         {
-            index = morton;
+            index = key;
             if (handle == null)
             {
                 return;

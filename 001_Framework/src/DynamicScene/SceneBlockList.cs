@@ -146,9 +146,9 @@ namespace DynamicScene
                     int blockY = (_ShowBlockIndexCalcInts[y] + BlockY);
                     if (blockY < 0) blockY = 0;
                     if (blockY > m_Cols - 1) blockY = m_Cols - 1;
-                    uint morton = BlockNumber(blockX, blockY);
-                    if (m_Nodes.ContainsKey(morton) && m_Nodes[morton] != null)
-                        m_Nodes[morton].Trigger(handle, morton);
+                    uint key = BlockNumber(blockX, blockY);
+                    if (m_Nodes.ContainsKey(key) && m_Nodes[key] != null)
+                        m_Nodes[key].Trigger(handle, key);
                 }
             }
             // Runs even when none of the nine cells exists.
