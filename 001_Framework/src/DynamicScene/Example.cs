@@ -58,12 +58,12 @@ namespace DynamicScene
         /// oldPos starts at the origin, so the first call compares against it. An unchanged
         /// position returns false and leaves oldPos as is.
         /// </summary>
-        private bool SkipBlock(IDetector dector)
+        private bool SkipBlock(IDetector detector)
         {
-            if (oldPos != dector.Position)
+            if (oldPos != detector.Position)
             {
-                var delta = oldPos - dector.Position;
-                oldPos = dector.Position;
+                var delta = oldPos - detector.Position;
+                oldPos = detector.Position;
                 return System.Math.Max(System.Math.Abs(delta.x), System.Math.Abs(delta.z)) > data.viewCellSize.x;
             }
             return false;
