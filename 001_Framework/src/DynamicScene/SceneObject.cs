@@ -72,7 +72,7 @@ namespace DynamicScene{
         {
             set 
             {
-                AttatchGameObject(value);
+                AttachGameObject(value);
             }
             get
             {
@@ -84,7 +84,7 @@ namespace DynamicScene{
         /// Setting the same object fires nothing. onRelease runs before the field is cleared, so
         /// the listener can still read the old LoadPrefab; onLoaded runs after it is set.
         /// </summary>
-        void AttatchGameObject(GameObject go)
+        void AttachGameObject(GameObject go)
         {
             if (m_LoadedPrefab == go) return;
             if (go == null && onRelease != null)
@@ -97,7 +97,7 @@ namespace DynamicScene{
         public void OnHide()
         {
             m_Weight = 0.0f;
-            AttatchGameObject(null);
+            AttachGameObject(null);
         }
 		
         public bool OnShow(Transform parent)
