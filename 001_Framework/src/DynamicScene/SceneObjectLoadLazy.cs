@@ -51,7 +51,7 @@ namespace DynamicScene
             if (obj.LoadPrefab == null)
             {
                 var prefab = Load(obj.TargetInfo.ResPath);
-                obj.LoadPrefab = Instantiate(prefab) as GameObject;
+                obj.LoadPrefab = Instantiate(prefab);
                 obj.OnShow(trans);
                 return true;
             }
