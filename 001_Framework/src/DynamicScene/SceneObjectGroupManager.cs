@@ -21,8 +21,8 @@ namespace DynamicScene
             if (groupMap.ContainsKey(group.groupKey))
             {
                 Debug.LogError("Group keys conflicted!Click error messages below to select conflicted group!");
-                var go = groupMap[group.groupKey];
-                Debug.LogErrorFormat(go.gameObject, "Registered group, gameObject:[{0}],key:[{1}]", go.gameObject.name, group.groupKey);
+                var registered = groupMap[group.groupKey];
+                Debug.LogErrorFormat(registered.gameObject, "Registered group, gameObject:[{0}],key:[{1}]", registered.gameObject.name, group.groupKey);
                 Debug.LogErrorFormat(group.gameObject, "Register failed group, gameObject:[{0}],key:[{1}]", group.gameObject.name, group.groupKey);
             }
             else
