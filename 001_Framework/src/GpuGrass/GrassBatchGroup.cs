@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using UnityEngine;using UnityMatrix4x4 = UnityEngine.Matrix4x4; using UnityMesh = UnityEngine.Mesh; using UnityMaterial = UnityEngine.Material;
+using UnityEngine;
 using UnityEngine.Rendering;
 
 namespace GpuGrass
@@ -36,7 +36,7 @@ namespace GpuGrass
         }
 
         /// <summary>Adiciona um batch (sub-grupo) e retorna seu índice.</summary>
-        public int AddBatch(UnityMesh mesh, int subMeshIndex, UnityMaterial material,
+        public int AddBatch(Mesh mesh, int subMeshIndex, Material material,
             int layer, ShadowCastingMode castShadows, bool receiveShadows, bool invertCulling,
             Bounds bounds, int instanceCount, MaterialPropertyBlock customProps,
             GameObject associatedSceneObject, ulong sceneCullingMask = DefaultSceneCullingMask)
@@ -175,9 +175,9 @@ namespace GpuGrass
 
         private sealed class Batch
         {
-            public UnityMesh mesh;
+            public Mesh mesh;
             public int subMeshIndex;
-            public UnityMaterial material;
+            public Material material;
             public int layer;
             public ShadowCastingMode castShadows;
             public bool receiveShadows;
