@@ -48,9 +48,9 @@ namespace GpuGrass
 
             // Only non-inverted culling, no scene object and the default mask are accepted; other
             // values throw rather than being ignored.
-            if (invertCulling) throw new NotSupportedException("GrassBatchGroup: invertCulling nao implementado (o original passa false)");
+            if (invertCulling) throw new NotSupportedException("GrassBatchGroup: invertCulling nao implementado");
             if (associatedSceneObject != null || sceneCullingMask != DefaultSceneCullingMask)
-                throw new NotSupportedException("GrassBatchGroup: so o objeto de cena nulo e a mascara padrao (como no original)");
+                throw new NotSupportedException("GrassBatchGroup: so o objeto de cena nulo e a mascara padrao");
 
             // Instanced drawing needs this flag; it is set on the material itself, so every user
             // of that material sees the change.
