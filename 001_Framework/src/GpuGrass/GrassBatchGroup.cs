@@ -151,7 +151,7 @@ namespace GpuGrass
 
                 // One RenderParams serves every chunk of the batch; only matProps changes per
                 // chunk. A null camera draws in all cameras.
-                var propsInst = new RenderParams(batch.material)
+                var renderParams = new RenderParams(batch.material)
                 {
                     layer = batch.layer,
                     shadowCastingMode = batch.castShadows,
@@ -167,8 +167,8 @@ namespace GpuGrass
                 {
                     int start = chunk * MaxInstancesPerDraw;
                     int count = Math.Min(MaxInstancesPerDraw, batch.instanceCount - start);
-                    propsInst.matProps = batch.chunkProps[chunk];
-                    Graphics.RenderMeshInstanced(propsInst, batch.mesh, batch.subMeshIndex, batch.matrices, count, start);
+                    renderParams.matProps = batch.chunkProps[chunk];
+                    Graphics.RenderMeshInstanced(renderParams, batch.mesh, batch.subMeshIndex, batch.matrices, count, start);
                 }
             }
         }
