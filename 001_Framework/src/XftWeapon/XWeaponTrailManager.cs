@@ -26,7 +26,7 @@ namespace XftWeapon
 
         private List<XWeaponTrail> m_XWeaponTrailToAdd = new List<XWeaponTrail>();
         private List<int> m_XWeaponTrailToRemove = new List<int>();
-        private List<XWeaponTrainlRenderer> m_Renderers = new List<XWeaponTrainlRenderer>();
+        private List<XWeaponTrailRenderer> m_Renderers = new List<XWeaponTrailRenderer>();
 
         private NativeArray<XWeaponTrailData> m_Datas;
         /// <summary>
@@ -167,7 +167,7 @@ namespace XftWeapon
         {
             var index = m_Renderers.Count;
             weaponTrail.index = index;
-            m_Renderers.Add(new XWeaponTrainlRenderer(weaponTrail));
+            m_Renderers.Add(new XWeaponTrailRenderer(weaponTrail));
 
             // Grows by increaseCount slots; from empty that is 16 datas, 32 point positions, 256
             // frames and 2880 vertices and UVs.
@@ -233,7 +233,7 @@ namespace XftWeapon
         /// <summary>
         /// Does not keep list order.
         /// </summary>
-        private static void RemoveAtSwapBack(List<XWeaponTrainlRenderer> list, int index)
+        private static void RemoveAtSwapBack(List<XWeaponTrailRenderer> list, int index)
         {
             var lastIndex = list.Count - 1;
             list[index] = list[lastIndex];
@@ -300,14 +300,14 @@ namespace XftWeapon
         /// <summary>
         /// Per-trail material copy and pooled mesh; material colour changes stay on this trail.
         /// </summary>
-        private class XWeaponTrainlRenderer
+        private class XWeaponTrailRenderer
         { 
             public XWeaponTrail weaponTrail;
             public Material material;
             public Mesh mesh;
             public int layer;
 
-            public float fadeElapsedime;
+            public float fadeElapsedTime;
             public bool isFading;
             public float fadeTime;
             public int colorPropertyID;
@@ -318,13 +318,13 @@ namespace XftWeapon
             private static Color[] m_Colors;
             private static Stack<Mesh> m_MeshPool = new Stack<Mesh>();
 
-            public XWeaponTrainlRenderer(XWeaponTrail weaponTrail)
+            public XWeaponTrailRenderer(XWeaponTrail weaponTrail)
             {
                 this.weaponTrail = weaponTrail;
                 this.material = new Material(weaponTrail.MyMaterial);
                 this.mesh = null;
                 this.layer = weaponTrail.gameObject.layer;
-                this.fadeElapsedime = 0;
+                this.fadeElapsedTime = 0;
                 this.isFading = false;
                 this.fadeTime = 1;
                 this.colorPropertyID = Shader.PropertyToID("_TintColor");
@@ -434,11 +434,11 @@ namespace XftWeapon
                 {
                     return;
                 }
-                this.fadeElapsedime += Time.deltaTime;
+                this.fadeElapsedTime += Time.deltaTime;
                 // Falls from 1 to below 0 over fadeTime; with fadeTime 0.5, after 0.25 s fadeT is
                 // 0.5 and alpha is half of startFadingAlpha. A fadeTime of 0 sends it negative on
                 // the first frame.
-                this.fadeT = 1 - this.fadeElapsedime / this.fadeTime;
+                this.fadeT = 1 - this.fadeElapsedTime / this.fadeTime;
                 if (this.fadeT < 0)
                 {
                     this.weaponTrail.Deactivate();
