@@ -256,15 +256,15 @@ namespace XftWeapon
                 return;
             }
 
-            var job0 = new UpdateDataJob()
+            var pointsJob = new UpdateDataJob()
             {
                 pointPositions = m_PointPositions
             };
             // Reads every transform into m_PointPositions; the vertex job depends on it so it sees
             // this frame's positions.
-            var jobHandle0 = job0.Schedule(m_Points);
+            var pointsHandle = pointsJob.Schedule(m_Points);
 
-            var job1 = new UpdateVerticesJob()
+            var verticesJob = new UpdateVerticesJob()
             {
                 maxFrame = maxFrame,
                 maxGranularity = maxGranularity,
@@ -275,7 +275,7 @@ namespace XftWeapon
                 uvs = m_UVs
             };
             // One work item per trail.
-            m_Job = job1.Schedule(m_Renderers.Count, 1, jobHandle0);
+            m_Job = verticesJob.Schedule(m_Renderers.Count, 1, pointsHandle);
             m_JobCompleted = false;
         }
 
@@ -601,46 +601,46 @@ namespace XftWeapon
                     var rate = (i - startVertexIndex) / (float)data.granularity;
                     // fadeT shrinks the sampled span, so a fading trail retracts toward the newest
                     // frame; at 0.5 samples cover only the first half of the length.
-                    var temp = distance * Mathf.Clamp01(data.fadeT * rate);
-                    var index0 = startFrameIndex;
-                    for (; index0 < endFrameIndex; ++index0)
+                    var targetDistance = distance * Mathf.Clamp01(data.fadeT * rate);
+                    var frameIndex = startFrameIndex;
+                    for (; frameIndex < endFrameIndex; ++frameIndex)
                     {
-                        if (frames[index0].distance >= temp)
+                        if (frames[frameIndex].distance >= targetDistance)
                         {
                             break;
                         }
                     }
                     var scale = 0f;
-                    if (index0 != startFrameIndex)
+                    if (frameIndex != startFrameIndex)
                     {
-                        scale = (temp - frames[index0 - 1].distance) / (frames[index0].distance - frames[index0 - 1].distance);
-                        // scale is measured from frame index0 - 1, so that frame starts the span.
-                        --index0;
+                        scale = (targetDistance - frames[frameIndex - 1].distance) / (frames[frameIndex].distance - frames[frameIndex - 1].distance);
+                        // scale is measured from frameIndex - 1, so that frame starts the span.
+                        --frameIndex;
                     }
 
-                    var t0 = frames[index0].position;
+                    var t0 = frames[frameIndex].position;
                     // Neighbours past the slot's ends fall back to t0, so reads stay inside this
                     // trail's frames.
-                    var t1 = index0 > startFrameIndex ? frames[index0 - 1].position : t0;
-                    var t2 = index0 + 1 < endFrameIndex ? frames[index0 + 1].position : t0;
-                    var t3 = index0 + 2 < endFrameIndex ? frames[index0 + 2].position : t0;
+                    var t1 = frameIndex > startFrameIndex ? frames[frameIndex - 1].position : t0;
+                    var t2 = frameIndex + 1 < endFrameIndex ? frames[frameIndex + 1].position : t0;
+                    var t3 = frameIndex + 2 < endFrameIndex ? frames[frameIndex + 2].position : t0;
                     var position = CatmulRom(t1, t0, t2, t3, scale);
 
-                    var n0 = frames[index0].normal;
-                    var n1 = index0 > startFrameIndex ? frames[index0 - 1].normal : n0;
-                    var n2 = index0 + 1 < endFrameIndex ? frames[index0 + 1].normal : n0;
-                    var n3 = index0 + 2 < endFrameIndex ? frames[index0 + 2].normal : n0;
+                    var n0 = frames[frameIndex].normal;
+                    var n1 = frameIndex > startFrameIndex ? frames[frameIndex - 1].normal : n0;
+                    var n2 = frameIndex + 1 < endFrameIndex ? frames[frameIndex + 1].normal : n0;
+                    var n3 = frameIndex + 2 < endFrameIndex ? frames[frameIndex + 2].normal : n0;
                     var normal = CatmulRom(n1, n0, n2, n3, scale);
 
-                    var normal2 = normal * (data.halfTrailWidth / math.length(normal));
+                    var edgeOffset = normal * (data.halfTrailWidth / math.length(normal));
                     // Edge, centre and other edge get u of 0, 0.5 and 1; v runs along the trail.
-                    var index1 = i * 3;
-                    vertices[index1] = position + normal2;
-                    uvs[index1] = new float2(0, rate);
-                    vertices[index1 + 1] = position;
-                    uvs[index1 + 1] = new float2(0.5f, rate);
-                    vertices[index1 + 2] = position - normal2;
-                    uvs[index1 + 2] = new float2(1, rate);
+                    var vertexIndex = i * 3;
+                    vertices[vertexIndex] = position + edgeOffset;
+                    uvs[vertexIndex] = new float2(0, rate);
+                    vertices[vertexIndex + 1] = position;
+                    uvs[vertexIndex + 1] = new float2(0.5f, rate);
+                    vertices[vertexIndex + 2] = position - edgeOffset;
+                    uvs[vertexIndex + 2] = new float2(1, rate);
                 }
             }
 
