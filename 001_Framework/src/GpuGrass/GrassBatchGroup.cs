@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using UnityEngine;using UnityMatrix4x4 = UnityEngine.Matrix4x4; using UnityMesh = UnityEngine.Mesh; using UnityMaterial = UnityEngine.Material;
+using UnityEngine;
 using UnityEngine.Rendering;
 
 namespace GpuGrass
@@ -36,7 +36,7 @@ namespace GpuGrass
         }
 
         /// <summary>Adiciona um batch (sub-grupo) e retorna seu índice.</summary>
-        public int AddBatch(UnityMesh mesh, int subMeshIndex, UnityMaterial material,
+        public int AddBatch(Mesh mesh, int subMeshIndex, Material material,
             int layer, ShadowCastingMode castShadows, bool receiveShadows, bool invertCulling,
             Bounds bounds, int instanceCount, MaterialPropertyBlock customProps,
             GameObject associatedSceneObject, ulong sceneCullingMask = DefaultSceneCullingMask)
@@ -48,9 +48,9 @@ namespace GpuGrass
 
             // Only non-inverted culling, no scene object and the default mask are accepted; other
             // values throw rather than being ignored.
-            if (invertCulling) throw new NotSupportedException("GrassBatchGroup: invertCulling nao implementado (o original passa false)");
+            if (invertCulling) throw new NotSupportedException("GrassBatchGroup: invertCulling nao implementado");
             if (associatedSceneObject != null || sceneCullingMask != DefaultSceneCullingMask)
-                throw new NotSupportedException("GrassBatchGroup: so o objeto de cena nulo e a mascara padrao (como no original)");
+                throw new NotSupportedException("GrassBatchGroup: so o objeto de cena nulo e a mascara padrao");
 
             // Instanced drawing needs this flag; it is set on the material itself, so every user
             // of that material sees the change.
@@ -151,7 +151,7 @@ namespace GpuGrass
 
                 // One RenderParams serves every chunk of the batch; only matProps changes per
                 // chunk. A null camera draws in all cameras.
-                var propsInst = new RenderParams(batch.material)
+                var renderParams = new RenderParams(batch.material)
                 {
                     layer = batch.layer,
                     shadowCastingMode = batch.castShadows,
@@ -167,17 +167,17 @@ namespace GpuGrass
                 {
                     int start = chunk * MaxInstancesPerDraw;
                     int count = Math.Min(MaxInstancesPerDraw, batch.instanceCount - start);
-                    propsInst.matProps = batch.chunkProps[chunk];
-                    Graphics.RenderMeshInstanced(propsInst, batch.mesh, batch.subMeshIndex, batch.matrices, count, start);
+                    renderParams.matProps = batch.chunkProps[chunk];
+                    Graphics.RenderMeshInstanced(renderParams, batch.mesh, batch.subMeshIndex, batch.matrices, count, start);
                 }
             }
         }
 
         private sealed class Batch
         {
-            public UnityMesh mesh;
+            public Mesh mesh;
             public int subMeshIndex;
-            public UnityMaterial material;
+            public Material material;
             public int layer;
             public ShadowCastingMode castShadows;
             public bool receiveShadows;
