@@ -8,7 +8,7 @@ using UnityEngine;
 namespace MinoNo.Engine
 {
     // ======================================================================
-    // 1) RUNTIME E IO PORTAVEIS
+    // RUNTIME E IO PORTAVEIS
     // ======================================================================
     public interface IPlatformPaths
     {
@@ -313,7 +313,7 @@ namespace MinoNo.Engine
     }
 
     // ======================================================================
-    // 2) MAIN THREAD
+    // MAIN THREAD
     // Unity roda tudo no main thread. A build quer usar async/await no codigo
     // novo. SynchronizationContext resolve isso sem amarrar o Engine no Unity.
     // ======================================================================

@@ -6,7 +6,7 @@ using System.Text;
 namespace MinoNo.Engine.UnityFs
 {
     // ======================================================================
-    // 1) LEITOR BINARIO
+    // LEITOR BINARIO
     internal sealed class BinReader
     {
         /// <summary>
@@ -142,7 +142,7 @@ namespace MinoNo.Engine.UnityFs
     }
 
     // ======================================================================
-    // 2) LZ4 BLOCK
+    // LZ4 BLOCK
     /// Descompressor de LZ4 block, so o formato de bloco (sem frame). So
     /// descompressao, que e o que usamos; compressao nunca roda aqui.
     ///
@@ -277,7 +277,7 @@ namespace MinoNo.Engine.UnityFs
     }
 
 // ======================================================================
-    // 3) SERIALIZEDFILE: INDICE (SEM TYPETREE)
+    // SERIALIZEDFILE: INDICE (SEM TYPETREE)
     /// Tipo registrado num SerializedFile. So o necessario para achar o
     /// objeto.
     public sealed class SerializedType
@@ -478,7 +478,7 @@ namespace MinoNo.Engine.UnityFs
     }
 
     // ======================================================================
-    // 4) UNITYFS
+    // UNITYFS
     /// Acesso aleatorio a uma fonte de bytes.
     public interface IRandomAccessSource : IDisposable
     {
