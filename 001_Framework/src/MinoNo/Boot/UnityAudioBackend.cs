@@ -78,7 +78,7 @@ namespace MinoNo.Boot
         {
             var ir = instantiateRequest as InstantiateRequest;
             // Null when the request is not an InstantiateRequest or has no live instance yet.
-            return (ir != null && ir.gameObject != null) ? (object)ir.gameObject : null;
+            return (ir != null && ir.gameObject != null) ? ir.gameObject : null;
         }
 
         public void SetParent(object childGameObject, object parentGameObject) =>

@@ -177,7 +177,7 @@ namespace MinoNo.Engine.UnityFs
                     uint token = *ip++;
 
                     // literais
-                    long litLen = (long)(token >> 4);
+                    long litLen = token >> 4;
                     // Nibble 15 followed by bytes 255 and 10 gives 15 + 255 + 10 = 280 literal
                     // bytes.
                     if (litLen == 15)
@@ -192,7 +192,7 @@ namespace MinoNo.Engine.UnityFs
                     }
                     // Both limits are checked before copying, so a bad length can neither overrun
                     // the input nor the output.
-                    if (litLen > (long)(ipEnd - ip) || litLen > (long)(opEnd - op))
+                    if (litLen > ipEnd - ip || litLen > opEnd - op)
                         throw new InvalidDataException("lz4: literal fora dos limites");
                     Copy(op, ip, (int)litLen);
                     ip += litLen;
@@ -225,7 +225,7 @@ namespace MinoNo.Engine.UnityFs
                     // The minimum match is 4: nibble 0 means 4 bytes, and nibble 15 plus byte 3
                     // means 15 + 3 + 4 = 22.
                     matchLen += 4;
-                    if (matchLen > (long)(opEnd - op)) throw new InvalidDataException("lz4: match alem do fim da saida");
+                    if (matchLen > opEnd - op) throw new InvalidDataException("lz4: match alem do fim da saida");
 
                     byte* match = op - offset;
                     // When the source ends before the destination starts, nothing overlaps and one
