@@ -1205,14 +1205,14 @@ end", "minono_resize");
             main.gameObject.AddComponent<Animator>();
 
             var ui = new GameObject("UICamera").AddComponent<Camera>();
-            ui.gameObject.layer = 5;
+            ui.gameObject.layer = UiRender.UiLayer;
             ui.transform.SetParent(transform, false);
             ui.transform.localPosition = new Vector3(640f, 360f, 0f);
             // Clearing only depth keeps the world image below the UI. depth 0 over -1 draws the UI
             // camera after the main camera.
             ui.clearFlags = CameraClearFlags.Depth;
             ui.backgroundColor = new Color(49f / 255f, 77f / 255f, 121f / 255f, 0f);
-            ui.cullingMask = 1 << 5;
+            ui.cullingMask = 1 << UiRender.UiLayer;
             ui.orthographic = true;
             ui.orthographicSize = 5f;
             ui.depth = 0f;
@@ -1221,7 +1221,7 @@ end", "minono_resize");
             StackUiCameraIfUrp(main, ui);
 
             var canvasGo = new GameObject("Canvas", new System.Type[] { typeof(RectTransform) });
-            canvasGo.layer = 5;
+            canvasGo.layer = UiRender.UiLayer;
             canvasGo.transform.SetParent(transform, false);
             var canvas = canvasGo.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.ScreenSpaceCamera;
@@ -1240,15 +1240,15 @@ end", "minono_resize");
 
             // luz da UI (layer 5) dentro do Canvas
             var bkLight = new GameObject("LightToUI", new System.Type[] { typeof(RectTransform) });
-            bkLight.layer = 5;
+            bkLight.layer = UiRender.UiLayer;
             bkLight.transform.SetParent(canvasGo.transform, false);
             var light = bkLight.AddComponent<Light>();
             light.type = LightType.Directional;
             light.intensity = 1.5f;
-            light.cullingMask = 1 << 5;
+            light.cullingMask = 1 << UiRender.UiLayer;
 
             var adapter = new GameObject("Adapter_WindowCanvasUI", new System.Type[] { typeof(RectTransform), typeof(CanvasRenderer) });
-            adapter.layer = 5;
+            adapter.layer = UiRender.UiLayer;
             var adapterRect = (RectTransform)adapter.transform;
             adapterRect.SetParent(canvasGo.transform, false);
             // Stretched anchors with zero sizeDelta make the adapter fill the whole Canvas.
