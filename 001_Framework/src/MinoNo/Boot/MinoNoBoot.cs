@@ -870,8 +870,8 @@ end", "minono_resize");
                 BootLog.Write("render", "ShaderEx.Find(" + name + "): sem port e nao carregado; "
                     + s_BundleShaders.Count + " shaders do shader.u3d indexados (desvio: so na primeira falta)");
             }
-            Shader s2;
-            return s_BundleShaders.TryGetValue(name, out s2) ? s2 : null;
+            Shader found;
+            return s_BundleShaders.TryGetValue(name, out found) ? found : null;
         }
 
         // troca os materiais guardados em campos (Material e Material[]) de um asset recem-carregado

@@ -137,9 +137,9 @@ namespace MinoNo.Engine.UnityFs
 
             // Diretorio: hash, lista de blocos (a compressao de cada um vem
             // na flag do proprio bloco) e lista de nos.
-            var r2 = new BinReader(dir, bigEndian: true);
-            r2.Skip(16);  // uncompressedDataHash
-            int blockCount = r2.I32();
+            var dirReader = new BinReader(dir, bigEndian: true);
+            dirReader.Skip(16);  // uncompressedDataHash
+            int blockCount = dirReader.I32();
             m_Blocks = new Block[blockCount];
             // Blocks lie back to back in directory order, so each offset is the running sum of the
             // earlier sizes. For example, sizes 100 and 60 starting at 48 give compressed offsets
@@ -149,9 +149,9 @@ namespace MinoNo.Engine.UnityFs
             for (int i = 0; i < blockCount; i++)
             {
                 var b = new Block();
-                b.uncompressedSize = r2.U32();
-                b.compressedSize = r2.U32();
-                b.flags = r2.U16();
+                b.uncompressedSize = dirReader.U32();
+                b.compressedSize = dirReader.U32();
+                b.flags = dirReader.U16();
                 b.compressedOffset = coff;
                 b.uncompressedOffset = uoff;
                 coff += b.compressedSize;
@@ -160,16 +160,16 @@ namespace MinoNo.Engine.UnityFs
             }
             m_TotalUncompressed = uoff;
 
-            int nodeCount = r2.I32();
+            int nodeCount = dirReader.I32();
             for (int i = 0; i < nodeCount; i++)
             {
                 var n = new UnityFsNode();
                 // A node offset points into the concatenated uncompressed stream, not into the
                 // file; ReadNode adds it before calling Read.
-                n.offset = r2.I64();
-                n.size = r2.I64();
-                n.flags = r2.U32();
-                n.path = r2.CString();
+                n.offset = dirReader.I64();
+                n.size = dirReader.I64();
+                n.flags = dirReader.U32();
+                n.path = dirReader.CString();
                 nodes.Add(n);
             }
         }
