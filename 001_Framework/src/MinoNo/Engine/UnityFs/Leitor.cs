@@ -6,7 +6,7 @@ using System.Text;
 namespace MinoNo.Engine.UnityFs
 {
     // ======================================================================
-    // 1) LEITOR BINARIO
+    // LEITOR BINARIO
     internal sealed class BinReader
     {
         /// <summary>
@@ -142,7 +142,7 @@ namespace MinoNo.Engine.UnityFs
     }
 
     // ======================================================================
-    // 2) LZ4 BLOCK
+    // LZ4 BLOCK
     /// Descompressor de LZ4 block, so o formato de bloco (sem frame). So
     /// descompressao, que e o que usamos; compressao nunca roda aqui.
     ///
@@ -177,7 +177,7 @@ namespace MinoNo.Engine.UnityFs
                     uint token = *ip++;
 
                     // literais
-                    long litLen = (long)(token >> 4);
+                    long litLen = token >> 4;
                     // Nibble 15 followed by bytes 255 and 10 gives 15 + 255 + 10 = 280 literal
                     // bytes.
                     if (litLen == 15)
@@ -192,7 +192,7 @@ namespace MinoNo.Engine.UnityFs
                     }
                     // Both limits are checked before copying, so a bad length can neither overrun
                     // the input nor the output.
-                    if (litLen > (long)(ipEnd - ip) || litLen > (long)(opEnd - op))
+                    if (litLen > ipEnd - ip || litLen > opEnd - op)
                         throw new InvalidDataException("lz4: literal fora dos limites");
                     Copy(op, ip, (int)litLen);
                     ip += litLen;
@@ -225,7 +225,7 @@ namespace MinoNo.Engine.UnityFs
                     // The minimum match is 4: nibble 0 means 4 bytes, and nibble 15 plus byte 3
                     // means 15 + 3 + 4 = 22.
                     matchLen += 4;
-                    if (matchLen > (long)(opEnd - op)) throw new InvalidDataException("lz4: match alem do fim da saida");
+                    if (matchLen > opEnd - op) throw new InvalidDataException("lz4: match alem do fim da saida");
 
                     byte* match = op - offset;
                     // When the source ends before the destination starts, nothing overlaps and one
@@ -277,7 +277,7 @@ namespace MinoNo.Engine.UnityFs
     }
 
 // ======================================================================
-    // 3) SERIALIZEDFILE: INDICE (SEM TYPETREE)
+    // SERIALIZEDFILE: INDICE (SEM TYPETREE)
     /// Tipo registrado num SerializedFile. So o necessario para achar o
     /// objeto.
     public sealed class SerializedType
@@ -478,7 +478,7 @@ namespace MinoNo.Engine.UnityFs
     }
 
     // ======================================================================
-    // 4) UNITYFS
+    // UNITYFS
     /// Acesso aleatorio a uma fonte de bytes.
     public interface IRandomAccessSource : IDisposable
     {
