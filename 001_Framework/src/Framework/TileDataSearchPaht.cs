@@ -220,15 +220,15 @@ namespace Framework
 
         public void GenerateGuidePoints()
         {
-            int num = this.width / 11;
-            int num2 = this.height / 11;
+            int num = this.width / GUIDE_POINT_SIZE;
+            int num2 = this.height / GUIDE_POINT_SIZE;
             // The grid rounds up. Width 100 gives 9 and then 10 columns. Width 121 gives 11, which
             // gets no extra column.
-            if (this.width % 11 != 0)
+            if (this.width % GUIDE_POINT_SIZE != 0)
             {
                 num++;
             }
-            if (this.height % 11 != 0)
+            if (this.height % GUIDE_POINT_SIZE != 0)
             {
                 num2++;
             }
@@ -254,7 +254,7 @@ namespace Framework
                         {
                             // 10000 marks an unlinked direction. SearchGuidePathMethod.CanMove
                             // rejects any distance of 9999 or more, and also zero.
-                            guidePoint.distances[k] = 10000f;
+                            guidePoint.distances[k] = SceneTileData.GuidePoint.INVALID_DISTANCE;
                         }
                     }
                     this.guidePoints[this.guideWidth * i + j] = guidePoint;
@@ -306,13 +306,13 @@ namespace Framework
         /// </summary>
         private bool CalcBestTile(int gx, int gy, out int tx, out int ty)
         {
-            int num = gx * 11;
-            int num2 = gy * 11;
+            int num = gx * GUIDE_POINT_SIZE;
+            int num2 = gy * GUIDE_POINT_SIZE;
             if (SceneTileData.guidePointType != 0)
             {
                 for (int i = 0; i <= 10; i++)
                 {
-                    for (int j = 0; j < 11; j++)
+                    for (int j = 0; j < GUIDE_POINT_SIZE; j++)
                     {
                         int num3 = num + j;
                         int num4 = num2 + i;
@@ -331,7 +331,7 @@ namespace Framework
             List<Vector2Int> list3 = null;
             for (int k = 0; k <= 10; k++)
             {
-                for (int l = 0; l < 11; l++)
+                for (int l = 0; l < GUIDE_POINT_SIZE; l++)
                 {
                     Vector2Int item = new Vector2Int(num + l, num2 + k);
                     if (item.x >= 0 && item.y >= 0 && item.x < this.width && item.y < this.height && !list.Contains(item))
@@ -398,11 +398,11 @@ namespace Framework
         {
             // The unsigned cast folds both bounds into one test. Offsets 0 to 10 pass, while -1
             // becomes a huge value and fails.
-            if ((uint)(tile.y - gy * 11) > 10U)
+            if ((uint)(tile.y - gy * GUIDE_POINT_SIZE) > 10U)
             {
                 return false;
             }
-            if ((uint)(tile.x - gx * 11) > 10U)
+            if ((uint)(tile.x - gx * GUIDE_POINT_SIZE) > 10U)
             {
                 return false;
             }
@@ -501,8 +501,8 @@ namespace Framework
                 if (stopRange == 0 && IsBlock(end.x, end.y))
                 {
                     result = true;
-                    int guideX = SceneTileData.ToInt(Mathf.Floor(end.x / 11));
-                    int guideY = SceneTileData.ToInt(Mathf.Floor(end.y / 11));
+                    int guideX = SceneTileData.ToInt(Mathf.Floor(end.x / GUIDE_POINT_SIZE));
+                    int guideY = SceneTileData.ToInt(Mathf.Floor(end.y / GUIDE_POINT_SIZE));
                     if (GetGuidePoint(guideX, guideY) != null)
                     {
                         // Moves end to the nearest free tile, then one step back toward the
@@ -573,8 +573,8 @@ namespace Framework
             Vector2Int[] guidePathResult; 
             // The guide search works in cell coordinates, computed as tile / 11.
             if (!SearchGuidePath(
-                new Vector2Int(srcGuidePoint.x / 11, srcGuidePoint.y / 11),
-                new Vector2Int(dstGuidePoint.x / 11, dstGuidePoint.y / 11),
+                new Vector2Int(srcGuidePoint.x / GUIDE_POINT_SIZE, srcGuidePoint.y / GUIDE_POINT_SIZE),
+                new Vector2Int(dstGuidePoint.x / GUIDE_POINT_SIZE, dstGuidePoint.y / GUIDE_POINT_SIZE),
                 out guidePathResult))
             {
                 return false;
@@ -904,9 +904,9 @@ namespace Framework
         /// </summary>
         private static Vector2Int[] GetAroundGuidePoints(Vector2Int p)
         {
-            Vector2Int vector2Int = new Vector2Int(p.x / 11, p.y / 11);
-            int num = (p.x - vector2Int.x * 11 >= 6) ? 1 : -1;
-            int num2 = (p.y - vector2Int.y * 11 >= 6) ? 1 : -1;
+            Vector2Int vector2Int = new Vector2Int(p.x / GUIDE_POINT_SIZE, p.y / GUIDE_POINT_SIZE);
+            int num = (p.x - vector2Int.x * GUIDE_POINT_SIZE >= 6) ? 1 : -1;
+            int num2 = (p.y - vector2Int.y * GUIDE_POINT_SIZE >= 6) ? 1 : -1;
             return new Vector2Int[]
             {
                 vector2Int,
@@ -1191,10 +1191,6 @@ namespace Framework
         // delegate, serve como ponteiro de função.
         private delegate bool BresenhamTestFunc(int x, int y);
         
-        /// <summary>
-        /// The code uses the literal 11 everywhere instead of this constant, so changing the
-        /// constant alone changes nothing.
-        /// </summary>
         public const int GUIDE_POINT_SIZE = 11;
     }
 }
