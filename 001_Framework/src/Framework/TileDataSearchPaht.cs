@@ -60,12 +60,12 @@ namespace Framework
         {
             // Loads "Scene/bytes/{id}.bytes". A missing asset throws instead of leaving the map at
             // 1x1.
-            string text = string.Format("{0}/bytes/{1}.bytes", "Scene", id);
-            BaseRequest loadRequest = SceneTileData.loadAsset(text, typeof(TextAsset), -1f);
+            string path = string.Format("{0}/bytes/{1}.bytes", "Scene", id);
+            BaseRequest loadRequest = SceneTileData.loadAsset(path, typeof(TextAsset), -1f);
             TextAsset textAsset = (loadRequest == null) ? null : (loadRequest.res as TextAsset);
             if (textAsset == null)
             {
-                throw new NullReferenceException("TileDataSearchPaht.TileDataCallBack: asset ausente " + text);
+                throw new NullReferenceException("TileDataSearchPaht.TileDataCallBack: asset ausente " + path);
             }
             this.LoadAssets(textAsset.bytes);
 
@@ -81,14 +81,14 @@ namespace Framework
             }
             // The data is little-endian int32: width, then height, then width*height tile values
             // row by row.
-            int[] array = bytesToInt(byteData, 0);
-            if (array.Length < 2)
+            int[] ints = bytesToInt(byteData, 0);
+            if (ints.Length < 2)
             {
                 return;
             }
-            this.width = array[0];
-            this.height = array[1];
-            for (int i = 0; i + 2 < array.Length; i++)
+            this.width = ints[0];
+            this.height = ints[1];
+            for (int i = 0; i + 2 < ints.Length; i++)
             {
                 // tiles is reallocated only when the size changes. Entries beyond the supplied
                 // data stay 0.
@@ -96,9 +96,9 @@ namespace Framework
                 {
                     this.tiles = new int[this.width * this.height];
                 }
-                if (this.tiles[i] != array[i + 2])
+                if (this.tiles[i] != ints[i + 2])
                 {
-                    this.tiles[i] = array[i + 2];
+                    this.tiles[i] = ints[i + 2];
                 }
             }
         }
@@ -107,13 +107,13 @@ namespace Framework
         {
             // Trailing bytes that do not fill a whole int are ignored. The bytes 0x10 0x00 0x00
             // 0x00 read as 16.
-            int num = src.Length / 4;
-            int[] array = new int[num];
+            int count = src.Length / 4;
+            int[] dst = new int[count];
             if (src.Length < 4)
             {
-                return array;
+                return dst;
             }
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < count; i++)
             {
                 // Proteger leitura para evitar Index overflow.
                 if ((offset + 3) >= src.Length)
@@ -121,10 +121,10 @@ namespace Framework
                     throw new IndexOutOfRangeException();
                 }
                 
-                array[i] = ((int)src[offset] | (int)src[offset + 1] << 8 | (int)src[offset + 2] << 16 | (int)src[offset + 3] << 24);
+                dst[i] = ((int)src[offset] | (int)src[offset + 1] << 8 | (int)src[offset + 2] << 16 | (int)src[offset + 3] << 24);
                 offset += 4;
             }
-            return array;
+            return dst;
         }
 
 
@@ -165,12 +165,12 @@ namespace Framework
             {
                 return null;
             }
-            int num = this.guideWidth * gy + gx;
-            if (num >= this.guidePoints.Length)
+            int index = this.guideWidth * gy + gx;
+            if (index >= this.guidePoints.Length)
             {
                 return null;
             }
-            SceneTileData.GuidePoint guidePoint = this.guidePoints[num];
+            SceneTileData.GuidePoint guidePoint = this.guidePoints[index];
             if (guidePoint == null || guidePoint.distances == null || guidePoint.distances.Length == 0)
             {
                 return null;
@@ -220,29 +220,29 @@ namespace Framework
 
         public void GenerateGuidePoints()
         {
-            int num = this.width / GUIDE_POINT_SIZE;
-            int num2 = this.height / GUIDE_POINT_SIZE;
+            int columns = this.width / GUIDE_POINT_SIZE;
+            int rows = this.height / GUIDE_POINT_SIZE;
             // The grid rounds up. Width 100 gives 9 and then 10 columns. Width 121 gives 11, which
             // gets no extra column.
             if (this.width % GUIDE_POINT_SIZE != 0)
             {
-                num++;
+                columns++;
             }
             if (this.height % GUIDE_POINT_SIZE != 0)
             {
-                num2++;
+                rows++;
             }
-            this.guideWidth = num;
-            this.guideHeight = num2;
-            this.guidePoints = new SceneTileData.GuidePoint[num2 * num];
-            for (int i = 0; i < this.guideHeight; i++)
+            this.guideWidth = columns;
+            this.guideHeight = rows;
+            this.guidePoints = new SceneTileData.GuidePoint[rows * columns];
+            for (int gy = 0; gy < this.guideHeight; gy++)
             {
-                for (int j = 0; j < this.guideWidth; j++)
+                for (int gx = 0; gx < this.guideWidth; gx++)
                 {
                     SceneTileData.GuidePoint guidePoint = null;
                     int x;
                     int y;
-                    if (this.CalcBestTile(j, i, out x, out y))
+                    if (this.CalcBestTile(gx, gy, out x, out y))
                     {
                         guidePoint = new SceneTileData.GuidePoint
                         {
@@ -257,35 +257,35 @@ namespace Framework
                             guidePoint.distances[k] = SceneTileData.GuidePoint.INVALID_DISTANCE;
                         }
                     }
-                    this.guidePoints[this.guideWidth * i + j] = guidePoint;
+                    this.guidePoints[this.guideWidth * gy + gx] = guidePoint;
                 }
             }
-            for (int l = 0; l < this.guideHeight; l++)
+            for (int gy = 0; gy < this.guideHeight; gy++)
             {
-                for (int m = 0; m < this.guideWidth; m++)
+                for (int gx = 0; gx < this.guideWidth; gx++)
                 {
-                    SceneTileData.GuidePoint guidePoint2 = this.guidePoints[this.guideWidth * l + m];
-                    if (guidePoint2 != null)
+                    SceneTileData.GuidePoint guidePoint = this.guidePoints[this.guideWidth * gy + gx];
+                    if (guidePoint != null)
                     {
-                        for (int n = 0; n < 8; n++)
+                        for (int dir = 0; dir < 8; dir++)
                         {
-                            Vector2Int directionOffset = Direction8Utility.GetDirectionOffset((Direction8)n);
+                            Vector2Int directionOffset = Direction8Utility.GetDirectionOffset((Direction8)dir);
                             // Only directions with a positive x, or straight +y, are searched.
                             // Each result is stored for both ends through the opposite direction,
                             // so every neighbouring pair is searched once.
                             if (directionOffset.x > 0 || (directionOffset.x == 0 && directionOffset.y >= 1))
                             {
-                                SceneTileData.GuidePoint guidePoint3 = this.GetGuidePoint(directionOffset.x + m, directionOffset.y + l);
-                                if (guidePoint3 != null)
+                                SceneTileData.GuidePoint neighbour = this.GetGuidePoint(directionOffset.x + gx, directionOffset.y + gy);
+                                if (neighbour != null)
                                 {
-                                    Vector2Int[] array;
+                                    Vector2Int[] linkPath;
                                     // Each link search is capped at 484 steps. A pair that needs
                                     // more stays at 10000, which means unlinked.
-                                    if (this.SearchTilePath(new Vector2Int(guidePoint2.x, guidePoint2.y), new Vector2Int(guidePoint3.x, guidePoint3.y), out array, 484))
+                                    if (this.SearchTilePath(new Vector2Int(guidePoint.x, guidePoint.y), new Vector2Int(neighbour.x, neighbour.y), out linkPath, 484))
                                     {
-                                        float num3 = TileDataSearchPaht.CalcPathDistance(array);
-                                        guidePoint2.distances[n] = num3;
-                                        guidePoint3.distances[(int)Direction8Utility.GetOppositeDirection((Direction8)n)] = num3;
+                                        float distance = TileDataSearchPaht.CalcPathDistance(linkPath);
+                                        guidePoint.distances[dir] = distance;
+                                        neighbour.distances[(int)Direction8Utility.GetOppositeDirection((Direction8)dir)] = distance;
                                     }
                                 }
                             }
@@ -306,82 +306,82 @@ namespace Framework
         /// </summary>
         private bool CalcBestTile(int gx, int gy, out int tx, out int ty)
         {
-            int num = gx * GUIDE_POINT_SIZE;
-            int num2 = gy * GUIDE_POINT_SIZE;
+            int originX = gx * GUIDE_POINT_SIZE;
+            int originY = gy * GUIDE_POINT_SIZE;
             if (SceneTileData.guidePointType != 0)
             {
                 for (int i = 0; i <= 10; i++)
                 {
                     for (int j = 0; j < GUIDE_POINT_SIZE; j++)
                     {
-                        int num3 = num + j;
-                        int num4 = num2 + i;
-                        if ((this.GetTileType(num3, num4) & SceneTileData.guidePointType) != 0 && !this.IsBlock(num3, num4))
+                        int candidateX = originX + j;
+                        int candidateY = originY + i;
+                        if ((this.GetTileType(candidateX, candidateY) & SceneTileData.guidePointType) != 0 && !this.IsBlock(candidateX, candidateY))
                         {
-                            tx = num3;
-                            ty = num4;
+                            tx = candidateX;
+                            ty = candidateY;
                             return true;
                         }
                     }
                 }
             }
             // 连通块
-            List<Vector2Int> list = new List<Vector2Int>();
-            List<Vector2Int> list2 = null;
-            List<Vector2Int> list3 = null;
-            for (int k = 0; k <= 10; k++)
+            List<Vector2Int> tilesTested = new List<Vector2Int>();
+            List<Vector2Int> largestTiles = null;
+            List<Vector2Int> bestTiles = null;
+            for (int i = 0; i <= 10; i++)
             {
-                for (int l = 0; l < GUIDE_POINT_SIZE; l++)
+                for (int j = 0; j < GUIDE_POINT_SIZE; j++)
                 {
-                    Vector2Int item = new Vector2Int(num + l, num2 + k);
-                    if (item.x >= 0 && item.y >= 0 && item.x < this.width && item.y < this.height && !list.Contains(item))
+                    Vector2Int tile = new Vector2Int(originX + j, originY + i);
+                    if (tile.x >= 0 && tile.y >= 0 && tile.x < this.width && tile.y < this.height && !tilesTested.Contains(tile))
                     {
-                        List<Vector2Int> list4 = new List<Vector2Int>();
-                        if (this.GetArrivableTiles(gx, gy, item, list4))
+                        List<Vector2Int> region = new List<Vector2Int>();
+                        if (this.GetArrivableTiles(gx, gy, tile, region))
                         {
                             // A region of more than 59 tiles is taken at once. Otherwise the
                             // largest region found wins.
-                            if (list4.Count > 59)
+                            if (region.Count > 59)
                             {
-                                list3 = list4;
+                                bestTiles = region;
                                 // This break only leaves the column loop; the row loop stops at
                                 // the check below.
                                 break;
                             }
-                            list.AddRange(list4);
-                            if (list2 == null || list4.Count > list2.Count)
+                            tilesTested.AddRange(region);
+                            if (largestTiles == null || region.Count > largestTiles.Count)
                             {
-                                list2 = list4;
+                                largestTiles = region;
                             }
                         }
                     }
                 }
-                if (list3 != null)
+                if (bestTiles != null)
                 {
                     break;
                 }
             }
 
-             if (list3 == null)
+             if (bestTiles == null)
             {
-                list3 = list2;
+                bestTiles = largestTiles;
             }
-            if (list3 != null && list3.Count >= 1)
+            if (bestTiles != null && bestTiles.Count >= 1)
             {
-                Vector2Int vector2Int = new Vector2Int(0, 0);
-                foreach (Vector2Int vector2Int2 in list3)
+                Vector2Int sum = new Vector2Int(0, 0);
+                foreach (Vector2Int t in bestTiles)
                 {
-                    vector2Int += vector2Int2;
+                    sum += t;
                 }
                 // The average of the region can fall on a blocked tile or outside the region, so
                 // the nearest region tile is used instead. For example, tiles (0,0), (1,1) and
                 // (2,0) average to (1,0). All three are one tile away from it, and the first one
                 // is kept.
-                vector2Int.x = Mathf.RoundToInt((float)vector2Int.x / (float)list3.Count);
-                vector2Int.y = Mathf.RoundToInt((float)vector2Int.y / (float)list3.Count);
-                Vector2Int vector2Int3 = this.FindNearstTile(list3, vector2Int);
-                tx = vector2Int3.x;
-                ty = vector2Int3.y;
+                sum.x = Mathf.RoundToInt((float)sum.x / (float)bestTiles.Count);
+                sum.y = Mathf.RoundToInt((float)sum.y / (float)bestTiles.Count);
+                Vector2Int nearest = this.FindNearstTile(bestTiles, sum);
+                tx = nearest.x;
+                ty = nearest.y;
                 return true;
             }
             tx = 0;
@@ -427,13 +427,13 @@ namespace Framework
  private Vector2Int FindNearstTile(List<Vector2Int> tiles, Vector2Int tile)
         {
             Vector2Int result = tiles[0];
-            float num = SceneTileData.Distance(tiles[0], tile);
+            float bestDistance = SceneTileData.Distance(tiles[0], tile);
             for (int i = 1; i < tiles.Count; i++)
             {
-                float num2 = SceneTileData.Distance(tiles[i], tile);
-                if (num > num2)
+                float distance = SceneTileData.Distance(tiles[i], tile);
+                if (bestDistance > distance)
                 {
-                    num = num2;
+                    bestDistance = distance;
                     result = tiles[i];
                 }
             }
@@ -582,32 +582,33 @@ namespace Framework
             guidePath = guidePathResult;
 
             int count = guidePathResult == null ? 0 : guidePathResult.Length;
-            int num2 = 0;
+            int firstGuide = 0;
             // With four or more guide cells, the first and last hops are replaced by direct tile
             // searches. One runs from start to the second cell's guide tile, the other from end to
             // the second-to-last cell's guide tile. For cells a, b, c, d with both searches
-            // succeeding, num2 becomes 1 and count becomes 3, so only the b-to-c segment remains.
+            // succeeding, firstGuide becomes 1 and count becomes 3, so only the b-to-c segment
+            // remains.
             if (count >= 4)
             {
                 #region 这里是瓦片寻路 
-                Vector2Int[] path9;
+                Vector2Int[] shortcut;
                 if (srcPath != null)
                 {
                    
                     SceneTileData.GuidePoint srcGuidePathPos = GetGuidePoint(guidePathResult[1]);//根据导航点对象 获取到目标瓦片索引坐标
-                    if (SearchTilePath(start, new Vector2Int(srcGuidePathPos.x, srcGuidePathPos.y), out path9, maxSearchTileStep))
+                    if (SearchTilePath(start, new Vector2Int(srcGuidePathPos.x, srcGuidePathPos.y), out shortcut, maxSearchTileStep))
                     {
-                        srcPath = path9;
-                        num2 = 1;
+                        srcPath = shortcut;
+                        firstGuide = 1;
                     }
                 }
                 if (dstPath != null)
                 {
                     
                     SceneTileData.GuidePoint dstGuidePathPos = GetGuidePoint(guidePathResult[count - 2]);//根据导航点对象 获取到目标瓦片索引坐标
-                    if (SearchTilePath(end, new Vector2Int(dstGuidePathPos.x, dstGuidePathPos.y), out path9, maxSearchTileStep))
+                    if (SearchTilePath(end, new Vector2Int(dstGuidePathPos.x, dstGuidePathPos.y), out shortcut, maxSearchTileStep))
                     {
-                        dstPath = path9;
+                        dstPath = shortcut;
                         count--;
                     }
                 }
@@ -623,46 +624,46 @@ namespace Framework
 			}
 			if (guidePathResult != null)
             {
-                Vector2Int vector2Int = new Vector2Int(-1, -1);
-                for (int k = num2; k < count - 1; k++)
+                Vector2Int delayStart = new Vector2Int(-1, -1);
+                for (int i = firstGuide; i < count - 1; i++)
                 {
-                    SceneTileData.GuidePoint guidePoint = this.GetGuidePoint(guidePathResult[k]);
-                    SceneTileData.GuidePoint guidePoint2 = this.GetGuidePoint(guidePathResult[k + 1]);
-                    if (guidePoint != null && guidePoint2 != null)
+                    SceneTileData.GuidePoint guidePoint = this.GetGuidePoint(guidePathResult[i]);
+                    SceneTileData.GuidePoint nextGuidePoint = this.GetGuidePoint(guidePathResult[i + 1]);
+                    if (guidePoint != null && nextGuidePoint != null)
                     {
-                        Vector2Int vector2Int2 = new Vector2Int(guidePoint.x, guidePoint.y);
+                        Vector2Int segmentStart = new Vector2Int(guidePoint.x, guidePoint.y);
                         // A substitute tile picked for the previous cell becomes this segment's
                         // start, which keeps consecutive segments joined.
-                        if (vector2Int.x >= 1)
+                        if (delayStart.x >= 1)
                         {
-                            vector2Int2 = vector2Int;
-                            vector2Int = new Vector2Int(-1, -1);
+                            segmentStart = delayStart;
+                            delayStart = new Vector2Int(-1, -1);
                         }
-                        Vector2Int vector2Int3 = new Vector2Int(guidePoint2.x, guidePoint2.y);
-                        int num3;
-                        int num4;
+                        Vector2Int segmentEnd = new Vector2Int(nextGuidePoint.x, nextGuidePoint.y);
+                        int bestX;
+                        int bestY;
                         // If the stored guide tile is blocked, the cell's best tile is
                         // recalculated. The new tile is also carried over to start the next
                         // segment.
-                        if (this.IsBlock(vector2Int3.x, vector2Int3.y) && this.CalcBestTile(guidePathResult[k + 1].x, guidePathResult[k + 1].y, out num3, out num4))
+                        if (this.IsBlock(segmentEnd.x, segmentEnd.y) && this.CalcBestTile(guidePathResult[i + 1].x, guidePathResult[i + 1].y, out bestX, out bestY))
                         {
-                            vector2Int3 = new Vector2Int(num3, num4);
-                            vector2Int = new Vector2Int(num3, num4);
+                            segmentEnd = new Vector2Int(bestX, bestY);
+                            delayStart = new Vector2Int(bestX, bestY);
                         }
 						// A blocked start falls back to a tile two places from the end of the
 						// route built so far.
-						if (this.IsBlock(vector2Int2.x, vector2Int2.y) && TileDataSearchPaht.tempPath.Count >= 2)
+						if (this.IsBlock(segmentStart.x, segmentStart.y) && TileDataSearchPaht.tempPath.Count >= 2)
                         {
-							vector2Int2 = TileDataSearchPaht.tempPath[TileDataSearchPaht.tempPath.Count - 2];
+							segmentStart = TileDataSearchPaht.tempPath[TileDataSearchPaht.tempPath.Count - 2];
                         }
-                        Vector2Int[] path11;
-                        bool flag = this.SearchTilePath(vector2Int2, vector2Int3, out path11, 0);
-                        if (path11 == null || !flag)
+                        Vector2Int[] segment;
+                        bool found = this.SearchTilePath(segmentStart, segmentEnd, out segment, 0);
+                        if (segment == null || !found)
                         {
                             // Any failed middle segment fails the whole route.
                             return false;
                         }
-                        TileDataSearchPaht.tempPath.AddRange(path11);
+                        TileDataSearchPaht.tempPath.AddRange(segment);
                         TileDataSearchPaht.tempPath.RemoveAt(TileDataSearchPaht.tempPath.Count - 1);
                     }
                 }
@@ -671,9 +672,9 @@ namespace Framework
             {
                 // dstPath runs from end toward its guide tile, so it is appended in reverse to
                 // finish at end.
-                for (int l = dstPath.Length - 1; l >= 0; l--)
+                for (int i = dstPath.Length - 1; i >= 0; i--)
                 {
-                    TileDataSearchPaht.tempPath.Add(dstPath[l]);
+                    TileDataSearchPaht.tempPath.Add(dstPath[i]);
                 }
             }
             else
@@ -681,20 +682,20 @@ namespace Framework
                 TileDataSearchPaht.tempPath.Add(end);
             }
             path = TileDataSearchPaht.tempPath.ToArray();
-            bool result2 = TrimPath(ref path, end, stopRange);
+            bool reached = TrimPath(ref path, end, stopRange);
             if (!SceneTileData.direction8Move)
             {
                 this.OptimizeTurnPoint(ref path);
             }
-            return result2;
+            return reached;
         }
 
         private static Vector2Int StepTowards(Vector2Int end, Vector2Int near)
         {
             // Takes one unit step from near toward end. With end (10,10) and near (12,10), the
             // result is (11,10).
-            Vector2 vector = SceneTileData.Normalized(new Vector2(end.x - near.x, end.y - near.y));
-            return new Vector2Int(SceneTileData.ToInt(near.x + vector.x), SceneTileData.ToInt(near.y + vector.y));
+            Vector2 step = SceneTileData.Normalized(new Vector2(end.x - near.x, end.y - near.y));
+            return new Vector2Int(SceneTileData.ToInt(near.x + step.x), SceneTileData.ToInt(near.y + step.y));
         }
 
         private bool HasGuidePoint(Vector2Int pos)
@@ -742,19 +743,19 @@ namespace Framework
         /// Scans outward from AxisPos along one axis, alternating the + and - side at offsets 1 to
         /// r-1. When dir is true it walks along x. Returns (-1,-1) when nothing matches.
         /// </summary>
-        private Vector2Int CheckBorderTileType(Vector2Int AxisPos, bool dir, int r, Func<Vector2Int, bool> result)
+        private Vector2Int CheckBorderTileType(Vector2Int AxisPos, bool dir, int r, Func<Vector2Int, bool> condition)
         {
             for (int i = 1; i < r; i++)
             {
-                Vector2Int vector2Int = dir ? new Vector2Int(AxisPos.x + i, AxisPos.y) : new Vector2Int(AxisPos.x, AxisPos.y + i);
-                Vector2Int vector2Int2 = dir ? new Vector2Int(AxisPos.x - i, AxisPos.y) : new Vector2Int(AxisPos.x, AxisPos.y - i);
-                if (result(vector2Int))
+                Vector2Int endPosA = dir ? new Vector2Int(AxisPos.x + i, AxisPos.y) : new Vector2Int(AxisPos.x, AxisPos.y + i);
+                Vector2Int endPosB = dir ? new Vector2Int(AxisPos.x - i, AxisPos.y) : new Vector2Int(AxisPos.x, AxisPos.y - i);
+                if (condition(endPosA))
                 {
-                    return vector2Int;
+                    return endPosA;
                 }
-                if (result(vector2Int2))
+                if (condition(endPosB))
                 {
-                    return vector2Int2;
+                    return endPosB;
                 }
             }
             return new Vector2Int(-1, -1);
@@ -767,40 +768,40 @@ namespace Framework
         /// </summary>
         private Vector2Int FindAroundCanMovePos(Vector2Int endPos, Func<Vector2Int, bool> condition)
         {
-            Vector2Int item = new Vector2Int(-1, -1);
-            int num = 1;
+            Vector2Int nextStart = new Vector2Int(-1, -1);
+            int r = 1;
             do
             {
-                Vector2Int[] array = new Vector2Int[]
+                Vector2Int[] axisPoints = new Vector2Int[]
                 {
-                    new Vector2Int(endPos.x + num, endPos.y),
-                    new Vector2Int(endPos.x - num, endPos.y),
-                    new Vector2Int(endPos.x, endPos.y + num),
-                    new Vector2Int(endPos.x, endPos.y - num)
+                    new Vector2Int(endPos.x + r, endPos.y),
+                    new Vector2Int(endPos.x - r, endPos.y),
+                    new Vector2Int(endPos.x, endPos.y + r),
+                    new Vector2Int(endPos.x, endPos.y - r)
                 };
-                for (int i = 0; i < array.Length; i++)
+                for (int i = 0; i < axisPoints.Length; i++)
                 {
-                    if (condition(array[i]))
+                    if (condition(axisPoints[i]))
                     {
-                        return array[i];
+                        return axisPoints[i];
                     }
                 }
-                num++;
-                for (int j = 0; j < array.Length; j++)
+                r++;
+                for (int j = 0; j < axisPoints.Length; j++)
                 {
-                    item = this.CheckBorderTileType(array[j], j > 1, num, condition);
-                    if (item.x >= 1)
+                    nextStart = this.CheckBorderTileType(axisPoints[j], j > 1, r, condition);
+                    if (nextStart.x >= 1)
                     {
-                        return item;
+                        return nextStart;
                     }
                 }
             }
-            while (num < 256);
-            if (item.x < 0)
+            while (r < 256);
+            if (nextStart.x < 0)
             {
                 return endPos;
             }
-            return item;
+            return nextStart;
         }
 
         /// <summary>
@@ -812,32 +813,32 @@ namespace Framework
         {
             x = x0;
             y = y0;
-            int num = x1.CompareTo(x0);
-            int num2 = y1.CompareTo(y0);
-            int num3 = num * (x1 - x0);
-            int num4 = num2 * (y1 - y0);
-            bool flag = num3 > num4;
-            int num5 = flag ? num4 : num3;
-            int num6 = flag ? num3 : num4;
-            int num7 = flag ? num : 0;
-            if (num6 < 1)
+            int stepX = x1.CompareTo(x0);
+            int stepY = y1.CompareTo(y0);
+            int dx = stepX * (x1 - x0);
+            int dy = stepY * (y1 - y0);
+            bool xMajor = dx > dy;
+            int minor = xMajor ? dy : dx;
+            int major = xMajor ? dx : dy;
+            int plainStepX = xMajor ? stepX : 0;
+            if (major < 1)
             {
                 return false;
             }
             // The error term starts at half the major length, so minor-axis steps fall midway
             // along each run.
-            int num8 = (int)((uint)num6 >> 1);
-            for (int i = 0; i < num6; i++)
+            int error = (int)((uint)major >> 1);
+            for (int i = 0; i < major; i++)
             {
                 if (func(x, y))
                 {
                     return true;
                 }
-                int num9 = num8 + num5;
-                bool flag2 = num9 < num6;
-                x += (flag2 ? num7 : num);
-                y += (flag ? (flag2 ? 0 : num2) : num2);
-                num8 = (flag2 ? num9 : (num9 - num6));
+                int nextError = error + minor;
+                bool noMinorStep = nextError < major;
+                x += (noMinorStep ? plainStepX : stepX);
+                y += (xMajor ? (noMinorStep ? 0 : stepY) : stepY);
+                error = (noMinorStep ? nextError : (nextError - major));
             }
             return false;
         }
@@ -858,10 +859,10 @@ namespace Framework
             {
                 return path[path.Length - 1] == end;
             }
-            float num = (float)distance;
+            float range = (float)distance;
             for (int i = 0; i < path.Length; i++)
             {
-                if (TileDistance(path[i], end) <= num)
+                if (TileDistance(path[i], end) <= range)
                 {
                     if (i > 0)
                     {
@@ -904,40 +905,40 @@ namespace Framework
         /// </summary>
         private static Vector2Int[] GetAroundGuidePoints(Vector2Int p)
         {
-            Vector2Int vector2Int = new Vector2Int(p.x / GUIDE_POINT_SIZE, p.y / GUIDE_POINT_SIZE);
-            int num = (p.x - vector2Int.x * GUIDE_POINT_SIZE >= 6) ? 1 : -1;
-            int num2 = (p.y - vector2Int.y * GUIDE_POINT_SIZE >= 6) ? 1 : -1;
+            Vector2Int center = new Vector2Int(p.x / GUIDE_POINT_SIZE, p.y / GUIDE_POINT_SIZE);
+            int kx = (p.x - center.x * GUIDE_POINT_SIZE >= 6) ? 1 : -1;
+            int ky = (p.y - center.y * GUIDE_POINT_SIZE >= 6) ? 1 : -1;
             return new Vector2Int[]
             {
-                vector2Int,
-                new Vector2Int(vector2Int.x + num, vector2Int.y),
-                new Vector2Int(vector2Int.x, vector2Int.y + num2),
-                new Vector2Int(vector2Int.x + num, vector2Int.y + num2)
+                center,
+                new Vector2Int(center.x + kx, center.y),
+                new Vector2Int(center.x, center.y + ky),
+                new Vector2Int(center.x + kx, center.y + ky)
             };
         }
 
 
         private float CalcGuidePathDistance(Vector2Int[] path)
         {
-            float num = 0f;
+            float total = 0f;
             if (path == null || path.Length < 2)
             {
-                return num;
+                return total;
             }
             for (int i = 0; i < path.Length - 1; i++)
             {
                 SceneTileData.GuidePoint guidePoint = this.GetGuidePoint(path[i]);
-                SceneTileData.GuidePoint guidePoint2 = this.GetGuidePoint(path[i + 1]);
-                if (guidePoint != null && guidePoint2 != null)
+                SceneTileData.GuidePoint nextGuidePoint = this.GetGuidePoint(path[i + 1]);
+                if (guidePoint != null && nextGuidePoint != null)
                 {
-                    Direction8 directionByOffset = Direction8Utility.GetDirectionByOffset(guidePoint2.x - guidePoint.x, guidePoint2.y - guidePoint.y);
-                    if (directionByOffset != Direction8.Max)
+                    Direction8 dir = Direction8Utility.GetDirectionByOffset(nextGuidePoint.x - guidePoint.x, nextGuidePoint.y - guidePoint.y);
+                    if (dir != Direction8.Max)
                     {
-                        num += guidePoint.distances[(int)directionByOffset];
+                        total += guidePoint.distances[(int)dir];
                     }
                 }
             }
-            return num;
+            return total;
         }
         /// <summary>
         /// Sums the step lengths given by SceneTileData.Magnitude. A null or single-point path
@@ -945,16 +946,16 @@ namespace Framework
         /// </summary>
         private static float CalcPathDistance(Vector2Int[] path)
         {
-            float num = 0f;
+            float total = 0f;
             if (path == null || path.Length < 2)
             {
-                return num;
+                return total;
             }
             for (int i = 0; i < path.Length - 1; i++)
             {
-                num += SceneTileData.Magnitude(path[i + 1] - path[i]);
+                total += SceneTileData.Magnitude(path[i + 1] - path[i]);
             }
-            return num;
+            return total;
         }
         private void OptimizeTurnPoint(ref Vector2Int[] path)
         {
@@ -982,15 +983,15 @@ namespace Framework
             for (int i = 0; i < path.Count - 2; i++)
             {
                 int j = i + 1;
-                int num = path.Count - 1;
-                while (j < num)
+                int far = path.Count - 1;
+                while (j < far)
                 {
-                    if (this.CheckLineMove(path[i], path[num]))
+                    if (this.CheckLineMove(path[i], path[far]))
                     {
-                       path.RemoveRange(j, num - j);
+                       path.RemoveRange(j, far - j);
                         break;
                     }
-                    num--;
+                    far--;
                 }
             }
         }
@@ -1001,20 +1002,20 @@ namespace Framework
         /// </summary>
         public bool CheckLineMove(Vector2Int start, Vector2Int end)
         {
-            int num = Math.Max(Math.Abs(end.x - start.x), Math.Abs(end.y - start.y));
-            if (num == 0)
+            int steps = Math.Max(Math.Abs(end.x - start.x), Math.Abs(end.y - start.y));
+            if (steps == 0)
             {
                 return true;
             }
-            float num2 = (float)(end.x - start.x) / (float)num;
-            float num3 = (float)(end.y - start.y) / (float)num;
-            float num4 = (float)start.x + 0.5f;
-            float num5 = (float)start.y + 0.5f;
-            for (int i = 0; i < num; i++)
+            float stepX = (float)(end.x - start.x) / (float)steps;
+            float stepY = (float)(end.y - start.y) / (float)steps;
+            float x = (float)start.x + 0.5f;
+            float y = (float)start.y + 0.5f;
+            for (int i = 0; i < steps; i++)
             {
-                num4 = num2 + num4;
-                num5 = num3 + num5;
-                if (this.IsBlock(SceneTileData.ToInt(num4), SceneTileData.ToInt(num5)))
+                x = stepX + x;
+                y = stepY + y;
+                if (this.IsBlock(SceneTileData.ToInt(x), SceneTileData.ToInt(y)))
                 {
                     return false;
                 }
@@ -1101,13 +1102,13 @@ namespace Framework
             public override int GetH(Vector2Int point)
             {
                 SceneTileData.GuidePoint guidePoint = data.GetGuidePoint(point.x, point.y);
-                SceneTileData.GuidePoint guidePoint2 = data.GetGuidePoint(target.x, target.y);
-                if (guidePoint == null || guidePoint2 == null)
+                SceneTileData.GuidePoint targetGuidePoint = data.GetGuidePoint(target.x, target.y);
+                if (guidePoint == null || targetGuidePoint == null)
                 {
                     // Returned when either cell has no guide point.
                     return 100000000;
                 }
-                return (Math.Abs(guidePoint2.x - guidePoint.x) + Math.Abs(guidePoint2.y - guidePoint.y)) * 10;
+                return (Math.Abs(targetGuidePoint.x - guidePoint.x) + Math.Abs(targetGuidePoint.y - guidePoint.y)) * 10;
             }
 
             public override int GetGOnTurn()
@@ -1132,9 +1133,9 @@ namespace Framework
                     return false;
                 }
 
-                float num = guidePoint.distances[(int)dest];
+                float distance = guidePoint.distances[(int)dest];
                 // Zero and the 10000 set by GenerateGuidePoints both mean there is no link.
-                return num != 0f && num < 9999f;
+                return distance != 0f && distance < 9999f;
             }
 
             public override bool IsArrive(Vector2Int point)
