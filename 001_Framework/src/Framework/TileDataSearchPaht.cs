@@ -121,7 +121,7 @@ namespace Framework
                     throw new IndexOutOfRangeException();
                 }
                 
-                dst[i] = ((int)src[offset] | (int)src[offset + 1] << 8 | (int)src[offset + 2] << 16 | (int)src[offset + 3] << 24);
+                dst[i] = (src[offset] | src[offset + 1] << 8 | src[offset + 2] << 16 | src[offset + 3] << 24);
                 offset += 4;
             }
             return dst;
@@ -827,7 +827,7 @@ namespace Framework
             }
             // The error term starts at half the major length, so minor-axis steps fall midway
             // along each run.
-            int error = (int)((uint)major >> 1);
+            int error = major >> 1;
             for (int i = 0; i < major; i++)
             {
                 if (func(x, y))
@@ -859,7 +859,7 @@ namespace Framework
             {
                 return path[path.Length - 1] == end;
             }
-            float range = (float)distance;
+            float range = distance;
             for (int i = 0; i < path.Length; i++)
             {
                 if (TileDistance(path[i], end) <= range)
@@ -1009,8 +1009,8 @@ namespace Framework
             }
             float stepX = (float)(end.x - start.x) / (float)steps;
             float stepY = (float)(end.y - start.y) / (float)steps;
-            float x = (float)start.x + 0.5f;
-            float y = (float)start.y + 0.5f;
+            float x = start.x + 0.5f;
+            float y = start.y + 0.5f;
             for (int i = 0; i < steps; i++)
             {
                 x = stepX + x;
