@@ -1156,7 +1156,7 @@ namespace Framework
             return false;
         }
         
-        Vector2Int CheckBorderTileType(Vector2Int AxisPos, bool dir, int r, Func<Vector2Int, bool> result)
+        Vector2Int CheckBorderTileType(Vector2Int AxisPos, bool dir, int r, Func<Vector2Int, bool> condition)
         {
             for (int i = 1; i < r; ++i)
             {
@@ -1164,12 +1164,12 @@ namespace Framework
                 Vector2Int endPosB;
                 endPosA = dir ? new Vector2Int(AxisPos.x + i, AxisPos.y) : new Vector2Int(AxisPos.x, AxisPos.y + i);
                 endPosB = dir ? new Vector2Int(AxisPos.x - i, AxisPos.y) : new Vector2Int(AxisPos.x, AxisPos.y - i);
-                if (result(endPosA))
+                if (condition(endPosA))
                 {
                     return endPosA;
                 }
 
-                if (result(endPosB))
+                if (condition(endPosB))
                 {
                     return endPosB;
                 }
@@ -1226,31 +1226,31 @@ namespace Framework
             y = y0;
             // The walk runs along the major axis from (x0,y0) and returns the first point where
             // func holds. The end point itself is never tested. Equal points return false.
-            int x1s = x1.CompareTo(x0);
-            int y1s = y1.CompareTo(y0);
-            int ds = x1s * (x1 - x0);
-            int dz = y1s * (y1 - y0);
-            bool type = ds > dz;
-            int param1 = type ? dz : ds;
-            int param2 = type ? ds : dz;
-            int v1 = type ? x1s : 0;
+            int stepX = x1.CompareTo(x0);
+            int stepY = y1.CompareTo(y0);
+            int dx = stepX * (x1 - x0);
+            int dy = stepY * (y1 - y0);
+            bool xMajor = dx > dy;
+            int minor = xMajor ? dy : dx;
+            int major = xMajor ? dx : dy;
+            int plainStepX = xMajor ? stepX : 0;
 
-            if (param2 < 1)
+            if (major < 1)
             {
                 return false;
             }
-            int num = param2 >> 1;
-            for (int i = 0; i < param2; ++i)
+            int error = major >> 1;
+            for (int i = 0; i < major; ++i)
             {
                 if (func.Invoke(x, y))
                 {
                     return true;
                 }
-                int param3 = num + param1;
-                bool flag = param3 < param2;
-                x += flag ? v1 : x1s;
-                y += type ? (flag ? 0 : y1s) : y1s;
-                num = flag ? param3 : param3 - param2;
+                int nextError = error + minor;
+                bool noMinorStep = nextError < major;
+                x += noMinorStep ? plainStepX : stepX;
+                y += xMajor ? (noMinorStep ? 0 : stepY) : stepY;
+                error = noMinorStep ? nextError : nextError - major;
             }
             return false;
         }
@@ -1451,9 +1451,9 @@ namespace Framework
 
         internal static float Distance(Vector2Int a, Vector2Int b)
         {
-            float d = a.x - b.x;
-            float d2 = a.y - b.y;
-            return (float)Math.Sqrt(d * d + d2 * d2);
+            float dx = a.x - b.x;
+            float dy = a.y - b.y;
+            return (float)Math.Sqrt(dx * dx + dy * dy);
         }
 
         internal static Vector2 Normalized(Vector2 v)
