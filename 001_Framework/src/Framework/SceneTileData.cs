@@ -346,9 +346,7 @@ namespace Framework
 
         public bool IsTileType(int tx, int ty, int type)
         {
-            int t = GetTileType(tx, ty);
-            int tt = t & type;
-            return tt != 0;
+            return (GetTileType(tx, ty) & type) != 0;
         }
 
         //阻挡
@@ -1106,9 +1104,7 @@ namespace Framework
             // A zero-length offset normalises to zero, so near is returned unchanged. ToInt
             // truncates toward zero.
             Vector2 v = Normalized(new Vector2(end.x - near.x, end.y - near.y));
-            float tempX = near.x + v.x;
-            float tempY = near.y + v.y;
-            return new Vector2Int(ToInt(tempX), ToInt(tempY));
+            return new Vector2Int(ToInt(near.x + v.x), ToInt(near.y + v.y));
         }
 
         bool HasGuidePoint(Vector2Int pos)
