@@ -1429,13 +1429,13 @@ namespace Framework
             {
                 return 0;
             }
-            if (d >= 2147483647.0)
+            if (d >= int.MaxValue)
             {
-                return 2147483647;
+                return int.MaxValue;
             }
-            if (d <= -2147483648.0)
+            if (d <= int.MinValue)
             {
-                return -2147483648;
+                return int.MinValue;
             }
             return (int)d;
         }
