@@ -56,8 +56,8 @@ namespace Framework
                 speedHVector = new Vector2(hVelocity * Mathf.Sin(dirRad), hVelocity * Mathf.Cos(dirRad));
             else
             {
-                var z = hitPos - initPos;
-                var dir = z.normalized;
+                var offset = hitPos - initPos;
+                var dir = offset.normalized;
                 speedHVector = new Vector2(hVelocity * dir.x, hVelocity * dir.z);
             }
         }
