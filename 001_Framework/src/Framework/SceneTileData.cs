@@ -346,9 +346,7 @@ namespace Framework
 
         public bool IsTileType(int tx, int ty, int type)
         {
-            int t = GetTileType(tx, ty);
-            int tt = t & type;
-            return tt != 0;
+            return (GetTileType(tx, ty) & type) != 0;
         }
 
         //阻挡
@@ -1106,9 +1104,7 @@ namespace Framework
             // A zero-length offset normalises to zero, so near is returned unchanged. ToInt
             // truncates toward zero.
             Vector2 v = Normalized(new Vector2(end.x - near.x, end.y - near.y));
-            float tempX = near.x + v.x;
-            float tempY = near.y + v.y;
-            return new Vector2Int(ToInt(tempX), ToInt(tempY));
+            return new Vector2Int(ToInt(near.x + v.x), ToInt(near.y + v.y));
         }
 
         bool HasGuidePoint(Vector2Int pos)
@@ -1156,7 +1152,7 @@ namespace Framework
             return false;
         }
         
-        Vector2Int CheckBorderTileType(Vector2Int AxisPos, bool dir, int r, Func<Vector2Int, bool> result)
+        Vector2Int CheckBorderTileType(Vector2Int AxisPos, bool dir, int r, Func<Vector2Int, bool> condition)
         {
             for (int i = 1; i < r; ++i)
             {
@@ -1164,12 +1160,12 @@ namespace Framework
                 Vector2Int endPosB;
                 endPosA = dir ? new Vector2Int(AxisPos.x + i, AxisPos.y) : new Vector2Int(AxisPos.x, AxisPos.y + i);
                 endPosB = dir ? new Vector2Int(AxisPos.x - i, AxisPos.y) : new Vector2Int(AxisPos.x, AxisPos.y - i);
-                if (result(endPosA))
+                if (condition(endPosA))
                 {
                     return endPosA;
                 }
 
-                if (result(endPosB))
+                if (condition(endPosB))
                 {
                     return endPosB;
                 }
@@ -1226,31 +1222,31 @@ namespace Framework
             y = y0;
             // The walk runs along the major axis from (x0,y0) and returns the first point where
             // func holds. The end point itself is never tested. Equal points return false.
-            int x1s = x1.CompareTo(x0);
-            int y1s = y1.CompareTo(y0);
-            int ds = x1s * (x1 - x0);
-            int dz = y1s * (y1 - y0);
-            bool type = ds > dz;
-            int param1 = type ? dz : ds;
-            int param2 = type ? ds : dz;
-            int v1 = type ? x1s : 0;
+            int stepX = x1.CompareTo(x0);
+            int stepY = y1.CompareTo(y0);
+            int dx = stepX * (x1 - x0);
+            int dy = stepY * (y1 - y0);
+            bool xMajor = dx > dy;
+            int minor = xMajor ? dy : dx;
+            int major = xMajor ? dx : dy;
+            int plainStepX = xMajor ? stepX : 0;
 
-            if (param2 < 1)
+            if (major < 1)
             {
                 return false;
             }
-            int num = param2 >> 1;
-            for (int i = 0; i < param2; ++i)
+            int error = major >> 1;
+            for (int i = 0; i < major; ++i)
             {
                 if (func.Invoke(x, y))
                 {
                     return true;
                 }
-                int param3 = num + param1;
-                bool flag = param3 < param2;
-                x += flag ? v1 : x1s;
-                y += type ? (flag ? 0 : y1s) : y1s;
-                num = flag ? param3 : param3 - param2;
+                int nextError = error + minor;
+                bool noMinorStep = nextError < major;
+                x += noMinorStep ? plainStepX : stepX;
+                y += xMajor ? (noMinorStep ? 0 : stepY) : stepY;
+                error = noMinorStep ? nextError : nextError - major;
             }
             return false;
         }
@@ -1433,13 +1429,13 @@ namespace Framework
             {
                 return 0;
             }
-            if (d >= 2147483647.0)
+            if (d >= int.MaxValue)
             {
-                return 2147483647;
+                return int.MaxValue;
             }
-            if (d <= -2147483648.0)
+            if (d <= int.MinValue)
             {
-                return -2147483648;
+                return int.MinValue;
             }
             return (int)d;
         }
@@ -1451,9 +1447,9 @@ namespace Framework
 
         internal static float Distance(Vector2Int a, Vector2Int b)
         {
-            float d = a.x - b.x;
-            float d2 = a.y - b.y;
-            return (float)Math.Sqrt(d * d + d2 * d2);
+            float dx = a.x - b.x;
+            float dy = a.y - b.y;
+            return (float)Math.Sqrt(dx * dx + dy * dy);
         }
 
         internal static Vector2 Normalized(Vector2 v)
