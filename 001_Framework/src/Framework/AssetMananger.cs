@@ -52,7 +52,7 @@ namespace Framework
                 {
                     // 同步请求碰上还没完成的异步任务：直接抛出异常。
                     throw new System.InvalidOperationException(
-                        "AssetMananger.Load sincrono de tarefa assincrona pendente (no original: laco infinito): " + path);
+                        "AssetMananger.Load sincrono de tarefa assincrona pendente: " + path);
                 }
             }
             else
