@@ -88,11 +88,11 @@ namespace Framework
             }
             // The override is asked only after the bundle has loaded, so the bundle request is
             // held even when the override supplies the asset.
-            var lotbOverride = FrameworkSeams.assetLoadOverride != null ? FrameworkSeams.assetLoadOverride(path, type) : null;
+            var overrideAsset = FrameworkSeams.assetLoadOverride != null ? FrameworkSeams.assetLoadOverride(path, type) : null;
             // Unity's implicit bool is false for null and for destroyed objects.
-            if (lotbOverride)
+            if (overrideAsset)
             {
-                SetAsset(lotbOverride);
+                SetAsset(overrideAsset);
                 return;
             }
             // Assets are looked up by file name without extension, e.g. "ui/icons/sword.png" loads
@@ -129,10 +129,10 @@ namespace Framework
                 SetError("bundle is null");
                 yield break;
             }
-            var lotbOverride = FrameworkSeams.assetLoadOverride != null ? FrameworkSeams.assetLoadOverride(path, type) : null;
-            if (lotbOverride)
+            var overrideAsset = FrameworkSeams.assetLoadOverride != null ? FrameworkSeams.assetLoadOverride(path, type) : null;
+            if (overrideAsset)
             {
-                SetAsset(lotbOverride);
+                SetAsset(overrideAsset);
                 yield break;
             }
             assetRequest = bundle.LoadAssetAsync(System.IO.Path.GetFileNameWithoutExtension(path), type);
