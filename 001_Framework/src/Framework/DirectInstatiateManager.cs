@@ -15,9 +15,9 @@ namespace Framework
 
         public GameObject Instantiate(string path, Transform parent, bool worldPositionStays, float cacheTime)
         {
-            var but = ResourceManager.LoadAsset(path, typeof(GameObject), cacheTime);
-            var requestGameObject = new InstantiateRequest(but);
-            but.Dispose();
+            var asset = ResourceManager.LoadAsset(path, typeof(GameObject), cacheTime);
+            var requestGameObject = new InstantiateRequest(asset);
+            asset.Dispose();
             requestGameObject.Instantiate(parent, worldPositionStays);
             // Counted only when instantiation actually produced an object.
             if (requestGameObject.gameObject)
@@ -28,9 +28,9 @@ namespace Framework
         public GameObject Instantiate(string path, Vector3 position, Quaternion rotation, Transform parent,
             float cacheTime)
         {
-            var but = ResourceManager.LoadAsset(path, typeof(GameObject), cacheTime);
-            var requestGameObject = new InstantiateRequest(but);
-            but.Dispose();
+            var asset = ResourceManager.LoadAsset(path, typeof(GameObject), cacheTime);
+            var requestGameObject = new InstantiateRequest(asset);
+            asset.Dispose();
             requestGameObject.Instantiate(position, rotation, parent);
             if (requestGameObject.gameObject)
                 instantiateCount++;
