@@ -145,11 +145,11 @@ namespace Framework
         {
             // The pool root is kept across scene loads, so pooled instances parented under it
             // survive scene changes.
-            var path = new GameObject("_ObjectPool");
+            var pool = new GameObject("_ObjectPool");
 
-            UnityEngine.Object.DontDestroyOnLoad(path);
+            UnityEngine.Object.DontDestroyOnLoad(pool);
 
-            poolParent = path.transform;
+            poolParent = pool.transform;
 
 
             // Default versions. In HotUpdate mode, installVersion and localVersion are reloaded
