@@ -39,38 +39,38 @@ namespace Framework
                 }
                 return File.ReadAllBytes(path);
             }
-            using AndroidJavaObject androidJavaObject = OpenAndroid(path);
-            if (androidJavaObject == null)
+            using AndroidJavaObject input = OpenAndroid(path);
+            if (input == null)
             {
                 return null;
             }
             MemoryStream memoryStream = new MemoryStream();
-            byte[] array = new byte[65536];
-            IntPtr intPtr = AndroidJNIHelper.ConvertToJNIArray(new sbyte[array.Length]);
+            byte[] buffer = new byte[65536];
+            IntPtr javaBuffer = AndroidJNIHelper.ConvertToJNIArray(new sbyte[buffer.Length]);
             try
             {
-                IntPtr methodID = AndroidJNIHelper.GetMethodID(AndroidJNI.GetObjectClass(androidJavaObject.GetRawObject()), "read", "([B)I");
+                IntPtr methodID = AndroidJNIHelper.GetMethodID(AndroidJNI.GetObjectClass(input.GetRawObject()), "read", "([B)I");
                 while (true)
                 {
-                    int num = AndroidJNI.CallIntMethod(androidJavaObject.GetRawObject(), methodID, new jvalue[1]
+                    int readCount = AndroidJNI.CallIntMethod(input.GetRawObject(), methodID, new jvalue[1]
                     {
                         new jvalue
                         {
-                            l = intPtr
+                            l = javaBuffer
                         }
                     });
-                    if (num <= 0)
+                    if (readCount <= 0)
                     {
                         break;
                     }
-                    Buffer.BlockCopy(AndroidJNI.FromSByteArray(intPtr), 0, array, 0, num);
-                    memoryStream.Write(array, 0, num);
+                    Buffer.BlockCopy(AndroidJNI.FromSByteArray(javaBuffer), 0, buffer, 0, readCount);
+                    memoryStream.Write(buffer, 0, readCount);
                 }
             }
             finally
             {
-                AndroidJNI.DeleteLocalRef(intPtr);
-                androidJavaObject.Call("close", new object[0]);
+                AndroidJNI.DeleteLocalRef(javaBuffer);
+                input.Call("close", new object[0]);
             }
             return memoryStream.ToArray();
         }
@@ -84,12 +84,12 @@ namespace Framework
             {
                 return File.Exists(path);
             }
-            using AndroidJavaObject androidJavaObject = OpenAndroid(path);
-            if (androidJavaObject == null)
+            using AndroidJavaObject input = OpenAndroid(path);
+            if (input == null)
             {
                 return false;
             }
-            androidJavaObject.Call("close", new object[0]);
+            input.Call("close", new object[0]);
             return true;
         }
 
@@ -103,13 +103,13 @@ namespace Framework
                 }
                 return (int)new FileInfo(path).Length;
             }
-            using AndroidJavaObject androidJavaObject = OpenAndroid(path);
-            if (androidJavaObject == null)
+            using AndroidJavaObject input = OpenAndroid(path);
+            if (input == null)
             {
                 return 0;
             }
-            int result = androidJavaObject.Call<int>("available", new object[0]);
-            androidJavaObject.Call("close", new object[0]);
+            int result = input.Call<int>("available", new object[0]);
+            input.Call("close", new object[0]);
             return result;
         }
 
@@ -123,12 +123,12 @@ namespace Framework
 
         public static string ReadAllText(string path, Encoding encoding)
         {
-            byte[] array = ReadAllBytes(path);
-            if (array == null)
+            byte[] bytes = ReadAllBytes(path);
+            if (bytes == null)
             {
                 return null;
             }
-            return (encoding ?? Encoding.Default).GetString(array);
+            return (encoding ?? Encoding.Default).GetString(bytes);
         }
     }
 }
