@@ -162,18 +162,18 @@ namespace Framework
                 if (Directory.Exists(PathEx.RemoveBack(path, 1)) && File.Exists(path))
                 {
                     using FileStream fileStream = File.OpenRead(path);
-                    byte[] array = new byte[fileStream.Length];
-                    int num = 0;
-                    while (num < array.Length)
+                    byte[] bytes = new byte[fileStream.Length];
+                    int offset = 0;
+                    while (offset < bytes.Length)
                     {
-                        int num2 = fileStream.Read(array, num, array.Length - num);
-                        if (num2 <= 0)
+                        int readCount = fileStream.Read(bytes, offset, bytes.Length - offset);
+                        if (readCount <= 0)
                         {
                             break;
                         }
-                        num += num2;
+                        offset += readCount;
                     }
-                    return Encoding.UTF8.GetString(array);
+                    return Encoding.UTF8.GetString(bytes);
                 }
             }
             catch (Exception ex)
