@@ -28,8 +28,8 @@ namespace Framework
             {
                 return null;
             }
-            string text = FrameworkSeams.localHotUpdateDir + "Bundles/" + path;
-            if (!File.Exists(text))
+            string localFile = FrameworkSeams.localHotUpdateDir + "Bundles/" + path;
+            if (!File.Exists(localFile))
             {
                 return null;
             }
@@ -37,7 +37,7 @@ namespace Framework
             {
                 FrameworkSeams.onLocalHotUpdateHit(path);
             }
-            return text;
+            return localFile;
         }
 
         public static bool Exists(string path)
@@ -69,12 +69,12 @@ namespace Framework
             ResourceMode mode = ResourceAsset.instance.mode;
             if (mode < ResourceMode.RawData)
             {
-                string text = LocalHotUpdateFile(path);
-                if (text == null)
+                string localFile = LocalHotUpdateFile(path);
+                if (localFile == null)
                 {
                     return StreamingAssetsFile.GetSize("Bundles/" + path);
                 }
-                return (int)new FileInfo(text).Length;
+                return (int)new FileInfo(localFile).Length;
             }
             if (mode != ResourceMode.HotUpdate)
             {
@@ -88,12 +88,12 @@ namespace Framework
             ResourceMode mode = ResourceAsset.instance.mode;
             if (mode < ResourceMode.RawData)
             {
-                string text = LocalHotUpdateFile(path);
-                if (text == null)
+                string localFile = LocalHotUpdateFile(path);
+                if (localFile == null)
                 {
                     return StreamingAssetsFile.Load("Bundles/" + path);
                 }
-                return File.ReadAllBytes(text);
+                return File.ReadAllBytes(localFile);
             }
             if (mode != ResourceMode.HotUpdate)
             {
@@ -112,12 +112,12 @@ namespace Framework
             ResourceMode mode = ResourceAsset.instance.mode;
             if (mode < ResourceMode.RawData)
             {
-                string text = LocalHotUpdateFile(path);
-                if (text == null)
+                string localFile = LocalHotUpdateFile(path);
+                if (localFile == null)
                 {
                     return StreamingAssetsFile.LoadText("Bundles/" + path, encoding);
                 }
-                return File.ReadAllText(text, encoding);
+                return File.ReadAllText(localFile, encoding);
             }
             if (mode != ResourceMode.HotUpdate)
             {
@@ -178,13 +178,13 @@ namespace Framework
 
         public static void UpdateTaskes()
         {
-            int num = 0;
-            for (int num2 = downloadTaskes.Count - 1; num2 >= 0; num2--)
+            int activeCount = 0;
+            for (int i = downloadTaskes.Count - 1; i >= 0; i--)
             {
-                DownloadTask downloadTask = downloadTaskes[num2];
+                DownloadTask downloadTask = downloadTaskes[i];
                 if (downloadTask.isDone)
                 {
-                    downloadTaskes.RemoveAt(num2);
+                    downloadTaskes.RemoveAt(i);
                     m_DownloadTaskMap.Remove(downloadTask.path);
                     continue;
                 }
@@ -192,7 +192,7 @@ namespace Framework
                 {
                     if (downloadTask.priority < 0)
                     {
-                        if (num == 0)
+                        if (activeCount == 0)
                         {
                             downloadTask.Load(true);
                         }
@@ -200,8 +200,8 @@ namespace Framework
                     }
                     downloadTask.Load(true);
                 }
-                num++;
-                if (num >= maxDownloadTask)
+                activeCount++;
+                if (activeCount >= maxDownloadTask)
                 {
                     break;
                 }
