@@ -11,7 +11,7 @@ namespace Framework
         public string name;
         Action<GameObject> m_LoadCallback;
 
-        public AttachmentModel(Transform parent, Action<GameObject> callback) : base(parent, (Action<GameObject>)null)
+        public AttachmentModel(Transform parent, Action<GameObject> callback) : base(parent, null)
         {
             m_LoadCallback = callback;
         }

@@ -19,8 +19,7 @@ namespace Framework
         /// Creates a new container called name under parent. Models then load under the container,
         /// not under parent.
         /// </summary>
-        public GameModel(string name, Transform parent, Action<GameObject, string> loadCallback) : base(parent,
-            (Action<GameObject>)null)
+        public GameModel(string name, Transform parent, Action<GameObject, string> loadCallback) : base(parent, null)
         {
             gameObject = new GameObject(name);
             transform = gameObject.transform;

@@ -17,8 +17,7 @@ namespace Framework
 
         Action<GameObject, string> m_LoadCallback;
 
-        public SkinnedMeshModel(string part, Transform parent, Action<GameObject, string> callback) : base(parent,
-            (Action<GameObject>)null)
+        public SkinnedMeshModel(string part, Transform parent, Action<GameObject, string> callback) : base(parent, null)
         {
             m_Part = part;
             m_LoadCallback = callback;
