@@ -62,7 +62,7 @@ namespace Framework
 
             // Names come from SkinnedMeshRendererData when it exists, otherwise from the
             // renderer's current bones. A null name list becomes empty.
-            string[] boneNames = data ? data.boneNames ?? new string[0] : SkinnedMeshRendererData_GetBoneNames(smr);
+            string[] boneNames = data ? data.boneNames ?? new string[0] : GetBoneNames(smr);
             var bones = new Transform[boneNames.Length];
 
             // Each slot keeps its index so bones stay in mesh order. A name found nowhere leaves
@@ -72,7 +72,7 @@ namespace Framework
                 var bone = GetBoneByRoleData(boneNames[i], roleBondData);
                 // Looks in RoleBondData first, then searches the parent hierarchy by name.
                 if (bone == null)
-                    bone = SkinnedMeshRendererData_GetBone(m_Parent, boneNames[i]);
+                    bone = FindBone(m_Parent, boneNames[i]);
 
                 bones[i] = bone;
             }
@@ -124,14 +124,14 @@ namespace Framework
 
             smr.rootBone = rootBone;
 
-            string[] boneNames = data ? data.boneNames ?? new string[0] : SkinnedMeshRendererData_GetBoneNames(smr);
+            string[] boneNames = data ? data.boneNames ?? new string[0] : GetBoneNames(smr);
             var bones = new Transform[boneNames.Length];
 
             for (int i = 0; i < bones.Length; i++)
             {
                 var bone = GetBoneByRoleData(boneNames[i], roleBondData);
                 if (bone == null)
-                    bone = SkinnedMeshRendererData_GetBone(parent, boneNames[i]);
+                    bone = FindBone(parent, boneNames[i]);
 
                 bones[i] = bone;
             }
@@ -147,7 +147,7 @@ namespace Framework
             StopLoad();
         }
 
-        static string[] SkinnedMeshRendererData_GetBoneNames(SkinnedMeshRenderer smr)
+        static string[] GetBoneNames(SkinnedMeshRenderer smr)
         {
             var bones = smr.bones;
             if (bones == null)
@@ -161,7 +161,7 @@ namespace Framework
             return names;
         }
 
-        static Transform SkinnedMeshRendererData_GetBone(Transform parent, string name)
+        static Transform FindBone(Transform parent, string name)
         {
             if (string.IsNullOrEmpty(name))
                 return null;
