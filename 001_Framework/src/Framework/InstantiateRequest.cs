@@ -33,7 +33,7 @@ namespace Framework
                 {
                     return true;
                 }
-                return (bool)gameObject;
+                return gameObject;
             }
         }
 
