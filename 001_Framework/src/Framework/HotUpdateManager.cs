@@ -76,22 +76,22 @@ namespace Framework
             packageCount = 0;
             if (string.IsNullOrEmpty(versionText))
                 return;
-            string[] str = versionText.Split('.');
-            if (str.Length == 3)
+            string[] parts = versionText.Split('.');
+            if (parts.Length == 3)
             {
                 // A part that fails int.TryParse becomes 0, not its default. For example "1.x.5"
                 // gives clientVer 0.
-                int.TryParse(str[0], out futureVer);
-                int.TryParse(str[1], out clientVer);
-                int.TryParse(str[2], out resourceVer);
+                int.TryParse(parts[0], out futureVer);
+                int.TryParse(parts[1], out clientVer);
+                int.TryParse(parts[2], out resourceVer);
                 packageCount = 0;
             }
-            else if(str.Length == 4)
+            else if(parts.Length == 4)
             {
-                int.TryParse(str[0], out futureVer);
-                int.TryParse(str[1], out clientVer);
-                int.TryParse(str[2], out resourceVer);
-                int.TryParse(str[3], out packageCount);
+                int.TryParse(parts[0], out futureVer);
+                int.TryParse(parts[1], out clientVer);
+                int.TryParse(parts[2], out resourceVer);
+                int.TryParse(parts[3], out packageCount);
             }
         }
 
