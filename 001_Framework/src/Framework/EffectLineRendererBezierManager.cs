@@ -33,17 +33,17 @@ namespace Framework
             this.rightStart = rightStart;
             this.end = end;
             // Inactive child lines are not returned here, so they get no targets.
-            var lTrans = leftHandTransParent.GetComponentsInChildren<EffectLineRendererBezier>();
-            var rTrans = rightHandTransParent.GetComponentsInChildren<EffectLineRendererBezier>();
+            var leftLines = leftHandTransParent.GetComponentsInChildren<EffectLineRendererBezier>();
+            var rightLines = rightHandTransParent.GetComponentsInChildren<EffectLineRendererBezier>();
 
-            foreach (var VARIABLE in lTrans)
+            foreach (var line in leftLines)
             {
-                VARIABLE.InitEffect(leftStart,end);
+                line.InitEffect(leftStart,end);
             }
 
-            foreach (var VARIABLE in rTrans)
+            foreach (var line in rightLines)
             {
-                VARIABLE.InitEffect(rightStart,end);
+                line.InitEffect(rightStart,end);
             }
         }
 
