@@ -82,10 +82,10 @@ namespace Framework
                 randValueMax = i < randomOffsetMax.Length ? randomOffsetMax[i] : Vector3.zero;
                 // When the target lies on the negative x side, the transformed point is mirrored
                 // through the start position.
-                var tempVal = disPos.x >0?1:-1;
+                var xSign = disPos.x >0?1:-1;
                 lineRenderer.SetPosition(i,
                     startTrans.position +
-                    tempVal * tempMatrix.MultiplyPoint(recordCur+
+                    xSign * tempMatrix.MultiplyPoint(recordCur+
                                    new Vector3(
                                        UnityEngine.Random.Range(randValueMin.x, randValueMax.x),
                                        UnityEngine.Random.Range(randValueMin.y, randValueMax.y),
@@ -102,14 +102,14 @@ namespace Framework
         {
             Vector3 position = Vector3.zero;
             
-            float zScale = disPos.z>0?-1:1;
+            float zSign = disPos.z>0?-1:1;
                    
-            float angleZ = Vector3.Angle(Vector3.right, new Vector3(disPos.x,0,disPos.z));
-            int val = disPos.x >0?1:-1;
-            int val1 = disPos.y >0?1:-1;
-            float angleI = Vector3.Angle(Vector3.right, new Vector3(disPos.x,disPos.y,0));
+            float yaw = Vector3.Angle(Vector3.right, new Vector3(disPos.x,0,disPos.z));
+            int xSign = disPos.x >0?1:-1;
+            int ySign = disPos.y >0?1:-1;
+            float roll = Vector3.Angle(Vector3.right, new Vector3(disPos.x,disPos.y,0));
 
-            var rotation = Quaternion.Euler(0, zScale*angleZ, angleI * (val1*val));
+            var rotation = Quaternion.Euler(0, zSign*yaw, roll * (ySign*xSign));
             
             var returnMatrix = Matrix4x4.TRS(position, rotation, scale);
             return returnMatrix;
