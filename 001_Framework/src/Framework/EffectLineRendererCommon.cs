@@ -111,8 +111,7 @@ namespace Framework
 
             var rotation = Quaternion.Euler(0, zSign*yaw, roll * (ySign*xSign));
             
-            var returnMatrix = Matrix4x4.TRS(position, rotation, scale);
-            return returnMatrix;
+            return Matrix4x4.TRS(position, rotation, scale);
         }
         
         private void Update()
