@@ -65,10 +65,10 @@ namespace Framework
             if (timer>=rate)
             {
                 timer = 0;
-                tempVector = new Vector3(0,Random.Range(yRandomRange.x,yRandomRange.y),0);
+                randomYOffset = new Vector3(0,Random.Range(yRandomRange.x,yRandomRange.y),0);
             }
             // The control point is relative to the start point, so it follows the start transform.
-            CPoint = startPoint + controllPoint + tempVector;
+            CPoint = startPoint + controllPoint + randomYOffset;
             // 绘制初始化
             pointList.Clear();
             pointList.Add(startPoint);
@@ -83,7 +83,7 @@ namespace Framework
         }
 
         private Vector3 CPoint;
-        private Vector3 tempVector;
+        private Vector3 randomYOffset;
         // 计算公式
         Vector3 BezierPoint(Vector3 startPos, Vector3 endPos, Vector3 controlPos, float t)
         {
