@@ -18,7 +18,7 @@ namespace Framework
 
         public float countingTime = 0.1f;
         private float timer;
-        private float timec;
+        private float countingTimer;
 
         private LineRenderer lineRenderer;
 
@@ -58,7 +58,7 @@ namespace Framework
         private void OnEnable()
         {
             timer = randomTime;
-            timec = countingTime;
+            countingTimer = countingTime;
             Shake(0,0);
             Shake(infoList.Length-1,infoList.Length-1);
             for (int i = 1; i < lineRenderer.positionCount-1; i++)
@@ -74,14 +74,14 @@ namespace Framework
             // Counts down a fixed 0.02 per frame. With the defaults, the endpoints re-roll every
             // 10 frames and the interior points every 5.
             timer += -0.02f;
-            timec += -0.02f;
+            countingTimer += -0.02f;
             if(timer<=0)
             {
                 Shake(0, 0);
                 Shake(infoList.Length - 1, infoList.Length - 1);
             }
 
-            if (timec<=0)
+            if (countingTimer<=0)
             {
                 // Interior points only; the endpoints run on their own timer.
                 for (int i = 1; i < lineRenderer.positionCount-1; i++)
@@ -93,9 +93,9 @@ namespace Framework
             if(timer<=0)
                 timer = randomTime;
 
-            if (timec <= 0)
+            if (countingTimer <= 0)
             {
-                timec = countingTime;
+                countingTimer = countingTime;
             }
         }
 
@@ -116,7 +116,7 @@ namespace Framework
             }
 
             timer = 0;
-            timec = 0;
+            countingTimer = 0;
         }
     }
 }
