@@ -19,10 +19,10 @@ namespace Framework
 
         EffectTornado[] tornadoList;
 
-        List<int> randomValue = new List<int>();
+        List<int> hiddenIndices = new List<int>();
 
         float timer;
-        List<int> listIndex = new List<int>();
+        List<int> remainingIndices = new List<int>();
         int tempIndex;
         int randomCount;
 
@@ -45,12 +45,12 @@ namespace Framework
                 return;
             }
             timer = countingTime;
-            listIndex.Clear();
+            remainingIndices.Clear();
             for (int i = 0; i < tornadoList.Length; i++)
             {
-                listIndex.Add(i);
+                remainingIndices.Add(i);
             }
-            randomValue.Clear();
+            hiddenIndices.Clear();
             // The int Random.Range excludes its maximum, so the +1 makes lineRandomCount.y
             // inclusive. For example, (1, 3) keeps 1 to 3 lines. isZeroCount hides every line.
             randomCount = isZeroCount?0:Random.Range(lineRandomCount.x, lineRandomCount.y+1);
@@ -58,14 +58,14 @@ namespace Framework
             // count is at least the line count, no line is hidden.
             for (int i = 0; i < tornadoList.Length-randomCount; i++)
             {
-                tempIndex = Random.Range(0, listIndex.Count);
-                randomValue.Add(listIndex[tempIndex]);
-                listIndex.RemoveAt(tempIndex);
+                tempIndex = Random.Range(0, remainingIndices.Count);
+                hiddenIndices.Add(remainingIndices[tempIndex]);
+                remainingIndices.RemoveAt(tempIndex);
             }
 
             for (int i = 0; i < tornadoList.Length; i++)
             {
-                tornadoList[i].gameObject.SetActive(!randomValue.Contains(i));
+                tornadoList[i].gameObject.SetActive(!hiddenIndices.Contains(i));
             }
         }
     }
