@@ -43,11 +43,11 @@ namespace Framework
 
             pointList.Clear();
 
-            List<Vector3> posL = catmul.GetPoints();
+            List<Vector3> curvePoints = catmul.GetPoints();
 
-            for (int i = 0; i < posL.Count; i++)
+            for (int i = 0; i < curvePoints.Count; i++)
             {
-                pointList.Add(posL[i]);
+                pointList.Add(curvePoints[i]);
             }
 
             if(trans != null)
@@ -114,17 +114,17 @@ namespace Framework
             {
                 if(trail[i] != null)
                 {
-                    bool _active = trail[i].gameObject.activeSelf;
+                    bool wasActive = trail[i].gameObject.activeSelf;
                     if (isActive)
                     {
-                        if (!_active)
+                        if (!wasActive)
                         {
                             trail[i].Activate();
                         }
                     }
                     else
                     {
-                        if (_active)
+                        if (wasActive)
                         {
                             trail[i].Deactivate();
                         }
