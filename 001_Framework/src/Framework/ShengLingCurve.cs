@@ -187,8 +187,8 @@ namespace Framework
                     // pos is the next orbit point, so the first steering heading continues along
                     // the orbit tangent.
                     var pos = new Vector3( Mathf.Cos( randomAngle * Mathf.Deg2Rad ), 0, Mathf.Sin( randomAngle * Mathf.Deg2Rad ) ) * randomRadiums + new Vector3( center2D.x, transObj.localPosition.y + yAddRate * yDirect * Time.deltaTime, center2D.y );
-                    var w2l = transObj.parent.localToWorldMatrix;
-                    var targetDic = w2l.MultiplyPoint( pos ) - transObj.position;
+                    var l2w = transObj.parent.localToWorldMatrix;
+                    var targetDic = l2w.MultiplyPoint( pos ) - transObj.position;
                     speedVector = targetDic.normalized;
                     SetTargetVector();
                     float tempA = Mathf.Acos( Vector3.Dot( speedVector, targetVector ) );
@@ -206,8 +206,8 @@ namespace Framework
                 if( isFrist )
                 {
                     var pos = new Vector3( Mathf.Cos( randomAngle * Mathf.Deg2Rad ), 0, Mathf.Sin( randomAngle * Mathf.Deg2Rad ) ) * randomRadiums + new Vector3( center2D.x, transObj.localPosition.y + yAddRate * yDirect * Time.deltaTime, center2D.y );
-                    var w2l = transObj.parent.localToWorldMatrix;
-                    var targetDic = w2l.MultiplyPoint( pos ) - transObj.position;
+                    var l2w = transObj.parent.localToWorldMatrix;
+                    var targetDic = l2w.MultiplyPoint( pos ) - transObj.position;
                     speedVector = targetDic.normalized;
 
                     isFrist = false;
