@@ -94,7 +94,7 @@ namespace Framework
 
         private Vector3 bezierPos = Vector3.zero;
 
-        private float temp;
+        private float oneMinusT;
 
         private float moveSpeed;
 
@@ -188,16 +188,16 @@ namespace Framework
                     // the orbit tangent.
                     var pos = new Vector3( Mathf.Cos( randomAngle * Mathf.Deg2Rad ), 0, Mathf.Sin( randomAngle * Mathf.Deg2Rad ) ) * randomRadiums + new Vector3( center2D.x, transObj.localPosition.y + yAddRate * yDirect * Time.deltaTime, center2D.y );
                     var l2w = transObj.parent.localToWorldMatrix;
-                    var targetDic = l2w.MultiplyPoint( pos ) - transObj.position;
-                    speedVector = targetDic.normalized;
+                    var targetDir = l2w.MultiplyPoint( pos ) - transObj.position;
+                    speedVector = targetDir.normalized;
                     SetTargetVector();
-                    float tempA = Mathf.Acos( Vector3.Dot( speedVector, targetVector ) );
+                    float turnAngle = Mathf.Acos( Vector3.Dot( speedVector, targetVector ) );
                     //determine changeDirRate
 
                     isFrist = false;
                     // The initial turn angle in degrees x 3, e.g. 60 degrees gives 180.
                     // UpdateSecondStepMove divides the current angle by this.
-                    changeDirRateFar = tempA * Mathf.Rad2Deg * 3;
+                    changeDirRateFar = turnAngle * Mathf.Rad2Deg * 3;
                 }
                 UpdateSecondStepMove();
             }
@@ -207,16 +207,16 @@ namespace Framework
                 {
                     var pos = new Vector3( Mathf.Cos( randomAngle * Mathf.Deg2Rad ), 0, Mathf.Sin( randomAngle * Mathf.Deg2Rad ) ) * randomRadiums + new Vector3( center2D.x, transObj.localPosition.y + yAddRate * yDirect * Time.deltaTime, center2D.y );
                     var l2w = transObj.parent.localToWorldMatrix;
-                    var targetDic = l2w.MultiplyPoint( pos ) - transObj.position;
-                    speedVector = targetDic.normalized;
+                    var targetDir = l2w.MultiplyPoint( pos ) - transObj.position;
+                    speedVector = targetDir.normalized;
 
                     isFrist = false;
                     //确定控制点距离及方向
                     isUp = transObj.localPosition.y > 0;
                     beizerStartPos = transObj.position;
 
-                    var tempA = targetPos - initPos;
-                    desPos = tempA.normalized;
+                    var toTarget = targetPos - initPos;
+                    desPos = toTarget.normalized;
                     desPos = new Vector3( desPos.x, 0, desPos.z );
 
                     bezierEndPos = initPos + new Vector3(
@@ -283,8 +283,8 @@ namespace Framework
             if( bezierTime >= 1f )
             {
                 isSecondStep = false;
-                var tempA = targetPos - transObj.position;
-                speedVector = tempA.normalized;
+                var toTarget = targetPos - transObj.position;
+                speedVector = toTarget.normalized;
             }
             // The parameter advances 2 per second, so the curve takes about 0.5 s whatever its
             // length. At 1 it switches to the straight leg aimed at the target.
@@ -295,14 +295,14 @@ namespace Framework
         private Vector3 BezierPoint(Vector3 startPos, Vector3 endPos, Vector3 controlPos1, Vector3 controlPos2, float t)
         {
             // Cubic Bezier: t=0 gives startPos and t=1 gives endPos.
-            temp = 1.0f - t;
-            return ( temp * temp * temp ) * startPos + ( 3f * t ) * ( temp * temp ) * controlPos1 + ( 3f * t * t ) * temp * controlPos2 + ( t * t * t ) * endPos;
+            oneMinusT = 1.0f - t;
+            return ( oneMinusT * oneMinusT * oneMinusT ) * startPos + ( 3f * t ) * ( oneMinusT * oneMinusT ) * controlPos1 + ( 3f * t * t ) * oneMinusT * controlPos2 + ( t * t * t ) * endPos;
         }
 
         private void SetTargetVector()
         {
-            var targetDic = targetPos + new Vector3( 0, endPointYOffset, 0 ) - transObj.position;
-            targetVector = targetDic.normalized;
+            var targetDir = targetPos + new Vector3( 0, endPointYOffset, 0 ) - transObj.position;
+            targetVector = targetDir.normalized;
         }
 
         private void UpdateSecondStepMove()
