@@ -221,7 +221,7 @@ namespace Framework
                 if(clickCount == 1)
                 {
                     lastClickTime = Time.time;
-                    col = StartCoroutine(DoClick());
+                    clickCoroutine = StartCoroutine(DoClick());
                 }
                 else
                 {
@@ -232,10 +232,10 @@ namespace Framework
                     // at about 5.30 s.
                     if(currentTime - lastClickTime < clickInterval)
                     {
-                        if (col != null)
+                        if (clickCoroutine != null)
                         {
-                            StopCoroutine(col);
-                            col = null;
+                            StopCoroutine(clickCoroutine);
+                            clickCoroutine = null;
                         }
                         onDoubleClick.Invoke();
                     }
@@ -297,7 +297,7 @@ namespace Framework
             }
         }
 
-        UnityEngine.Coroutine col;
+        UnityEngine.Coroutine clickCoroutine;
     }
 
     public static class RectTransformEx
