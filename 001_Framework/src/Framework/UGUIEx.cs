@@ -460,7 +460,7 @@ namespace Framework
         {
             ResolveCustom(rect);
             if (s_CustomNormalizedPosition == null)
-                throw new System.NotSupportedException("Custom_ScrollRect.normalizedPosition ainda nao portado (Custom_ScrollRect.Behaviour.cs, frente F2-W)");
+                throw new System.NotSupportedException("Custom_ScrollRect.normalizedPosition nao encontrado");
             return s_CustomNormalizedPosition;
         }
 
