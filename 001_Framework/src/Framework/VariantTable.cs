@@ -33,7 +33,7 @@ namespace Framework
             VariantValue value;
             if (m_Table != null && m_Table.TryGetValue(key, out value))
             {
-                return (int)value.iValue;
+                return value.iValue;
             }
             return @default;
         }
@@ -47,7 +47,7 @@ namespace Framework
             VariantValue value;
             if (m_Table != null && m_Table.TryGetValue(key, out value))
             {
-                return (long)value.lValue;
+                return value.lValue;
             }
             return @default;
         }
