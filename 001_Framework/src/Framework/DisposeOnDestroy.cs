@@ -10,7 +10,7 @@ namespace Framework
 
         public static void Add(GameObject gameObject, IDisposable request)
         {
-            if ((bool)gameObject)
+            if (gameObject)
             {
                 DisposeOnDestroy disposeOnDestroy = gameObject.AddComponent<DisposeOnDestroy>();
                 disposeOnDestroy.disposable = request;
