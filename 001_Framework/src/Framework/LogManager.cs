@@ -106,8 +106,8 @@ namespace Framework
                 {
                     throw new NullReferenceException("Main.instance == null");
                 }
-                int num = Main.instance.serverConfigId;
-                pid = num != 0 ? num.ToString(CultureInfo.InvariantCulture) : MuInterface.Instance.GetPid();
+                int serverConfigId = Main.instance.serverConfigId;
+                pid = serverConfigId != 0 ? serverConfigId.ToString(CultureInfo.InvariantCulture) : MuInterface.Instance.GetPid();
             }
             if (string.IsNullOrEmpty(pid))
             {
@@ -142,20 +142,20 @@ namespace Framework
         {
             // Fields are sent in this order, since EncodeForm keeps it. uname is always a fixed
             // literal, and a null device model throws before anything is sent.
-            List<KeyValuePair<string, string>> list = new List<KeyValuePair<string, string>>();
+            List<KeyValuePair<string, string>> form = new List<KeyValuePair<string, string>>();
             string pid = GetPid();
-            list.Add(new KeyValuePair<string, string>("platform", pid));
-            list.Add(new KeyValuePair<string, string>("type", type.ToString(CultureInfo.InvariantCulture)));
-            string value = SystemInfo.deviceModel;
-            if (value == null) {
+            form.Add(new KeyValuePair<string, string>("platform", pid));
+            form.Add(new KeyValuePair<string, string>("type", type.ToString(CultureInfo.InvariantCulture)));
+            string deviceModel = SystemInfo.deviceModel;
+            if (deviceModel == null) {
                 throw new NullReferenceException("SystemInfo.deviceModel == null");
             }
-            list.Add(new KeyValuePair<string, string>("mobile", value));
-            list.Add(new KeyValuePair<string, string>("uname", "尚未登录"));
-            list.Add(new KeyValuePair<string, string>("version", GetVersion()));
-            list.Add(new KeyValuePair<string, string>("imei", SystemInfo.deviceUniqueIdentifier));
-            list.Add(new KeyValuePair<string, string>("model", SystemInfo.deviceType.ToString()));
-            return list;
+            form.Add(new KeyValuePair<string, string>("mobile", deviceModel));
+            form.Add(new KeyValuePair<string, string>("uname", "尚未登录"));
+            form.Add(new KeyValuePair<string, string>("version", GetVersion()));
+            form.Add(new KeyValuePair<string, string>("imei", SystemInfo.deviceUniqueIdentifier));
+            form.Add(new KeyValuePair<string, string>("model", SystemInfo.deviceType.ToString()));
+            return form;
         }
 
         public void HttpPostActionSteps(int type)
@@ -168,20 +168,20 @@ namespace Framework
         {
             // A failed reading is logged and reported as 0. Example: 157,286,400 bytes gives 150
             // MB, rounded down.
-            bool flag = false;
-            long num;
+            bool failed = false;
+            long bytes;
             try {
-                num = processMemoryBytes();
+                bytes = processMemoryBytes();
             } catch (Exception ex) {
                 UnityEngine.Debug.Log(ex.ToString());
-                flag = true;
-                num = 0L;
+                failed = true;
+                bytes = 0L;
             }
-            if (flag)
+            if (failed)
             {
                 return 0;
             }
-            return (int)(num / 1048576L);
+            return (int)(bytes / 1048576L);
         }
 
         public static int ParseMemTotal(string firstLine)
