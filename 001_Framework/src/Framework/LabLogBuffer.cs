@@ -281,13 +281,13 @@ namespace Framework
                 if (m_CapSent)
                     return null;
                 if (m_Capped) {
-                    string n = CapNote + " (" + m_SentBytes + " bytes em "
+                    string note = CapNote + " (" + m_SentBytes + " bytes em "
                         + m_Posts + " envio(s))\n";
                     return new Chunk {
                         seq = m_Seq,
-                        text = n,
+                        text = note,
                         lines = 0,
-                        bytes = Encoding.UTF8.GetByteCount (n),
+                        bytes = Encoding.UTF8.GetByteCount (note),
                         dropped = m_Dropped,
                         capNote = true
                     };
@@ -302,14 +302,14 @@ namespace Framework
                         (m_Dropped - m_DroppedReported) + " linha(s) descartada(s)"
                         + " enquanto o laboratorio nao respondia")).Append ('\n');
                 int bytes = Encoding.UTF8.GetByteCount (sb.ToString ());
-                int n2 = 0;
-                while (n2 < m_Pending.Count) {
-                    int lb = Encoding.UTF8.GetByteCount (m_Pending [n2]);
-                    if (n2 > 0 && bytes + lb > chunkBytes)
+                int lineCount = 0;
+                while (lineCount < m_Pending.Count) {
+                    int lb = Encoding.UTF8.GetByteCount (m_Pending [lineCount]);
+                    if (lineCount > 0 && bytes + lb > chunkBytes)
                         break;
-                    sb.Append (m_Pending [n2]);
+                    sb.Append (m_Pending [lineCount]);
                     bytes += lb;
-                    ++n2;
+                    ++lineCount;
                 }
                 if (m_SentBytes + bytes > sessionCapBytes || m_Posts + 1 >= sessionCapPosts) {
                     m_Capped = true;
@@ -322,7 +322,7 @@ namespace Framework
                 return new Chunk {
                     seq = m_Seq,
                     text = sb.ToString (),
-                    lines = n2,
+                    lines = lineCount,
                     bytes = bytes,
                     dropped = m_Dropped
                 };
