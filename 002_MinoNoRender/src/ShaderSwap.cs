@@ -49,7 +49,7 @@ public static class ShaderSwap
         s_Rules = new Dictionary<string, List<Rule>>(StringComparer.Ordinal);
         s_Ours.Clear();
 
-        if (table == null) table = Resources.Load<ShaderSwapTable>("MinoNo/ShaderSwapTable");
+        if (table == null) table = Resources.Load<ShaderSwapTable>(ShaderSwapTable.ResourcePath);
         // s_Rules is already non-null here, so EnsureInit will not retry the load; every later
         // lookup finds no rules until Init is called again.
         if (table == null) { Debug.LogWarning("ShaderSwap: tabela Resources/MinoNo/ShaderSwapTable nao encontrada"); return; }
