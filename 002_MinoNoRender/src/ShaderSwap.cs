@@ -506,8 +506,8 @@ public static class ShaderSwap
             b.Append("\"failures\":[");
             for (int i = 0; i < failures.Count; i++) { if (i > 0) b.Append(','); b.Append('"').Append(Esc(failures[i])).Append('"'); }
             b.Append("],");
-            SwapStats_Dict(b, "unknownByShader", unknownByShader); b.Append(',');
-            SwapStats_Dict(b, "errorByMaterial", errorByMaterial);
+            AppendDict(b, "unknownByShader", unknownByShader); b.Append(',');
+            AppendDict(b, "errorByMaterial", errorByMaterial);
             return b.Append('}').ToString();
         }
     }
@@ -515,7 +515,7 @@ public static class ShaderSwap
     /// Backslashes are escaped first so the backslashes added for quotes are not doubled.
     /// </summary>
     private static string Esc(string s) { return s.Replace("\\", "\\\\").Replace("\"", "\\\""); }
-    private static void SwapStats_Dict(StringBuilder b, string k, Dictionary<string, int> d)
+    private static void AppendDict(StringBuilder b, string k, Dictionary<string, int> d)
     {
         b.Append('"').Append(k).Append("\":{"); bool first = true;
         foreach (KeyValuePair<string, int> kv in d)
