@@ -648,19 +648,19 @@ public static class ShaderSwap
                     // material reached by different paths stays distinct.
                     Count(rep.errorByMaterial, m.name + "|" + name + "|" + kv.Value.Value); break;
                 default:
-                    int id0 = kv.Key;
+                    int id = kv.Key;
                     if (confirm != null)
                     {
-                        live.Add(id0);
-                        int h; confirm.TryGetValue(id0, out h); confirm[id0] = h = h + 1;
-                        if (h < minHits) break;   // aguarda minHits passagens
+                        live.Add(id);
+                        int hits; confirm.TryGetValue(id, out hits); confirm[id] = hits = hits + 1;
+                        if (hits < minHits) break;   // aguarda minHits passagens
                     }
                     // reported spans calls, so each material ID fails at most once across audits.
                     // fail keeps counting after failures reaches maxList.
-                    if (reported == null || reported.Add(id0))
+                    if (reported == null || reported.Add(id))
                     { rep.fail++; if (rep.failures.Count < maxList)
                         rep.failures.Add(m.name + "|" + name + "|" + c + "|" +
-                                         (id0 < 0 ? "runtime" : "asset") + "|" + kv.Value.Value); }
+                                         (id < 0 ? "runtime" : "asset") + "|" + kv.Value.Value); }
                     break;
             }
         }
