@@ -21,7 +21,7 @@ namespace MinoNo.Render
             ShaderSwap.Init(null);
             UnportedPolicy pol;
             if (!string.IsNullOrEmpty(cfg.unported) && Enum.TryParse(cfg.unported, true, out pol)) ShaderSwap.Unported = pol;
-            int player = ShaderSwap.CapturePlayerShaders();
+            int captured = ShaderSwap.CapturePlayerShaders();
 
             var names = new List<string>(OriginalShaderNames.FromBundles);
             names.Sort(StringComparer.Ordinal);
@@ -48,7 +48,7 @@ namespace MinoNo.Render
             }
             sb.Append("],\"total\":").Append(names.Count).Append(",\"port\":").Append(ported)
               .Append(",\"player\":").Append(kept).Append(",\"none\":").Append(missing)
-              .Append(",\"captured\":").Append(player).Append('}');
+              .Append(",\"captured\":").Append(captured).Append('}');
 
             string dir = string.IsNullOrEmpty(cfg.shotDir) ? Application.persistentDataPath : cfg.shotDir;
             string path = Path.Combine(dir, FileName);
