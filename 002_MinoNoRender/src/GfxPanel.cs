@@ -149,7 +149,7 @@ namespace MinoNo.Render
             // The status area below applies only to the remote, downloadable pack.
             if (!remote) return;
 
-            string err = null;
+            string status = null;
             HdDownload.Phase ph = HdDownload.State;
             string working = GfxText.LevelName(HdDownload.Working);
             GUILayout.BeginHorizontal();
@@ -157,20 +157,20 @@ namespace MinoNo.Render
             {
                 // Guards against a zero total; with 30 of 120 bytes done this shows 25.
                 int pct = HdDownload.TotalBytes > 0 ? (int)(100 * HdDownload.DoneBytes / HdDownload.TotalBytes) : 0;
-                err = ph == HdDownload.Phase.Extracting ? GfxText.F("st_check", working, pct)
+                status = ph == HdDownload.Phase.Extracting ? GfxText.F("st_check", working, pct)
                     : ph == HdDownload.Phase.Index ? GfxText.F("st_prep", working)
                     : GfxText.F("st_dl", working, pct, GfxText.Size(HdDownload.DoneBytes), GfxText.Size(HdDownload.TotalBytes)) + (HdDownload.PartCount > 1 ? " · " + GfxText.F("st_part", HdDownload.PartNumber, HdDownload.PartCount) : "");
-                GUILayout.Label(err, label);
+                GUILayout.Label(status, label);
                 if (GUILayout.Button(GfxText.T("cancel"), button, GUILayout.Height(bh), GUILayout.Width(140f * scale))) HdDownload.Cancel();
             }
             else if (s_Pick != null && (s_Pick != HdDownload.InstalledLevel || HdDownload.UpdateAvailable))
             {
                 HdDownload.LevelInfo info = HdDownload.Info(s_Pick);
-                if (ph == HdDownload.Phase.NoSpace && HdDownload.Working == s_Pick) err = GfxText.F("st_nospace", GfxText.Size(HdDownload.NeedBytes), GfxText.Size(HdDownload.FreeBytes));
-                else if (ph == HdDownload.Phase.Error && HdDownload.Working == s_Pick) err = GfxText.F("st_error", HdDownload.Error);
-                else if (ph == HdDownload.Phase.Cancelled && HdDownload.Working == s_Pick) err = GfxText.T("st_paused");
-                else err = info != null ? GfxText.F("st_pick", GfxText.LevelName(s_Pick), GfxText.Size(HdDownload.MissingBytes(s_Pick))) : GfxText.T("st_index");
-                GUILayout.Label(err, label);
+                if (ph == HdDownload.Phase.NoSpace && HdDownload.Working == s_Pick) status = GfxText.F("st_nospace", GfxText.Size(HdDownload.NeedBytes), GfxText.Size(HdDownload.FreeBytes));
+                else if (ph == HdDownload.Phase.Error && HdDownload.Working == s_Pick) status = GfxText.F("st_error", HdDownload.Error);
+                else if (ph == HdDownload.Phase.Cancelled && HdDownload.Working == s_Pick) status = GfxText.T("st_paused");
+                else status = info != null ? GfxText.F("st_pick", GfxText.LevelName(s_Pick), GfxText.Size(HdDownload.MissingBytes(s_Pick))) : GfxText.T("st_index");
+                GUILayout.Label(status, label);
                 string act = ph == HdDownload.Phase.Error && HdDownload.Working == s_Pick ? GfxText.T("retry")
                     : ph == HdDownload.Phase.Cancelled && HdDownload.Working == s_Pick ? GfxText.T("resume")
                     : GfxText.T("download");
