@@ -442,7 +442,7 @@ public static class HdPack
 
   static bool Parse(string text, string dir)
   {
-    int lines = 0;
+    int bundleLines = 0;
     var inv = CultureInfo.InvariantCulture;
     foreach (var raw in text.Split('\n'))
     {
@@ -465,7 +465,7 @@ public static class HdPack
           if (!s_Bundles.ContainsKey(f[1]))
             s_Bundles[f[1]] = new BundleEntry { path = f[1], file = dir + "Bundles/" + f[1], md5 = f[4],
               size = long.Parse(f[5], inv), baseVersion = f.Length > 6 ? int.Parse(f[6], inv) : -1 };
-          lines++;
+          bundleLines++;
         }
         else if (f[0] == "t" && f.Length >= 3)
         {
@@ -503,7 +503,7 @@ public static class HdPack
     }
     // A part counts as valid only when it has at least one "b" line. A file with only swap or
     // normal lines is refused.
-    return lines > 0;
+    return bundleLines > 0;
   }
 
   internal static string Md5(byte[] data)
