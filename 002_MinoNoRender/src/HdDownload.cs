@@ -490,9 +490,9 @@ namespace MinoNo.Render
             // still to fetch, plus 64 MB slack, minus partial chunk bytes already on disk. For
             // example, 200 MB to extract, a 50 MB largest chunk and 10 MB already present gives
             // 200 + 50 + 64 - 10 = 304 MB.
-            long NeedNow = extract + need + 64L * 1024 * 1024 - have;
+            long needNow = extract + need + 64L * 1024 * 1024 - have;
             FreeBytes = FreeSpace ( Root );
-            if ( FreeBytes >= 0 && FreeBytes < NeedNow ) { NeedBytes = NeedNow; State = Phase.NoSpace; result ( false ); yield break; }
+            if ( FreeBytes >= 0 && FreeBytes < needNow ) { NeedBytes = needNow; State = Phase.NoSpace; result ( false ); yield break; }
 
             State = Phase.Downloading;
             foreach ( var c in chunks )
@@ -515,7 +515,7 @@ namespace MinoNo.Render
                     long doneHere = 0;
                     // This is recomputed on each attempt as the sum of the declared sizes of the
                     // chunks already done.
-                    foreach ( var c2 in chunks ) if ( done.Contains ( c2[ 1 ] ) ) doneHere += long.Parse ( c2[ 3 ], inv );
+                    foreach ( var other in chunks ) if ( done.Contains ( other[ 1 ] ) ) doneHere += long.Parse ( other[ 3 ], inv );
 
                     if ( got < size )
                     {
@@ -589,10 +589,10 @@ namespace MinoNo.Render
                             int len = int.Parse ( f[ 4 ], inv );
                             var buf = new byte[ len ];
                             fs.Seek ( off, SeekOrigin.Begin );
-                            // Reads loop until len bytes arrive. A short read leaves got2 below
+                            // Reads loop until len bytes arrive. A short read leaves filled below
                             // len and is reported as an md5 error.
-                            int got2 = 0; while ( got2 < len ) { int r = fs.Read ( buf, got2, len - got2 ); if ( r <= 0 ) break; got2 += r; }
-                            if ( got2 != len || HdPack.Md5 ( buf ) != f[ 5 ] ) { err = "arquivo " + f[ 1 ] + " com md5 errado"; break; }
+                            int filled = 0; while ( filled < len ) { int r = fs.Read ( buf, filled, len - filled ); if ( r <= 0 ) break; filled += r; }
+                            if ( filled != len || HdPack.Md5 ( buf ) != f[ 5 ] ) { err = "arquivo " + f[ 1 ] + " com md5 errado"; break; }
                             string fp = dir + f[ 1 ];
                             try
                             {
