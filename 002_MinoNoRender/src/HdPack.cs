@@ -738,7 +738,7 @@ public static class HdPack
     var rej = new StringBuilder();
     foreach (var kv in s_Rejected) rej.Append(rej.Length > 0 ? ", " : "").Append(kv.Key).Append(' ').Append(kv.Value);
     var inv = CultureInfo.InvariantCulture;
-    return "HD7 baixadas: " + (Remote ? HdDownload.InstalledCount + " [" + HdDownload.InstalledParts + "]" : "pasta")
+    return "HD baixadas: " + (Remote ? HdDownload.InstalledCount + " [" + HdDownload.InstalledParts + "]" : "pasta")
       + " · montadas: " + LoadedParts.Count + " [" + parts + "]\ntexturas HD ativas: " + s_SeenTex.Count
       + " · materiais HD/original: " + NowHd + "/" + NowOrig + " · recusadas na troca: " + RejectedTotal
       + (rej.Length > 0 ? " (" + rej + ")" : "")
