@@ -49,7 +49,7 @@ public static class ShaderSwap
         s_Rules = new Dictionary<string, List<Rule>>(StringComparer.Ordinal);
         s_Ours.Clear();
 
-        if (table == null) table = Resources.Load<ShaderSwapTable>("MinoNo/ShaderSwapTable");
+        if (table == null) table = Resources.Load<ShaderSwapTable>(ShaderSwapTable.ResourcePath);
         // s_Rules is already non-null here, so EnsureInit will not retry the load; every later
         // lookup finds no rules until Init is called again.
         if (table == null) { Debug.LogWarning("ShaderSwap: tabela Resources/MinoNo/ShaderSwapTable nao encontrada"); return; }
@@ -506,8 +506,8 @@ public static class ShaderSwap
             b.Append("\"failures\":[");
             for (int i = 0; i < failures.Count; i++) { if (i > 0) b.Append(','); b.Append('"').Append(Esc(failures[i])).Append('"'); }
             b.Append("],");
-            SwapStats_Dict(b, "unknownByShader", unknownByShader); b.Append(',');
-            SwapStats_Dict(b, "errorByMaterial", errorByMaterial);
+            AppendDict(b, "unknownByShader", unknownByShader); b.Append(',');
+            AppendDict(b, "errorByMaterial", errorByMaterial);
             return b.Append('}').ToString();
         }
     }
@@ -515,7 +515,7 @@ public static class ShaderSwap
     /// Backslashes are escaped first so the backslashes added for quotes are not doubled.
     /// </summary>
     private static string Esc(string s) { return s.Replace("\\", "\\\\").Replace("\"", "\\\""); }
-    private static void SwapStats_Dict(StringBuilder b, string k, Dictionary<string, int> d)
+    private static void AppendDict(StringBuilder b, string k, Dictionary<string, int> d)
     {
         b.Append('"').Append(k).Append("\":{"); bool first = true;
         foreach (KeyValuePair<string, int> kv in d)
@@ -648,19 +648,19 @@ public static class ShaderSwap
                     // material reached by different paths stays distinct.
                     Count(rep.errorByMaterial, m.name + "|" + name + "|" + kv.Value.Value); break;
                 default:
-                    int id0 = kv.Key;
+                    int id = kv.Key;
                     if (confirm != null)
                     {
-                        live.Add(id0);
-                        int h; confirm.TryGetValue(id0, out h); confirm[id0] = h = h + 1;
-                        if (h < minHits) break;   // aguarda minHits passagens
+                        live.Add(id);
+                        int hits; confirm.TryGetValue(id, out hits); confirm[id] = hits = hits + 1;
+                        if (hits < minHits) break;   // aguarda minHits passagens
                     }
                     // reported spans calls, so each material ID fails at most once across audits.
                     // fail keeps counting after failures reaches maxList.
-                    if (reported == null || reported.Add(id0))
+                    if (reported == null || reported.Add(id))
                     { rep.fail++; if (rep.failures.Count < maxList)
                         rep.failures.Add(m.name + "|" + name + "|" + c + "|" +
-                                         (id0 < 0 ? "runtime" : "asset") + "|" + kv.Value.Value); }
+                                         (id < 0 ? "runtime" : "asset") + "|" + kv.Value.Value); }
                     break;
             }
         }
